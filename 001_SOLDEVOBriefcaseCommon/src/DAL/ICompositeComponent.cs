@@ -1,0 +1,11 @@
+namespace SOLDEVO.Briefcase.Common.DAL
+{
+    /// <summary>
+    /// Implementers return one string that stands for the component.
+    /// </summary>
+    public interface ICompositeComponent
+    {
+        string GetRepresentingString();
+    }
+
+}

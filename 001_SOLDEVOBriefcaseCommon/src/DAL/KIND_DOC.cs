@@ -1,0 +1,29 @@
+namespace SOLDEVO.Briefcase.Common.DAL
+{
+    /// <summary>
+	/// Вид документа.
+	/// </summary>
+    public enum KIND_DOC
+    {
+		/// <summary>
+		/// Входящий.
+		/// </summary>
+        INP = 1,
+		/// <summary>
+		/// Исходящий письмо.
+		/// </summary>
+        LET = 2,
+		/// <summary>
+		/// Исходящий.
+		/// </summary>
+		OUT = 3,
+		/// <summary>
+		/// Резолюция.
+		/// </summary>
+		RES = 4,
+		/// <summary>
+		/// Проект резолюции.
+		/// </summary>
+		PRJ = 7
+    }
+}

@@ -1,0 +1,16 @@
+using System.ComponentModel;
+
+namespace SOLDEVO.Briefcase.Common
+{
+    /// <summary>
+    /// Numbering starts at 1, so 0 is not a defined value.
+    /// </summary>
+    public enum FolderBase
+    {
+        [Description("Личные папки")]
+        UserFolders = 1,
+ 
+        [Description("Рубрикатор")]
+        Rubricator = 2
+    }
+}

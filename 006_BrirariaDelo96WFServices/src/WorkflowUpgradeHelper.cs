@@ -1,0 +1,45 @@
+using System;
+using System.Workflow.ComponentModel;
+using System.Workflow.Activities;
+using System.Workflow.Runtime;
+using Briraria.Delo96.Api.WF;
+
+
+namespace Briraria.Delo96.WF.Services
+{
+    /// <summary>
+    /// Lets upgrade code get the root activity of a stored workflow instance by capturing what the
+    /// persistence service reports while it loads the instance state.
+    /// </summary>
+    class WorkflowUpgradeHelper : IWorkflowUpgradeHelper
+    {
+        private Activity _lastLoadedActivity;
+        private PersistenceService _persistanceService;
+        private WorkflowRuntime _workflowRuntime;
+
+        public WorkflowUpgradeHelper(WorkflowRuntime workflowRuntime, PersistenceService persistanceService)
+        {
+            _workflowRuntime = workflowRuntime;
+            _persistanceService = persistanceService;
+            _persistanceService.OnWorkflowInstanceStateLoaded += 
+                new PersistenceService.WorkflowInstanceStateLoadHandler(SetWorkflowInstanceState);
+        }
+
+        private void SetWorkflowInstanceState(Activity loadedActivity)
+        {
+            _lastLoadedActivity = loadedActivity;
+        }
+
+        /// <summary>
+        /// GetWorkflow loads the instance when it is not in memory, which raises the state-loaded
+        /// event. An instance already in memory does not raise it, so the result may be stale or
+        /// null.
+        /// </summary>
+        public Activity GetActivity(Guid instanceID)
+        {
+            _workflowRuntime.GetWorkflow(instanceID);
+            return _lastLoadedActivity; 
+
+        }
+    }
+}
