@@ -1,4 +1,6 @@
 using System;
+using System.Threading;
+using System.Threading.Tasks;
 using NHibernate.Event;
 using NHibernate.Persister.Entity;
 
@@ -43,6 +45,22 @@ namespace SOLDEVO.Briefcase.Common
             Set(@event.Persister, @event.State, "Changed", now);
             item.Changed = now;
             return false;
+        }
+
+        /// <summary>
+        /// Обработчик изменения (асинхронный вызов NHibernate 5)
+        /// </summary>
+        public Task<bool> OnPreUpdateAsync(PreUpdateEvent @event, CancellationToken cancellationToken)
+        {
+            return Task.FromResult(OnPreUpdate(@event));
+        }
+
+        /// <summary>
+        /// Обработчик вставки (асинхронный вызов NHibernate 5)
+        /// </summary>
+        public Task<bool> OnPreInsertAsync(PreInsertEvent @event, CancellationToken cancellationToken)
+        {
+            return Task.FromResult(OnPreInsert(@event));
         }
 
         private void Set(IEntityPersister persister, object[] state, string propertyName, object value)

@@ -3,8 +3,7 @@ namespace SOLDEVO.Briefcase.Common
 	using System;
 	using System.Text.RegularExpressions;
 
-    using Briraria.Delo.Common.Services;
-
+    
 	/// <summary>
 	/// Вспомогательные функции для работы с БД ДЕЛО
 	/// </summary>

@@ -5,7 +5,6 @@ using NHibernate.Cfg;
 using System.Data.OleDb;
 using NHibernate.Tool.hbm2ddl;
 
-using Briraria.Utils;
 using System.IO;
 
 namespace SOLDEVO.Briefcase.Common

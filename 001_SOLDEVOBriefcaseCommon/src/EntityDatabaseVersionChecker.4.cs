@@ -903,5 +903,470 @@ namespace SOLDEVO.Briefcase.Common {
 		}
 
         #endregion
+
+        #region UpdateToVersion59
+
+        /// <summary>
+        /// Классификаторы документов дела (группы, грифы, рубрики, регионы, типы связок, статусы исполнения, категории поручений)
+        /// </summary>
+        private void UpdateToVersion59()
+        {
+            bool isSql = _connection.ConnectionString.StartsWith("Provider=SQLOLEDB");
+            string versionTableName = isSql ? "Version" : "BCASE_VERSION";
+            string S = isSql ? " NVARCHAR(255)" : " NVARCHAR2(255)";
+            string L = isSql ? " NVARCHAR(2000)" : " NVARCHAR2(2000)";
+            string D = isSql ? " DATETIME" : " TIMESTAMP";
+            string I = isSql ? " INT" : " NUMBER(10)";
+            string B = isSql ? " BIT" : " CHAR(1)";
+            var tables = new[]
+            {                "CREATE TABLE BC_Group (\r\n" +
+                    "LID" + S + " NOT NULL,\r\n" +
+                    "EntityUID" + S + " NULL,\r\n" +
+                    "Name" + S + " NULL,\r\n" +
+                    "Changed" + D + " NULL,\r\n" +
+                    (isSql ? "PRIMARY KEY CLUSTERED (LID)" : "CONSTRAINT bc_group_pk PRIMARY KEY (LID)") + ")",
+                "CREATE TABLE BC_Access (\r\n" +
+                    "LID" + S + " NOT NULL,\r\n" +
+                    "EntityUID" + S + " NULL,\r\n" +
+                    "Name" + S + " NULL,\r\n" +
+                    "Changed" + D + " NULL,\r\n" +
+                    (isSql ? "PRIMARY KEY CLUSTERED (LID)" : "CONSTRAINT bc_access_pk PRIMARY KEY (LID)") + ")",
+                "CREATE TABLE BC_Rubric (\r\n" +
+                    "LID" + S + " NOT NULL,\r\n" +
+                    "EntityUID" + S + " NULL,\r\n" +
+                    "Name" + S + " NULL,\r\n" +
+                    "Changed" + D + " NULL,\r\n" +
+                    (isSql ? "PRIMARY KEY CLUSTERED (LID)" : "CONSTRAINT bc_rubric_pk PRIMARY KEY (LID)") + ")",
+                "CREATE TABLE BC_Region (\r\n" +
+                    "LID" + S + " NOT NULL,\r\n" +
+                    "EntityUID" + S + " NULL,\r\n" +
+                    "Name" + S + " NULL,\r\n" +
+                    "Changed" + D + " NULL,\r\n" +
+                    (isSql ? "PRIMARY KEY CLUSTERED (LID)" : "CONSTRAINT bc_region_pk PRIMARY KEY (LID)") + ")",
+                "CREATE TABLE BC_LinkType (\r\n" +
+                    "LID" + S + " NOT NULL,\r\n" +
+                    "EntityUID" + S + " NULL,\r\n" +
+                    "Name" + S + " NULL,\r\n" +
+                    "Changed" + D + " NULL,\r\n" +
+                    (isSql ? "PRIMARY KEY CLUSTERED (LID)" : "CONSTRAINT bc_linktype_pk PRIMARY KEY (LID)") + ")",
+                "CREATE TABLE BC_ExecutionStatus (\r\n" +
+                    "LID" + S + " NOT NULL,\r\n" +
+                    "EntityUID" + S + " NULL,\r\n" +
+                    "Text" + S + " NULL,\r\n" +
+                    "Changed" + D + " NULL,\r\n" +
+                    (isSql ? "PRIMARY KEY CLUSTERED (LID)" : "CONSTRAINT bc_executionstatus_pk PRIMARY KEY (LID)") + ")",
+                "CREATE TABLE BC_Category (\r\n" +
+                    "LID" + S + " NOT NULL,\r\n" +
+                    "EntityUID" + S + " NULL,\r\n" +
+                    "Text" + S + " NULL,\r\n" +
+                    "Changed" + D + " NULL,\r\n" +
+                    (isSql ? "PRIMARY KEY CLUSTERED (LID)" : "CONSTRAINT bc_category_pk PRIMARY KEY (LID)") + ")"
+            };
+
+            using (OleDbTransaction transaction = _connection.BeginTransaction(IsolationLevel.Serializable))
+            {
+                using (OleDbCommand command = _connection.CreateCommand())
+                {
+                    command.Transaction = transaction;
+                    foreach (var table in tables)
+                    {
+                        command.CommandText = table;
+                        command.ExecuteNonQuery();
+                    }
+
+                    command.CommandText = $"UPDATE {versionTableName} SET ID=59";
+                    command.ExecuteNonQuery();
+                }
+                transaction.Commit();
+            }
+        }
+
+        #endregion
+
+        #region UpdateToVersion60
+
+        /// <summary>
+        /// Контакты (организации, подразделения, должностные и частные лица, адреса и электронные адреса)
+        /// </summary>
+        private void UpdateToVersion60()
+        {
+            bool isSql = _connection.ConnectionString.StartsWith("Provider=SQLOLEDB");
+            string versionTableName = isSql ? "Version" : "BCASE_VERSION";
+            string S = isSql ? " NVARCHAR(255)" : " NVARCHAR2(255)";
+            string L = isSql ? " NVARCHAR(2000)" : " NVARCHAR2(2000)";
+            string D = isSql ? " DATETIME" : " TIMESTAMP";
+            string I = isSql ? " INT" : " NUMBER(10)";
+            string B = isSql ? " BIT" : " CHAR(1)";
+            var tables = new[]
+            {                "CREATE TABLE BC_Organization (\r\n" +
+                    "LID" + S + " NOT NULL,\r\n" +
+                    "EntityUID" + S + " NULL,\r\n" +
+                    "ShortName" + S + " NULL,\r\n" +
+                    "FullName" + L + " NULL,\r\n" +
+                    "INN" + S + " NULL,\r\n" +
+                    "OKPO" + S + " NULL,\r\n" +
+                    "Changed" + D + " NULL,\r\n" +
+                    (isSql ? "PRIMARY KEY CLUSTERED (LID)" : "CONSTRAINT bc_organization_pk PRIMARY KEY (LID)") + ")",
+                "CREATE TABLE BC_Contact_Department (\r\n" +
+                    "LID" + S + " NOT NULL,\r\n" +
+                    "EntityUID" + S + " NULL,\r\n" +
+                    "Name" + S + " NULL,\r\n" +
+                    "Idx" + S + " NULL,\r\n" +
+                    "Changed" + D + " NULL,\r\n" +
+                    (isSql ? "PRIMARY KEY CLUSTERED (LID)" : "CONSTRAINT bc_contact_department_pk PRIMARY KEY (LID)") + ")",
+                "CREATE TABLE BC_OfficialPerson (\r\n" +
+                    "LID" + S + " NOT NULL,\r\n" +
+                    "EntityUID" + S + " NULL,\r\n" +
+                    "FIO" + S + " NULL,\r\n" +
+                    "Post" + S + " NULL,\r\n" +
+                    "Idx" + S + " NULL,\r\n" +
+                    "Changed" + D + " NULL,\r\n" +
+                    (isSql ? "PRIMARY KEY CLUSTERED (LID)" : "CONSTRAINT bc_officialperson_pk PRIMARY KEY (LID)") + ")",
+                "CREATE TABLE BC_PrivatePerson (\r\n" +
+                    "LID" + S + " NOT NULL,\r\n" +
+                    "EntityUID" + S + " NULL,\r\n" +
+                    "FIO" + S + " NULL,\r\n" +
+                    "Sex" + I + " NULL,\r\n" +
+                    "INN" + S + " NULL,\r\n" +
+                    "PassportSeries" + S + " NULL,\r\n" +
+                    "PassportNumber" + S + " NULL,\r\n" +
+                    "PassportGivenBy" + S + " NULL,\r\n" +
+                    "Changed" + D + " NULL,\r\n" +
+                    (isSql ? "PRIMARY KEY CLUSTERED (LID)" : "CONSTRAINT bc_privateperson_pk PRIMARY KEY (LID)") + ")",
+                "CREATE TABLE BC_Contact (\r\n" +
+                    "LID" + S + " NOT NULL,\r\n" +
+                    "EntityUID" + S + " NULL,\r\n" +
+                    "OrganizationLID" + S + " NULL,\r\n" +
+                    "DepartmentLID" + S + " NULL,\r\n" +
+                    "OfficialPersonLID" + S + " NULL,\r\n" +
+                    "PersonLID" + S + " NULL,\r\n" +
+                    "RegNumber" + S + " NULL,\r\n" +
+                    "RegDate" + D + " NULL,\r\n" +
+                    "SignDate" + D + " NULL,\r\n" +
+                    "Changed" + D + " NULL,\r\n" +
+                    (isSql ? "PRIMARY KEY CLUSTERED (LID)" : "CONSTRAINT bc_contact_pk PRIMARY KEY (LID)") + ")",
+                "CREATE TABLE BC_Contact_Address (\r\n" +
+                    "ContactLID" + S + " NOT NULL,\r\n" +
+                    "Position" + I + " NOT NULL,\r\n" +
+                    "ZipCode" + S + " NULL,\r\n" +
+                    "RegionLID" + S + " NULL,\r\n" +
+                    "Settlement" + S + " NULL,\r\n" +
+                    "Text" + L + " NULL,\r\n" +
+                    (isSql ? "PRIMARY KEY CLUSTERED (ContactLID, Position)" : "CONSTRAINT bc_contact_address_pk PRIMARY KEY (ContactLID, Position)") + ")",
+                "CREATE TABLE BC_Contact_Econtact (\r\n" +
+                    "ContactLID" + S + " NOT NULL,\r\n" +
+                    "Position" + I + " NOT NULL,\r\n" +
+                    "Address" + S + " NULL,\r\n" +
+                    "Type" + S + " NULL,\r\n" +
+                    (isSql ? "PRIMARY KEY CLUSTERED (ContactLID, Position)" : "CONSTRAINT bc_contact_econtact_pk PRIMARY KEY (ContactLID, Position)") + ")"
+            };
+
+            using (OleDbTransaction transaction = _connection.BeginTransaction(IsolationLevel.Serializable))
+            {
+                using (OleDbCommand command = _connection.CreateCommand())
+                {
+                    command.Transaction = transaction;
+                    foreach (var table in tables)
+                    {
+                        command.CommandText = table;
+                        command.ExecuteNonQuery();
+                    }
+
+                    command.CommandText = $"UPDATE {versionTableName} SET ID=60";
+                    command.ExecuteNonQuery();
+                }
+                transaction.Commit();
+            }
+        }
+
+        #endregion
+
+        #region UpdateToVersion61
+
+        /// <summary>
+        /// Документы и их списки (рубрики, авторы, корреспонденты, адресаты, дополнительные реквизиты)
+        /// </summary>
+        private void UpdateToVersion61()
+        {
+            bool isSql = _connection.ConnectionString.StartsWith("Provider=SQLOLEDB");
+            string versionTableName = isSql ? "Version" : "BCASE_VERSION";
+            string S = isSql ? " NVARCHAR(255)" : " NVARCHAR2(255)";
+            string L = isSql ? " NVARCHAR(2000)" : " NVARCHAR2(2000)";
+            string D = isSql ? " DATETIME" : " TIMESTAMP";
+            string I = isSql ? " INT" : " NUMBER(10)";
+            string B = isSql ? " BIT" : " CHAR(1)";
+            var tables = new[]
+            {                "CREATE TABLE BC_Document (\r\n" +
+                    "LID" + S + " NOT NULL,\r\n" +
+                    "EntityUID" + S + " NULL,\r\n" +
+                    "DocumentId" + S + " NULL,\r\n" +
+                    "TStamp" + D + " NULL,\r\n" +
+                    "Type" + I + " NULL,\r\n" +
+                    "Status" + I + " NULL,\r\n" +
+                    "Version" + I + " NULL,\r\n" +
+                    "RegNumber" + S + " NULL,\r\n" +
+                    "RegDate" + D + " NULL,\r\n" +
+                    "BCGroupLID" + S + " NULL,\r\n" +
+                    "AccessLID" + S + " NULL,\r\n" +
+                    "Consists" + S + " NULL,\r\n" +
+                    "Annotation" + L + " NULL,\r\n" +
+                    "Note" + L + " NULL,\r\n" +
+                    "Collective" + B + " NULL,\r\n" +
+                    "DocKind" + I + " NULL,\r\n" +
+                    "ControlState" + I + " NULL,\r\n" +
+                    "ControlContactLID" + S + " NULL,\r\n" +
+                    "Deadline" + D + " NULL,\r\n" +
+                    "Summary" + L + " NULL,\r\n" +
+                    "FactDate" + D + " NULL,\r\n" +
+                    "Resume" + L + " NULL,\r\n" +
+                    "Changed" + D + " NULL,\r\n" +
+                    (isSql ? "PRIMARY KEY CLUSTERED (LID)" : "CONSTRAINT bc_document_pk PRIMARY KEY (LID)") + ")",
+                "CREATE TABLE BC_Document_Rubric (\r\n" +
+                    "DocumentLID" + S + " NOT NULL,\r\n" +
+                    "Position" + I + " NOT NULL,\r\n" +
+                    "RubricLID" + S + " NULL,\r\n" +
+                    (isSql ? "PRIMARY KEY CLUSTERED (DocumentLID, Position)" : "CONSTRAINT bc_document_rubric_pk PRIMARY KEY (DocumentLID, Position)") + ")",
+                "CREATE TABLE BC_Document_Author (\r\n" +
+                    "DocumentLID" + S + " NOT NULL,\r\n" +
+                    "Position" + I + " NOT NULL,\r\n" +
+                    "ContactLID" + S + " NULL,\r\n" +
+                    "RegNumber" + S + " NULL,\r\n" +
+                    "RegDate" + D + " NULL,\r\n" +
+                    (isSql ? "PRIMARY KEY CLUSTERED (DocumentLID, Position)" : "CONSTRAINT bc_document_author_pk PRIMARY KEY (DocumentLID, Position)") + ")",
+                "CREATE TABLE BC_Document_Writer (\r\n" +
+                    "DocumentLID" + S + " NOT NULL,\r\n" +
+                    "Position" + I + " NOT NULL,\r\n" +
+                    "ContactLID" + S + " NULL,\r\n" +
+                    (isSql ? "PRIMARY KEY CLUSTERED (DocumentLID, Position)" : "CONSTRAINT bc_document_writer_pk PRIMARY KEY (DocumentLID, Position)") + ")",
+                "CREATE TABLE BC_Document_Addressee (\r\n" +
+                    "DocumentLID" + S + " NOT NULL,\r\n" +
+                    "Position" + I + " NOT NULL,\r\n" +
+                    "ContactLID" + S + " NULL,\r\n" +
+                    (isSql ? "PRIMARY KEY CLUSTERED (DocumentLID, Position)" : "CONSTRAINT bc_document_addressee_pk PRIMARY KEY (DocumentLID, Position)") + ")",
+                "CREATE TABLE BC_Document_Field (\r\n" +
+                    "DocumentLID" + S + " NOT NULL,\r\n" +
+                    "Position" + I + " NOT NULL,\r\n" +
+                    "Name" + S + " NULL,\r\n" +
+                    "GRP" + S + " NULL,\r\n" +
+                    "Type" + I + " NULL,\r\n" +
+                    "Value" + L + " NULL,\r\n" +
+                    (isSql ? "PRIMARY KEY CLUSTERED (DocumentLID, Position)" : "CONSTRAINT bc_document_field_pk PRIMARY KEY (DocumentLID, Position)") + ")"
+            };
+
+            using (OleDbTransaction transaction = _connection.BeginTransaction(IsolationLevel.Serializable))
+            {
+                using (OleDbCommand command = _connection.CreateCommand())
+                {
+                    command.Transaction = transaction;
+                    foreach (var table in tables)
+                    {
+                        command.CommandText = table;
+                        command.ExecuteNonQuery();
+                    }
+
+                    command.CommandText = $"UPDATE {versionTableName} SET ID=61";
+                    command.ExecuteNonQuery();
+                }
+                transaction.Commit();
+            }
+        }
+
+        #endregion
+
+        #region UpdateToVersion62
+
+        /// <summary>
+        /// Поручения и исполнители
+        /// </summary>
+        private void UpdateToVersion62()
+        {
+            bool isSql = _connection.ConnectionString.StartsWith("Provider=SQLOLEDB");
+            string versionTableName = isSql ? "Version" : "BCASE_VERSION";
+            string S = isSql ? " NVARCHAR(255)" : " NVARCHAR2(255)";
+            string L = isSql ? " NVARCHAR(2000)" : " NVARCHAR2(2000)";
+            string D = isSql ? " DATETIME" : " TIMESTAMP";
+            string I = isSql ? " INT" : " NUMBER(10)";
+            string B = isSql ? " BIT" : " CHAR(1)";
+            var tables = new[]
+            {                "CREATE TABLE BC_Task (\r\n" +
+                    "LID" + S + " NOT NULL,\r\n" +
+                    "EntityUID" + S + " NULL,\r\n" +
+                    "DocumentLID" + S + " NULL,\r\n" +
+                    "TaskId" + S + " NULL,\r\n" +
+                    "IsKey" + B + " NULL,\r\n" +
+                    "DocumentId" + S + " NULL,\r\n" +
+                    "ParentId" + S + " NULL,\r\n" +
+                    "Type" + I + " NULL,\r\n" +
+                    "Privacy" + B + " NULL,\r\n" +
+                    "Num" + S + " NULL,\r\n" +
+                    "AuthorContactLID" + S + " NULL,\r\n" +
+                    "AuthorSignDate" + D + " NULL,\r\n" +
+                    "Text" + L + " NULL,\r\n" +
+                    "ControlState" + I + " NULL,\r\n" +
+                    "ControlContactLID" + S + " NULL,\r\n" +
+                    "Deadline" + D + " NULL,\r\n" +
+                    "Summary" + L + " NULL,\r\n" +
+                    "FactDate" + D + " NULL,\r\n" +
+                    "Resume" + L + " NULL,\r\n" +
+                    "Note" + L + " NULL,\r\n" +
+                    "CategoryLID" + S + " NULL,\r\n" +
+                    "ParentDocumentId" + S + " NULL,\r\n" +
+                    "ParentTaskId" + S + " NULL,\r\n" +
+                    "IsProject" + B + " NULL,\r\n" +
+                    "Changed" + D + " NULL,\r\n" +
+                    (isSql ? "PRIMARY KEY CLUSTERED (LID)" : "CONSTRAINT bc_task_pk PRIMARY KEY (LID)") + ")",
+                "CREATE TABLE BC_Executor (\r\n" +
+                    "LID" + S + " NOT NULL,\r\n" +
+                    "EntityUID" + S + " NULL,\r\n" +
+                    "TaskLID" + S + " NULL,\r\n" +
+                    "Position" + I + " NULL,\r\n" +
+                    "Responsible" + B + " NULL,\r\n" +
+                    "ISN_DEPARTMENT" + I + " NULL,\r\n" +
+                    "ContactLID" + S + " NULL,\r\n" +
+                    "Text" + L + " NULL,\r\n" +
+                    "ExecDate" + D + " NULL,\r\n" +
+                    "StatusLID" + S + " NULL,\r\n" +
+                    "Changed" + D + " NULL,\r\n" +
+                    (isSql ? "PRIMARY KEY CLUSTERED (LID)" : "CONSTRAINT bc_executor_pk PRIMARY KEY (LID)") + ")",
+                "CREATE TABLE BC_Task_Field (\r\n" +
+                    "TaskLID" + S + " NOT NULL,\r\n" +
+                    "Position" + I + " NOT NULL,\r\n" +
+                    "Name" + S + " NULL,\r\n" +
+                    "GRP" + S + " NULL,\r\n" +
+                    "Type" + I + " NULL,\r\n" +
+                    "Value" + L + " NULL,\r\n" +
+                    (isSql ? "PRIMARY KEY CLUSTERED (TaskLID, Position)" : "CONSTRAINT bc_task_field_pk PRIMARY KEY (TaskLID, Position)") + ")"
+            };
+
+            using (OleDbTransaction transaction = _connection.BeginTransaction(IsolationLevel.Serializable))
+            {
+                using (OleDbCommand command = _connection.CreateCommand())
+                {
+                    command.Transaction = transaction;
+                    foreach (var table in tables)
+                    {
+                        command.CommandText = table;
+                        command.ExecuteNonQuery();
+                    }
+
+                    command.CommandText = $"UPDATE {versionTableName} SET ID=62";
+                    command.ExecuteNonQuery();
+                }
+                transaction.Commit();
+            }
+        }
+
+        #endregion
+
+        #region UpdateToVersion63
+
+        /// <summary>
+        /// Визы, подписи, файлы, ЭП, связки и папки
+        /// </summary>
+        private void UpdateToVersion63()
+        {
+            bool isSql = _connection.ConnectionString.StartsWith("Provider=SQLOLEDB");
+            string versionTableName = isSql ? "Version" : "BCASE_VERSION";
+            string S = isSql ? " NVARCHAR(255)" : " NVARCHAR2(255)";
+            string L = isSql ? " NVARCHAR(2000)" : " NVARCHAR2(2000)";
+            string D = isSql ? " DATETIME" : " TIMESTAMP";
+            string I = isSql ? " INT" : " NUMBER(10)";
+            string B = isSql ? " BIT" : " CHAR(1)";
+            var tables = new[]
+            {                "CREATE TABLE BC_Visa (\r\n" +
+                    "LID" + S + " NOT NULL,\r\n" +
+                    "EntityUID" + S + " NULL,\r\n" +
+                    "DocumentLID" + S + " NULL,\r\n" +
+                    "ContactLID" + S + " NULL,\r\n" +
+                    "SignDate" + D + " NULL,\r\n" +
+                    "VisaInfo" + L + " NULL,\r\n" +
+                    "Changed" + D + " NULL,\r\n" +
+                    (isSql ? "PRIMARY KEY CLUSTERED (LID)" : "CONSTRAINT bc_visa_pk PRIMARY KEY (LID)") + ")",
+                "CREATE TABLE BC_Approval (\r\n" +
+                    "LID" + S + " NOT NULL,\r\n" +
+                    "EntityUID" + S + " NULL,\r\n" +
+                    "DocumentLID" + S + " NULL,\r\n" +
+                    "Kind" + I + " NULL,\r\n" +
+                    "ContactLID" + S + " NULL,\r\n" +
+                    "SignDate" + D + " NULL,\r\n" +
+                    "TermDate" + D + " NULL,\r\n" +
+                    "IsKey" + B + " NULL,\r\n" +
+                    "MainInfo" + L + " NULL,\r\n" +
+                    "AddInfo" + L + " NULL,\r\n" +
+                    "Changed" + D + " NULL,\r\n" +
+                    (isSql ? "PRIMARY KEY CLUSTERED (LID)" : "CONSTRAINT bc_approval_pk PRIMARY KEY (LID)") + ")",
+                "CREATE TABLE BC_DeloFile (\r\n" +
+                    "LID" + S + " NOT NULL,\r\n" +
+                    "EntityUID" + S + " NULL,\r\n" +
+                    "DocumentLID" + S + " NULL,\r\n" +
+                    "ApprovalLID" + S + " NULL,\r\n" +
+                    "TaskLID" + S + " NULL,\r\n" +
+                    "ExecutorLID" + S + " NULL,\r\n" +
+                    "EntityIsn" + I + " NULL,\r\n" +
+                    "SubEntityIsn" + I + " NULL,\r\n" +
+                    "EntityType" + S + " NULL,\r\n" +
+                    "Description" + L + " NULL,\r\n" +
+                    "Extension" + S + " NULL,\r\n" +
+                    "Changed" + D + " NULL,\r\n" +
+                    (isSql ? "PRIMARY KEY CLUSTERED (LID)" : "CONSTRAINT bc_delofile_pk PRIMARY KEY (LID)") + ")",
+                "CREATE TABLE BC_EDS (\r\n" +
+                    "LID" + S + " NOT NULL,\r\n" +
+                    "EntityUID" + S + " NULL,\r\n" +
+                    "DeloFileLID" + S + " NULL,\r\n" +
+                    "Type" + S + " NULL,\r\n" +
+                    "Certificate" + L + " NULL,\r\n" +
+                    "EDate" + D + " NULL,\r\n" +
+                    "KindId" + I + " NULL,\r\n" +
+                    "Changed" + D + " NULL,\r\n" +
+                    (isSql ? "PRIMARY KEY CLUSTERED (LID)" : "CONSTRAINT bc_eds_pk PRIMARY KEY (LID)") + ")",
+                "CREATE TABLE BC_Link (\r\n" +
+                    "LID" + S + " NOT NULL,\r\n" +
+                    "EntityUID" + S + " NULL,\r\n" +
+                    "DocumentLID" + S + " NULL,\r\n" +
+                    "DocumentId" + S + " NULL,\r\n" +
+                    "Description" + L + " NULL,\r\n" +
+                    "URLString" + L + " NULL,\r\n" +
+                    "IsIgnored" + B + " NULL,\r\n" +
+                    "LinkTypeLID" + S + " NULL,\r\n" +
+                    "Changed" + D + " NULL,\r\n" +
+                    (isSql ? "PRIMARY KEY CLUSTERED (LID)" : "CONSTRAINT bc_link_pk PRIMARY KEY (LID)") + ")",
+                "CREATE TABLE BC_Folder (\r\n" +
+                    "LID" + I + " NOT NULL,\r\n" +
+                    "Name" + S + " NULL,\r\n" +
+                    "Color" + S + " NULL,\r\n" +
+                    "Ord" + S + " NULL,\r\n" +
+                    "IsInitial" + B + " NULL,\r\n" +
+                    "Style" + S + " NULL,\r\n" +
+                    "Cmt" + L + " NULL,\r\n" +
+                    "FormattedComment" + B + " NULL,\r\n" +
+                    "UserId" + I + " NULL,\r\n" +
+                    "FolderType" + I + " NULL,\r\n" +
+                    "Changed" + D + " NULL,\r\n" +
+                    (isSql ? "PRIMARY KEY CLUSTERED (LID)" : "CONSTRAINT bc_folder_pk PRIMARY KEY (LID)") + ")",
+                "CREATE TABLE BC_Document_Folder (\r\n" +
+                    "DocumentLID" + S + " NOT NULL,\r\n" +
+                    "FolderLID" + I + " NOT NULL,\r\n" +
+                    (isSql ? "PRIMARY KEY CLUSTERED (DocumentLID, FolderLID)" : "CONSTRAINT bc_document_folder_pk PRIMARY KEY (DocumentLID, FolderLID)") + ")"
+            };
+
+            using (OleDbTransaction transaction = _connection.BeginTransaction(IsolationLevel.Serializable))
+            {
+                using (OleDbCommand command = _connection.CreateCommand())
+                {
+                    command.Transaction = transaction;
+                    foreach (var table in tables)
+                    {
+                        command.CommandText = table;
+                        command.ExecuteNonQuery();
+                    }
+
+                    command.CommandText = $"UPDATE {versionTableName} SET ID=63";
+                    command.ExecuteNonQuery();
+                }
+                transaction.Commit();
+            }
+        }
+
+        #endregion
     }
 }

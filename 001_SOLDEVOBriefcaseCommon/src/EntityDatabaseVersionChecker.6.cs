@@ -8,10 +8,8 @@ namespace SOLDEVO.Briefcase.Common
     /// transaction and ends by writing its number to the version table, so a step that throws
     /// before Commit leaves the stored version unchanged.
     /// </summary>
-    public class EntityDatabaseVersionChecker
+    public partial class EntityDatabaseVersionChecker
     {
-        private OleDbConnection _connection;
-
         private void UpdateToVersion83()
         {
             // This flag picks both the version table name and the column types for every statement

@@ -1,6 +1,5 @@
 using System;
 using System.Xml.Serialization;
-using Briraria.Utils;
 using Debug = System.Diagnostics.Debug;
 
 namespace SOLDEVO.Briefcase.Common

@@ -5,8 +5,7 @@ namespace SOLDEVO.Briefcase.Common
     using System.ComponentModel;
     using System.ComponentModel.DataAnnotations;
 
-    using Briraria.Delo.Common.DeloTasks;
-
+    
     using SOLDEVO.Briefcase.Common.DAL;
     using System.Xml.Serialization;
 

@@ -4,9 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net.Mail;
 using System.Security.Cryptography;
-using SOLDEVO.Briefcase.Message;
-using Briraria.Utils;
-using Briraria.Utils.Log;
 using log4net;
 
 namespace SOLDEVO.Briefcase.Common
