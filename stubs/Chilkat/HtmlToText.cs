@@ -14,7 +14,7 @@ namespace Chilkat
         private static readonly HtmlTagId[] Hidden = { HtmlTagId.Head, HtmlTagId.Script, HtmlTagId.Style };
         private static readonly HtmlTagId[] Blocks =
         {
-            HtmlTagId.Br, HtmlTagId.P, HtmlTagId.Div, HtmlTagId.TR, HtmlTagId.LI, HtmlTagId.Table, HtmlTagId.UL,
+            HtmlTagId.P, HtmlTagId.Div, HtmlTagId.TR, HtmlTagId.LI, HtmlTagId.Table, HtmlTagId.UL,
             HtmlTagId.OL, HtmlTagId.H1, HtmlTagId.H2, HtmlTagId.H3, HtmlTagId.H4, HtmlTagId.H5, HtmlTagId.H6,
             HtmlTagId.BlockQuote, HtmlTagId.Pre, HtmlTagId.HR, HtmlTagId.DT, HtmlTagId.DD
         };
@@ -45,9 +45,10 @@ namespace Chilkat
                     hidden += tag.IsEndTag ? (hidden > 0 ? -1 : 0) : 1;
                 else if (tag != null && tag.Id == HtmlTagId.Pre && !tag.IsEmptyElement)
                     pre += tag.IsEndTag ? (pre > 0 ? -1 : 0) : 1;
-                if (tag != null && Blocks.Contains(tag.Id))
+                bool lineStart = sb.Length == 0 || sb[sb.Length - 1] == '\n';
+                if (tag != null && (tag.Id == HtmlTagId.Br || Blocks.Contains(tag.Id) && !lineStart))
                     sb.Append('\n');
-                else if (tag != null && !tag.IsEndTag && (tag.Id == HtmlTagId.TD || tag.Id == HtmlTagId.TH))
+                else if (tag != null && !tag.IsEndTag && (tag.Id == HtmlTagId.TD || tag.Id == HtmlTagId.TH) && !lineStart)
                     sb.Append(' ');
                 else if (data != null && hidden == 0 && pre > 0)
                     sb.Append(data.Data);

@@ -187,7 +187,7 @@ namespace Chilkat
             }
             var view = content == Message.Body ? Message : new MimeMessage { Body = content };
             _parts = new BodyBuilder { TextBody = view.TextBody, HtmlBody = view.HtmlBody };
-            foreach (var e in view.BodyParts.Where(e => !(e is ApplicationPkcs7Signature)
+            foreach (var e in view.BodyParts.Where(e => !(e is ApplicationPkcs7Signature) && e != pkcs7
                 && (e.IsAttachment || (e is MimePart && ((MimePart)e).FileName != null))))
                 _parts.Attachments.Add(e);
         }
