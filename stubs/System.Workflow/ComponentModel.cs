@@ -224,7 +224,7 @@ namespace System.Workflow.ComponentModel
         public string QualifiedName { get { return _name; } }
         public string Description { get; set; }
         public bool Enabled { get { return _enabled; } set { _enabled = value; } }
-        public CompositeActivity Parent { get { return _parent; } internal set { _parent = value; } }
+        public CompositeActivity Parent { get { return _parent; } set { _parent = value; } }
         public ActivityExecutionStatus ExecutionStatus { get { return _status; } }
 
         internal Activity RootActivity

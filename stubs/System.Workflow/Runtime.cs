@@ -823,20 +823,9 @@ namespace System.Workflow.Runtime.Hosting
         protected internal abstract Activity LoadCompletedContextActivity(Guid scopeId, Activity outerActivity);
         protected internal abstract bool UnloadOnIdle(Activity activity);
 
-        protected static byte[] GetDefaultSerializedForm(Activity activity)
-        {
-            using (MemoryStream ms = new MemoryStream())
-            {
-                new BinaryFormatter { SurrogateSelector = new ActivitySurrogateSelector() }.Serialize(ms, activity);
-                return ms.ToArray();
-            }
-        }
+        protected static byte[] GetDefaultSerializedForm(Activity activity) { return ActivityTreeSerializer.Serialize(activity); }
 
-        protected static Activity RestoreFromDefaultSerializedForm(byte[] activityBytes, Activity outerActivity)
-        {
-            using (MemoryStream ms = new MemoryStream(activityBytes))
-                return (Activity)new BinaryFormatter { SurrogateSelector = new ActivitySurrogateSelector() }.Deserialize(ms);
-        }
+        protected static Activity RestoreFromDefaultSerializedForm(byte[] activityBytes, Activity outerActivity) { return ActivityTreeSerializer.Deserialize(activityBytes); }
 
         protected static WorkflowStatus GetWorkflowStatus(Activity rootActivity) { return rootActivity.WorkflowState.Status; }
 
@@ -850,50 +839,148 @@ namespace System.Workflow.Runtime.Hosting
         protected static string GetSuspendOrTerminateInfo(Activity rootActivity) { return rootActivity.WorkflowState.Info; }
     }
 
-    /// <summary>Serializes activities (which need not be [Serializable]) field by field, and XmlDocuments as text.</summary>
-    internal sealed class ActivitySurrogateSelector : ISurrogateSelector
+    /// <summary>
+    /// Binary form of an activity tree. Activities need not be [Serializable]: their fields
+    /// ([NonSerialized] ones left out) are written per activity, references to activities as
+    /// indexes, delegates as (target, method) entries; XmlDocuments travel as text.
+    /// </summary>
+    internal static class ActivityTreeSerializer
     {
-        ISurrogateSelector _next;
-        public void ChainSelector(ISurrogateSelector selector) { _next = selector; }
-        public ISurrogateSelector GetNextSelector() { return _next; }
-
-        public ISerializationSurrogate GetSurrogate(Type type, StreamingContext context, out ISurrogateSelector selector)
+        static List<FieldInfo> Fields(Type type)
         {
-            selector = this;
-            if (typeof(Activity).IsAssignableFrom(type)) return FieldSurrogate.Instance;
-            if (typeof(XmlDocument).IsAssignableFrom(type)) return XmlSurrogate.Instance;
-            selector = null;
-            return null;
+            List<Type> chain = new List<Type>();
+            for (Type t = type; t != null && t != typeof(object); t = t.BaseType) chain.Insert(0, t);
+            List<FieldInfo> list = new List<FieldInfo>();
+            foreach (Type t in chain)
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (!f.IsNotSerialized) list.Add(f);
+            return list;
         }
 
-        sealed class FieldSurrogate : ISerializationSurrogate
+        static void Collect(Activity a, List<Activity> all)
         {
-            internal static readonly FieldSurrogate Instance = new FieldSurrogate();
+            all.Add(a);
+            CompositeActivity c = a as CompositeActivity;
+            if (c != null) foreach (Activity x in c.Activities) Collect(x, all);
+        }
 
-            static IEnumerable<KeyValuePair<string, FieldInfo>> Fields(Type type)
+        internal static byte[] Serialize(Activity root)
+        {
+            List<Activity> all = new List<Activity>();
+            Collect(root, all);
+            Type[] types = new Type[all.Count];
+            object[][] payload = new object[all.Count][];
+            for (int i = 0; i < all.Count; i++)
             {
-                int depth = 0;
-                for (Type t = type; t != null && t != typeof(object); t = t.BaseType, depth++)
-                    foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                        if (!f.IsNotSerialized) yield return new KeyValuePair<string, FieldInfo>(depth + "." + f.Name, f);
+                types[i] = all[i].GetType();
+                List<FieldInfo> fields = Fields(types[i]);
+                payload[i] = new object[fields.Count];
+                for (int j = 0; j < fields.Count; j++)
+                {
+                    object v = fields[j].GetValue(all[i]);
+                    Delegate d = v as Delegate;
+                    if (d != null)
+                    {
+                        List<DelegateEntry> entries = new List<DelegateEntry>();
+                        foreach (Delegate x in d.GetInvocationList())
+                            entries.Add(new DelegateEntry { Target = x.Target, DeclaringType = x.Method.DeclaringType, Method = x.Method.Name });
+                        v = entries.ToArray();
+                    }
+                    payload[i][j] = v;
+                }
+            }
+            using (MemoryStream ms = new MemoryStream())
+            {
+                new BinaryFormatter().Serialize(ms, types);
+                new BinaryFormatter(new Selector(all), new StreamingContext(StreamingContextStates.Persistence)).Serialize(ms, payload);
+                return ms.ToArray();
+            }
+        }
+
+        internal static Activity Deserialize(byte[] bytes)
+        {
+            using (MemoryStream ms = new MemoryStream(bytes))
+            {
+                Type[] types = (Type[])new BinaryFormatter().Deserialize(ms);
+                Activity[] all = new Activity[types.Length];
+                for (int i = 0; i < types.Length; i++) all[i] = (Activity)FormatterServices.GetUninitializedObject(types[i]);
+                object[][] payload = (object[][])new BinaryFormatter(new Selector(null), new StreamingContext(StreamingContextStates.Persistence, all)).Deserialize(ms);
+                for (int i = 0; i < all.Length; i++)
+                {
+                    List<FieldInfo> fields = Fields(types[i]);
+                    for (int j = 0; j < fields.Count; j++)
+                    {
+                        object v = payload[i][j];
+                        DelegateEntry[] entries = v as DelegateEntry[];
+                        if (entries != null && typeof(Delegate).IsAssignableFrom(fields[j].FieldType)) v = DelegateEntry.Build(fields[j].FieldType, entries);
+                        fields[j].SetValue(all[i], v);
+                    }
+                }
+                return all[0];
+            }
+        }
+
+        [Serializable]
+        sealed class DelegateEntry
+        {
+            internal object Target;
+            internal Type DeclaringType;
+            internal string Method;
+
+            internal static Delegate Build(Type delegateType, DelegateEntry[] entries)
+            {
+                Type[] sig = Array.ConvertAll(delegateType.GetMethod("Invoke").GetParameters(), p => p.ParameterType);
+                Delegate result = null;
+                foreach (DelegateEntry e in entries)
+                {
+                    MethodInfo m = e.DeclaringType.GetMethod(e.Method, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, sig, null);
+                    result = Delegate.Combine(result, m.IsStatic ? Delegate.CreateDelegate(delegateType, m) : Delegate.CreateDelegate(delegateType, e.Target, m));
+                }
+                return result;
+            }
+        }
+
+        /// <summary>Stands for an activity of the tree by its index.</summary>
+        [Serializable]
+        sealed class ActivityRef : IObjectReference, ISerializable
+        {
+            readonly int _index;
+            ActivityRef(SerializationInfo info, StreamingContext context) { _index = info.GetInt32("i"); }
+            public object GetRealObject(StreamingContext context) { return ((Activity[])context.Context)[_index]; }
+            public void GetObjectData(SerializationInfo info, StreamingContext context) { info.AddValue("i", _index); }
+        }
+
+        sealed class Selector : ISurrogateSelector, ISerializationSurrogate
+        {
+            readonly Dictionary<Activity, int> _index = new Dictionary<Activity, int>();
+            ISurrogateSelector _next;
+
+            internal Selector(List<Activity> all)
+            {
+                if (all != null) for (int i = 0; i < all.Count; i++) _index[all[i]] = i;
+            }
+
+            public void ChainSelector(ISurrogateSelector selector) { _next = selector; }
+            public ISurrogateSelector GetNextSelector() { return _next; }
+
+            public ISerializationSurrogate GetSurrogate(Type type, StreamingContext context, out ISurrogateSelector selector)
+            {
+                selector = this;
+                if (typeof(Activity).IsAssignableFrom(type) || typeof(XmlDocument).IsAssignableFrom(type)) return this;
+                selector = null;
+                return null;
             }
 
             public void GetObjectData(object obj, SerializationInfo info, StreamingContext context)
             {
-                foreach (var f in Fields(obj.GetType())) info.AddValue(f.Key, f.Value.GetValue(obj));
+                XmlDocument doc = obj as XmlDocument;
+                if (doc != null) { info.AddValue("xml", doc.OuterXml); return; }
+                int i;
+                if (!_index.TryGetValue((Activity)obj, out i)) throw new SerializationException("Activity " + ((Activity)obj).Name + " is not part of the workflow tree being saved.");
+                info.SetType(typeof(ActivityRef));
+                info.AddValue("i", i);
             }
 
-            public object SetObjectData(object obj, SerializationInfo info, StreamingContext context, ISurrogateSelector selector)
-            {
-                foreach (var f in Fields(obj.GetType())) f.Value.SetValue(obj, info.GetValue(f.Key, typeof(object)));
-                return obj;
-            }
-        }
-
-        sealed class XmlSurrogate : ISerializationSurrogate
-        {
-            internal static readonly XmlSurrogate Instance = new XmlSurrogate();
-            public void GetObjectData(object obj, SerializationInfo info, StreamingContext context) { info.AddValue("xml", ((XmlDocument)obj).OuterXml); }
             public object SetObjectData(object obj, SerializationInfo info, StreamingContext context, ISurrogateSelector selector)
             {
                 XmlDocument doc = new XmlDocument();
