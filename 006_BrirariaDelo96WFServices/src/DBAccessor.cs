@@ -185,12 +185,13 @@ namespace Briraria.Delo96.WF.Services
         {
             CmdArguments args = new CmdArguments();
             args.Add("isn_service", IsnService);
-            // Each inserted instance gets a new random id and starts in the Running state.
+            // Each inserted instance gets a new random id and starts in the Created state, so the
+            // next StartNewWorkflows pass starts it.
             args.Add("instance_id", Guid.NewGuid().ToByteArray());
             args.Add("isn_process_type", isnProcessType);
             args.Add("kind_object", kindObject);
             args.Add("object_id", objectId);
-            args.Add("state", (int)WF_INSTANCE_STATE.Running);
+            args.Add("state", (int)WF_INSTANCE_STATE.Created);
             WorkContext.Current.Head.Execute("wf_instance_insert", args);
         }
 
@@ -275,7 +276,7 @@ namespace Briraria.Delo96.WF.Services
             CmdArguments args = new CmdArguments();
             // Passes a copy of the id array, not the caller's array.
             args.Add("instance_id", instanceID.ToArray());
-            args.Add("delete_сompleted", deleteCompleted);
+            args.Add("delete_completed", deleteCompleted);
             return WorkContext.Current.Head.Execute("wf_instance_delete_completed_update", args);
         }
 

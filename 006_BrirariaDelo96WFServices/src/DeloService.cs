@@ -3,6 +3,7 @@ namespace Briraria.Delo96.WF.Services {
 	using System.Security.Permissions;
 	using System.Workflow.Runtime;
     using Briraria.Delo;
+    using App = Briraria.Delo.App;
     using Briraria.Delo.Common;
     using System.Workflow.ComponentModel;
     using Briraria.Delo.WF;
@@ -1097,7 +1098,7 @@ namespace Briraria.Delo96.WF.Services {
 				else {
 					// The "queued" note is appended only once, so repeated passes do not grow the
 					// message while the limit blocks the start.
-					if(!instance.MESSAGE.StartsWith("Процесс поставлен в очередь на запуск.")) 
+					if(!(instance.MESSAGE ?? "").StartsWith("Процесс поставлен в очередь на запуск.")) 
 					{
 						_dba.UpdateInstance(instance.ISN_INSTANCE, instance.INSTANCE_ID, WF_INSTANCE_STATE.Created,
 							DBAccessor.AppendToMessage("Процесс поставлен в очередь на запуск.", instance.MESSAGE));
@@ -1317,7 +1318,7 @@ namespace Briraria.Delo96.WF.Services {
 			int objectKind = Convert.ToInt32(row["isn_briraria_objects"]);
 			string keyColumn = (string)row["key_name"];
 			if (string.IsNullOrEmpty(keyColumn))
-				AppTrace.Err("В таблице briraria_object нет описания первичного ключа для данной таблицы. Name = {0}.", entityRef.GetEntityName());
+				throw AppTrace.Err("В таблице briraria_object нет описания первичного ключа для данной таблицы. Name = {0}.", entityRef.GetEntityName());
 
 			// Integer keys are stored as "ISN#<n>", for example 42 becomes "ISN#42";
 			// CreateEntityRef parses this form back.

@@ -175,7 +175,7 @@ namespace Briraria.Delo96.WF.Services
                     bool isSubState = (stateId != instanceId);
                     if (isSubState)
                     {
-                        DBAccessor.InsertInstanceState(instanceId, instance.ISN_INSTANCE, isSubState, WorkflowStatus.Running, null, false, null, stateData);
+                        DBAccessor.InsertInstanceState(stateId, instance.ISN_INSTANCE, isSubState, WorkflowStatus.Running, null, false, null, stateData);
                     } 
                     else
                     {

@@ -1,3 +1,4 @@
+using System;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Microsoft.Win32.SafeHandles;
@@ -14,18 +15,42 @@ namespace Briraria.Delo96.WF.Services
         /// </summary>
         public static NativeOverlapped overlapped;
 
-        /// <summary>
-        /// Блокировка файла
-        /// </summary>
-        [DllImport("kernel32.dll")]
-        public static extern bool LockFileEx(SafeFileHandle hFile, uint dwFlags, uint dwReserved,
+        [DllImport("kernel32.dll", EntryPoint = "LockFileEx")]
+        private static extern bool Win32LockFileEx(SafeFileHandle hFile, uint dwFlags, uint dwReserved,
             uint nNumberOfBytesToLockLow, uint nNumberOfBytesToLockHigh, [In] ref NativeOverlapped lpOverlapped);
+
+        [DllImport("kernel32.dll", EntryPoint = "UnlockFileEx")]
+        private static extern bool Win32UnlockFileEx(SafeFileHandle hFile, uint dwReserved,
+            uint nNumberOfBytesToLockLow, uint nNumberOfBytesToLockHigh, [In] ref NativeOverlapped lpOverlapped);
+
+        /// <summary>
+        /// Блокировка всего файла в Unix (под Mono описатель файла - его дескриптор)
+        /// </summary>
+        [DllImport("libc")]
+        private static extern int flock(int fd, int operation);
+
+        /// <summary>
+        /// Блокировка файла (без kernel32 - flock, эксклюзивная, с ожиданием)
+        /// </summary>
+        public static bool LockFileEx(SafeFileHandle hFile, uint dwFlags, uint dwReserved,
+            uint nNumberOfBytesToLockLow, uint nNumberOfBytesToLockHigh, ref NativeOverlapped lpOverlapped)
+        {
+            try { return Win32LockFileEx(hFile, dwFlags, dwReserved, nNumberOfBytesToLockLow, nNumberOfBytesToLockHigh, ref lpOverlapped); }
+            catch (EntryPointNotFoundException) { }
+            catch (DllNotFoundException) { }
+            return flock(hFile.DangerousGetHandle().ToInt32(), 2) == 0;
+        }
 
         /// <summary>
         /// Разблокировка файла
         /// </summary>
-        [DllImport("kernel32.dll")]
-        public static extern bool UnlockFileEx(SafeFileHandle hFile, uint dwReserved,
-            uint nNumberOfBytesToLockLow, uint nNumberOfBytesToLockHigh, [In] ref NativeOverlapped lpOverlapped);
+        public static bool UnlockFileEx(SafeFileHandle hFile, uint dwReserved,
+            uint nNumberOfBytesToLockLow, uint nNumberOfBytesToLockHigh, ref NativeOverlapped lpOverlapped)
+        {
+            try { return Win32UnlockFileEx(hFile, dwReserved, nNumberOfBytesToLockLow, nNumberOfBytesToLockHigh, ref lpOverlapped); }
+            catch (EntryPointNotFoundException) { }
+            catch (DllNotFoundException) { }
+            return flock(hFile.DangerousGetHandle().ToInt32(), 8) == 0;
+        }
     }
 }
