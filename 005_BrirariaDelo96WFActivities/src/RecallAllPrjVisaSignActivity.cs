@@ -86,10 +86,10 @@ namespace Briraria.Delo96.WF.Activities
         /// </summary>
         private void GetRepIsn_ExecuteCode(object sender, EventArgs e)
         {
-            Info("Получаем индентификаторы подписантов и визажистов для проекта {0}", _prj.ISN_PRJ);
             // Cleared first so that a stale ISN from the previous pass is never recalled again.
             _repIsn = 0;
             if (_prj == null) return;
+            Info("Получаем индентификаторы подписантов и визажистов для проекта {0}", _prj.ISN_PRJ);
             IEnumerable<int> repIsnList = _prj.PRJ_VISA_SIGN_List
                 .Where(pvs => pvs.RECEIVE_DATE != null && pvs.REP_DATE == null)
                 .Select(pvs => pvs.ISN_PRJ_VISA_SIGN);
