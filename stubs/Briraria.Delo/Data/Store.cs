@@ -235,20 +235,34 @@ namespace Briraria.Delo.Common
 
     /// <summary>
     /// What the document system's triggers do: a change to a row of an object listed in BRIRARIA_OBJECTS
-    /// queues an event (EVNT_QUEUE_ITEM) for every event subscriber (EVNT_SUBSCRIPTION).
+    /// queues an event (EVNT_QUEUE_ITEM) for every event subscriber (EVNT_SUBSCRIPTION); a change to a row
+    /// of an object's list (a project's visa rows, say) is also a change of that object.
     /// </summary>
     internal static class Triggers
     {
         public static void Changed(XDocument doc, XElement row, int kindEvent)
         {
-            var obj = Rows.Of(doc, "BRIRARIA_OBJECTS").FirstOrDefault(o => o.Get("OBJECT_NAME") == row.Name.LocalName);
-            if (obj == null) return;
-            var key = obj.Get("KEY_NAME");
-            var keyValue = row.Get(key);
+            var table = row.Name.LocalName;
+            foreach (var obj in Rows.Of(doc, "BRIRARIA_OBJECTS").ToList())
+            {
+                if (obj.Get("OBJECT_NAME") == table)
+                    Queue(doc, obj, row, kindEvent);
+                else
+                {
+                    var owner = Briraria.Delo96.Api.EntitiesFactory.FindEntityType(obj.Get("OBJECT_NAME"));
+                    if (owner != null && EntityMeta.Of(owner).Lists.Any(l => EntityMeta.Of(EntityMeta.ChildType(l.PropertyType)).Table == table))
+                        foreach (var parent in EntityMeta.Related(doc, row, obj.Get("OBJECT_NAME")).ToList())
+                            Queue(doc, obj, parent, EVNT_QUEUE_KIND_Values.Change);
+                }
+            }
+        }
+
+        private static void Queue(XDocument doc, XElement obj, XElement row, int kindEvent)
+        {
+            var keyValue = row.Get(obj.Get("KEY_NAME"));
             int n;
             var objectId = int.TryParse(keyValue, NumberStyles.Integer, CultureInfo.InvariantCulture, out n) ? "ISN#" + n : keyValue;
-            var subscribers = Rows.Of(doc, "EVNT_SUBSCRIPTION").ToList();
-            foreach (var s in subscribers)
+            foreach (var s in Rows.Of(doc, "EVNT_SUBSCRIPTION").ToList())
             {
                 var item = new XElement("EVNT_QUEUE_ITEM");
                 item.Set("ISN_SUBSCRIPTION", s.Get("ISN_SUBSCRIPTION"));
