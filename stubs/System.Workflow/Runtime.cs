@@ -723,9 +723,16 @@ namespace System.Workflow.Runtime
         }
 
         /// <summary>An event raised by a host service, for the instance its arguments name.</summary>
+        /// <remarks>
+        /// The raiser may hold resources that a save in progress waits for (a host transaction),
+        /// so a delivery that can't get at the runtime within a few seconds fails and is retried by
+        /// the raiser instead of waiting for ever.
+        /// </remarks>
         internal void DeliverEvent(Guid instanceId, string queue, object correlation, object item)
         {
-            lock (Sync)
+            if (!Monitor.TryEnter(Sync, 3000))
+                throw new EventDeliveryFailedException("Event \"" + queue + "\" on instance " + instanceId + ": the runtime is busy saving; try again.");
+            try
             {
                 WorkflowExecutor ex = GetExecutor(instanceId);
                 string full = correlation == null ? null : queue + "|" + correlation;
@@ -733,6 +740,7 @@ namespace System.Workflow.Runtime
                 if (!ok) throw new EventDeliveryFailedException("Event \"" + queue + "\" on instance " + instanceId + " had no waiting activity.");
                 ex.Schedule();
             }
+            finally { Monitor.Exit(Sync); }
         }
 
         public void Dispose()
