@@ -7,12 +7,14 @@ using Briraria.Delo.Common;
 
 namespace Briraria.Delo.Common
 {
-    /// <summary>A classifier row (list classifiers are keyed by ISN_LCLASSIF).</summary>
+    /// <summary>A classifier row (list classifiers are keyed by ISN_LCLASSIF; tree nodes carry it too).</summary>
     [Serializable]
     public abstract class ClassifEntity : EntityBase
     {
+        public int ISN_LCLASSIF { get; set; }
         public string CLASSIF_NAME { get; set; }
         public int DELETED { get; set; }
+        public int? WEIGHT { get; set; }
     }
 
     /// <summary>A tree classifier row: DUE is the path of the node, ISN_NODE its number.</summary>
@@ -22,6 +24,7 @@ namespace Briraria.Delo.Common
         public string DUE { get; set; }
         public int ISN_NODE { get; set; }
         public int? ISN_HIGH_NODE { get; set; }
+        public int IS_NODE { get; set; }
     }
 }
 
@@ -31,7 +34,7 @@ namespace Briraria.Delo96.Api.Entities
     public partial class DEPARTMENT_Entity : ClassifTree { }
 
     [Serializable]
-    public class DEPARTMENT_Ref : EntityBaseRef { public DEPARTMENT_Ref(string due) : base(due) { } }
+    public partial class DEPARTMENT_Ref : EntityBaseRef { public DEPARTMENT_Ref(string due) : base(due) { } }
 
     [Serializable, Keys("DUE")]
     public partial class DOCGROUP_CL_Entity : ClassifTree
@@ -40,24 +43,23 @@ namespace Briraria.Delo96.Api.Entities
     }
 
     [Serializable]
-    public class DOCGROUP_CL_Ref : EntityBaseRef { public DOCGROUP_CL_Ref(string due) : base(due) { } }
+    public partial class DOCGROUP_CL_Ref : EntityBaseRef { public DOCGROUP_CL_Ref(string due) : base(due) { } }
 
     [Serializable, Keys("ISN_LCLASSIF")]
     public partial class USER_CL_Entity : ClassifEntity
     {
-        public int ISN_LCLASSIF { get; set; }
         public string ORACLE_ID { get; set; }
         public string DUE_DEP { get; set; }
     }
 
     [Serializable]
-    public class USER_CL_Ref : EntityBaseRef { public USER_CL_Ref(int isn) : base(isn) { } }
+    public partial class USER_CL_Ref : EntityBaseRef { public USER_CL_Ref(int isn) : base(isn) { } }
 
     [Serializable, Keys("ISN_PRJ")]
     public partial class PRJ_RC_Entity : EntityBase
     {
         public int ISN_PRJ { get; set; }
-        public int? ISN_PRJ_BATCH { get; set; }
+        public int ISN_PRJ_BATCH { get; set; }
         public string DUE_DOCGROUP { get; set; }
         public int CURRENT_FLAG { get; set; }
         public int? PRJ_STAGE { get; set; }
@@ -65,7 +67,7 @@ namespace Briraria.Delo96.Api.Entities
     }
 
     [Serializable]
-    public class PRJ_RC_Ref : EntityBaseRef
+    public partial class PRJ_RC_Ref : EntityBaseRef
     {
         public PRJ_RC_Ref(int isn) : base(isn) { }
         public int ISN_PRJ { get { return (int)this["ISN_PRJ"]; } }
@@ -83,7 +85,7 @@ namespace Briraria.Delo96.Api.Entities
     }
 
     [Serializable]
-    public class PRJ_VISA_SIGN_Ref : EntityBaseRef { public PRJ_VISA_SIGN_Ref(int isn) : base(isn) { } }
+    public partial class PRJ_VISA_SIGN_Ref : EntityBaseRef { public PRJ_VISA_SIGN_Ref(int isn) : base(isn) { } }
 
     [Serializable, Keys("ISN_DOC")]
     public partial class DOC_RC_Entity : EntityBase
@@ -93,7 +95,7 @@ namespace Briraria.Delo96.Api.Entities
     }
 
     [Serializable]
-    public class DOC_RC_Ref : EntityBaseRef
+    public partial class DOC_RC_Ref : EntityBaseRef
     {
         public DOC_RC_Ref(int isn) : base(isn) { }
         public int ISN_DOC { get { return (int)this["ISN_DOC"]; } }
@@ -108,5 +110,5 @@ namespace Briraria.Delo96.Api.Entities
     }
 
     [Serializable]
-    public class RESOLUTION_Ref : EntityBaseRef { public RESOLUTION_Ref(int isn) : base(isn) { } }
+    public partial class RESOLUTION_Ref : EntityBaseRef { public RESOLUTION_Ref(int isn) : base(isn) { } }
 }

@@ -24,6 +24,17 @@ namespace Briraria.Delo.Common
         public string[] Names { get; private set; }
     }
 
+    /// <summary>
+    /// How a list's rows are bound to the owner when not by the owner's key columns:
+    /// "CHILD_COLUMN=OWNER_COLUMN" or "CHILD_COLUMN='constant'".
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Property)]
+    public sealed class LinkAttribute : Attribute
+    {
+        public LinkAttribute(params string[] pairs) { Pairs = pairs; }
+        public string[] Pairs { get; private set; }
+    }
+
     public enum EntityStateEnum { Unchanged, New, Updated, Deleted }
 
     public enum LoadOptions { None, ForEdit }
@@ -32,6 +43,14 @@ namespace Briraria.Delo.Common
     public abstract class EntityBase
     {
         internal Dictionary<string, string> _loaded = new Dictionary<string, string>();
+        internal Dictionary<string, string> _extra = new Dictionary<string, string>();
+
+        /// <summary>A column of the row that no property holds (additional fields), or null.</summary>
+        protected string Extra(string column)
+        {
+            string v;
+            return _extra.TryGetValue(column, out v) ? v : null;
+        }
 
         protected EntityBase()
         {
@@ -86,6 +105,10 @@ namespace Briraria.Delo.Common
         }
 
         public override bool Equals(object obj) { return obj != null && obj.GetType() == GetType() && obj.ToString() == ToString(); }
+
+        public bool SameAs(EntityBaseRef other) { return Equals(other); }
+
+        protected T Key<T>(int i) { return (T)_keys[i]; }
 
         public override int GetHashCode() { return ToString().GetHashCode(); }
 
@@ -187,6 +210,10 @@ namespace Briraria.Delo.Common
         /// <summary>Rows of another table bound to this row: rows holding this row's key, or the row whose key this row holds.</summary>
         public static IEnumerable<XElement> Related(XDocument doc, XElement row, string table)
         {
+            var owner = EntitiesFactory.FindEntityType(row.Name.LocalName);
+            var list = owner == null ? null : Of(owner).Lists.FirstOrDefault(l => Of(ChildType(l.PropertyType)).Table == table);
+            if (list != null)
+                return Of(owner).ChildRows(doc, row, list);
             var other = EntitiesFactory.FindEntityType(table);
             var keys = other != null ? Of(other).Keys : new string[0];
             if (keys.Length > 0 && keys.All(k => row.Get(k) != null))
@@ -196,16 +223,34 @@ namespace Briraria.Delo.Common
             return Rows.Of(doc, table).Where(r => ownKeys.Length > 0 && ownKeys.All(k => r.Is(k, row.Get(k))));
         }
 
+        /// <summary>The (child column, value) pairs that bind a list's rows to the owner row.</summary>
+        public IEnumerable<KeyValuePair<string, string>> Link(PropertyInfo list, XElement owner)
+        {
+            var link = (LinkAttribute)Attribute.GetCustomAttribute(list, typeof(LinkAttribute));
+            if (link == null)
+                return Keys.Select(k => new KeyValuePair<string, string>(k, owner.Get(k)));
+            return link.Pairs.Select(p => p.Split('=')).Select(p => new KeyValuePair<string, string>(p[0],
+                p[1].StartsWith("'") ? p[1].Trim('\'') : owner.Get(p[1])));
+        }
+
+        public IEnumerable<XElement> ChildRows(XDocument doc, XElement owner, PropertyInfo list)
+        {
+            var pairs = Link(list, owner).ToList();
+            return Rows.Of(doc, Of(ChildType(list.PropertyType)).Table).Where(r => pairs.All(p => r.Is(p.Key, p.Value)));
+        }
+
         public EntityBase Materialize(XDocument doc, XElement row)
         {
             var e = (EntityBase)Activator.CreateInstance(Type, true);
             foreach (var c in Columns)
                 c.SetValue(e, Store.FromText(row.Get(c.Name), c.PropertyType));
+            foreach (var a in row.Attributes().Where(a => Columns.All(c => c.Name != a.Name.LocalName)))
+                e._extra[a.Name.LocalName] = a.Value;
             foreach (var l in Lists)
             {
                 var childMeta = Of(ChildType(l.PropertyType));
                 var list = (IList)l.GetValue(e, null);
-                foreach (var child in Related(doc, row, childMeta.Table))
+                foreach (var child in ChildRows(doc, row, l))
                     list.Add(childMeta.Materialize(doc, child));
             }
             e._loaded = Texts(e);
@@ -225,13 +270,13 @@ namespace Briraria.Delo.Common
         }
 
         /// <summary>Writes the entity (and its child entities) as its state says.</summary>
-        public static void Save(XDocument doc, EntityBase e, XElement parentRow)
+        public static void Save(XDocument doc, EntityBase e, XElement parentRow, PropertyInfo parentList)
         {
             var meta = Of(e.GetType());
             if (parentRow != null)
-                foreach (var k in Of(EntitiesFactory.FindEntityType(parentRow.Name.LocalName)).Keys)
-                    if (meta.Columns.Any(c => c.Name == k))
-                        e.SetVal(k, parentRow.Get(k));
+                foreach (var p in Of(EntitiesFactory.FindEntityType(parentRow.Name.LocalName)).Link(parentList, parentRow))
+                    if (meta.Columns.Any(c => c.Name == p.Key))
+                        e.SetVal(p.Key, p.Value);
             var row = e._State == EntityStateEnum.New ? null : meta.Find(doc, e);
             if (e._State == EntityStateEnum.Deleted)
             {
@@ -257,7 +302,7 @@ namespace Briraria.Delo.Common
             if (row == null) return;
             foreach (var l in meta.Lists)
                 foreach (EntityBase child in ((IList)l.GetValue(e, null)).Cast<EntityBase>().ToList())
-                    Save(doc, child, row);
+                    Save(doc, child, row, l);
             e._loaded = meta.Texts(e);
             e._State = EntityStateEnum.Unchanged;
         }
@@ -268,7 +313,7 @@ namespace Briraria.Delo.Common
             var type = EntitiesFactory.FindEntityType(row.Name.LocalName);
             if (type != null)
                 foreach (var l in Of(type).Lists)
-                    foreach (var child in Related(doc, row, Of(ChildType(l.PropertyType)).Table).ToList())
+                    foreach (var child in Of(type).ChildRows(doc, row, l).ToList())
                         DeleteRow(doc, child);
             Rows.Delete(doc, row);
         }
@@ -503,7 +548,7 @@ namespace Briraria.Delo.Common
         {
             WorkContext.Current.Db.Write(doc =>
             {
-                foreach (var e in _entities) EntityMeta.Save(doc, e, null);
+                foreach (var e in _entities) EntityMeta.Save(doc, e, null, null);
                 return 0;
             });
         }
@@ -521,9 +566,9 @@ namespace Briraria.Delo.Common
         {
             var child = new T();
             var pm = EntityMeta.Of(parent.GetType());
-            foreach (var k in pm.Keys.Where(k => EntityMeta.Of(typeof(T)).Columns.Any(c => c.Name == k)))
-                child.SetVal(k, pm.Column(k).GetValue(parent, null));
             var list = pm.Lists.First(l => EntityMeta.ChildType(l.PropertyType) == typeof(T));
+            foreach (var p in pm.Link(list, EntityMeta.ToRow(parent)).Where(p => EntityMeta.Of(typeof(T)).Columns.Any(c => c.Name == p.Key)))
+                child.SetVal(p.Key, p.Value);
             ((IList)list.GetValue(parent, null)).Add(child);
             return child;
         }

@@ -250,8 +250,10 @@ namespace Briraria.Delo.Common
                 else
                 {
                     var owner = Briraria.Delo96.Api.EntitiesFactory.FindEntityType(obj.Get("OBJECT_NAME"));
-                    if (owner != null && EntityMeta.Of(owner).Lists.Any(l => EntityMeta.Of(EntityMeta.ChildType(l.PropertyType)).Table == table))
-                        foreach (var parent in EntityMeta.Related(doc, row, obj.Get("OBJECT_NAME")).ToList())
+                    if (owner == null) continue;
+                    var meta = EntityMeta.Of(owner);
+                    foreach (var list in meta.Lists.Where(l => EntityMeta.Of(EntityMeta.ChildType(l.PropertyType)).Table == table))
+                        foreach (var parent in Rows.Of(doc, meta.Table).Where(p => meta.Link(list, p).All(k => row.Is(k.Key, k.Value))).ToList())
                             Queue(doc, obj, parent, EVNT_QUEUE_KIND_Values.Change);
                 }
             }
