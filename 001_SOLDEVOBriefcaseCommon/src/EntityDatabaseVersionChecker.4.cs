@@ -1035,7 +1035,6 @@ namespace SOLDEVO.Briefcase.Common {
                     (isSql ? "PRIMARY KEY CLUSTERED (LID)" : "CONSTRAINT bc_privateperson_pk PRIMARY KEY (LID)") + ")",
                 "CREATE TABLE BC_Contact (\r\n" +
                     "LID" + S + " NOT NULL,\r\n" +
-                    "EntityUID" + S + " NULL,\r\n" +
                     "OrganizationLID" + S + " NULL,\r\n" +
                     "DepartmentLID" + S + " NULL,\r\n" +
                     "OfficialPersonLID" + S + " NULL,\r\n" +
@@ -1311,7 +1310,6 @@ namespace SOLDEVO.Briefcase.Common {
                     (isSql ? "PRIMARY KEY CLUSTERED (LID)" : "CONSTRAINT bc_delofile_pk PRIMARY KEY (LID)") + ")",
                 "CREATE TABLE BC_EDS (\r\n" +
                     "LID" + S + " NOT NULL,\r\n" +
-                    "EntityUID" + S + " NULL,\r\n" +
                     "DeloFileLID" + S + " NULL,\r\n" +
                     "Type" + S + " NULL,\r\n" +
                     "Certificate" + L + " NULL,\r\n" +
@@ -1321,7 +1319,6 @@ namespace SOLDEVO.Briefcase.Common {
                     (isSql ? "PRIMARY KEY CLUSTERED (LID)" : "CONSTRAINT bc_eds_pk PRIMARY KEY (LID)") + ")",
                 "CREATE TABLE BC_Link (\r\n" +
                     "LID" + S + " NOT NULL,\r\n" +
-                    "EntityUID" + S + " NULL,\r\n" +
                     "DocumentLID" + S + " NULL,\r\n" +
                     "DocumentId" + S + " NULL,\r\n" +
                     "Description" + L + " NULL,\r\n" +

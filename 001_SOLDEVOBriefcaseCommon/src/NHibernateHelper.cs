@@ -122,6 +122,10 @@ namespace SOLDEVO.Briefcase.Common
 					var connStr = _configuration.GetProperty("connection.connection_string");
 					var driverClass = _configuration.GetProperty("connection.driver_class");
 
+					// The OleDb schema version check is written for SQL Server and Oracle only; other
+					// databases (PostgreSQL) get their schema from hbm2ddl.auto in the configuration.
+					if (driverClass == "NHibernate.Driver.SqlClientDriver" || driverClass == "NHibernate.Driver.OracleClientDriver")
+					{
 					// OleDb needs a Provider part; Oracle driver gets OraOLEDB.Oracle, any other
 					// driver gets SQLOLEDB. Throws if no connection string is configured.
 					if (!connStr.StartsWith("Provider="))
@@ -134,6 +138,7 @@ namespace SOLDEVO.Briefcase.Common
 					{
 						conn.Open();
 						new EntityDatabaseVersionChecker(conn, null).CheckDatabaseVersionAndUpdateDatabase();
+					}
 					}
 
 					var listener = new AuditEventListener();

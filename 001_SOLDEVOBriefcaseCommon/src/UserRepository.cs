@@ -1632,12 +1632,12 @@ namespace SOLDEVO.Briefcase.Common
         /// <param name="session"></param>
         public void SaveUserPhoto(UserPhoto photo, ISession session)
         {
-            // When an older photo exists it receives the new image, but the object saved is still
-            // the photo passed in.
+            // When an older photo exists it receives the new image and is saved in place of the
+            // photo passed in.
             var userPhoto = GetUserPhoto(photo.User, session) ?? photo;
 
             userPhoto.Image = photo.Image;
-            SaveObject(photo, session);
+            SaveObject(userPhoto, session);
         }
 
         /// <summary>
