@@ -44,8 +44,8 @@ namespace SOLDEVO.Briefcase.Setup.Dlg
             chbDictionariesOrderByName.Checked = _chief.DictionariesOrderByName;
             chbUseFolders.Checked = _chief.UseFolders;
             rbFoldersOnRubricator.Checked = _chief.FolderBase == FolderBase.Rubricator;
-            // When FolderBase is neither value, both buttons stay clear; OK then saves Branches.
-            rbFoldersOnUserFolders.Checked = _chief.FolderBase == FolderBase.Branches;
+            // When FolderBase is neither value, both buttons stay clear; OK then saves UserFolders.
+            rbFoldersOnUserFolders.Checked = _chief.FolderBase == FolderBase.UserFolders;
 
             var alldocgroups = DeloComHelper.GetAllDocgroups();
             // The text is shown only when the stored key still exists. A stale or empty key leaves
@@ -163,7 +163,7 @@ namespace SOLDEVO.Briefcase.Setup.Dlg
             _chief.MirrorEmails = edtMirrorEmails.Text;
             _chief.DictionariesOrderByName = chbDictionariesOrderByName.Checked;
             _chief.UseFolders = chbUseFolders.Checked;
-            _chief.FolderBase = rbFoldersOnRubricator.Checked ? FolderBase.Rubricator : FolderBase.Branches;
+            _chief.FolderBase = rbFoldersOnRubricator.Checked ? FolderBase.Rubricator : FolderBase.UserFolders;
             _chief.RubricsFolder = edtRubriksFolder.Tag as string;
         }
 

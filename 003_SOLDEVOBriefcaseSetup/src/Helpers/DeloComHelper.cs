@@ -17,6 +17,21 @@ namespace SOLDEVO.Briefcase.Setup.Helpers
     internal static class DeloComHelper
     {
         /// <summary>
+        /// Тип COM-объекта Eapi.Head; где COM недоступен (Mono), используется управляемый Eapi.Head.
+        /// </summary>
+        internal static Type GetHeadType()
+        {
+            try
+            {
+                return Type.GetTypeFromProgID("Eapi.Head") ?? typeof(Eapi.Head);
+            }
+            catch (NotImplementedException)
+            {
+                return typeof(Eapi.Head);
+            }
+        }
+
+        /// <summary>
         /// Метод показывает справочник "Грифы доступа".
         /// </summary>
         /// <returns>Достигнутые грифы.</returns>
@@ -48,7 +63,7 @@ namespace SOLDEVO.Briefcase.Setup.Helpers
                 // Eapi.Head is created by ProgID at run time, so no interop assembly is referenced
                 // and every member below is reached by late binding. If the ProgID is not
                 // registered, the catch block handles it.
-                var head = Type.GetTypeFromProgID("Eapi.Head");
+                var head = GetHeadType();
                 var head_obj = Activator.CreateInstance(head);
 
                 InstallHelper.WriteLog(SourceLevels.Information, LogDict, "Подключаемся");
@@ -140,7 +155,7 @@ namespace SOLDEVO.Briefcase.Setup.Helpers
                 string iniFile = Session.GetValue("DeloIniFile", "");
 
                 InstallHelper.WriteLog(SourceLevels.Information, LogDict, "Создаем Eapi.Head");
-                var head = Type.GetTypeFromProgID("Eapi.Head");
+                var head = GetHeadType();
                 var head_obj = Activator.CreateInstance(head);
                 if (!String.IsNullOrEmpty(iniFile) && File.Exists(iniFile))
                 {
@@ -230,7 +245,7 @@ namespace SOLDEVO.Briefcase.Setup.Helpers
                 string iniFile = Session.GetValue("DeloIniFile", "");
 
                 InstallHelper.WriteLog(SourceLevels.Information, LogDict, "Создаем Eapi.Head");
-                var head = Type.GetTypeFromProgID("Eapi.Head");
+                var head = GetHeadType();
                 var head_obj = Activator.CreateInstance(head);
                 if (!String.IsNullOrEmpty(iniFile) && File.Exists(iniFile))
                 {
@@ -300,7 +315,7 @@ namespace SOLDEVO.Briefcase.Setup.Helpers
                 string iniFile = Session.GetValue("DeloIniFile", "");
 
                 InstallHelper.WriteLog(SourceLevels.Information, LogDict, "Создаем Eapi.Head");
-                var head = Type.GetTypeFromProgID("Eapi.Head");
+                var head = GetHeadType();
                 var head_obj = Activator.CreateInstance(head);
                 if (!String.IsNullOrEmpty(iniFile) && File.Exists(iniFile))
                 {
@@ -378,7 +393,7 @@ namespace SOLDEVO.Briefcase.Setup.Helpers
                 string iniFile = Session.GetValue("DeloIniFile", "");
 
                 InstallHelper.WriteLog(SourceLevels.Information, LogDict, "Создаем Eapi.Head");
-                var head = Type.GetTypeFromProgID("Eapi.Head");
+                var head = GetHeadType();
                 var head_obj = Activator.CreateInstance(head);
                 if (!String.IsNullOrEmpty(iniFile) && File.Exists(iniFile))
                 {
@@ -482,7 +497,7 @@ namespace SOLDEVO.Briefcase.Setup.Helpers
                 string iniFile = Session.GetValue("DeloIniFile", "");
 
                 InstallHelper.WriteLog(SourceLevels.Information, LogDict, "Создаем Eapi.Head");
-                var head = Type.GetTypeFromProgID("Eapi.Head");
+                var head = GetHeadType();
                 var head_obj = Activator.CreateInstance(head);
                 if (!String.IsNullOrEmpty(iniFile) && File.Exists(iniFile))
                 {
@@ -576,7 +591,7 @@ namespace SOLDEVO.Briefcase.Setup.Helpers
                 string iniFile = Session.GetValue("DeloIniFile", "");
 
                 InstallHelper.WriteLog(SourceLevels.Information, LogDict, "Создаем Eapi.Head");
-                var head = Type.GetTypeFromProgID("Eapi.Head");
+                var head = GetHeadType();
                 var head_obj = Activator.CreateInstance(head);
 
                 InstallHelper.WriteLog(SourceLevels.Information, LogDict, "Подключаемся");
@@ -656,7 +671,7 @@ namespace SOLDEVO.Briefcase.Setup.Helpers
                 string iniFile = Session.GetValue("DeloIniFile", "");
 
                 InstallHelper.WriteLog(SourceLevels.Information, LogDict, "Создаем Eapi.Head");
-                var head = Type.GetTypeFromProgID("Eapi.Head");
+                var head = GetHeadType();
                 var head_obj = Activator.CreateInstance(head);
 
                 InstallHelper.WriteLog(SourceLevels.Information, LogDict, "Подключаемся");
@@ -809,7 +824,7 @@ namespace SOLDEVO.Briefcase.Setup.Helpers
                 string iniFile = Session.GetValue("DeloIniFile", "");
 
                 InstallHelper.WriteLog(SourceLevels.Information, LogDict, "Создаем Eapi.Head");
-                var head = Type.GetTypeFromProgID("Eapi.Head");
+                var head = GetHeadType();
                 var head_obj = Activator.CreateInstance(head);
                 if (!String.IsNullOrEmpty(iniFile) && File.Exists(iniFile))
                 {
@@ -945,7 +960,7 @@ namespace SOLDEVO.Briefcase.Setup.Helpers
                 string iniFile = Session.GetValue("DeloIniFile", "");
 
                 InstallHelper.WriteLog(SourceLevels.Information, LogDict, "Создаем Eapi.Head");
-                var head = Type.GetTypeFromProgID("Eapi.Head");
+                var head = GetHeadType();
                 var head_obj = Activator.CreateInstance(head);
                 if (!String.IsNullOrEmpty(iniFile) && File.Exists(iniFile))
                 {
@@ -1074,7 +1089,7 @@ namespace SOLDEVO.Briefcase.Setup.Helpers
                 string iniFile = Session.GetValue("DeloIniFile", "");
 
                 InstallHelper.WriteLog(SourceLevels.Information, LogDict, "Создаем Eapi.Head");
-                var head = Type.GetTypeFromProgID("Eapi.Head");
+                var head = GetHeadType();
                 var head_obj = Activator.CreateInstance(head);
                 if (!String.IsNullOrEmpty(iniFile) && File.Exists(iniFile))
                 {
@@ -1213,7 +1228,7 @@ namespace SOLDEVO.Briefcase.Setup.Helpers
                 string iniFile = Session.GetValue("DeloIniFile", "");
 
                 InstallHelper.WriteLog(SourceLevels.Information, LogDict, "Создаем Eapi.Head");
-                var head = Type.GetTypeFromProgID("Eapi.Head");
+                var head = GetHeadType();
                 var head_obj = Activator.CreateInstance(head);
                 if (!String.IsNullOrEmpty(iniFile) && File.Exists(iniFile))
                 {
@@ -1323,7 +1338,7 @@ namespace SOLDEVO.Briefcase.Setup.Helpers
                 string iniFile = Session.GetValue("DeloIniFile", "");
 
                 InstallHelper.WriteLog(SourceLevels.Information, LogDict, "Создаем Eapi.Head");
-                var head = Type.GetTypeFromProgID("Eapi.Head");
+                var head = GetHeadType();
                 var head_obj = Activator.CreateInstance(head);
                 if (!String.IsNullOrEmpty(iniFile) && File.Exists(iniFile))
                 {

@@ -7,7 +7,7 @@ namespace SOLDEVO.Briefcase.Setup.Wizard
     using System.Xml;
     using Common;
     using Common.Properties;
-    using Dlg;
+    using SOLDEVO.Briefcase.Setup.Dlg;
     using SOLDEVO.Briefcase.Setup.Helpers;
     using Wizard.Helpers;
 

@@ -2,7 +2,6 @@ using System;
 using System.Windows.Forms;
 using SOLDEVO.Briefcase.Setup.Wizard.Helpers;
 using System.Data.SqlClient;
-using SOLDEVO.Briefcase.Common.Extensions;
 using Microsoft.Data.ConnectionUI;
 
 namespace SOLDEVO.Briefcase.Setup.Wizard
