@@ -45,6 +45,8 @@ namespace SOLDEVO.Briefcase.Setup.Wizard
             this.clmn3 = new ColumnHeader();
             this.clmn4 = new ColumnHeader();
             this.clmn5 = new ColumnHeader();
+            this.clmn6 = new ColumnHeader();
+            this.clmn7 = new ColumnHeader();
             this.clmnSendInitEmail = new System.Windows.Forms.ColumnHeader();
             this.btnSendingOfInitializingMessage = new System.Windows.Forms.Button();
             ((ISupportInitialize) (this.pbTopBanner)).BeginInit();
@@ -100,7 +102,7 @@ namespace SOLDEVO.Briefcase.Setup.Wizard
             // lstChiefs
             //
             this.lstChiefs.Columns.AddRange(new[] {
-                                                      this.clmnName, this.clmn2, this.clmn3, this.clmn4, this.clmn5, this.clmnSendInitEmail
+                                                      this.clmnName, this.clmn2, this.clmn3, this.clmn4, this.clmn5, this.clmn6, this.clmn7, this.clmnSendInitEmail
                                                   });
             this.lstChiefs.FullRowSelect = true;
             this.lstChiefs.GridLines = true;
@@ -142,6 +144,16 @@ namespace SOLDEVO.Briefcase.Setup.Wizard
             //
             this.clmn5.DisplayIndex = 5;
             this.clmn5.Text = "О";
+            this.clmn5.Width = 20;
+            //
+            // clmn6, clmn7
+            //
+            this.clmn6.DisplayIndex = 6;
+            this.clmn6.Text = "Н";
+            this.clmn6.Width = 20;
+            this.clmn7.DisplayIndex = 7;
+            this.clmn7.Text = "Т";
+            this.clmn7.Width = 20;
             //
             // clmnSendInitEmail
             //
@@ -201,5 +213,7 @@ namespace SOLDEVO.Briefcase.Setup.Wizard
         private System.Windows.Forms.ColumnHeader clmnSendInitEmail;
         private System.Windows.Forms.Button btnSendingOfInitializingMessage;
         private ColumnHeader clmn5;
+        private ColumnHeader clmn6;
+        private ColumnHeader clmn7;
     }
 }
