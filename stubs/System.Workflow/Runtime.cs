@@ -347,7 +347,7 @@ namespace System.Workflow.Runtime
             }
         }
 
-        void AfterRun()
+        internal void AfterRun()
         {
             if (Unloaded || StopRequested) return;
             if (State.Completed)
@@ -671,10 +671,34 @@ namespace System.Workflow.Runtime
             }
         }
 
-        /// <summary>The instance, loaded from the persistence service when it is not in memory.</summary>
+        /// <summary>
+        /// The instance, loaded from the persistence service when it is not in memory. One loaded
+        /// with nothing it can run now (waiting, or suspended) is persisted and unloaded again at
+        /// once, as an idle instance would be.
+        /// </summary>
         public WorkflowInstance GetWorkflow(Guid instanceId)
         {
-            lock (Sync) return GetExecutor(instanceId).Handle;
+            lock (Sync)
+            {
+                bool loaded = FindLoaded(instanceId) != null;
+                WorkflowExecutor ex = GetExecutor(instanceId);
+                try
+                {
+                    if (!loaded && !ex.Running && ex.State.Status == WorkflowStatus.Suspended)
+                        ex.UnloadCore();
+                    else if (!loaded && !ex.Running && ex.State.Queue.Count == 0 && ex.State.Status == WorkflowStatus.Running)
+                        ex.AfterRun();
+                }
+                catch (Exception e)
+                {
+                    // The store refused the save: the loaded copy is dropped (aborted), the stored one stays.
+                    ex.Unloaded = true;
+                    RemoveLoaded(ex);
+                    RaiseServicesException(instanceId, e);
+                    Fire("WorkflowAborted", new WorkflowEventArgs(ex.Handle));
+                }
+                return ex.Handle;
+            }
         }
 
         public ReadOnlyCollection<WorkflowInstance> GetLoadedWorkflows()
@@ -718,7 +742,7 @@ namespace System.Workflow.Runtime
             _loaded[id] = ex;
             Raise(WorkflowLoaded, new WorkflowEventArgs(ex.Handle));
             ex.FireExpiredTimers();
-            ex.Schedule();
+            if (ex.State.Queue.Count > 0) ex.Schedule();
             return ex;
         }
 

@@ -273,6 +273,25 @@ namespace SOLDEVO.Briefcase.Tests.Engine
             Assert.AreNotEqual("3", Rows(_deleted, "WF_INSTANCE", "ISN_PROCESS_TYPE", 8).Single().Attribute("ISN_INSTANCE").Value);
         }
 
+        /// <summary>Upgrade code that ExecuteUpgrade runs: it looks at a stored instance's tree.</summary>
+        public class UpgradeProbe
+        {
+            public void Run(IWorkflowUpgradeHelper helper)
+            {
+                Guid id = (Guid)AppDomain.CurrentDomain.GetData("upgrade");
+                AppDomain.CurrentDomain.SetData("upgraded", helper.GetActivity(id).GetType().FullName);
+            }
+        }
+
+        [Test]
+        public void ExecuteUpgradeHandsStoredInstancesToTheUpgradeCode()
+        {
+            XElement b2 = Rows(_deleted, "WF_INSTANCE", "ISN_PROCESS_TYPE", 8).Single();
+            _domain.SetData("upgrade", new Guid(Convert.FromBase64String(b2.Attribute("INSTANCE_ID").Value)));
+            _manager.ExecuteUpgrade(typeof(UpgradeProbe).AssemblyQualifiedName, "Run");
+            Assert.AreEqual(Example, _domain.GetData("upgraded"));
+        }
+
         [Test]
         public void StopRuntimeStopsTheRuntime()
         {
