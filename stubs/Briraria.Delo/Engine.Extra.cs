@@ -6,12 +6,7 @@ namespace Briraria.Delo96.Api.Entities
 {
     public partial class PRJ_RC_Entity
     {
-        public DateTime? PRJ_DATE { get; set; }
-        public int? SECURLEVEL { get; set; }
-        public string CONSISTS { get; set; }
         public DateTime? PLAN_DATE { get; set; }
-        public string ANNOTAT { get; set; }
-        public string NOTE { get; set; }
         public string DUE_PERSON_EXE { get; set; }
     }
 }
