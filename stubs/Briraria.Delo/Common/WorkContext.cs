@@ -72,6 +72,8 @@ namespace Briraria.Delo.Common
 
         public WorkContext Context { get; set; }
 
+        public string FilesDir { get { return _store.FilesDir; } }
+
         public override string ToString() { return "Head(" + (_work != null ? "transaction" : "read") + ")"; }
 
         /// <summary>The data this head sees: its transaction's copy, or the last committed data.</summary>

@@ -44,6 +44,9 @@ namespace Briraria.Delo.Common
             }
         }
 
+        /// <summary>Where file contents (attachments, signatures) are kept: a folder beside the data file.</summary>
+        public string FilesDir { get { return _path + ".files"; } }
+
         /// <summary>The last committed data; read only.</summary>
         public XDocument Committed()
         {
