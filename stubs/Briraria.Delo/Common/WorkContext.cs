@@ -86,6 +86,7 @@ namespace Briraria.Delo.Common
                 if (_heldByThread == null) _heldByThread = new HashSet<Store>();
                 if (_heldByThread.Contains(_store))
                     throw AppTrace.Err("На этом потоке уже открыта транзакция в другом контексте.");
+                _store.EnsureExists();
                 _lock = _store.Lock();
                 _heldByThread.Add(_store);
                 try { _work = _store.Read(); }

@@ -66,8 +66,7 @@ namespace Briraria.Delo.Common
             {
                 try
                 {
-                    if (!File.Exists(_path))
-                        CreateFromSeed();
+                    EnsureExists();
                     var info = new FileInfo(_path);
                     var stamp = info.LastWriteTimeUtc;
                     var length = info.Length;
@@ -84,8 +83,10 @@ namespace Briraria.Delo.Common
             }
         }
 
-        private void CreateFromSeed()
+        /// <summary>Makes the data file from the seed when it is missing.</summary>
+        public void EnsureExists()
         {
+            if (File.Exists(_path)) return;
             Directory.CreateDirectory(Path.GetDirectoryName(_path));
             using (var lk = Lock())
             {
