@@ -209,9 +209,9 @@ namespace Briraria.Delo.Common
             });
             Write("SET_PRJ_VISA_SIGN", (doc, a, h) =>
             {
-                // The person's answer: date, text, and the visa type (KIND 2) or signature type (KIND 1).
+                // The person's answer: date, text (kept as the row's note too), and the visa type (KIND 2) or signature type (KIND 1).
                 var v = Row(doc, "PRJ_VISA_SIGN", "ISN_PRJ_VISA_SIGN", a["an_isn_prj_visa_sign"]);
-                Rows.Update(doc, v, "REP_DATE", D(a["ad_rep_date"]) ?? DateTime.Now, "REP_TEXT", a["as_rep_text"],
+                Rows.Update(doc, v, "REP_DATE", D(a["ad_rep_date"]) ?? DateTime.Now, "REP_TEXT", a["as_rep_text"], "NOTE", a["as_rep_text"],
                     v.Is("KIND", 2) ? "ISN_VISA_TYPE" : "SIGN_TYPE", a["an_sign_visa_type"]);
                 return 1;
             });
