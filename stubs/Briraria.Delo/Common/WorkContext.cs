@@ -72,6 +72,8 @@ namespace Briraria.Delo.Common
 
         public WorkContext Context { get; set; }
 
+        public string FilesDir { get { return _store.FilesDir; } }
+
         public override string ToString() { return "Head(" + (_work != null ? "transaction" : "read") + ")"; }
 
         /// <summary>The data this head sees: its transaction's copy, or the last committed data.</summary>
@@ -84,6 +86,7 @@ namespace Briraria.Delo.Common
                 if (_heldByThread == null) _heldByThread = new HashSet<Store>();
                 if (_heldByThread.Contains(_store))
                     throw AppTrace.Err("На этом потоке уже открыта транзакция в другом контексте.");
+                _store.EnsureExists();
                 _lock = _store.Lock();
                 _heldByThread.Add(_store);
                 try { _work = _store.Read(); }
