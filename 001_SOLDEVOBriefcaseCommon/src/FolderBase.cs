@@ -11,6 +11,15 @@ namespace SOLDEVO.Briefcase.Common
         UserFolders = 1,
  
         [Description("Рубрикатор")]
-        Rubricator = 2
+        Rubricator = 2,
+
+        // Имена, под которыми те же два значения читаются в 004
+        DELO = UserFolders,
+        Boss = UserFolders,
+        Document = UserFolders,
+        Incoming = UserFolders,
+        Нумератор = UserFolders,
+        Directories = Rubricator,
+        Рубрикатор = Rubricator
     }
 }

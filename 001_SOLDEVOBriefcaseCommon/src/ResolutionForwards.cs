@@ -17,6 +17,13 @@ namespace SOLDEVO.Briefcase.Common
         FromDatabase,
 
         [Description("Все")]
-        All
+        All,
+
+        // Имена, под которыми те же значения читаются в 004
+        ResolutionsOnly = FromTablets,
+        Resolutions = FromTablets,
+        Forwards = All,
+        RegOnly = FromDatabase,
+        PreAndReg = All
     }
 }

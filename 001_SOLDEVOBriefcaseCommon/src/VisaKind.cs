@@ -26,6 +26,11 @@ namespace SOLDEVO.Briefcase.Common
         public virtual bool Sign { get; set; }
 
         /// <summary>
+        /// Тип визы
+        /// </summary>
+        public virtual СVisaType Type { get; set; }
+
+        /// <summary>
         /// Дата обновления
         /// </summary>
         public virtual DateTime Changed { get; set; }

@@ -152,7 +152,7 @@ namespace SOLDEVO.Briefcase.WF
                                         // Without the request file there is nothing to report, so
                                         // the folder is skipped instead of being flagged.
                                         if (!System.IO.File.Exists(path)) continue;
-                                        var request = Common.Serializer.DeserializeFromFile<SOLDEVO.Briefcase.WF.Types.Request>(path);
+                                        var request = Common.Serializer.DeserializeFromFile<Common.AdditionalTypes.Request>(path);
 
                                         // Reports only when the request's chief email matches the
                                         // folder name and the subject is present and does not end

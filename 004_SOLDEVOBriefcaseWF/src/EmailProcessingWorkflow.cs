@@ -30,6 +30,7 @@ using SOLDEVO.Briefcase.WF.Types.Events;
 using SOLDEVO.Briefcase.WF.Parser;
 using Briraria.Delo.WF;
 using SOLDEVO.Briefcase.WF.Types;
+using SOLDEVO.Briefcase.Common.AdditionalTypes;
 
 namespace SOLDEVO.Briefcase.WF
 {

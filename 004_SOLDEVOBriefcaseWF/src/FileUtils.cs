@@ -12,6 +12,7 @@ using SOLDEVO.Briefcase.WF.Types.Events;
 using SOLDEVO.Briefcase.WF.DeloExport;
 using log4net;
 using NHibernate;
+using SOLDEVO.Briefcase.Common.AdditionalTypes;
 
 namespace SOLDEVO.Briefcase.WF
 {

@@ -24,6 +24,7 @@ using Briraria.Delo96.Api.Entities;
 using Briraria.Delo96.WF;
 using log4net;
 using NHibernate;
+using SOLDEVO.Briefcase.Common.AdditionalTypes;
 using User = SOLDEVO.Briefcase.Common.User;
 
 namespace SOLDEVO.Briefcase.WF

@@ -11,6 +11,7 @@ using SOLDEVO.Briefcase.WF.Types;
 using SOLDEVO.Briefcase.WF.DeloExport;
 using System.CodeDom.Compiler;
 using SOLDEVO.Briefcase.WF.Types.Events;
+using SOLDEVO.Briefcase.Common.AdditionalTypes;
 using DALDeloFile = SOLDEVO.Briefcase.Common.DAL.DeloFile;
 using DALVisa = SOLDEVO.Briefcase.Common.DAL.Visa;
 using DALApproval = SOLDEVO.Briefcase.Common.DAL.Approval;

@@ -7,6 +7,7 @@ using NHibernate.Criterion;
 using System.Data;
 using SOLDEVO.Briefcase.WF.Types.Events;
 using SOLDEVO.Briefcase.Common;
+using SOLDEVO.Briefcase.Common.AdditionalTypes;
 
 
 namespace SOLDEVO.Briefcase.WF

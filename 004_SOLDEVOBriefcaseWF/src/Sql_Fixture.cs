@@ -5,6 +5,7 @@ using NUnit.Framework;
 using System;
 using System.Data.SqlClient;
 using System.Linq;
+using SOLDEVO.Briefcase.Common.AdditionalTypes;
 namespace SOLDEVO.Briefcase.WF
 {
     /// <summary>

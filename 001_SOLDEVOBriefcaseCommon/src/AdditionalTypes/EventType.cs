@@ -23,6 +23,12 @@ namespace SOLDEVO.Briefcase.Common.AdditionalTypes
         InitiativeResolutionDocument,
 
         [Description("Пустое")]
-        Blank
+        Blank,
+
+        [Description("Проект")]
+        Project,
+
+        [Description("По умолчанию")]
+        Default
     }
 }

@@ -24,6 +24,10 @@ namespace SOLDEVO.Briefcase.Common.DAL
 		/// <summary>
 		/// Проект резолюции.
 		/// </summary>
-		PRJ = 7
+		PRJ = 7,
+		/// <summary>
+		/// Проект резолюции (имя, под которым 004 читает PRJ).
+		/// </summary>
+		Project = PRJ
     }
 }

@@ -11,6 +11,7 @@ using SOLDEVO.Briefcase.WF.Helpers;
 using System.IO;
 using System.CodeDom.Compiler;
 using Briraria.Delo.WF;
+using SOLDEVO.Briefcase.Common.AdditionalTypes;
 
 namespace SOLDEVO.Briefcase.WF.Activities
 {

@@ -27,6 +27,7 @@ using SOLDEVO.Briefcase.WF.Properties;
 using NHibernate;
 using log4net;
 using SOLDEVO.Briefcase.WF.Helpers;
+using SOLDEVO.Briefcase.Common.AdditionalTypes;
 
 namespace SOLDEVO.Briefcase.WF.Activities
 {

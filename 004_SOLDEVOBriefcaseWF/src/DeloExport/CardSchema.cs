@@ -1,3 +1,5 @@
+using SOLDEVO.Briefcase.Common.DAL;
+
 namespace SOLDEVO.Briefcase.WF.DeloExport
 {
     using System;

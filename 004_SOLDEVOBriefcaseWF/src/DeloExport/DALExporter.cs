@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using SOLDEVO.Briefcase.Common;
-using SOLDEVO.Briefcase.Common.DAL;
+using DAL = SOLDEVO.Briefcase.Common.DAL;
 using NHibernate;
 
 namespace SOLDEVO.Briefcase.WF.DeloExport
@@ -12,18 +12,18 @@ namespace SOLDEVO.Briefcase.WF.DeloExport
         /// Adds the document, then its tasks, files, visas, approvals and links, and recurses into
         /// each linked document.
         /// </summary>
-        public static void AddDocumentToMessage(Message message, Document document, UserRepository repository, ISession session)
+        public static void AddDocumentToMessage(Message message, DAL.Document document, UserRepository repository, ISession session)
         {
 
             message.Documents.Add(document);
             // The as casts yield nulls for items not of the target type rather than throwing.
-            message.Tasks.AddRange(repository.GetDocumentTasks(document, session).Select(t => t as Task));
-            message.Files.AddRange(repository.GetDocumentFiles(document, session).Select(f => f as DeloFile));
-            message.Visas.AddRange(repository.GetDocumentVisas(document, session).Select(v => v as Visa));
-            message.Approvals.AddRange(repository.GetDocumentApprovals(document, session).Select(a => a as Approval));
+            message.Tasks.AddRange(repository.GetDocumentTasks(document, session).Select(t => t as DAL.Task));
+            message.Files.AddRange(repository.GetDocumentFiles(document, session).Select(f => f as DAL.DeloFile));
+            message.Visas.AddRange(repository.GetDocumentVisas(document, session).Select(v => v as DAL.Visa));
+            message.Approvals.AddRange(repository.GetDocumentApprovals(document, session).Select(a => a as DAL.Approval));
             var links = repository.GetDocumentLinks(document,session);
             message.Links.AddRange(links);
-            foreach (Link link in links)
+            foreach (DAL.Link link in links)
             {
                 var link1 = link;
                 // Skipping documents already in the message stops cycles of links from recursing
@@ -31,7 +31,7 @@ namespace SOLDEVO.Briefcase.WF.DeloExport
                 if (message.Documents.All(d => d.LID != link1.DocumentID))
                 {
                     // A link to a document that cannot be loaded is still kept in the links list.
-                    Document linkedDocument = repository.GetDocument(link.DocumentID, LockMode.None, session);
+                    DAL.Document linkedDocument = repository.GetDocument(link.DocumentID, LockMode.None, session);
                     if (linkedDocument != null)
                     {
                         AddDocumentToMessage(message, linkedDocument, repository, session);
@@ -52,7 +52,7 @@ namespace SOLDEVO.Briefcase.WF.DeloExport
                 if (parcel.NotifyItem.Event.EntityIsn != 0)
                 {
                     int docIsn = parcel.NotifyItem.Event.EntityIsn;
-                    Document document = repository.GetDocument(docIsn.ToString(), LockMode.None, session);
+                    DAL.Document document = repository.GetDocument(docIsn.ToString(), LockMode.None, session);
                     if (document != null)
                     {
                         AddDocumentToMessage(message, document, repository, session);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Xml.Serialization;
 using SOLDEVO.Briefcase.WF.Types.Events;
 using Briraria.Delo96.Api.Entities;
+using SOLDEVO.Briefcase.Common.DAL;
 
 namespace SOLDEVO.Briefcase.WF.DeloExport
 {

@@ -17,6 +17,7 @@ namespace SOLDEVO.Briefcase.WF.DeloExport {
 	using NHibernate;
 	using NHibernate.Criterion;
 	using SOLDEVO.Briefcase.WF.Helpers;
+	using SOLDEVO.Briefcase.Common.AdditionalTypes;
 
 	/// <summary>
 	/// Экспорт данных в формат Часного офиса.

@@ -10,6 +10,9 @@ using DAL = SOLDEVO.Briefcase.Common.DAL;
 
 namespace SOLDEVO.Briefcase.WF.DeloExport
 {
+  // Types.X - классы выгрузки (DeloExport), в которые и из которых переводятся классы DAL
+  using Types = SOLDEVO.Briefcase.WF.DeloExport;
+
   public static class ExportConverter
   {
     private static readonly ILog Logger = LogManager.GetLogger(typeof(ExportConverter));
@@ -126,13 +129,13 @@ namespace SOLDEVO.Briefcase.WF.DeloExport
       // below.
       switch (docData.Type)
       {
-        case Types.DocumentType.Created:
+        case DAL.DocumentType.Created:
           document.Type = SOLDEVO.Briefcase.Common.DAL.DocumentType.Created;
           break;
-        case Types.DocumentType.Incoming:
+        case DAL.DocumentType.Incoming:
           document.Type = SOLDEVO.Briefcase.Common.DAL.DocumentType.Incoming;
           break;
-        case Types.DocumentType.Project:
+        case DAL.DocumentType.Project:
           document.Type = SOLDEVO.Briefcase.Common.DAL.DocumentType.Project;
           break;
       }
@@ -998,7 +1001,7 @@ namespace SOLDEVO.Briefcase.WF.DeloExport
             VISA_TYPE = visaTypeMax,
             USERS = usersMax
           },
-          Event = new Types.Events.Event
+          Event = new WF.Types.Events.Event
                     {
                       EventType = parcel.NotifyItem.EventType,
                       IsnEntity = parcel.NotifyItem.Event.EntityIsn,
@@ -1070,13 +1073,13 @@ namespace SOLDEVO.Briefcase.WF.DeloExport
       switch (document.Type)
       {
         case SOLDEVO.Briefcase.Common.DAL.DocumentType.Created:
-          doc.Type = Types.DocumentType.Created;
+          doc.Type = DAL.DocumentType.Created;
           break;
         case SOLDEVO.Briefcase.Common.DAL.DocumentType.Incoming:
-          doc.Type = Types.DocumentType.Incoming;
+          doc.Type = DAL.DocumentType.Incoming;
           break;
         case SOLDEVO.Briefcase.Common.DAL.DocumentType.Project:
-          doc.Type = Types.DocumentType.Project;
+          doc.Type = DAL.DocumentType.Project;
           break;
       }
       if (document.Status != null)

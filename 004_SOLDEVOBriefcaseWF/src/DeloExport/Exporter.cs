@@ -11,6 +11,7 @@ using System.Linq;
 using SOLDEVO.Briefcase.WF.Helpers;
 using Briraria.Delo.WF;
 using Briraria.Delo.Common;
+using SOLDEVO.Briefcase.Common.AdditionalTypes;
 
 namespace SOLDEVO.Briefcase.WF.DeloExport
 {

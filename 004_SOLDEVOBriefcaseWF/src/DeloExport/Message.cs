@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using SOLDEVO.Briefcase.Common.DAL;
+using DAL = SOLDEVO.Briefcase.Common.DAL;
 
 namespace SOLDEVO.Briefcase.WF.DeloExport
 {
@@ -11,19 +11,19 @@ namespace SOLDEVO.Briefcase.WF.DeloExport
     {
         public Message()
         {
-            Documents = new List<Document>();
-            Files = new List<DeloFile>();
-            Visas = new List<Visa>();
-            Approvals = new List<Approval>();
-            Links = new List<Link>();
-            Tasks = new List<Task>();
+            Documents = new List<DAL.Document>();
+            Files = new List<DAL.DeloFile>();
+            Visas = new List<DAL.Visa>();
+            Approvals = new List<DAL.Approval>();
+            Links = new List<DAL.Link>();
+            Tasks = new List<DAL.Task>();
         }
 
-        public List<Document> Documents { get; set; }
-        public List<DeloFile> Files { get; set; }
-        public List<Visa> Visas { get; set; }
-        public List<Approval> Approvals { get; set; }
-        public List<Link> Links { get; set; }
-        public List<Task> Tasks { get; set; }
+        public List<DAL.Document> Documents { get; set; }
+        public List<DAL.DeloFile> Files { get; set; }
+        public List<DAL.Visa> Visas { get; set; }
+        public List<DAL.Approval> Approvals { get; set; }
+        public List<DAL.Link> Links { get; set; }
+        public List<DAL.Task> Tasks { get; set; }
     }
 }

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Xml;
 using System.Xml.Serialization;
+using SOLDEVO.Briefcase.Common.DAL;
 
 namespace SOLDEVO.Briefcase.WF.DeloExport
 {

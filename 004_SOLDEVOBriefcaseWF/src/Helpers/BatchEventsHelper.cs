@@ -9,6 +9,7 @@ using Briraria.Delo.WF;
 using Briraria.Delo96.Api.Entities;
 using NHibernate.Linq;
 using log4net;
+using SOLDEVO.Briefcase.Common.AdditionalTypes;
 
 namespace SOLDEVO.Briefcase.WF.Helpers
 {

@@ -719,8 +719,8 @@ namespace SOLDEVO.Briefcase.WF.Helpers
 
             // Sign and visa events, and forwards of project type, are looked up among project
             // folder items; everything else is looked up among document folder items.
-            var isPrj = parcel.NotifyItem.EventType == Types.Events.EventType.Sign
-                          || parcel.NotifyItem.EventType == Types.Events.EventType.Visa
+            var isPrj = parcel.NotifyItem.EventType == Common.AdditionalTypes.EventType.Sign
+                          || parcel.NotifyItem.EventType == Common.AdditionalTypes.EventType.Visa
                           || parcel.NotifyItem.Event.ForwardType == Types.Events.ForwardType.Project;
 
             // Returns true on the first cabinet folder holding a matching item. It returns false
@@ -739,7 +739,7 @@ namespace SOLDEVO.Briefcase.WF.Helpers
                     args.AppendCriterion("PRJ_FOLDER_ITEM.PRJ_FOLDER_ITEM.ISN_FOLDER", f.ISN_FOLDER.ToString());
                     args.AppendCriterion("PRJ_FOLDER_ITEM.PRJ_FOLDER_ITEM.ISN_PRJ", parcel.NotifyItem.Event.EntityIsn.ToString());
                     args.AppendCriterion("PRJ_FOLDER_ITEM.PRJ_FOLDER_ITEM.GREEN_FLAG", "");
-                    if (parcel.NotifyItem.EventType == Types.Events.EventType.Sign || parcel.NotifyItem.EventType == Types.Events.EventType.Visa)
+                    if (parcel.NotifyItem.EventType == Common.AdditionalTypes.EventType.Sign || parcel.NotifyItem.EventType == Common.AdditionalTypes.EventType.Visa)
                     {
                         args.AppendCriterion("PRJ_FOLDER_ITEM.PRJ_FOLDER_ITEM.ISN_PRJ_VISA_SIGN", parcel.NotifyItem.Event.SubEntityIsn.ToString());
                     }
@@ -760,7 +760,7 @@ namespace SOLDEVO.Briefcase.WF.Helpers
                     // The resolution ISN is added as a filter only for resolution projects and for
                     // default events forwarded as a resolution; other document events match on
                     // folder, document and flag alone.
-                    if (parcel.NotifyItem.EventType == Types.Events.EventType.ResProject || (parcel.NotifyItem.EventType == Types.Events.EventType.Default && parcel.NotifyItem.Event.ForwardType == Types.Events.ForwardType.Resolution))
+                    if (parcel.NotifyItem.EventType == Common.AdditionalTypes.EventType.ResProject || (parcel.NotifyItem.EventType == Common.AdditionalTypes.EventType.Default && parcel.NotifyItem.Event.ForwardType == Types.Events.ForwardType.Resolution))
                     {
                         argsDoc.AppendCriterion("DOC_FOLDER_ITEM.DOC_FOLDER_ITEM.ISN_RESOLUTION", parcel.NotifyItem.Event.SubEntityIsn.ToString());
                     }

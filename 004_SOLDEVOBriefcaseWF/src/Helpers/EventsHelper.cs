@@ -13,6 +13,7 @@ using SOLDEVO.Briefcase.WF.Types;
 using SOLDEVO.Briefcase.WF.Types.Events;
 using System.Reflection;
 using NHibernate;
+using SOLDEVO.Briefcase.Common.AdditionalTypes;
 
 namespace SOLDEVO.Briefcase.WF.Helpers
 {
@@ -24,6 +25,11 @@ namespace SOLDEVO.Briefcase.WF.Helpers
     /// </summary>
     public class EventsHelper
     {
+        /// <summary>
+        /// Вид записи PRJ_VISA_SIGN (поле KIND)
+        /// </summary>
+        private enum VisaKind { Visa = 1, Sign = 2 }
+
         private static readonly log4net.ILog Logger = log4net.LogManager.GetLogger(typeof(EventsHelper));
 
         private readonly EntityBase _entity;

@@ -9,6 +9,7 @@ using SOLDEVO.Briefcase.WF.Types;
 using SOLDEVO.Briefcase.WF.Types.Events;
 using Chilkat;
 using Briraria.Delo.WF;
+using SOLDEVO.Briefcase.Common.AdditionalTypes;
 
 namespace SOLDEVO.Briefcase.WF.Helpers
 {

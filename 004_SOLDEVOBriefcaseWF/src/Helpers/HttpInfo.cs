@@ -6,6 +6,7 @@ using SOLDEVO.Briefcase.Common;
 using SOLDEVO.Briefcase.WF.DeloExport;
 using SOLDEVO.Briefcase.WF.Types;
 using SOLDEVO.Briefcase.WF.Types.Events;
+using SOLDEVO.Briefcase.Common.AdditionalTypes;
 
 namespace SOLDEVO.Briefcase.WF.Helpers
 {

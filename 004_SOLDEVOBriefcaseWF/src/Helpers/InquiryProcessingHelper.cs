@@ -20,6 +20,7 @@ using Briraria.Delo.WF;
 using Briraria.Delo96.Api.Entities;
 using log4net;
 using NHibernate;
+using SOLDEVO.Briefcase.Common.AdditionalTypes;
 
 namespace SOLDEVO.Briefcase.WF.Helpers
 {

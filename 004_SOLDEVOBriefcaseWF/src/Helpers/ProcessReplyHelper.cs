@@ -17,6 +17,7 @@ using Briraria.Delo.Common;
 using Briraria.Delo.WF;
 using Briraria.Delo96.Api.Entities;
 using log4net;
+using SOLDEVO.Briefcase.Common.AdditionalTypes;
 
 namespace SOLDEVO.Briefcase.WF.Helpers
 {

@@ -1,6 +1,4 @@
 using System.Xml.Serialization;
-using SecurityTask.Base;
-using SecurityTask.Exceptions;
 using Briraria.Delo96.Api;
 
 namespace SOLDEVO.Briefcase.WF.Types

@@ -1,36 +1,6 @@
-using System.ComponentModel;
-using Briraria.Delo96.Api;
-using SOLDEVO.Briefcase.DomainModel;
-using SecurityTask.Exceptions;
-
 namespace SOLDEVO.Briefcase.WF.Types.Events
 {
-    /// <summary>
-    /// Предназначен для хранения информации о результате поручения
-    /// </summary>
-    public enum EventType
-    {
-        /// <summary>
-        /// Members have no explicit values, so each one's number is its position; inserting or
-        /// reordering shifts the numbers of those after it and changes any value already stored or
-        /// sent.
-        /// </summary>
-        [Description("Ознакомление")]
-        Forward,
-        [Description("Проект резолюции")]
-        ResProject,
-        [Description("Виза")]
-        Visa,
-        [Description("Подпись")]
-        Sign,
-        [Description("Инициативное поручение")]
-        InitiativeResolutionDocument,
-        /// <summary>
-        /// Blank is the last member; new kinds added above it change its number.
-        /// </summary>
-        [Description("Пустое")]
-        Blank,
-    }
+    // EventType: одно перечисление с 001 (SOLDEVO.Briefcase.Common.AdditionalTypes.EventType).
 
     /// <summary>
     /// Тип пересылки
@@ -60,6 +30,10 @@ namespace SOLDEVO.Briefcase.WF.Types.Events
         /// <summary>
         /// Отправить на резолюцию
         /// </summary>
-        Resolution
+        Resolution,
+        /// <summary>
+        /// Без пересылки
+        /// </summary>
+        None
     }
 }
