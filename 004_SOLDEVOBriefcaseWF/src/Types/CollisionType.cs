@@ -59,6 +59,10 @@ namespace SOLDEVO.Briefcase.WF.Types
         /// <summary>
         /// Доступ закрыт
         /// </summary>
-        AccessDenied
+        AccessDenied,
+        /// <summary>
+        /// Превышен допустимый размер вложений письма
+        /// </summary>
+        AttachmentsLengthExceeded
     }
 }
