@@ -128,10 +128,10 @@ namespace SOLDEVO.Briefcase.WF
                             // Names are upper-cased once so the file check below ignores case,
                             // matching both "delivered.ok" and "delivered.failed".
                             string[] deliveredFiles = new[] { "delivered.ok".ToUpper(), "delivered.failed".ToUpper() };
-                            SOLDEVO.Briefcase.WF.Types.Parcel parcel = null;
+                            Parcel parcel = null;
                             using (var session = NHibernateHelper.OpenSession())
                             {
-                                parcel = new SOLDEVO.Briefcase.Common.ParcelRepository().GetParcel(requestDir.Name, chiefDir.Name, session);
+                                parcel = new ParcelRepository().GetParcel(requestDir.Name, chiefDir.Name, session);
                             }
 
                             //В БД может не оказаться посылки-пакета при слишком больших таймаутах доставки и слишком маленькой посылке LivePeriod
@@ -139,9 +139,9 @@ namespace SOLDEVO.Briefcase.WF
                             {
                                 //Доставленность вычисляем по файлу фактической доставки и состоянию посылки из БД
                                 bool delivered = requestDir.GetFiles().Any(f => deliveredFiles.Contains(f.Name.ToUpper()));
-                                // A parcel state past Sending counts as delivered even when no
+                                // A parcel state from Delivered on counts as delivered even when no
                                 // delivery marker file exists.
-                                delivered = delivered || parcel.State > ParcelStateType.Sending;
+                                delivered = delivered || parcel.State >= ParcelState.Delivered;
 
                                 if (!delivered)
                                 {
@@ -155,10 +155,10 @@ namespace SOLDEVO.Briefcase.WF
                                         var request = Common.Serializer.DeserializeFromFile<Common.AdditionalTypes.Request>(path);
 
                                         // Reports only when the request's chief email matches the
-                                        // folder name and the subject is present and does not end
+                                        // chief folder name and the subject is present and does not end
                                         // with "Finished".
                                         var check2 = request != null
-                                            && (request.Chief as SOLDEVO.Briefcase.Common.User).Email == requestDir.Name
+                                            && (request.Chief as SOLDEVO.Briefcase.Common.User).Email == chiefDir.Name
                                             && !string.IsNullOrEmpty(request.Subject)
                                             && !request.Subject.EndsWith("Finished");
                                         if (!check2) continue;
@@ -166,7 +166,7 @@ namespace SOLDEVO.Briefcase.WF
                                         Logger.Debug("Creating collision");
                                         Common.SettingsHelper.WriteErrorLog(Settings, this, Logger,
                                             null,
-                                            "Не получено уведомление о доставке письма о событии в Деле");
+                                            "Не получено уведомление о доставке письма о событии в Деле", null);
 
                                         var collisionInfo = new Types.CollisionInfo();
                                         collisionInfo.CollisionType = Types.CollisionType.DeliveredTimeout;

@@ -860,19 +860,16 @@ namespace SOLDEVO.Briefcase.WF
             DEPARTMENT_Entity department = (DEPARTMENT_Entity)_iDeloApi.Load(new DEPARTMENT_Ref(Chief.Department.Due));
             using (ISession session = NHibernateHelper.OpenSession())
             {
-                List<Chief> chiefs = new UserRepository().GetChiefs(session: session).ToList();
-                EventsHelper h = new EventsHelper(_iDeloApi, Settings.InstallDate, Settings, chiefs, document, subEntity);
-                UserEvent m = h.CreateUserEvent(parcel.NotifyItem.EventType, subEntity
-                                    , document: document
-                                    , IsAdplan: false
-                                    , changedProject: false
-                                    , isChief: false
-                                    , department: department
-                                    , forwardType: parcel.NotifyItem.Event.ForwardType == ForwardType.None
+                List<Chief> chiefs = new UserRepository().GetChiefs(null, null, null, null, false, session).ToList();
+                EventsHelper h = new EventsHelper(_iDeloApi, Settings.InstallDate, Settings, chiefs, document, subEntity,
+                    new Dictionary<string, object> { { "WorkflowInstanceId", WorkflowInstanceId.ToString() } });
+                UserEvent m = h.CreateUserEvent(parcel.NotifyItem.EventType, subEntity, document, null
+                                    , false, false, false
+                                    , department
+                                    , parcel.NotifyItem.Event.ForwardType == ForwardType.None
                                         ? ForwardType.None
                                         : parcel.NotifyItem.Event.ForwardType
-                                    , withTemplates: false
-                                    );
+                                    , false);
                 m.ParentKey = parcel.ParentId == Guid.Empty ? parcel.ParcelIdentifier.Key : parcel.ParentId.ToString();
                 m.Read = parcel != null && parcel.Read;
                 m.Title = _subject + " Server:Finished";

@@ -108,11 +108,11 @@ namespace SOLDEVO.Briefcase.WF
       using (var session = NHibernateHelper.OpenSession())
       {
         // The chiefs list is materialized with ToList while the session is still open.
-        var chiefs = new UserRepository().GetChiefs(null, null, null, null, session: session).ToList();
+        var chiefs = new UserRepository().GetChiefs(null, null, null, null, false, session).ToList();
         var helper = new EventsHelper(_iDeloApi,
           Settings.InstallDate, Settings, chiefs, Entity, Subentity, formatParams);
         SettingsHelper.WriteInfoLog(Settings, this, Logger, formatParams, "Выделяем события");
-        helper.ExtractEvents();
+        helper.ExtractEvents(false);
         // The compiled results are kept only in memory, since the field is NonSerialized. Each
         // SendNotification child receives them in ChildInitialized.
         _compilerResults = helper._compilerResults;
@@ -129,6 +129,17 @@ namespace SOLDEVO.Briefcase.WF
     private bool CheckLicense()
     {
       return true;
+    }
+
+    /// <summary>
+    /// Читает настройки процесса из базы сущностей. Процесс продолжается, только если сущность
+    /// события загружена и проверка лицензии пройдена.
+    /// </summary>
+    private void LoadSettings()
+    {
+      Settings = new UserRepository().GetSettings().RequestCreateSettings;
+      SettingsHelper.ConfigureLog4Net(Settings, Logger, this);
+      _proceed = Entity != null && CheckLicense();
     }
 
     private void NotifyAdded_Initialized(object sender, EventArgs e)

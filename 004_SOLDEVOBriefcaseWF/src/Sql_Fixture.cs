@@ -74,7 +74,7 @@ namespace SOLDEVO.Briefcase.WF
                     };
                     // The chief is saved before the parcel that points to it; replication is
                     // switched off for test data.
-                    r.SaveChief(chief, session, sendReplica: false);
+                    r.SaveChief(chief, session, sendFldMsg: false);
                     var parc = new Parcel
                     {
                         State = ParcelState.Extracted,

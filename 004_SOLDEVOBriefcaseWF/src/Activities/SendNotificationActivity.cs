@@ -545,7 +545,7 @@ namespace SOLDEVO.Briefcase.WF.Activities
 
                 // The user list holds every chief followed by every worker. A worker shared by two
                 // chiefs appears twice.
-                var chiefs = userRepo.GetChiefs(session: session);
+                var chiefs = userRepo.GetChiefs(null, null, null, null, false, session);
 
                 var users =
                     (from chief in chiefs select DeloApiHelper.ToUser(chief, _iDeloApi))

@@ -1222,16 +1222,16 @@ namespace SOLDEVO.Briefcase.WF.DeloExport {
 			// An address is produced only when a region is set, so a city or street without a
 			// region is dropped. Unknown regions are registered once, with the code as their name.
 			if (!string.IsNullOrEmpty(dueRegion)) {
-				Region region = this._regionList.FirstOrDefault(r => r.DueRegion == dueRegion);
+				Region region = this._regionList.FirstOrDefault(r => r.LID == dueRegion);
 				if (region == null) {
-					region = new Region() { DueRegion = dueRegion, Name = dueRegion };
+					region = new Region() { LID = dueRegion, Name = dueRegion };
 					this._regionList.Add(region);
 				}
 
 				Address address = new Address {
-					Building = addr,
-					City = city,
-					Postcode = zipcode,
+					Text = addr,
+					Settlement = city,
+					ZipCode = zipcode,
 					Region = region
 				};
 				yield return address;

@@ -1346,7 +1346,7 @@ namespace SOLDEVO.Briefcase.WF.Helpers
                     if (checker.Validate(chief, eventType) == false && sendFinished == false)
                     {
                         var errorString = string.Join("\r\n", checker.Errors.ToArray());
-                        SettingsHelper.WriteErrorLog(_settings, this, Logger, _dic, errorString);
+                        SettingsHelper.WriteErrorLog(_settings, this, Logger, _dic, errorString, null);
                         Briraria.Delo96.WF.Services.Logger.Instance.Error(errorString);
                         continue;
                     }

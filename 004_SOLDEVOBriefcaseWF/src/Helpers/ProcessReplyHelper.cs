@@ -468,7 +468,7 @@ namespace SOLDEVO.Briefcase.WF.Helpers
 						// The full list of chiefs is loaded once per reply and handed to
 						// EventsHelper to build notifications.
 						chiefs = new UserRepository().GetChiefs(null, null, null, null, false, session).ToList();
-						var eventsHelper = new EventsHelper(_iDeloApi, _settings.InstallDate, _settings, chiefs, _entity, _subEntity);
+						var eventsHelper = new EventsHelper(_iDeloApi, _settings.InstallDate, _settings, chiefs, _entity, _subEntity, _logDic);
 
 						switch (operation.Action)
 						{
@@ -654,7 +654,7 @@ namespace SOLDEVO.Briefcase.WF.Helpers
 
 		    var res = new List<NotifyItem>();
 
-			UserEvent forwardUserEvent = eventsHelper.CreateUserEvent(EventType.ResProject, _subEntity, _entity, null, true);
+			UserEvent forwardUserEvent = eventsHelper.CreateUserEvent(EventType.ResProject, _subEntity, _entity, null, true, false, false, null, null, false);
 			// The answer is linked to the first parcel of the chain when a ParentId exists, and
 			// otherwise to this parcel.
 			forwardUserEvent.ParentKey = _parcel.ParentId == Guid.Empty ? _parcel.ParcelIdentifier.Key : _parcel.ParentId.ToString();
@@ -897,7 +897,7 @@ namespace SOLDEVO.Briefcase.WF.Helpers
 			// list comes back empty.
 			var notificationResult = this.PrepareForwards(operation, user, makeResolution);
 
-			UserEvent forwardUserEvent = eventsHelper.CreateUserEvent(EventType.ResProject, _subEntity, _entity, null, control);
+			UserEvent forwardUserEvent = eventsHelper.CreateUserEvent(EventType.ResProject, _subEntity, _entity, null, control, false, false, null, null, false);
 		    forwardUserEvent.ParentKey = _parcel.ParentId == Guid.Empty ? _parcel.ParcelIdentifier.Key : _parcel.ParentId.ToString();
 			forwardUserEvent.Read = _parcel != null && _parcel.Read;
 			forwardUserEvent.Title = _subject + " Server:Finished";
@@ -1414,7 +1414,7 @@ namespace SOLDEVO.Briefcase.WF.Helpers
                 notificationType = EventType.Visa;
 
             _subEntity = _iDeloApi.Load(_subEntity.Ref);
-            UserEvent forwardUserEvent = eventsHelper.CreateUserEvent(notificationType, _subEntity, _entity, null, false);
+            UserEvent forwardUserEvent = eventsHelper.CreateUserEvent(notificationType, _subEntity, _entity, null, false, false, false, null, null, false);
 			forwardUserEvent.ParentKey = _parcel.ParentId == Guid.Empty ? _parcel.ParcelIdentifier.Key : _parcel.ParentId.ToString();
 			forwardUserEvent.Read = _parcel != null && _parcel.Read;
             forwardUserEvent.Title = _subject + " Server:Finished";

@@ -17,7 +17,7 @@ namespace SOLDEVO.Briefcase.WF.Types
 		public static User GetUser(string userName, string password, global::NHibernate.ISession session)
 		{
 			var repository = new UserRepository();
-			var chiefs = repository.GetChiefs(session: session);
+			var chiefs = repository.GetChiefs(null, null, null, null, false, session);
 
 			foreach (Chief chief in chiefs)
 			{
@@ -255,7 +255,7 @@ namespace SOLDEVO.Briefcase.WF.Types
 		{
 			var users = new List<DeloExport.RegisteredUser>();
 
-			var chiefs = repository.GetChiefs(session: session);
+			var chiefs = repository.GetChiefs(null, null, null, null, false, session);
 
 			users.AddRange(chiefs.Select(c => HttpHelper.ToRegisteredUser(c, null, session)));
 
