@@ -16,7 +16,6 @@ using SOLDEVO.Briefcase.Common;
 using SOLDEVO.Briefcase.WF;
 using SOLDEVO.Briefcase.WF.Activities;
 using Briraria.Delo.WF;
-using Briraria.Delo96.Api.Enums;
 
 namespace SOLDEVO.Briefcase.WF
 {

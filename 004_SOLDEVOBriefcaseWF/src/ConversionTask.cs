@@ -2,7 +2,6 @@ using System;
 using System.Workflow.Runtime;
 using SOLDEVO.Briefcase.Common;
 using Briraria.Delo.Common;
-using Briraria.Delo96.Api.Common;
 using Briraria.Delo96.WF.Services;
 
 

@@ -309,6 +309,21 @@ namespace SOLDEVO.Briefcase.WF
         /// RefreshConfig get a 30-second back-off. On failure Settings may be left holding its
         /// earlier value or a partly loaded one.
         /// </summary>
+        /// <summary>
+        /// ISN библиотеки процессов (WF_LIBRARY), в которой зарегистрирована сборка этого процесса; 0, если её нет
+        /// </summary>
+        private static int GetCurrentLibraryId(IDeloApi iDeloApi)
+        {
+            var sa = new SearchArguments { Result = "WF_LIBRARY" };
+            var assemblyName = typeof(DataFileNotificationSinkWorkflow).Assembly.GetName().Name;
+            foreach (Briraria.Delo96.Api.Entities.WF_LIBRARY_Entity library in iDeloApi.Search(ref sa))
+            {
+                if (!string.IsNullOrEmpty(library.STRONG_NAME) && new System.Reflection.AssemblyName(library.STRONG_NAME).Name == assemblyName)
+                    return library.ISN_LIBRARY;
+            }
+            return 0;
+        }
+
         private void LoadSettings()
         {
             try

@@ -1,7 +1,6 @@
 using System.Workflow.Runtime;
 using SOLDEVO.Briefcase.Common;
 using Briraria.Delo.Common;
-using Briraria.Delo96.Api.Common;
 using Briraria.Delo96.WF.Services;
 
 

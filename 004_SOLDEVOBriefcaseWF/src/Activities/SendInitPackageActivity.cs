@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Briraria.Delo.Common.TableDescriptions;
 using SOLDEVO.Briefcase.Common;
 using SOLDEVO.Briefcase.WF.Types.Events;
 using log4net;

@@ -14,7 +14,6 @@ using Briraria.Delo.WF;
 using Briraria.Delo96.Api.Entities;
 using log4net;
 using SOLDEVO.Briefcase.Common;
-using Briraria.Delo96.Api.Interfaces;
 
 namespace SOLDEVO.Briefcase.WF.Activities
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using SOLDEVO.Briefcase.Common;
 using SOLDEVO.Briefcase.Common.DAL;
-using SOLDEVO.Briefcase.WF.Workflows;
 using log4net;
 using NHibernate;
 using NUnit.Framework;

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Briraria.Delo96.Api;
+using Briraria.Delo.WF;
 using Briraria.Delo96.Api.Entities;
 using SOLDEVO.Briefcase.Common;
 using SOLDEVO.Briefcase.Common.AdditionalTypes;

@@ -11,7 +11,7 @@ using SOLDEVO.Briefcase.Common;
 using SOLDEVO.Briefcase.WF.DeloExport;
 using log4net;
 using Briraria.Delo96.WF.Activities;
-using Parcel = SOLDEVO.Briefcase.WF.Types.Parcel;
+using Parcel = SOLDEVO.Briefcase.WF.Parcel;
 
 namespace SOLDEVO.Briefcase.WF.Helpers
 {

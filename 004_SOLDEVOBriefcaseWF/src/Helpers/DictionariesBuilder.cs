@@ -9,9 +9,8 @@ using Briraria.Delo.WF;
 using Briraria.Delo96.Api.Entities;
 using log4net;
 using NHibernate;
-using ClassifEntity = Briraria.Delo96.Api.Entities.ClassifEntity;
-using ClassifTree = Briraria.Delo96.Api.Entities.ClassifTree;
-using USER = Briraria.Delo96.Api.Entities.USER;
+using ClassifEntity = Briraria.Delo.Common.ClassifEntity;
+using ClassifTree = Briraria.Delo.Common.ClassifTree;
 
 namespace SOLDEVO.Briefcase.WF.Helpers
 {

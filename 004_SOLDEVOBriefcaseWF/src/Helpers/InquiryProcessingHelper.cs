@@ -8,9 +8,6 @@ using System.Linq;
 using System.Text;
 using SOLDEVO.Briefcase.Common;
 using SOLDEVO.Briefcase.WF.DeloExport;
-using SOLDEVO.Briefcase.WF.DeloWebservices;
-using SOLDEVO.Briefcase.WF.Exceptions;
-using SOLDEVO.Briefcase.WF.Intellect;
 using SOLDEVO.Briefcase.WF.Parser;
 using SOLDEVO.Briefcase.WF.Types;
 using SOLDEVO.Briefcase.WF.Types.Events;
@@ -21,6 +18,7 @@ using Briraria.Delo96.Api.Entities;
 using log4net;
 using NHibernate;
 using SOLDEVO.Briefcase.Common.AdditionalTypes;
+using Executor = SOLDEVO.Briefcase.WF.Types.Executor;
 
 namespace SOLDEVO.Briefcase.WF.Helpers
 {

@@ -8,7 +8,6 @@ using SOLDEVO.Briefcase.WF.Helpers;
 using NHibernate;
 using System.IO;
 using System.Globalization;
-using DeloAPIType = global::Briraria.Delo96.Api.Types;
 
 namespace SOLDEVO.Briefcase.WF.Types
 {

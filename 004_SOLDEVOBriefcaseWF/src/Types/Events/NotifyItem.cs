@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Briraria.Delo96.Api;
+using Briraria.Delo.Common;
 using Briraria.Delo96.Api.Entities;
 using SOLDEVO.Briefcase.Common;
 using SOLDEVO.Briefcase.Common.AdditionalTypes;
