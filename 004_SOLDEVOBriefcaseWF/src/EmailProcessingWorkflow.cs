@@ -158,7 +158,7 @@ namespace SOLDEVO.Briefcase.WF
                     emailDir = Path.GetDirectoryName(EmailPath);
                 else
                     emailDir = EmailPath;
-                Utils.DeleteDirectory(emailDir, true);
+                Common.Utils.DeleteDirectory(emailDir, true);
             }
         }
 
@@ -202,7 +202,7 @@ namespace SOLDEVO.Briefcase.WF
                 try
                 {
                     Logger.Debug("Removing directory: (132) " + EmailSourcePath);
-                    Utils.DeleteDirectory(_tempPath, true);
+                    Common.Utils.DeleteDirectory(_tempPath, true);
                 }
                 catch (Exception error)
                 {
@@ -215,7 +215,7 @@ namespace SOLDEVO.Briefcase.WF
                 try
                 {
                     Logger.Debug("Removing directory: (142) " + EmailSourcePath);
-                    Utils.DeleteDirectory(EmailSourcePath,true);
+                    Common.Utils.DeleteDirectory(EmailSourcePath,true);
                 }
                 catch (Exception error)
                 {
@@ -705,7 +705,7 @@ namespace SOLDEVO.Briefcase.WF
                                 if (Collision.CollisionType == CollisionType.None && requestDir != null)
                                 {
                                     Logger.Debug("Removing directory: (647) " + requestDir);
-                                    Utils.DeleteDirectory(requestDir, true);
+                                    Common.Utils.DeleteDirectory(requestDir, true);
                                 }
                             }
                             break;
@@ -1119,7 +1119,7 @@ namespace SOLDEVO.Briefcase.WF
             if (_removeDirectory)
             {
                 Logger.Debug("Removing directory: (676) " + Collision.RequestDir);
-                Utils.DeleteDirectory(Collision.RequestDir, true);
+                Common.Utils.DeleteDirectory(Collision.RequestDir, true);
             }
         }
 

@@ -502,7 +502,7 @@ namespace SOLDEVO.Briefcase.WF
         public static Messages GetMessages(User user, string userName, MobileChiefSettings settings,
             CompilerResults cr, ISession session)
         {
-            var directory = Utils.GetUserDirectory(settings, user, userName);
+            var directory = Types.Utils.GetUserDirectory(settings, user, userName);
             var v12 = new Messages
             {
                 HttpInfo = new List<HttpInfo>(),
@@ -524,12 +524,12 @@ namespace SOLDEVO.Briefcase.WF
                 Commiter = user,
                 ExtendedInfo = (user != null).ToString()
             }, session);
-            var dictionaryFromDatabase = Utils.GetDictionaryFromDatabase("VISA_TYPE", userRepository, session, user);
-            var dictionaryFromDatabase2 = Utils.GetDictionaryFromDatabase("DEPARTMENT_LIST", userRepository, session, user);
-            var dictionaryFromDatabase3 = Utils.GetDictionaryFromDatabase("RESOLUTION_CATEGORY", userRepository, session, user);
-            var dictionaryFromDatabase4 = Utils.GetDictionaryFromDatabase("STTEXT_LIST", userRepository, session, user);
-            var dictionaryFromDatabase5 = Utils.GetDictionaryFromDatabase("STATUS_REPLY", userRepository, session, user);
-            var foldersFromDatabase = Utils.GetFoldersFromDatabase(userRepository, user, session);
+            var dictionaryFromDatabase = Types.Utils.GetDictionaryFromDatabase("VISA_TYPE", userRepository, session, user);
+            var dictionaryFromDatabase2 = Types.Utils.GetDictionaryFromDatabase("DEPARTMENT_LIST", userRepository, session, user);
+            var dictionaryFromDatabase3 = Types.Utils.GetDictionaryFromDatabase("RESOLUTION_CATEGORY", userRepository, session, user);
+            var dictionaryFromDatabase4 = Types.Utils.GetDictionaryFromDatabase("STTEXT_LIST", userRepository, session, user);
+            var dictionaryFromDatabase5 = Types.Utils.GetDictionaryFromDatabase("STATUS_REPLY", userRepository, session, user);
+            var foldersFromDatabase = Types.Utils.GetFoldersFromDatabase(userRepository, user, session);
 
 
             // Each dictionary's timestamp is returned so the client can tell which cached

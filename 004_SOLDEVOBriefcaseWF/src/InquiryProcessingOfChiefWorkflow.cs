@@ -227,7 +227,7 @@ namespace SOLDEVO.Briefcase.WF
             if (!string.IsNullOrEmpty(EmailPath))
             {
                 string dir = File.Exists(EmailPath) ? Path.GetDirectoryName(EmailPath) : EmailPath;
-                Utils.DeleteDirectory(dir, true);
+                Common.Utils.DeleteDirectory(dir, true);
             }
         }
 
@@ -759,7 +759,7 @@ namespace SOLDEVO.Briefcase.WF
             {
                 try
                 {
-                    Utils.DeleteDirectory(_tempPath, true);
+                    Common.Utils.DeleteDirectory(_tempPath, true);
                 }
                 catch (Exception ex)
                 {

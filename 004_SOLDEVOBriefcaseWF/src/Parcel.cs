@@ -12,6 +12,9 @@ using SOLDEVO.Briefcase.WF.DeloExport;
 using System.CodeDom.Compiler;
 using SOLDEVO.Briefcase.WF.Types.Events;
 using SOLDEVO.Briefcase.Common.AdditionalTypes;
+using Category = SOLDEVO.Briefcase.WF.DeloExport.Category;
+using Visa = SOLDEVO.Briefcase.WF.DeloExport.Visa;
+using Rubric = SOLDEVO.Briefcase.WF.DeloExport.Rubric;
 using DALDeloFile = SOLDEVO.Briefcase.Common.DAL.DeloFile;
 using DALVisa = SOLDEVO.Briefcase.Common.DAL.Visa;
 using DALApproval = SOLDEVO.Briefcase.Common.DAL.Approval;
@@ -851,12 +854,12 @@ namespace SOLDEVO.Briefcase.WF
 
 		public virtual ExportInfo GenerateExportInfo(Chief chief, Message message, UserRepository repository, NHibernate.ISession session)
 		{
-			var department_list = Utils.GetDictionaryFromDatabase("DEPARTMENT_LIST", repository, session, chief);
-			var sttext_list = Utils.GetDictionaryFromDatabase("STTEXT_LIST", repository, session, chief);
-			var resolution_category = Utils.GetDictionaryFromDatabase("RESOLUTION_CATEGORY", repository, session, chief);
-			var reply_status = Utils.GetDictionaryFromDatabase("STATUS_REPLY", repository, session, chief);
-			var visa_type = Utils.GetDictionaryFromDatabase("VISA_TYPE", repository, session, chief);
-			var users = Utils.GetUsersFromDatabase(repository, session);
+			var department_list = Types.Utils.GetDictionaryFromDatabase("DEPARTMENT_LIST", repository, session, chief);
+			var sttext_list = Types.Utils.GetDictionaryFromDatabase("STTEXT_LIST", repository, session, chief);
+			var resolution_category = Types.Utils.GetDictionaryFromDatabase("RESOLUTION_CATEGORY", repository, session, chief);
+			var reply_status = Types.Utils.GetDictionaryFromDatabase("STATUS_REPLY", repository, session, chief);
+			var visa_type = Types.Utils.GetDictionaryFromDatabase("VISA_TYPE", repository, session, chief);
+			var users = Types.Utils.GetUsersFromDatabase(repository, session);
 
 			// Dictionary timestamps are copied into the header, and these values later become the
 			// version attributes of the notice. FOLDERS is not set here.

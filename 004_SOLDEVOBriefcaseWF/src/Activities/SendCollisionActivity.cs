@@ -210,7 +210,7 @@ namespace SOLDEVO.Briefcase.WF.Activities
             {
                 var collisionDir = File.Exists(Collision.ParentEmailPath) ?
                     Path.GetDirectoryName(Collision.ParentEmailPath) : Collision.ParentEmailPath;
-                Utils.DeleteDirectory(collisionDir, true);
+                Common.Utils.DeleteDirectory(collisionDir, true);
             }
         }
 

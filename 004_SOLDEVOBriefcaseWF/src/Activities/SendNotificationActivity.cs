@@ -25,6 +25,9 @@ using NHibernate;
 using log4net;
 using SOLDEVO.Briefcase.WF.Helpers;
 using SOLDEVO.Briefcase.Common.AdditionalTypes;
+using VisaType = SOLDEVO.Briefcase.WF.Types.VisaType;
+using Visa = SOLDEVO.Briefcase.WF.Types.Visa;
+using Category = SOLDEVO.Briefcase.WF.Types.Category;
 
 namespace SOLDEVO.Briefcase.WF.Activities
 {
@@ -307,12 +310,12 @@ namespace SOLDEVO.Briefcase.WF.Activities
                 // On failure the partly written outbox folder is removed so the client never sees
                 // an incomplete request.
                 if (!string.IsNullOrEmpty(messagePath))
-                    Utils.DeleteDirectory(messagePath, true);
+                    Common.Utils.DeleteDirectory(messagePath, true);
                 throw new Exception(String.Format(subject, ex.Message));
             }
             finally
             {
-                Utils.DeleteDirectory(tmpDir, true);
+                Common.Utils.DeleteDirectory(tmpDir, true);
             }
         }
 
@@ -918,7 +921,7 @@ namespace SOLDEVO.Briefcase.WF.Activities
             // and still goes on to write the protocol.
             if (RemoveRequest && (string.IsNullOrEmpty(NotifyItem.Event.ParentKey)))
             {
-                Utils.DeleteDirectory(System.IO.Path.Combine(System.IO.Path.Combine(SettingsHelper.GetHttpOutDir(Settings), NotifyItem.Chief.Email), CustomStorageId));
+                Common.Utils.DeleteDirectory(System.IO.Path.Combine(System.IO.Path.Combine(SettingsHelper.GetHttpOutDir(Settings), NotifyItem.Chief.Email), CustomStorageId));
                 SettingsHelper.WriteInfoLog(Settings, this, Logger, new Dictionary<string, object> { { "Text", "Коллизия отправлена" }, { "WorkflowInstanceId", WorkflowInstanceId } });
                 return;
             }

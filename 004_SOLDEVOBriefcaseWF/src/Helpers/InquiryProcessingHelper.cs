@@ -524,7 +524,7 @@ namespace SOLDEVO.Briefcase.WF.Helpers
                 {
                     if (deleteDir)
                     {
-                        Utils.DeleteDirectory(unLoadAttachmentsPath, true);
+                        Common.Utils.DeleteDirectory(unLoadAttachmentsPath, true);
                     }
                 }
             }

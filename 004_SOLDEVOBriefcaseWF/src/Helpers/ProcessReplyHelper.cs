@@ -397,7 +397,7 @@ namespace SOLDEVO.Briefcase.WF.Helpers
 				// Выгрузить вложения.
 				if (isEmail)
 					ExtractEmailAttachments(inputFileName, unLoadAttachmentsPath);
-				Utils.Foreach(new DirectoryInfo(unLoadAttachmentsPath).GetFiles(), fInfo => SettingsHelper.WriteInfoLog(_settings, this, Logger, _logDic, "Выгружен файл: {0}", fInfo.FullName));
+				Common.Utils.Foreach(new DirectoryInfo(unLoadAttachmentsPath).GetFiles(), fInfo => SettingsHelper.WriteInfoLog(_settings, this, Logger, _logDic, "Выгружен файл: {0}", fInfo.FullName));
 
 				// Прочитать информацию Операции.
 				USER_CL_Entity user = (USER_CL_Entity)_iDeloApi.Load(new USER_CL_Ref(_chief.UserId));
@@ -609,7 +609,7 @@ namespace SOLDEVO.Briefcase.WF.Helpers
 				// In the HTTP case this deletes the caller's input directory too, unless a
 				// rethrown error set deleteDirectory to false.
 				if (deleteDirectory)
-					Utils.DeleteDirectory(unLoadAttachmentsPath, true);
+					Common.Utils.DeleteDirectory(unLoadAttachmentsPath, true);
 			}
 			Logger.Debug("Forwarding notifications: " + (notificationList == null ? 0 : notificationList.Count));
 			return notificationList;
