@@ -520,7 +520,7 @@ namespace SOLDEVO.Briefcase.WF
             {
                 Action = "Получение списка сообщений: " + userName,
                 Type = ProtocolType.Info,
-                Address = HttpContext.Current.Request.UserHostAddress,
+                Address = HttpContext.Current?.Request.UserHostAddress, // no HTTP request in the service (WebSocket)
                 Commiter = user,
                 ExtendedInfo = (user != null).ToString()
             }, session);

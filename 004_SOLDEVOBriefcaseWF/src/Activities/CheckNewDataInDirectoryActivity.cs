@@ -122,7 +122,7 @@ namespace SOLDEVO.Briefcase.WF.Activities
                                 throw new Exception(z.LastErrorText);
                             }
                             z.OemCodePage = 65001;
-                            z.FileName = zipFileName;
+                            z.OpenZip(zipFileName);
                             z.Unzip(StoredFilesPath);
                             z.CloseZip();
                         }
