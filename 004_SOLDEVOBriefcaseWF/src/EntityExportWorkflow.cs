@@ -236,7 +236,7 @@ namespace SOLDEVO.Briefcase.WF
                             _repository.SaveObject(vt, session);
                         }
                     }
-                    allVisaTypes.Where(v => visaTypes.All(vt => vt.Id != v.Id)).ForEach(v => _repository.DeleteObject(v, session));
+                    allVisaTypes.Where(v => visaTypes.All(vt => vt.Id != v.Id)).Foreach(v => _repository.DeleteObject(v, session));
 
                     var chiefs = _repository.GetChiefs(null, null, null, null, false, session);
                     foreach (var chief in chiefs)
@@ -513,9 +513,9 @@ ORDER BY l.WEIGHT";
         {
             yield return new Address
                              {
-                                 Text = city,
+                                 Settlement = city,
                                  ZipCode = zipcode,
-                                 Street = addr,
+                                 Text = addr,
                                  Region = dueRegion == null
                                               ? null
                                               : new Region

@@ -13,6 +13,7 @@ using SOLDEVO.Briefcase.WF.DeloExport;
 using log4net;
 using NHibernate;
 using SOLDEVO.Briefcase.Common.AdditionalTypes;
+using DocumentType = SOLDEVO.Briefcase.Common.DAL.DocumentType;
 
 namespace SOLDEVO.Briefcase.WF
 {

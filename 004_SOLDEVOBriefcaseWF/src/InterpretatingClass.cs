@@ -4,6 +4,9 @@ using Briraria.Delo.Common;
 using Briraria.Delo.WF;
 using Briraria.Delo96.Api.Entities;
 using SOLDEVO.Briefcase.Common;
+using Status = SOLDEVO.Briefcase.Common.DAL.Status;
+using DocumentType = SOLDEVO.Briefcase.Common.DAL.DocumentType;
+using AdditionalFieldType = SOLDEVO.Briefcase.Common.DAL.AdditionalFieldType;
 
 namespace SOLDEVO.Briefcase.WF
 {

@@ -12,6 +12,7 @@ using SOLDEVO.Briefcase.WF.DeloExport;
 using System.CodeDom.Compiler;
 using SOLDEVO.Briefcase.WF.Types.Events;
 using SOLDEVO.Briefcase.Common.AdditionalTypes;
+using DocumentType = SOLDEVO.Briefcase.Common.DAL.DocumentType;
 using Category = SOLDEVO.Briefcase.WF.DeloExport.Category;
 using Visa = SOLDEVO.Briefcase.WF.DeloExport.Visa;
 using Rubric = SOLDEVO.Briefcase.WF.DeloExport.Rubric;

@@ -28,6 +28,17 @@ namespace SOLDEVO.Briefcase.Common.DAL
 		/// <summary>
 		/// Проект резолюции (имя, под которым 004 читает PRJ).
 		/// </summary>
-		Project = PRJ
+		Project = PRJ,
+		/// <summary>
+		/// Имена видов документа, под которыми их читает выгрузка 004 (ExportConverter).
+		/// </summary>
+		KDT_INCOME = INP,
+		OBJ_INCOME = LET,
+		KDT_OUTCOME = OUT,
+		KDT_PROJECT = PRJ,
+		/// <summary>
+		/// Внутренний.
+		/// </summary>
+		OBJ_OUTCOME = 5
     }
 }

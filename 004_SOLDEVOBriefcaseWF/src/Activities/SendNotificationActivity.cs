@@ -25,6 +25,7 @@ using NHibernate;
 using log4net;
 using SOLDEVO.Briefcase.WF.Helpers;
 using SOLDEVO.Briefcase.Common.AdditionalTypes;
+using DocumentType = SOLDEVO.Briefcase.Common.DAL.DocumentType;
 using VisaType = SOLDEVO.Briefcase.WF.Types.VisaType;
 using Visa = SOLDEVO.Briefcase.WF.Types.Visa;
 using Category = SOLDEVO.Briefcase.WF.Types.Category;

@@ -4,6 +4,7 @@ using System.Xml.Serialization;
 using SOLDEVO.Briefcase.WF.Types.Events;
 using Briraria.Delo96.Api.Entities;
 using SOLDEVO.Briefcase.Common.DAL;
+using KIND_DOC = Briraria.Delo96.Api.Entities.KIND_DOC;
 
 namespace SOLDEVO.Briefcase.WF.DeloExport
 {

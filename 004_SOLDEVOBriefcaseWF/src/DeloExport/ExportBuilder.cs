@@ -18,6 +18,7 @@ namespace SOLDEVO.Briefcase.WF.DeloExport {
 	using NHibernate.Criterion;
 	using SOLDEVO.Briefcase.WF.Helpers;
 	using SOLDEVO.Briefcase.Common.AdditionalTypes;
+	using KIND_DOC = Briraria.Delo96.Api.Entities.KIND_DOC;
 
 	/// <summary>
 	/// Экспорт данных в формат Часного офиса.
@@ -1566,7 +1567,7 @@ namespace SOLDEVO.Briefcase.WF.DeloExport {
 		/// This follows the same retry rule as SaveObjectInTransaction. All deletes commit together
 		/// or are rolled back together.
 		/// </summary>
-		private bool DeleteObjectsInTransaction(IEnumerable<DeloEntity> objs, ISession session, ref int attempts, Exception currentException) {
+		private bool DeleteObjectsInTransaction(IEnumerable<SOLDEVO.Briefcase.Common.DAL.DeloEntity> objs, ISession session, ref int attempts, Exception currentException) {
 			if (attempts >= 10) throw new Exception("Maximum attempts saving object achieved", currentException);
 			bool isSuccessfull = false;
 			Exception exception = null;

@@ -6,6 +6,7 @@ using SOLDEVO.Briefcase.Common;
 using SOLDEVO.Briefcase.WF.Types;
 using log4net;
 using NHibernate;
+using SOLDEVO.Briefcase.Common.DAL;
 using DAL = SOLDEVO.Briefcase.Common.DAL;
 
 namespace SOLDEVO.Briefcase.WF.DeloExport

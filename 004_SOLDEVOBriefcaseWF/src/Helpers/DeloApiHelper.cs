@@ -11,6 +11,7 @@ using SOLDEVO.Briefcase.Common;
 using SOLDEVO.Briefcase.WF.DeloExport;
 using log4net;
 using Briraria.Delo96.WF.Activities;
+using FolderType = SOLDEVO.Briefcase.Common.DAL.FolderType;
 using Parcel = SOLDEVO.Briefcase.WF.Parcel;
 
 namespace SOLDEVO.Briefcase.WF.Helpers

@@ -463,24 +463,24 @@ namespace SOLDEVO.Briefcase.WF.Helpers
       {
         yield return new Address
         {
-          Zip = zipcode,
+          ZipCode = zipcode,
           Region = new Region
           {
-            Value = dueRegion
+            Name = dueRegion
           },
-          Value = city + ", " + addr
+          Text = city + ", " + addr
         };
       }
       else
       {
         yield return new Address
         {
-          Zip = zipcode,
+          ZipCode = zipcode,
           Region = new Region
           {
-            Value = XmlHelper.RemoveControlCharacters(dueRegion)
+            Name = XmlHelper.RemoveControlCharacters(dueRegion)
           },
-          Value = XmlHelper.RemoveControlCharacters(city) + ", " + XmlHelper.RemoveControlCharacters(addr)
+          Text = XmlHelper.RemoveControlCharacters(city) + ", " + XmlHelper.RemoveControlCharacters(addr)
         };
       }
     }

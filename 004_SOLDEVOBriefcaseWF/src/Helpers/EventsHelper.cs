@@ -636,7 +636,7 @@ namespace SOLDEVO.Briefcase.WF.Helpers
                 // Add forward that document from this folder has been added
                 if (addDefaultForward && Notifies.All(item => item.Chief.Id != chief.Id))
                 {
-                    if (folder.FolderType == DeloExport.FolderType.Forwards)
+                    if (folder.FolderType == Common.DAL.FolderType.Forwards)
                     {
                         CheckFolderAddForward(doc, true, chief, entityIsn, user, result, true);
                     }
@@ -1335,7 +1335,7 @@ namespace SOLDEVO.Briefcase.WF.Helpers
                             Logger.Debug("ISN: " + _isn + "; eventFolders==null");
                             continue;
                         }
-                        if (eventFolders.All(f => f.FolderType != DeloExport.FolderType.Forwards))
+                        if (eventFolders.All(f => f.FolderType != Common.DAL.FolderType.Forwards))
                         {                            
                             Logger.Debug("ISN: " + _isn + "; no forward folders");
                             continue;

@@ -18,6 +18,7 @@ using Briraria.Delo.WF;
 using Briraria.Delo96.Api.Entities;
 using log4net;
 using SOLDEVO.Briefcase.Common.AdditionalTypes;
+using FolderType = SOLDEVO.Briefcase.Common.DAL.FolderType;
 using Executor = SOLDEVO.Briefcase.WF.Types.Executor;
 
 namespace SOLDEVO.Briefcase.WF.Helpers

@@ -36,6 +36,29 @@ namespace SOLDEVO.Briefcase.WF.Types
         public string Id { get; set; }
         public string AttachmentName { get; set; }
         public bool Secure { get; set; }
+        /// <summary>
+        /// Описание файла РК (пусто - описание строится по действию)
+        /// </summary>
+        public string Description { get; set; }
+        /// <summary>
+        /// ЭЦП файла
+        /// </summary>
+        public EDSInfo EDS { get; set; }
+        /// <summary>
+        /// ЭЦП оригинального (заменяемого) файла
+        /// </summary>
+        public EDSInfo EDSOriginal { get; set; }
+    }
+
+    /// <summary>
+    /// Файл электронной подписи, приложенный к ответу
+    /// </summary>
+    [Serializable]
+    public class EDSInfo
+    {
+        public string AttachmentName { get; set; }
+        public DateTime Date { get; set; }
+        public string CertificateOwner { get; set; }
     }
 
     /// <summary>
