@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using SOLDEVO.Briefcase.Common;
 using SOLDEVO.Briefcase.Common.DAL;
+using DAL = SOLDEVO.Briefcase.Common.DAL;
 using log4net;
 using NHibernate;
 using NUnit.Framework;
@@ -34,25 +35,25 @@ namespace SOLDEVO.Briefcase.WF.DeloExport
             // These lists start empty and are filled by ExportConverter.Convert for each document,
             // so the files, visas, approvals, links and tasks saved later come only from documents
             // in this message.
-            List<SOLDEVO.Briefcase.Common.DAL.Access> accessList = new List<Access>();
+            List<SOLDEVO.Briefcase.Common.DAL.Access> accessList = new List<DAL.Access>();
             List<BCRubric> rubrics = new List<BCRubric>();
-            List<Contact> contacts = new List<Contact>();
+            List<DAL.Contact> contacts = new List<DAL.Contact>();
             List<Folder> folders = new List<Folder>();
-            List<Organization> organizations = new List<Organization>();
-            List<ContactDepartment> contactDepartments = new List<ContactDepartment>();
-            List<OfficialPerson> officialPersons = new List<OfficialPerson>();
-            List<PrivatePerson> privatePersons = new List<PrivatePerson>();
-            List<Region> regions = new List<Region>();
+            List<DAL.Organization> organizations = new List<DAL.Organization>();
+            List<DAL.ContactDepartment> contactDepartments = new List<DAL.ContactDepartment>();
+            List<DAL.OfficialPerson> officialPersons = new List<DAL.OfficialPerson>();
+            List<DAL.PrivatePerson> privatePersons = new List<DAL.PrivatePerson>();
+            List<DAL.Region> regions = new List<DAL.Region>();
 
-            List<DeloFile> files = new List<DeloFile>();
-            List<EDS> signs = new List<EDS>();
-            List<Visa> visas = new List<Visa>();
-            List<Approval> approvals = new List<Approval>();
-            List<Link> links = new List<Link>();
-            List<LinkType> linkTypes = new List<LinkType>();
-            List<Task> tasks = new List<Task>();
-            List<ExecutionStatus> executionStatuses = new List<ExecutionStatus>();
-            List<Category> categories = new List<Category>();
+            List<DAL.DeloFile> files = new List<DAL.DeloFile>();
+            List<DAL.EDS> signs = new List<DAL.EDS>();
+            List<DAL.Visa> visas = new List<DAL.Visa>();
+            List<DAL.Approval> approvals = new List<DAL.Approval>();
+            List<DAL.Link> links = new List<DAL.Link>();
+            List<DAL.LinkType> linkTypes = new List<DAL.LinkType>();
+            List<DAL.Task> tasks = new List<DAL.Task>();
+            List<DAL.ExecutionStatus> executionStatuses = new List<DAL.ExecutionStatus>();
+            List<DAL.Category> categories = new List<DAL.Category>();
 
             using (ISession session = NHibernateHelper.OpenSession())
             {
@@ -151,28 +152,28 @@ namespace SOLDEVO.Briefcase.WF.DeloExport
                             // Existing files, tasks, visas and approvals of the document are
                             // deleted so the stored set matches the message; the new ones are
                             // inserted only after all documents are processed.
-                            IEnumerable<DeloEntity> dbFiles = repository.GetDocumentFiles(basicDocument, session);
+                            IEnumerable<DAL.DeloEntity> dbFiles = repository.GetDocumentFiles(basicDocument, session);
                             Logger.Debug("Deleting files");
                             foreach (var dbFile in dbFiles)
                             {
                                 session.Delete(dbFile);
                             }
 
-                            IEnumerable<DeloEntity> dbTasks = repository.GetDocumentTasks(basicDocument, session);
+                            IEnumerable<DAL.DeloEntity> dbTasks = repository.GetDocumentTasks(basicDocument, session);
                             Logger.Debug("Deleting tasks");
                             foreach (var task in dbTasks)
                             {
                                 session.Delete(task);
                             }
 
-                            IEnumerable<DeloEntity> dbVisas = repository.GetDocumentVisas(basicDocument, session);
+                            IEnumerable<DAL.DeloEntity> dbVisas = repository.GetDocumentVisas(basicDocument, session);
                             Logger.Debug("Deleting visas");
                             foreach (var visa in dbVisas)
                             {
                                 session.Delete(visa);
                             }
 
-                            IEnumerable<DeloEntity> dbApprovals = repository.GetDocumentApprovals(basicDocument, session);
+                            IEnumerable<DAL.DeloEntity> dbApprovals = repository.GetDocumentApprovals(basicDocument, session);
                             Logger.Debug("Deleting approvals");
                             foreach (var approval in dbApprovals)
                             {
@@ -184,7 +185,7 @@ namespace SOLDEVO.Briefcase.WF.DeloExport
                         #region export files
                         // Save rather than SaveOrUpdate: the old rows were deleted above, so these
                         // are inserted as new rows within the same transaction.
-                        foreach (DeloFile file in files)
+                        foreach (DAL.DeloFile file in files)
                         {
                             session.Evict(file);
                             session.Save(file);
@@ -192,7 +193,7 @@ namespace SOLDEVO.Briefcase.WF.DeloExport
                         #endregion
 
                         #region export visas
-                        foreach (Visa visa in visas)
+                        foreach (DAL.Visa visa in visas)
                         {
                             session.Evict(visa);
                             session.Save(visa);
@@ -200,7 +201,7 @@ namespace SOLDEVO.Briefcase.WF.DeloExport
                         #endregion
 
                         #region export approvals
-                        foreach (Approval approval in approvals)
+                        foreach (DAL.Approval approval in approvals)
                         {
                             session.Evict(approval);
                             session.Save(approval);
@@ -209,7 +210,7 @@ namespace SOLDEVO.Briefcase.WF.DeloExport
 
                         #region export links
                        
-                        foreach (Link link in links)
+                        foreach (DAL.Link link in links)
                         {
                             session.Evict(link);
                             session.Save(link);
@@ -219,7 +220,7 @@ namespace SOLDEVO.Briefcase.WF.DeloExport
 
 
                         #region export tasks
-                        foreach (Task task in tasks)
+                        foreach (DAL.Task task in tasks)
                         {
                             Logger.Debug("Saving task: " + task.LID);
                             session.Evict(task);
