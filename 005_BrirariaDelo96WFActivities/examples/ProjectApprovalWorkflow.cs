@@ -138,9 +138,9 @@ namespace Briraria.Delo96.WF.Activities.Examples
         /// </summary>
         private void CountVisas_ScriptCode(object sender, EventArgs e)
         {
-            EditPrj.PrjDate = Prj.PRJ_DATE ?? DateTime.Today;
+            EditPrj.PrjDate = Prj.PRJ_DATE;
             EditPrj.PlanDate = Prj.PLAN_DATE ?? EditPrj.PrjDate;
-            EditPrj.Securlevel = Prj.SECURLEVEL ?? 1;
+            EditPrj.Securlevel = Prj.SECURLEVEL;
             EditPrj.Consists = Prj.CONSISTS;
             EditPrj.Note = Prj.NOTE;
             EditPrj.DuePersonExe = Prj.DUE_PERSON_EXE;

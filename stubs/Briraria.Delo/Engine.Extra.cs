@@ -1,17 +1,13 @@
 // Stand-in for the host document system's API (Briraria.Delo96.Api.Entities), which can't be had here:
-// the project card's requisites that EDIT_PRJ sets (added for the activities' example workflow).
+// the project card's requisites that EDIT_PRJ sets (added for the activities' example workflow; the
+// others it sets are in Api/Entities004.cs).
 using System;
 
 namespace Briraria.Delo96.Api.Entities
 {
     public partial class PRJ_RC_Entity
     {
-        public DateTime? PRJ_DATE { get; set; }
-        public int? SECURLEVEL { get; set; }
-        public string CONSISTS { get; set; }
         public DateTime? PLAN_DATE { get; set; }
-        public string ANNOTAT { get; set; }
-        public string NOTE { get; set; }
         public string DUE_PERSON_EXE { get; set; }
     }
 }

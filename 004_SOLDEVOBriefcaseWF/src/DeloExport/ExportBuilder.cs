@@ -1009,13 +1009,11 @@ namespace SOLDEVO.Briefcase.WF.DeloExport {
 			// Executors are ordered by ORDER_EXEC, with missing values sorted as 0. Each
 			// executor's files are the resolution files whose CATEGORY is that reply's ISN.
 			resolution.REPLY_List.OrderBy(r => r.ORDER_EXEC ?? 0).ToList().ForEach(reply => result.Add(new Executor {
-				DateOf = reply.REPLY_DATE,
-				Processed = reply.EXE_DATE,
-				Status = reply.STATUS_REPLY,
-				State = reply.ISN_REPLY,
-				Info = this._settings.ReplaceInacceptibleSymbols ? XmlHelper.RemoveControlCharacters(reply.RESULT_TEXT) : reply.RESULT_TEXT,
+				LID = reply.ISN_REPLY.ToString(CultureInfo.InvariantCulture),
+				Date = reply.REPLY_DATE,
+				Status = reply.STATUS_REPLY == null ? null : new ExecutionStatus { LID = reply.STATUS_REPLY.Value.ToString(CultureInfo.InvariantCulture) },
+				Text = this._settings.ReplaceInacceptibleSymbols ? XmlHelper.RemoveControlCharacters(reply.RESULT_TEXT) : reply.RESULT_TEXT,
 				Contact = this.CreateContact(reply.PERSON_Ref),
-				AddInfo = this._settings.ReplaceInacceptibleSymbols ? XmlHelper.RemoveControlCharacters(reply.NOTE) : reply.NOTE,
 				File = resolution.REF_FILE_List.Where(rf => rf.CATEGORY == reply.ISN_REPLY.ToString(CultureInfo.InvariantCulture)).Select(f => this.CreateFile(f)).ToList()
 			}));
 			return result;

@@ -14,6 +14,7 @@ using SOLDEVO.Briefcase.WF.Types.Events;
 using System.Reflection;
 using NHibernate;
 using SOLDEVO.Briefcase.Common.AdditionalTypes;
+using VisaType = Briraria.Delo96.Api.Entities.VisaType;
 
 namespace SOLDEVO.Briefcase.WF.Helpers
 {
