@@ -1,0 +1,53 @@
+using System;
+using System.Collections.Generic;
+using System.Workflow.Activities;
+using System.Workflow.Activities.Rules;
+using System.Workflow.ComponentModel;
+using System.Workflow.Runtime;
+using NUnit.Framework;
+using SOLDEVO.Briefcase.WF;
+
+namespace SOLDEVO.Briefcase.Tests.WF004
+{
+    /// <summary>The six briefcase workflows as the engine creates them, and their rule conditions against their .rules resources.</summary>
+    [TestFixture]
+    public class WorkflowCreationTests
+    {
+        [Test]
+        public void EngineCreatesEachWorkflow_AndEveryRuleConditionResolves()
+        {
+            var types = new[] { typeof(DataFileNotificationSinkWorkflow), typeof(EmailProcessingWorkflow), typeof(InquiryProcessingOfChiefWorkflow),
+                                typeof(RequestCreateWorkflow), typeof(CleaningWorkflow), typeof(EntityExportWorkflow) };
+            int conditions = 0;
+            using (var runtime = new WorkflowRuntime())
+            {
+                foreach (var type in types)
+                {
+                    var root = runtime.CreateWorkflow(type, new Dictionary<string, object>(), Guid.NewGuid()).GetWorkflowDefinition();
+                    Assert.IsInstanceOf(type, root);
+                    conditions += Evaluate(root);
+                }
+            }
+            conditions += Evaluate(new SOLDEVO.Briefcase.WF.Activities.SendEmailActivity());
+            Assert.AreEqual(20, conditions);
+        }
+
+        // Evaluates each rule condition in the tree; members that are still null at creation may stop an
+        // expression (NullReferenceException), but a condition or member missing from the .rules must not.
+        private static int Evaluate(Activity activity)
+        {
+            var count = 0;
+            var condition = (activity as IfElseBranchActivity)?.Condition ?? (activity as WhileActivity)?.Condition;
+            if (condition is RuleConditionReference)
+            {
+                count++;
+                try { condition.Evaluate(activity, null); }
+                catch (NullReferenceException) { }
+            }
+            var composite = activity as CompositeActivity;
+            if (composite != null)
+                foreach (var child in composite.Activities) count += Evaluate(child);
+            return count;
+        }
+    }
+}
