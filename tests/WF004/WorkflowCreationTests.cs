@@ -9,7 +9,7 @@ using SOLDEVO.Briefcase.WF;
 
 namespace SOLDEVO.Briefcase.Tests.WF004
 {
-    /// <summary>The six briefcase workflows as the engine creates them, and their rule conditions against their .rules resources.</summary>
+    /// <summary>The six briefcase workflows as the engine creates them: their bindings resolve and their rule conditions are in their .rules resources.</summary>
     [TestFixture]
     public class WorkflowCreationTests
     {
@@ -32,10 +32,20 @@ namespace SOLDEVO.Briefcase.Tests.WF004
             Assert.AreEqual(20, conditions);
         }
 
-        // Evaluates each rule condition in the tree; members that are still null at creation may stop an
-        // expression (NullReferenceException), but a condition or member missing from the .rules must not.
+        // Resolves each bound property and evaluates each rule condition in the tree; members that are still
+        // null at creation may stop an expression (NullReferenceException), but a missing condition, member or
+        // bound activity must not.
         private static int Evaluate(Activity activity)
         {
+            foreach (var field in activity.GetType().GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.FlattenHierarchy))
+            {
+                var dp = field.GetValue(null) as DependencyProperty;
+                if (dp != null && activity.IsBindingSet(dp)) activity.GetValue(dp);
+            }
+            var parameters = (activity as CallExternalMethodActivity)?.ParameterBindings ?? (activity as HandleExternalEventActivity)?.ParameterBindings;
+            if (parameters != null)
+                foreach (var binding in parameters)
+                    if (binding.IsBindingSet(WorkflowParameterBinding.ValueProperty)) binding.GetValue(WorkflowParameterBinding.ValueProperty);
             var count = 0;
             var condition = (activity as IfElseBranchActivity)?.Condition ?? (activity as WhileActivity)?.Condition;
             if (condition is RuleConditionReference)
