@@ -903,23 +903,23 @@ namespace SOLDEVO.Briefcase.WF
             {
                 subEntity = _iDeloApi.Load(new RESOLUTION_Ref(subEntityIsn));
             }
-            else if (parcel.NotifyItem.EventType == EventType.Project && subEntityIsn > 0 && parcel.NotifyItem.Event.ForwardType == ForwardType.None)
+            else if (parcel.NotifyItem.EventType == EventType.Forward && subEntityIsn > 0 && parcel.NotifyItem.Event.ForwardType == ForwardType.Forward)
             {
                 subEntity = _iDeloApi.Load(new FORWARD_Ref(subEntityIsn));
             }
-            else if (parcel.NotifyItem.EventType == EventType.Project && subEntityIsn > 0 && parcel.NotifyItem.Event.ForwardType == ForwardType.Resolution)
+            else if (parcel.NotifyItem.EventType == EventType.Forward && subEntityIsn > 0 && parcel.NotifyItem.Event.ForwardType == ForwardType.Resolution)
             {
                 subEntity = _iDeloApi.Load(new RESOLUTION_Ref(subEntityIsn));
             }
-            else if (parcel.NotifyItem.EventType == EventType.Project && subEntityIsn > 0 && parcel.NotifyItem.Event.ForwardType == ForwardType.Send)
+            else if (parcel.NotifyItem.EventType == EventType.Forward && subEntityIsn > 0 && parcel.NotifyItem.Event.ForwardType == ForwardType.Send)
             {
                 subEntity = _iDeloApi.Load(new REF_SEND_Ref(subEntityIsn));
             }
-            else if (parcel.NotifyItem.EventType == EventType.Project && subEntityIsn > 0 && parcel.NotifyItem.Event.ForwardType == ForwardType.Who)
+            else if (parcel.NotifyItem.EventType == EventType.Forward && subEntityIsn > 0 && parcel.NotifyItem.Event.ForwardType == ForwardType.Who)
             {
                 subEntity = _iDeloApi.Load(new DOC_WHO_Ref(subEntityIsn));
             }
-            else if (parcel.NotifyItem.EventType == EventType.Project)
+            else if (parcel.NotifyItem.EventType == EventType.Forward)
             {
                 subEntity = new FORWARD_Entity() { ISN_FORWARD = subEntityIsn };
             }

@@ -26,9 +26,6 @@ namespace SOLDEVO.Briefcase.Common.AdditionalTypes
         Blank,
 
         [Description("Проект")]
-        Project,
-
-        [Description("По умолчанию")]
-        Default
+        Project
     }
 }

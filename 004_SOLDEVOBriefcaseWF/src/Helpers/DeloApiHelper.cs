@@ -759,9 +759,9 @@ namespace SOLDEVO.Briefcase.WF.Helpers
                     argsDoc.AppendCriterion("DOC_FOLDER_ITEM.DOC_FOLDER_ITEM.ISN_DOC", parcel.NotifyItem.Event.EntityIsn.ToString());
                     argsDoc.AppendCriterion("DOC_FOLDER_ITEM.DOC_FOLDER_ITEM.GREEN_FLAG", 0.ToString());
                     // The resolution ISN is added as a filter only for resolution projects and for
-                    // default events forwarded as a resolution; other document events match on
+                    // resolutions sent as a forward; other document events match on
                     // folder, document and flag alone.
-                    if (parcel.NotifyItem.EventType == Common.AdditionalTypes.EventType.ResProject || (parcel.NotifyItem.EventType == Common.AdditionalTypes.EventType.Default && parcel.NotifyItem.Event.ForwardType == Types.Events.ForwardType.Resolution))
+                    if (parcel.NotifyItem.EventType == Common.AdditionalTypes.EventType.ResProject || (parcel.NotifyItem.EventType == Common.AdditionalTypes.EventType.Forward && parcel.NotifyItem.Event.ForwardType == Types.Events.ForwardType.Resolution))
                     {
                         argsDoc.AppendCriterion("DOC_FOLDER_ITEM.DOC_FOLDER_ITEM.ISN_RESOLUTION", parcel.NotifyItem.Event.SubEntityIsn.ToString());
                     }
