@@ -1,6 +1,5 @@
 // Stand-in for the host document system's API (Briraria.Delo96.Api.Entities), which can't be had here:
-// the project card's requisites that EDIT_PRJ sets (added for the activities' example workflow; the
-// others it sets are in Api/Entities004.cs).
+// the project card's requisites that EDIT_PRJ sets (added for the activities' example workflow).
 using System;
 
 namespace Briraria.Delo96.Api.Entities
