@@ -30,6 +30,7 @@ using SOLDEVO.Briefcase.WF.Types.Events;
 using SOLDEVO.Briefcase.WF.Parser;
 using Briraria.Delo.WF;
 using SOLDEVO.Briefcase.WF.Types;
+using SOLDEVO.Briefcase.Common.AdditionalTypes;
 
 namespace SOLDEVO.Briefcase.WF
 {
@@ -157,7 +158,7 @@ namespace SOLDEVO.Briefcase.WF
                     emailDir = Path.GetDirectoryName(EmailPath);
                 else
                     emailDir = EmailPath;
-                Utils.DeleteDirectory(emailDir, true);
+                Common.Utils.DeleteDirectory(emailDir, true);
             }
         }
 
@@ -201,7 +202,7 @@ namespace SOLDEVO.Briefcase.WF
                 try
                 {
                     Logger.Debug("Removing directory: (132) " + EmailSourcePath);
-                    Utils.DeleteDirectory(_tempPath, true);
+                    Common.Utils.DeleteDirectory(_tempPath, true);
                 }
                 catch (Exception error)
                 {
@@ -214,7 +215,7 @@ namespace SOLDEVO.Briefcase.WF
                 try
                 {
                     Logger.Debug("Removing directory: (142) " + EmailSourcePath);
-                    Utils.DeleteDirectory(EmailSourcePath,true);
+                    Common.Utils.DeleteDirectory(EmailSourcePath,true);
                 }
                 catch (Exception error)
                 {
@@ -704,7 +705,7 @@ namespace SOLDEVO.Briefcase.WF
                                 if (Collision.CollisionType == CollisionType.None && requestDir != null)
                                 {
                                     Logger.Debug("Removing directory: (647) " + requestDir);
-                                    Utils.DeleteDirectory(requestDir, true);
+                                    Common.Utils.DeleteDirectory(requestDir, true);
                                 }
                             }
                             break;
@@ -859,19 +860,16 @@ namespace SOLDEVO.Briefcase.WF
             DEPARTMENT_Entity department = (DEPARTMENT_Entity)_iDeloApi.Load(new DEPARTMENT_Ref(Chief.Department.Due));
             using (ISession session = NHibernateHelper.OpenSession())
             {
-                List<Chief> chiefs = new UserRepository().GetChiefs(session: session).ToList();
-                EventsHelper h = new EventsHelper(_iDeloApi, Settings.InstallDate, Settings, chiefs, document, subEntity);
-                UserEvent m = h.CreateUserEvent(parcel.NotifyItem.EventType, subEntity
-                                    , document: document
-                                    , IsAdplan: false
-                                    , changedProject: false
-                                    , isChief: false
-                                    , department: department
-                                    , forwardType: parcel.NotifyItem.Event.ForwardType == ForwardType.None
+                List<Chief> chiefs = new UserRepository().GetChiefs(null, null, null, null, false, session).ToList();
+                EventsHelper h = new EventsHelper(_iDeloApi, Settings.InstallDate, Settings, chiefs, document, subEntity,
+                    new Dictionary<string, object> { { "WorkflowInstanceId", WorkflowInstanceId.ToString() } });
+                UserEvent m = h.CreateUserEvent(parcel.NotifyItem.EventType, subEntity, document, null
+                                    , false, false, false
+                                    , department
+                                    , parcel.NotifyItem.Event.ForwardType == ForwardType.None
                                         ? ForwardType.None
                                         : parcel.NotifyItem.Event.ForwardType
-                                    , withTemplates: false
-                                    );
+                                    , false);
                 m.ParentKey = parcel.ParentId == Guid.Empty ? parcel.ParcelIdentifier.Key : parcel.ParentId.ToString();
                 m.Read = parcel != null && parcel.Read;
                 m.Title = _subject + " Server:Finished";
@@ -905,23 +903,23 @@ namespace SOLDEVO.Briefcase.WF
             {
                 subEntity = _iDeloApi.Load(new RESOLUTION_Ref(subEntityIsn));
             }
-            else if (parcel.NotifyItem.EventType == EventType.Project && subEntityIsn > 0 && parcel.NotifyItem.Event.ForwardType == ForwardType.None)
+            else if (parcel.NotifyItem.EventType == EventType.Forward && subEntityIsn > 0 && parcel.NotifyItem.Event.ForwardType == ForwardType.Forward)
             {
                 subEntity = _iDeloApi.Load(new FORWARD_Ref(subEntityIsn));
             }
-            else if (parcel.NotifyItem.EventType == EventType.Project && subEntityIsn > 0 && parcel.NotifyItem.Event.ForwardType == ForwardType.Resolution)
+            else if (parcel.NotifyItem.EventType == EventType.Forward && subEntityIsn > 0 && parcel.NotifyItem.Event.ForwardType == ForwardType.Resolution)
             {
                 subEntity = _iDeloApi.Load(new RESOLUTION_Ref(subEntityIsn));
             }
-            else if (parcel.NotifyItem.EventType == EventType.Project && subEntityIsn > 0 && parcel.NotifyItem.Event.ForwardType == ForwardType.Send)
+            else if (parcel.NotifyItem.EventType == EventType.Forward && subEntityIsn > 0 && parcel.NotifyItem.Event.ForwardType == ForwardType.Send)
             {
                 subEntity = _iDeloApi.Load(new REF_SEND_Ref(subEntityIsn));
             }
-            else if (parcel.NotifyItem.EventType == EventType.Project && subEntityIsn > 0 && parcel.NotifyItem.Event.ForwardType == ForwardType.Who)
+            else if (parcel.NotifyItem.EventType == EventType.Forward && subEntityIsn > 0 && parcel.NotifyItem.Event.ForwardType == ForwardType.Who)
             {
                 subEntity = _iDeloApi.Load(new DOC_WHO_Ref(subEntityIsn));
             }
-            else if (parcel.NotifyItem.EventType == EventType.Project)
+            else if (parcel.NotifyItem.EventType == EventType.Forward)
             {
                 subEntity = new FORWARD_Entity() { ISN_FORWARD = subEntityIsn };
             }
@@ -1121,7 +1119,7 @@ namespace SOLDEVO.Briefcase.WF
             if (_removeDirectory)
             {
                 Logger.Debug("Removing directory: (676) " + Collision.RequestDir);
-                Utils.DeleteDirectory(Collision.RequestDir, true);
+                Common.Utils.DeleteDirectory(Collision.RequestDir, true);
             }
         }
 

@@ -13,13 +13,11 @@ using System.Workflow.ComponentModel.Design;
 using System.Workflow.ComponentModel.Serialization;
 using System.Workflow.Runtime;
 using Briraria.Delo.Common;
-using Briraria.Delo.Common.Activity;
 using Briraria.Delo.WF;
 using Briraria.Delo96.WF.Activities;
 using SOLDEVO.Briefcase.Common;
 using SOLDEVO.Briefcase.WF.Activities;
 using SOLDEVO.Briefcase.WF.Helpers;
-using SOLDEVO.Briefcase.WF.Properties;
 using SOLDEVO.Briefcase.WF.Types.Events;
 using log4net;
 using NHibernate;
@@ -108,11 +106,11 @@ namespace SOLDEVO.Briefcase.WF
       using (var session = NHibernateHelper.OpenSession())
       {
         // The chiefs list is materialized with ToList while the session is still open.
-        var chiefs = new UserRepository().GetChiefs(null, null, null, null, session: session).ToList();
+        var chiefs = new UserRepository().GetChiefs(null, null, null, null, false, session).ToList();
         var helper = new EventsHelper(_iDeloApi,
           Settings.InstallDate, Settings, chiefs, Entity, Subentity, formatParams);
         SettingsHelper.WriteInfoLog(Settings, this, Logger, formatParams, "Выделяем события");
-        helper.ExtractEvents();
+        helper.ExtractEvents(false);
         // The compiled results are kept only in memory, since the field is NonSerialized. Each
         // SendNotification child receives them in ChildInitialized.
         _compilerResults = helper._compilerResults;
@@ -129,6 +127,17 @@ namespace SOLDEVO.Briefcase.WF
     private bool CheckLicense()
     {
       return true;
+    }
+
+    /// <summary>
+    /// Читает настройки процесса из базы сущностей. Процесс продолжается, только если сущность
+    /// события загружена и проверка лицензии пройдена.
+    /// </summary>
+    private void LoadSettings()
+    {
+      Settings = new UserRepository().GetSettings().RequestCreateSettings;
+      SettingsHelper.ConfigureLog4Net(Settings, Logger, this);
+      _proceed = Entity != null && CheckLicense();
     }
 
     private void NotifyAdded_Initialized(object sender, EventArgs e)

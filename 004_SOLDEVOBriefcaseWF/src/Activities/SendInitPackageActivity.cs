@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Briraria.Delo.Common.TableDescriptions;
 using SOLDEVO.Briefcase.Common;
 using SOLDEVO.Briefcase.WF.Types.Events;
 using log4net;
@@ -11,6 +10,7 @@ using SOLDEVO.Briefcase.WF.Helpers;
 using System.IO;
 using System.CodeDom.Compiler;
 using Briraria.Delo.WF;
+using SOLDEVO.Briefcase.Common.AdditionalTypes;
 
 namespace SOLDEVO.Briefcase.WF.Activities
 {

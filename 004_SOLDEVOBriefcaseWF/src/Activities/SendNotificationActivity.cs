@@ -19,14 +19,16 @@ using Briraria.Delo96.Api.Entities;
 using SOLDEVO.Briefcase.Common;
 using SOLDEVO.Briefcase.WF.Types.Events;
 using SOLDEVO.Briefcase.WF.Types;
-using SOLDEVO.Briefcase.WF.Exceptions;
 using SOLDEVO.Briefcase.WF.DeloExport;
-using SOLDEVO.Briefcase.WF.Exceptions.ExportException;
 using System.CodeDom.Compiler;
-using SOLDEVO.Briefcase.WF.Properties;
 using NHibernate;
 using log4net;
 using SOLDEVO.Briefcase.WF.Helpers;
+using SOLDEVO.Briefcase.Common.AdditionalTypes;
+using DocumentType = SOLDEVO.Briefcase.Common.DAL.DocumentType;
+using VisaType = SOLDEVO.Briefcase.WF.Types.VisaType;
+using Visa = SOLDEVO.Briefcase.WF.Types.Visa;
+using Category = SOLDEVO.Briefcase.WF.Types.Category;
 
 namespace SOLDEVO.Briefcase.WF.Activities
 {
@@ -309,12 +311,12 @@ namespace SOLDEVO.Briefcase.WF.Activities
                 // On failure the partly written outbox folder is removed so the client never sees
                 // an incomplete request.
                 if (!string.IsNullOrEmpty(messagePath))
-                    Utils.DeleteDirectory(messagePath, true);
+                    Common.Utils.DeleteDirectory(messagePath, true);
                 throw new Exception(String.Format(subject, ex.Message));
             }
             finally
             {
-                Utils.DeleteDirectory(tmpDir, true);
+                Common.Utils.DeleteDirectory(tmpDir, true);
             }
         }
 
@@ -544,7 +546,7 @@ namespace SOLDEVO.Briefcase.WF.Activities
 
                 // The user list holds every chief followed by every worker. A worker shared by two
                 // chiefs appears twice.
-                var chiefs = userRepo.GetChiefs(session: session);
+                var chiefs = userRepo.GetChiefs(null, null, null, null, false, session);
 
                 var users =
                     (from chief in chiefs select DeloApiHelper.ToUser(chief, _iDeloApi))
@@ -920,7 +922,7 @@ namespace SOLDEVO.Briefcase.WF.Activities
             // and still goes on to write the protocol.
             if (RemoveRequest && (string.IsNullOrEmpty(NotifyItem.Event.ParentKey)))
             {
-                Utils.DeleteDirectory(System.IO.Path.Combine(System.IO.Path.Combine(SettingsHelper.GetHttpOutDir(Settings), NotifyItem.Chief.Email), CustomStorageId));
+                Common.Utils.DeleteDirectory(System.IO.Path.Combine(System.IO.Path.Combine(SettingsHelper.GetHttpOutDir(Settings), NotifyItem.Chief.Email), CustomStorageId));
                 SettingsHelper.WriteInfoLog(Settings, this, Logger, new Dictionary<string, object> { { "Text", "Коллизия отправлена" }, { "WorkflowInstanceId", WorkflowInstanceId } });
                 return;
             }

@@ -13,6 +13,8 @@ using SOLDEVO.Briefcase.WF.Types;
 using SOLDEVO.Briefcase.WF.Types.Events;
 using System.Reflection;
 using NHibernate;
+using SOLDEVO.Briefcase.Common.AdditionalTypes;
+using VisaType = Briraria.Delo96.Api.Entities.VisaType;
 
 namespace SOLDEVO.Briefcase.WF.Helpers
 {
@@ -24,6 +26,11 @@ namespace SOLDEVO.Briefcase.WF.Helpers
     /// </summary>
     public class EventsHelper
     {
+        /// <summary>
+        /// Вид записи PRJ_VISA_SIGN (поле KIND)
+        /// </summary>
+        private enum VisaKind { Visa = 1, Sign = 2 }
+
         private static readonly log4net.ILog Logger = log4net.LogManager.GetLogger(typeof(EventsHelper));
 
         private readonly EntityBase _entity;
@@ -630,7 +637,7 @@ namespace SOLDEVO.Briefcase.WF.Helpers
                 // Add forward that document from this folder has been added
                 if (addDefaultForward && Notifies.All(item => item.Chief.Id != chief.Id))
                 {
-                    if (folder.FolderType == DeloExport.FolderType.Forwards)
+                    if (folder.FolderType == Common.DAL.FolderType.Forwards)
                     {
                         CheckFolderAddForward(doc, true, chief, entityIsn, user, result, true);
                     }
@@ -1329,7 +1336,7 @@ namespace SOLDEVO.Briefcase.WF.Helpers
                             Logger.Debug("ISN: " + _isn + "; eventFolders==null");
                             continue;
                         }
-                        if (eventFolders.All(f => f.FolderType != DeloExport.FolderType.Forwards))
+                        if (eventFolders.All(f => f.FolderType != Common.DAL.FolderType.Forwards))
                         {                            
                             Logger.Debug("ISN: " + _isn + "; no forward folders");
                             continue;
@@ -1340,7 +1347,7 @@ namespace SOLDEVO.Briefcase.WF.Helpers
                     if (checker.Validate(chief, eventType) == false && sendFinished == false)
                     {
                         var errorString = string.Join("\r\n", checker.Errors.ToArray());
-                        SettingsHelper.WriteErrorLog(_settings, this, Logger, _dic, errorString);
+                        SettingsHelper.WriteErrorLog(_settings, this, Logger, _dic, errorString, null);
                         Briraria.Delo96.WF.Services.Logger.Instance.Error(errorString);
                         continue;
                     }

@@ -8,9 +8,6 @@ using System.Linq;
 using System.Text;
 using SOLDEVO.Briefcase.Common;
 using SOLDEVO.Briefcase.WF.DeloExport;
-using SOLDEVO.Briefcase.WF.DeloWebservices;
-using SOLDEVO.Briefcase.WF.Exceptions;
-using SOLDEVO.Briefcase.WF.Intellect;
 using SOLDEVO.Briefcase.WF.Parser;
 using SOLDEVO.Briefcase.WF.Types;
 using SOLDEVO.Briefcase.WF.Types.Events;
@@ -20,6 +17,9 @@ using Briraria.Delo.WF;
 using Briraria.Delo96.Api.Entities;
 using log4net;
 using NHibernate;
+using SOLDEVO.Briefcase.Common.AdditionalTypes;
+using FolderType = SOLDEVO.Briefcase.Common.DAL.FolderType;
+using Executor = SOLDEVO.Briefcase.WF.Types.Executor;
 
 namespace SOLDEVO.Briefcase.WF.Helpers
 {
@@ -525,7 +525,7 @@ namespace SOLDEVO.Briefcase.WF.Helpers
                 {
                     if (deleteDir)
                     {
-                        Utils.DeleteDirectory(unLoadAttachmentsPath, true);
+                        Common.Utils.DeleteDirectory(unLoadAttachmentsPath, true);
                     }
                 }
             }
