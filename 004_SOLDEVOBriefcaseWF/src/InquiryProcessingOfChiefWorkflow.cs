@@ -24,6 +24,7 @@ using Briraria.Delo96.Api.Entities;
 using Briraria.Delo96.WF;
 using log4net;
 using NHibernate;
+using SOLDEVO.Briefcase.Common.AdditionalTypes;
 using User = SOLDEVO.Briefcase.Common.User;
 
 namespace SOLDEVO.Briefcase.WF
@@ -226,7 +227,7 @@ namespace SOLDEVO.Briefcase.WF
             if (!string.IsNullOrEmpty(EmailPath))
             {
                 string dir = File.Exists(EmailPath) ? Path.GetDirectoryName(EmailPath) : EmailPath;
-                Utils.DeleteDirectory(dir, true);
+                Common.Utils.DeleteDirectory(dir, true);
             }
         }
 
@@ -758,7 +759,7 @@ namespace SOLDEVO.Briefcase.WF
             {
                 try
                 {
-                    Utils.DeleteDirectory(_tempPath, true);
+                    Common.Utils.DeleteDirectory(_tempPath, true);
                 }
                 catch (Exception ex)
                 {

@@ -23,6 +23,9 @@ namespace SOLDEVO.Briefcase.Common.AdditionalTypes
         InitiativeResolutionDocument,
 
         [Description("Пустое")]
-        Blank
+        Blank,
+
+        [Description("Проект")]
+        Project
     }
 }

@@ -17,6 +17,8 @@ namespace SOLDEVO.Briefcase.WF.DeloExport {
 	using NHibernate;
 	using NHibernate.Criterion;
 	using SOLDEVO.Briefcase.WF.Helpers;
+	using SOLDEVO.Briefcase.Common.AdditionalTypes;
+	using KIND_DOC = Briraria.Delo96.Api.Entities.KIND_DOC;
 
 	/// <summary>
 	/// Экспорт данных в формат Часного офиса.
@@ -1007,13 +1009,11 @@ namespace SOLDEVO.Briefcase.WF.DeloExport {
 			// Executors are ordered by ORDER_EXEC, with missing values sorted as 0. Each
 			// executor's files are the resolution files whose CATEGORY is that reply's ISN.
 			resolution.REPLY_List.OrderBy(r => r.ORDER_EXEC ?? 0).ToList().ForEach(reply => result.Add(new Executor {
-				DateOf = reply.REPLY_DATE,
-				Processed = reply.EXE_DATE,
-				Status = reply.STATUS_REPLY,
-				State = reply.ISN_REPLY,
-				Info = this._settings.ReplaceInacceptibleSymbols ? XmlHelper.RemoveControlCharacters(reply.RESULT_TEXT) : reply.RESULT_TEXT,
+				LID = reply.ISN_REPLY.ToString(CultureInfo.InvariantCulture),
+				Date = reply.REPLY_DATE,
+				Status = reply.STATUS_REPLY == null ? null : new ExecutionStatus { LID = reply.STATUS_REPLY.Value.ToString(CultureInfo.InvariantCulture) },
+				Text = this._settings.ReplaceInacceptibleSymbols ? XmlHelper.RemoveControlCharacters(reply.RESULT_TEXT) : reply.RESULT_TEXT,
 				Contact = this.CreateContact(reply.PERSON_Ref),
-				AddInfo = this._settings.ReplaceInacceptibleSymbols ? XmlHelper.RemoveControlCharacters(reply.NOTE) : reply.NOTE,
 				File = resolution.REF_FILE_List.Where(rf => rf.CATEGORY == reply.ISN_REPLY.ToString(CultureInfo.InvariantCulture)).Select(f => this.CreateFile(f)).ToList()
 			}));
 			return result;
@@ -1221,16 +1221,16 @@ namespace SOLDEVO.Briefcase.WF.DeloExport {
 			// An address is produced only when a region is set, so a city or street without a
 			// region is dropped. Unknown regions are registered once, with the code as their name.
 			if (!string.IsNullOrEmpty(dueRegion)) {
-				Region region = this._regionList.FirstOrDefault(r => r.DueRegion == dueRegion);
+				Region region = this._regionList.FirstOrDefault(r => r.LID == dueRegion);
 				if (region == null) {
-					region = new Region() { DueRegion = dueRegion, Name = dueRegion };
+					region = new Region() { LID = dueRegion, Name = dueRegion };
 					this._regionList.Add(region);
 				}
 
 				Address address = new Address {
-					Building = addr,
-					City = city,
-					Postcode = zipcode,
+					Text = addr,
+					Settlement = city,
+					ZipCode = zipcode,
 					Region = region
 				};
 				yield return address;
@@ -1565,7 +1565,7 @@ namespace SOLDEVO.Briefcase.WF.DeloExport {
 		/// This follows the same retry rule as SaveObjectInTransaction. All deletes commit together
 		/// or are rolled back together.
 		/// </summary>
-		private bool DeleteObjectsInTransaction(IEnumerable<DeloEntity> objs, ISession session, ref int attempts, Exception currentException) {
+		private bool DeleteObjectsInTransaction(IEnumerable<SOLDEVO.Briefcase.Common.DAL.DeloEntity> objs, ISession session, ref int attempts, Exception currentException) {
 			if (attempts >= 10) throw new Exception("Maximum attempts saving object achieved", currentException);
 			bool isSuccessfull = false;
 			Exception exception = null;

@@ -9,9 +9,8 @@ using Briraria.Delo.WF;
 using Briraria.Delo96.Api.Entities;
 using log4net;
 using NHibernate;
-using ClassifEntity = Briraria.Delo96.Api.Entities.ClassifEntity;
-using ClassifTree = Briraria.Delo96.Api.Entities.ClassifTree;
-using USER = Briraria.Delo96.Api.Entities.USER;
+using ClassifEntity = Briraria.Delo.Common.ClassifEntity;
+using ClassifTree = Briraria.Delo.Common.ClassifTree;
 
 namespace SOLDEVO.Briefcase.WF.Helpers
 {
@@ -464,24 +463,24 @@ namespace SOLDEVO.Briefcase.WF.Helpers
       {
         yield return new Address
         {
-          Zip = zipcode,
+          ZipCode = zipcode,
           Region = new Region
           {
-            Value = dueRegion
+            Name = dueRegion
           },
-          Value = city + ", " + addr
+          Text = city + ", " + addr
         };
       }
       else
       {
         yield return new Address
         {
-          Zip = zipcode,
+          ZipCode = zipcode,
           Region = new Region
           {
-            Value = XmlHelper.RemoveControlCharacters(dueRegion)
+            Name = XmlHelper.RemoveControlCharacters(dueRegion)
           },
-          Value = XmlHelper.RemoveControlCharacters(city) + ", " + XmlHelper.RemoveControlCharacters(addr)
+          Text = XmlHelper.RemoveControlCharacters(city) + ", " + XmlHelper.RemoveControlCharacters(addr)
         };
       }
     }

@@ -17,6 +17,9 @@ using Briraria.Delo.Common;
 using Briraria.Delo.WF;
 using Briraria.Delo96.Api.Entities;
 using log4net;
+using SOLDEVO.Briefcase.Common.AdditionalTypes;
+using FolderType = SOLDEVO.Briefcase.Common.DAL.FolderType;
+using Executor = SOLDEVO.Briefcase.WF.Types.Executor;
 
 namespace SOLDEVO.Briefcase.WF.Helpers
 {
@@ -395,7 +398,7 @@ namespace SOLDEVO.Briefcase.WF.Helpers
 				// Выгрузить вложения.
 				if (isEmail)
 					ExtractEmailAttachments(inputFileName, unLoadAttachmentsPath);
-				Utils.Foreach(new DirectoryInfo(unLoadAttachmentsPath).GetFiles(), fInfo => SettingsHelper.WriteInfoLog(_settings, this, Logger, _logDic, "Выгружен файл: {0}", fInfo.FullName));
+				Common.Utils.Foreach(new DirectoryInfo(unLoadAttachmentsPath).GetFiles(), fInfo => SettingsHelper.WriteInfoLog(_settings, this, Logger, _logDic, "Выгружен файл: {0}", fInfo.FullName));
 
 				// Прочитать информацию Операции.
 				USER_CL_Entity user = (USER_CL_Entity)_iDeloApi.Load(new USER_CL_Ref(_chief.UserId));
@@ -467,7 +470,7 @@ namespace SOLDEVO.Briefcase.WF.Helpers
 						// The full list of chiefs is loaded once per reply and handed to
 						// EventsHelper to build notifications.
 						chiefs = new UserRepository().GetChiefs(null, null, null, null, false, session).ToList();
-						var eventsHelper = new EventsHelper(_iDeloApi, _settings.InstallDate, _settings, chiefs, _entity, _subEntity);
+						var eventsHelper = new EventsHelper(_iDeloApi, _settings.InstallDate, _settings, chiefs, _entity, _subEntity, _logDic);
 
 						switch (operation.Action)
 						{
@@ -607,7 +610,7 @@ namespace SOLDEVO.Briefcase.WF.Helpers
 				// In the HTTP case this deletes the caller's input directory too, unless a
 				// rethrown error set deleteDirectory to false.
 				if (deleteDirectory)
-					Utils.DeleteDirectory(unLoadAttachmentsPath, true);
+					Common.Utils.DeleteDirectory(unLoadAttachmentsPath, true);
 			}
 			Logger.Debug("Forwarding notifications: " + (notificationList == null ? 0 : notificationList.Count));
 			return notificationList;
@@ -653,7 +656,7 @@ namespace SOLDEVO.Briefcase.WF.Helpers
 
 		    var res = new List<NotifyItem>();
 
-			UserEvent forwardUserEvent = eventsHelper.CreateUserEvent(EventType.ResProject, _subEntity, _entity, null, true);
+			UserEvent forwardUserEvent = eventsHelper.CreateUserEvent(EventType.ResProject, _subEntity, _entity, null, true, false, false, null, null, false);
 			// The answer is linked to the first parcel of the chain when a ParentId exists, and
 			// otherwise to this parcel.
 			forwardUserEvent.ParentKey = _parcel.ParentId == Guid.Empty ? _parcel.ParcelIdentifier.Key : _parcel.ParentId.ToString();
@@ -896,7 +899,7 @@ namespace SOLDEVO.Briefcase.WF.Helpers
 			// list comes back empty.
 			var notificationResult = this.PrepareForwards(operation, user, makeResolution);
 
-			UserEvent forwardUserEvent = eventsHelper.CreateUserEvent(EventType.ResProject, _subEntity, _entity, null, control);
+			UserEvent forwardUserEvent = eventsHelper.CreateUserEvent(EventType.ResProject, _subEntity, _entity, null, control, false, false, null, null, false);
 		    forwardUserEvent.ParentKey = _parcel.ParentId == Guid.Empty ? _parcel.ParcelIdentifier.Key : _parcel.ParentId.ToString();
 			forwardUserEvent.Read = _parcel != null && _parcel.Read;
 			forwardUserEvent.Title = _subject + " Server:Finished";
@@ -1413,7 +1416,7 @@ namespace SOLDEVO.Briefcase.WF.Helpers
                 notificationType = EventType.Visa;
 
             _subEntity = _iDeloApi.Load(_subEntity.Ref);
-            UserEvent forwardUserEvent = eventsHelper.CreateUserEvent(notificationType, _subEntity, _entity, null, false);
+            UserEvent forwardUserEvent = eventsHelper.CreateUserEvent(notificationType, _subEntity, _entity, null, false, false, false, null, null, false);
 			forwardUserEvent.ParentKey = _parcel.ParentId == Guid.Empty ? _parcel.ParcelIdentifier.Key : _parcel.ParentId.ToString();
 			forwardUserEvent.Read = _parcel != null && _parcel.Read;
             forwardUserEvent.Title = _subject + " Server:Finished";
