@@ -49,12 +49,15 @@ namespace SOLDEVO.Briefcase.Setup
 			return GetValue(key, "");
 		}
 
+		/// <summary>
+		/// Значение ключа; def, когда значение не задано или пусто.
+		/// </summary>
 		public static string GetValue(string key, string def)
 		{
 			lock (Values)
 			{
 				string value;
-				return Values.TryGetValue(key, out value) ? value : def;
+				return Values.TryGetValue(key, out value) && !string.IsNullOrEmpty(value) ? value : def;
 			}
 		}
 

@@ -23,11 +23,11 @@ namespace SOLDEVO.Briefcase.Setup.Dlg
 		public LinkTypesChooseForm(List<string> linkTypes)
 		{
 			_linkTypes = linkTypes;
-			lstLinkTypes = new ListBox { Location = new Point(12, 12), Size = new Size(230, 160), SelectionMode = SelectionMode.MultiExtended };
-			btnAdd = new Button { Location = new Point(250, 12), Size = new Size(75, 23), Text = "Добавить" };
-			btnRemove = new Button { Location = new Point(250, 41), Size = new Size(75, 23), Text = "Удалить" };
-			btnOk = new Button { Location = new Point(169, 182), Size = new Size(75, 23), Text = "OK", DialogResult = DialogResult.OK };
-			btnCancel = new Button { Location = new Point(250, 182), Size = new Size(75, 23), Text = "Отмена", DialogResult = DialogResult.Cancel };
+			lstLinkTypes = new ListBox { Name = "lstLinkTypes", Location = new Point(12, 12), Size = new Size(230, 160), SelectionMode = SelectionMode.MultiExtended };
+			btnAdd = new Button { Name = "btnAdd", Location = new Point(250, 12), Size = new Size(75, 23), Text = "Добавить" };
+			btnRemove = new Button { Name = "btnRemove", Location = new Point(250, 41), Size = new Size(75, 23), Text = "Удалить" };
+			btnOk = new Button { Name = "btnOk", Location = new Point(169, 182), Size = new Size(75, 23), Text = "OK", DialogResult = DialogResult.OK };
+			btnCancel = new Button { Name = "btnCancel", Location = new Point(250, 182), Size = new Size(75, 23), Text = "Отмена", DialogResult = DialogResult.Cancel };
 			btnAdd.Click += btnAdd_Click;
 			btnRemove.Click += btnRemove_Click;
 			btnOk.Click += btnOk_Click;

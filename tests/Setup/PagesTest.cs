@@ -1,0 +1,171 @@
+using System;
+using System.Linq;
+using System.Windows.Forms;
+using NUnit.Framework;
+using SOLDEVO.Briefcase.Setup;
+using SOLDEVO.Briefcase.Setup.Helpers;
+using SOLDEVO.Briefcase.Setup.Wizard;
+
+namespace SOLDEVO.Briefcase.Tests.Setup
+{
+	public class PagesTest : WizardTest
+	{
+		[Test]
+		public void ConnectRefusesMissingIniThenChecksConnection()
+		{
+			var page = Show<ConnectPage>();
+			Find<TextBox>(page, "edtIniPath").Text = Ini + ".missing";
+			Click(page, "btnNext");
+			StringAssert.Contains("не найден", Messages.Single());
+			Find<TextBox>(page, "edtIniPath").Text = Ini;
+			Click(page, "btnNext");
+			Assert.IsInstanceOf<ChooseServicePage>(Session.CurrentPage);
+			Assert.AreEqual(Ini, Session.GetValue("DeloIniFile"));
+		}
+
+		[Test]
+		public void ProcessTypeIsShownWhereInstalledAndOffersUnload()
+		{
+			Assert.AreEqual(typeof(ChooseServicePage), Show<ConnectPage>().NextPageType());
+			Session.SetValue("Installed", "1");
+			Assert.AreEqual(typeof(ProcessTypePage), Show<ConnectPage>().NextPageType());
+			var page = Show<ProcessTypePage>();
+			Assert.IsFalse(Find<Button>(page, "btnNext").Enabled);
+			Click(page, "btnUnloadDll");
+			Assert.AreEqual(OperationHelper.OperationId.UnloadDll, OperationHelper.CurrentOperationId);
+			Assert.AreEqual(typeof(EndPage), Session.CurrentPage.NextPageType());
+		}
+
+		[Test]
+		public void ChooseServiceSavesTheChosenService()
+		{
+			Session.SetValue("Services", "A\r\nB");
+			Session.SetValue("ServiceNotes", "Сервис A\r\nСервис B");
+			Session.SetValue("InstallService", "B");
+			var page = Show<ChooseServicePage>();
+			Assert.AreEqual("Сервис B", Find<ComboBox>(page, "cbService").Text);
+			Find<ComboBox>(page, "cbService").SelectedIndex = 0;
+			Click(page, "btnNext");
+			Assert.AreEqual("A", Session.GetValue("InstallService"));
+			Click(Session.CurrentPage, "btnPrev");
+			Assert.AreEqual("Сервис A", Find<ComboBox>(Session.CurrentPage, "cbService").Text);
+		}
+
+		[Test]
+		public void EntityDatabaseConnectionRefusesUnreachableServer()
+		{
+			var page = Show<EntityDatabaseConnectionPage>();
+			Find<TextBox>(page, "edtEntityConnectionString").Text = "Data Source=127.0.0.1,1;Initial Catalog=bc;User ID=sa;Password=x;Connect Timeout=3";
+			Click(page, "btnNext");
+			StringAssert.Contains("Подлкючение завершилось неудачей", Messages.Single());
+			Assert.AreSame(page, Session.CurrentPage);
+		}
+
+		[Test]
+		public void StorageDirBuildsConnectionStringFromOfficeIni()
+		{
+			var page = Show<StorageDirPage>();
+			Assert.AreEqual("Data Source=srv01;Initial Catalog=ARCH_DB;Pooling=False;Integrated Security=SSPI", Find<TextBox>(page, "edtConnectionString").Text);
+		}
+
+		[Test]
+		public void Pop3RefusesEmptyHostAndReportsFailedCheck()
+		{
+			var page = Show<Pop3Page>();
+			Click(page, "btnNext");
+			Assert.AreEqual("Не задано поле 'POP3-сервер'", Messages.Single());
+			Find<TextBox>(page, "edtPop3Host").Text = "127.0.0.1";
+			Find<TextBox>(page, "edtPop3Port").Text = "1";
+			Click(page, "btnCheck");
+			StringAssert.StartsWith("Попытка проверить почту завершилась неудачей.", Messages.Last());
+		}
+
+		[Test]
+		public void SendSettingsTakesLinkTypesFromThePicker()
+		{
+			var page = Show<SendSettingsPage>();
+			Click(page, "btnLinkTypes", f => { Click(f, "btnAdd", Pick(0)); Click(f, "btnOk"); });
+			Click(page, "btnNext");
+			Assert.AreEqual(",Во исполнение", Session.GetValue("AcceptedLinkTypes"));
+			Assert.IsInstanceOf<ChiefsPage>(Session.CurrentPage);
+		}
+
+		[Test]
+		public void ChiefsAddsAndEditsChiefWithWorker()
+		{
+			var page = Show<ChiefsPage>();
+			Click(page, "btnAdd", Pick(2));
+			var list = Find<ListView>(page, "lstChiefs");
+			Assert.AreEqual("Иванов И.И. - Генеральный директор", list.Items.Cast<ListViewItem>().Single().Text);
+			Click(page, "btnNext");
+			StringAssert.Contains("не задан email адрес руководителя", Messages.Single());
+			list.Items[0].Selected = true;
+			Click(page, "btnEdit", f =>
+			{
+				Find<TextBox>(f, "edtEmail").Text = "ivanov@localhost";
+				Click(f, "btnDocgroup", Pick(2));
+				Click(f, "btnAdd", Pick(4));
+				Find<ListView>(f, "lstWorkers").Items[0].Selected = true;
+				Click(f, "btnEdit", w => { Find<TextBox>(w, "edtEmail").Text = "sidorova@localhost"; Find<CheckBox>(w, "chbSendCollision").Checked = true; Click(w, "btnOk"); });
+				Click(f, "btnOk");
+			});
+			Click(page, "btnNext");
+			Assert.IsInstanceOf<CleaningSettingsPage>(Session.CurrentPage);
+			var chiefs = Session.GetValue("ChiefSettings");
+			StringAssert.Contains("ivanov@localhost", chiefs);
+			StringAssert.Contains("sidorova@localhost", chiefs);
+			StringAssert.Contains("0.2", chiefs);
+			Assert.AreEqual(1, Session.GetValue("InitializingChiefs").Split(new[] { "<int>11</int>" }, StringSplitOptions.None).Length - 1);
+		}
+
+		[Test]
+		public void CleaningSettingsChecksRangesAndSaves()
+		{
+			var page = Show<CleaningSettingsPage>();
+			Find<Control>(page, "edtWaitDeliveredPeriod").Text = "0";
+			Click(page, "btnNext");
+			StringAssert.Contains("должно быть в пределах от 1", Messages.Single());
+			Find<Control>(page, "edtWaitDeliveredPeriod").Text = "12";
+			Click(page, "btnNext");
+			Assert.AreEqual("12", Session.GetValue("WaitDeliveredPeriod"));
+			Assert.AreEqual("4", Session.GetValue("CleanPeriod"));
+		}
+
+		[Test]
+		public void ProtocolSavesFlags()
+		{
+			var page = Show<ProtocolPage>();
+			Find<CheckBox>(page, "chbxWriteSentProtocol").Checked = true;
+			Click(page, "btnNext");
+			Assert.AreEqual("1", Session.GetValue("WriteSentProtocol"));
+			Assert.AreEqual("0", Session.GetValue("WriteDenialProtocol"));
+		}
+
+		[Test]
+		public void EndShowsSummaryAndInstallEndsOnFatalPage()
+		{
+			var page = Show<EndPage>();
+			StringAssert.Contains("Initial Catalog=ARCH_DB", Find<TextBox>(page, "edtOperInfo").Text);
+			Assert.AreEqual("Выполнить", Find<Button>(page, "btnNext").Text);
+			Click(page, "btnNext");
+			for (int i = 0; i < 100 && !(Session.CurrentPage is FatalWizardPage); i++)
+			{
+				Application.DoEvents();
+				System.Threading.Thread.Sleep(50);
+			}
+			StringAssert.Contains("WFManageService", Find<Label>(Session.CurrentPage, "lblNote").Text);
+			Click(Session.CurrentPage, "btnCancel");
+			Assert.IsTrue(Wizard.IsDisposed || !Wizard.Visible);
+		}
+
+		[Test]
+		public void ExitClosesWithoutQuestion()
+		{
+			var page = Show<ExitWizardPage>();
+			Assert.AreEqual("Готово", Find<Button>(page, "btnCancel").Text);
+			Click(page, "btnCancel");
+			Assert.IsEmpty(Messages);
+			Assert.IsTrue(Wizard.IsDisposed || !Wizard.Visible);
+		}
+	}
+}
