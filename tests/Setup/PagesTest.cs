@@ -86,7 +86,7 @@ namespace SOLDEVO.Briefcase.Tests.Setup
 			var page = Show<SendSettingsPage>();
 			Click(page, "btnLinkTypes", f => { Click(f, "btnAdd", Pick(0)); Click(f, "btnOk"); });
 			Click(page, "btnNext");
-			Assert.AreEqual(",Во исполнение", Session.GetValue("AcceptedLinkTypes"));
+			Assert.AreEqual(",Ответ на", Session.GetValue("AcceptedLinkTypes"));
 			Assert.IsInstanceOf<ChiefsPage>(Session.CurrentPage);
 		}
 
@@ -96,26 +96,26 @@ namespace SOLDEVO.Briefcase.Tests.Setup
 			var page = Show<ChiefsPage>();
 			Click(page, "btnAdd", Pick(2));
 			var list = Find<ListView>(page, "lstChiefs");
-			Assert.AreEqual("Иванов И.И. - Генеральный директор", list.Items.Cast<ListViewItem>().Single().Text);
+			Assert.AreEqual("Иванов И.И. - директор", list.Items.Cast<ListViewItem>().Single().Text);
 			Click(page, "btnNext");
 			StringAssert.Contains("не задан email адрес руководителя", Messages.Single());
 			list.Items[0].Selected = true;
 			Click(page, "btnEdit", f =>
 			{
 				Find<TextBox>(f, "edtEmail").Text = "ivanov@localhost";
-				Click(f, "btnDocgroup", Pick(2));
-				Click(f, "btnAdd", Pick(4));
+				Click(f, "btnDocgroup", Pick(3));
+				Click(f, "btnAdd", Pick(3));
 				Find<ListView>(f, "lstWorkers").Items[0].Selected = true;
-				Click(f, "btnEdit", w => { Find<TextBox>(w, "edtEmail").Text = "sidorova@localhost"; Find<CheckBox>(w, "chbSendCollision").Checked = true; Click(w, "btnOk"); });
+				Click(f, "btnEdit", w => { Find<TextBox>(w, "edtEmail").Text = "petrov@localhost"; Find<CheckBox>(w, "chbSendCollision").Checked = true; Click(w, "btnOk"); });
 				Click(f, "btnOk");
 			});
 			Click(page, "btnNext");
 			Assert.IsInstanceOf<CleaningSettingsPage>(Session.CurrentPage);
 			var chiefs = Session.GetValue("ChiefSettings");
 			StringAssert.Contains("ivanov@localhost", chiefs);
-			StringAssert.Contains("sidorova@localhost", chiefs);
-			StringAssert.Contains("0.2", chiefs);
-			Assert.AreEqual(1, Session.GetValue("InitializingChiefs").Split(new[] { "<int>11</int>" }, StringSplitOptions.None).Length - 1);
+			StringAssert.Contains("petrov@localhost", chiefs);
+			StringAssert.Contains("0.3.", chiefs);
+			Assert.AreEqual(1, Session.GetValue("InitializingChiefs").Split(new[] { "<int>3</int>" }, StringSplitOptions.None).Length - 1);
 		}
 
 		[Test]

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
+using System.Xml.Linq;
 using NUnit.Framework;
 using SOLDEVO.Briefcase.Setup;
 using SOLDEVO.Briefcase.Setup.Helpers;
@@ -33,6 +34,10 @@ namespace SOLDEVO.Briefcase.Tests.Setup
 			foreach (var key in new[] { "Installed", "DBConnectionString", "Pop3Host", "AcceptedLinkTypes", "InitializingChiefs" })
 				Session.SetValue(key, "");
 			Session.SetValue("DeloIniFile", Ini);
+			// The pickers' data: the document system stand-in's seed and an outgoing doc group
+			var data = XDocument.Load(typeof(Eapi.Head).Assembly.GetManifestResourceStream("Briraria.Delo.Seed.Delo.xml"));
+			data.Root.Add(XElement.Parse("<DOCGROUP_CL DUE='0.3.' ISN_NODE='4' RC_TYPE='3' ISN_HIGH_NODE='1' CLASSIF_NAME='Исходящие' DELETED='0' />"));
+			data.Save(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "setup-test.xml"));
 			Session.SetValue("DeloNotificationLogin", "admin");
 			Session.SetValue("DeloVersion", "8.10");
 			Session.SetValue("ChiefSettings", "<ArrayOfChief />");

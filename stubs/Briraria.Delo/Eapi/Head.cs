@@ -1,11 +1,13 @@
 // Stand-in for the document system's COM head "Eapi.Head" (ProgID), which the setup wizard's pickers
 // reach by late binding. Mono can't activate COM, so the wizard falls back to this managed class.
-// It serves the vocabularies from a small in-memory set; Select "Many"/"One" shows a plain picker.
+// It serves the vocabularies from the document system stand-in's data file; Select "Many"/"One" shows a plain picker.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
+using System.Xml.Linq;
+using Briraria.Delo.Common;
 
 namespace Eapi
 {
@@ -131,61 +133,57 @@ namespace Eapi
 	}
 
 	/// <summary>
-	/// The vocabularies: departments (officials), doc groups, rubrics, users, visa kinds, link types, securities.
+	/// The vocabularies, read from the document system stand-in's data file (DeloWF.DataFile): officials
+	/// (DEPARTMENT), doc groups, rubrics, users, visa kinds, link types and securities. Deleted rows are left out.
 	/// </summary>
 	internal static class Data
 	{
-		private static readonly Dictionary<string, List<Row>> Vocabularies = Build();
-
 		public static IEnumerable<Row> Rows(string vocabulary)
 		{
-			List<Row> rows;
-			return Vocabularies.TryGetValue(vocabulary.ToUpperInvariant(), out rows) ? rows : Enumerable.Empty<Row>();
+			var doc = Store.ForAlias("Eapi.Head").Committed();
+			switch (vocabulary.ToUpperInvariant())
+			{
+				case "DEPARTMENT": return Tree(doc, "DEPARTMENT");
+				case "DOCGROUP": return Tree(doc, "DOCGROUP_CL");
+				case "RUBRIC": return Tree(doc, "RUBRIC_CL");
+				case "USER":
+					var deps = Tree(doc, "DEPARTMENT");
+					return Flat(doc, "USER_CL", "ISN_LCLASSIF", (r, e) => r.DEPDL = deps.FirstOrDefault(d => d.DCODE == e.Get("DUE_DEP")));
+				case "VISAKIND": return Flat(doc, "VISA_TYPE_CL", "ISN_LCLASSIF", null);
+				case "LINK": return Flat(doc, "LINK_CL", "ISN_LCLASSIF", null);
+				case "SECURITY": return Flat(doc, "SECURITY_CL", "SECURLEVEL", null);
+				default: throw new ArgumentException("Unknown vocabulary " + vocabulary);
+			}
 		}
 
-		private static Dictionary<string, List<Row>> Build()
+		private static List<Row> Flat(XDocument doc, string table, string isn, Action<Row, XElement> fill)
 		{
-			var org = new Row { ISN = 1, DCODE = "0.", NAME = "Организация", ISNODE = true };
-			var board = new Row { ISN = 2, DCODE = "0.1.", NAME = "Дирекция", ISNODE = true, PARENT = org };
-			var deps = new List<Row>
+			var rows = new List<Row>();
+			foreach (var e in Briraria.Delo.Common.Rows.Of(doc, table).Where(e => e.Get("DELETED") != "1"))
 			{
-				org, board,
-				new Row { ISN = 11, DCODE = "0.1.1", NAME = "Иванов И.И. - Генеральный директор", SURNAME = "Иванов И.И.", POST = "Генеральный директор", PARENT = board },
-				new Row { ISN = 12, DCODE = "0.1.2", NAME = "Петров П.П. - Заместитель генерального директора", SURNAME = "Петров П.П.", POST = "Заместитель генерального директора", PARENT = board },
-				new Row { ISN = 13, DCODE = "0.2", NAME = "Сидорова А.В. - Помощник руководителя", SURNAME = "Сидорова А.В.", POST = "Помощник руководителя", PARENT = org },
-			};
-			var groups = new Row { DCODE = "0.", NAME = "Группы документов", ISNODE = true };
-			var docGroups = new List<Row>
+				var row = new Row { ISN = e.Int(isn) ?? 0, DCODE = e.Get("DUE"), NAME = e.Get("CLASSIF_NAME"), SURNAME = e.Get("SURNAME"), POST = e.Get("DUTY"), RCKIND = e.Int("RC_TYPE") ?? 0 };
+				if (fill != null)
+					fill(row, e);
+				rows.Add(row);
+			}
+			return rows;
+		}
+
+		/// <summary>
+		/// A tree vocabulary: a row is a node (folder) when IS_NODE is 0, or, where IS_NODE is missing, when it has children.
+		/// </summary>
+		private static List<Row> Tree(XDocument doc, string table)
+		{
+			var elements = Briraria.Delo.Common.Rows.Of(doc, table).Where(e => e.Get("DELETED") != "1").ToList();
+			var rows = Flat(doc, table, "ISN_NODE", null);
+			for (int i = 0; i < rows.Count; i++)
 			{
-				groups,
-				new Row { DCODE = "0.1", NAME = "Входящие", RCKIND = 1, PARENT = groups },
-				new Row { DCODE = "0.2", NAME = "Исходящие", RCKIND = 3, PARENT = groups },
-				new Row { DCODE = "0.3", NAME = "Письма граждан", RCKIND = 2, PARENT = groups },
-			};
-			var rubricRoot = new Row { DCODE = "0.", NAME = "Рубрикатор", ISNODE = true };
-			var finance = new Row { DCODE = "0.1.", NAME = "Финансы", ISNODE = true, PARENT = rubricRoot };
-			var rubrics = new List<Row>
-			{
-				rubricRoot, finance,
-				new Row { DCODE = "0.1.1", NAME = "Бюджет", PARENT = finance },
-				new Row { DCODE = "0.2", NAME = "Кадры", PARENT = rubricRoot },
-			};
-			var users = new List<Row>
-			{
-				new Row { ISN = 101, NAME = "ivanov", DEPDL = deps[2] },
-				new Row { ISN = 102, NAME = "petrov", DEPDL = deps[3] },
-				new Row { ISN = 103, NAME = "admin" },
-			};
-			return new Dictionary<string, List<Row>>
-			{
-				{ "DEPARTMENT", deps },
-				{ "DOCGROUP", docGroups },
-				{ "RUBRIC", rubrics },
-				{ "USER", users },
-				{ "VISAKIND", new List<Row> { new Row { ISN = 1, NAME = "Согласовано" }, new Row { ISN = 2, NAME = "Не согласовано" } } },
-				{ "LINK", new List<Row> { new Row { ISN = 1, NAME = "Во исполнение" }, new Row { ISN = 2, NAME = "В ответ на" }, new Row { ISN = 3, NAME = "Связан" } } },
-				{ "SECURITY", new List<Row> { new Row { ISN = 1, NAME = "Общий" }, new Row { ISN = 2, NAME = "ДСП" } } },
-			};
+				var high = elements[i].Get("ISN_HIGH_NODE");
+				rows[i].PARENT = high == null ? null : rows.FirstOrDefault(r => r.ISN.ToString() == high);
+				var isNode = elements[i].Get("IS_NODE");
+				rows[i].ISNODE = isNode == null ? elements.Any(e => e.Get("ISN_HIGH_NODE") == elements[i].Get("ISN_NODE")) : isNode == "0";
+			}
+			return rows;
 		}
 	}
 }
