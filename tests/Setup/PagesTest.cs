@@ -15,9 +15,13 @@ namespace SOLDEVO.Briefcase.Tests.Setup
 		{
 			var page = Show<ConnectPage>();
 			Find<TextBox>(page, "edtIniPath").Text = Ini + ".missing";
+			Find<TextBox>(page, "edtLogin").Text = "nobody";
 			Click(page, "btnNext");
 			StringAssert.Contains("не найден", Messages.Single());
 			Find<TextBox>(page, "edtIniPath").Text = Ini;
+			Click(page, "btnNext");
+			StringAssert.Contains("Пользователь 'nobody' не найден", Messages.Last());
+			Find<TextBox>(page, "edtLogin").Text = "ivanov";
 			Click(page, "btnNext");
 			Assert.IsInstanceOf<ChooseServicePage>(Session.CurrentPage);
 			Assert.AreEqual(Ini, Session.GetValue("DeloIniFile"));

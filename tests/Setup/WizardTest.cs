@@ -38,7 +38,7 @@ namespace SOLDEVO.Briefcase.Tests.Setup
 			var data = XDocument.Load(typeof(Eapi.Head).Assembly.GetManifestResourceStream("Briraria.Delo.Seed.Delo.xml"));
 			data.Root.Add(XElement.Parse("<DOCGROUP_CL DUE='0.3.' ISN_NODE='4' RC_TYPE='3' ISN_HIGH_NODE='1' CLASSIF_NAME='Исходящие' DELETED='0' />"));
 			data.Save(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "setup-test.xml"));
-			Session.SetValue("DeloNotificationLogin", "admin");
+			Session.SetValue("DeloNotificationLogin", "ivanov");
 			Session.SetValue("DeloVersion", "8.10");
 			Session.SetValue("ChiefSettings", "<ArrayOfChief />");
 			OperationHelper.CurrentOperationId = OperationHelper.OperationId.Install;

@@ -26,8 +26,10 @@ namespace Eapi
 
 		public void OpenWithParams(string login, string password)
 		{
-			if (string.IsNullOrEmpty(login))
-				throw new UnauthorizedAccessException("Login is empty");
+			// a user of the document system (USER_CL.ORACLE_ID); the stand-in's data holds no passwords
+			var doc = Store.ForAlias("Eapi.Head").Committed();
+			if (!Briraria.Delo.Common.Rows.Of(doc, "USER_CL").Any(u => u.Get("DELETED") != "1" && string.Equals(u.Get("ORACLE_ID"), login, StringComparison.OrdinalIgnoreCase)))
+				throw new UnauthorizedAccessException(string.Format("Пользователь '{0}' не найден", login));
 			_opened = true;
 		}
 
