@@ -2,6 +2,7 @@
 // ConversionHelper calls (002 src/OfficeConverter/offservice.cs): server-side copies of its wire shape
 // (contract namespace, operation names and actions, wrapped message contracts with unqualified
 // arg0.. elements and a "return" element, the ConversionException/IOException fault details).
+using System.Runtime.Serialization;
 using System.ServiceModel;
 using System.Xml.Schema;
 using System.Xml.Serialization;
@@ -11,6 +12,7 @@ namespace OfficeConversionServer
     static class Ns
     {
         public const string Value = "http://offconverter.example/", Op = Value + "offservice/";
+        public const string Fault = "http://schemas.datacontract.org/2004/07/SOLDEVO.Briefcase.Service.OfficeConverter";
         public const XmlSchemaForm U = XmlSchemaForm.Unqualified;
     }
 
@@ -41,11 +43,14 @@ namespace OfficeConversionServer
         getPartResponse getPart(getPartRequest request);
     }
 
-    [XmlType(Namespace = Ns.Value)]
-    public class ConversionException { [XmlElement(Form = Ns.U, Order = 0)] public string message; }
+    // Mono's WCF writes and reads fault details with the DataContractSerializer, whatever
+    // XmlSerializerFormat(SupportFaults) says, so these details take the shape in which the 002 proxy's
+    // [Serializable] ConversionException/IOException (fields PropertyChanged, messageField) are read there.
+    [DataContract(Namespace = Ns.Fault)]
+    public class ConversionException { [DataMember] object PropertyChanged; [DataMember] public string messageField; }
 
-    [XmlType(Namespace = Ns.Value)]
-    public class IOException { [XmlElement(Form = Ns.U, Order = 0)] public string message; }
+    [DataContract(Namespace = Ns.Fault)]
+    public class IOException { [DataMember] object PropertyChanged; [DataMember] public string messageField; }
 
     /// <summary>A part of an upload: arg0 the bytes, arg1 the upload's id (empty for the first part).</summary>
     [MessageContract(WrapperName = "sendPart", WrapperNamespace = Ns.Value, IsWrapped = true)]

@@ -96,7 +96,7 @@ namespace OfficeConversionServer
             }
             catch (System.IO.IOException e)
             {
-                throw new FaultException<IOException>(new IOException { message = e.Message }, e.Message);
+                throw new FaultException<IOException>(new IOException { messageField = e.Message }, e.Message);
             }
             return new deleteResponse { @return = true };
         }
@@ -127,7 +127,7 @@ namespace OfficeConversionServer
 
         static FaultException<ConversionException> Failure(string message)
         {
-            return new FaultException<ConversionException>(new ConversionException { message = message }, message);
+            return new FaultException<ConversionException>(new ConversionException { messageField = message }, message);
         }
     }
 }
