@@ -9,6 +9,7 @@ using log4net;
 using Microsoft.Win32;
 using SOLDEVO.Briefcase.Common;
 using SOLDEVO.Briefcase.Setup.Wizard.Types;
+using Manage = SOLDEVO.Briefcase.Setup.WFManageService;
 
 namespace SOLDEVO.Briefcase.Setup.Helpers
 {
@@ -140,7 +141,15 @@ namespace SOLDEVO.Briefcase.Setup.Helpers
 		}
 
 		/// <summary>
-		/// Выполняет выбранную операцию (вызывается в отдельном потоке) и сообщает о завершении.
+		/// Библиотека процессов подсистемы (сборка рядом с программой установки).
+		/// </summary>
+		private const string LibraryName = "SOLDEVO.Briefcase.WF";
+
+		/// <summary>
+		/// Выполняет выбранную операцию (вызывается в отдельном потоке) и сообщает о завершении:
+		/// установка и повторная загрузка сохраняют настройки в БД для хранения настроек, загружают
+		/// библиотеку процессов и конфигурации процессов через сервис управления процессами и запускают
+		/// сервис процессов; выгрузка удаляет библиотеку с ее конфигурациями.
 		/// </summary>
 		public static void RunOperation(IProgress progress)
 		{
@@ -150,9 +159,49 @@ namespace SOLDEVO.Briefcase.Setup.Helpers
 				string address = Session.GetValue("DeloNotificationAddress");
 				progress.SetProgressDescription(string.Format("Подключение к сервису управления процессами на '{0}'...", address));
 				progress.SetPosition(10);
-				// Библиотеки и настройки процессов загружаются через сервис управления процессами
-				// (WFManageService); его клиента в мастере пока нет.
-				throw new NotSupportedException(string.Format("Сервис управления процессами (WFManageService) на '{0}' недоступен: клиент этого сервиса в программу установки не включён.", address));
+				var manage = new Manage.WFManageService { Url = address.Contains("://") ? address : "http://" + address + "/WFManageService.asmx" };
+				string serviceName = Session.GetValue("InstallService");
+				var service = manage.GetServiceList().FirstOrDefault(s => s.DISPLAY_NAME == serviceName);
+				if (service == null)
+					throw new InvalidOperationException(string.Format("Сервис процессов '{0}' не найден", serviceName));
+
+				MobileChiefSettings settings = null;
+				if (OperationHelper.CurrentOperationId != OperationHelper.OperationId.UnloadDll)
+				{
+					progress.SetProgressDescription("Сохранение настроек в БД для хранения настроек...");
+					progress.SetPosition(20);
+					settings = SaveSettings();
+				}
+
+				progress.SetProgressDescription(string.Format("Остановка сервиса процессов '{0}'...", serviceName));
+				progress.SetPosition(50);
+				manage.ServiceStop(service.ISN_SERVICE);
+				var library = manage.GetLibraryList().FirstOrDefault(l => new AssemblyName(l.STRONG_NAME).Name == LibraryName);
+				if (settings == null)
+				{
+					progress.SetProgressDescription("Выгрузка библиотеки процессов...");
+					progress.SetPosition(70);
+					if (library != null)
+						manage.LibraryDelete(library.ISN_LIBRARY);
+				}
+				else
+				{
+					progress.SetProgressDescription("Загрузка библиотеки процессов...");
+					progress.SetPosition(60);
+					manage.LibraryLoad(File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, LibraryName + ".dll")));
+					library = manage.GetLibraryList().First(l => new AssemblyName(l.STRONG_NAME).Name == LibraryName);
+
+					progress.SetProgressDescription("Загрузка конфигураций процессов...");
+					progress.SetPosition(75);
+					manage.ConfigUpdate(GetConfigs(manage, service, library, settings, logDict));
+				}
+
+				progress.SetProgressDescription(string.Format("Запуск сервиса процессов '{0}'...", serviceName));
+				progress.SetPosition(90);
+				manage.ServiceRun(service.ISN_SERVICE);
+				progress.SetPosition(100);
+				WriteLog(SourceLevels.Information, logDict, "Операция выполнена: {0}", Session.GetValue("OperationName"));
+				progress.Complete(InstallResult.Success);
 			}
 			catch (Exception ex)
 			{
@@ -160,6 +209,124 @@ namespace SOLDEVO.Briefcase.Setup.Helpers
 				Session.SetValue("FatalWizardPageNote", "Операция не выполнена: " + ex.Message + "\r\n\r\nНажмите на кнопку Готово для выхода.");
 				progress.Complete(InstallResult.Failed);
 			}
+		}
+
+		/// <summary>
+		/// Сохраняет настройки из сессии, справочники системы Дело и руководителей в БД для хранения настроек.
+		/// </summary>
+		private static MobileChiefSettings SaveSettings()
+		{
+			var repository = new UserRepository();
+			using (var session = NHibernateHelper.OpenSession())
+			{
+				var settings = repository.GetSettings(session) ?? new MobileChiefSettings
+				{
+					Version = typeof(MobileChiefSettings).Assembly.GetName().Version.ToString(),
+					InstallDate = DateTime.Now
+				};
+				Func<string, int> number = key => int.Parse(Session.GetValue(key, "0"));
+				Func<string, bool> flag = key => Session.GetValue(key) == "1";
+				settings.UpdateDate = DateTime.Now;
+				settings.LogEnabled = flag("LogEnabled");
+				settings.StorageDir = Session.GetValue("StorageDir");
+				settings.HttpStorageDir = Session.GetValue("HttpStorageDir");
+				settings.DBConnectionString = Session.GetValue("DBConnectionString");
+				settings.ReceivePeriod = number("ReceivePeriod");
+				settings.DoNotUseMail = flag("DoNotUseMail");
+				settings.Pop3Server = new Pop3ServerSettings
+				{
+					Host = Session.GetValue("Pop3Host"), Port = number("Pop3Port"), Login = Session.GetValue("Pop3Login"),
+					Password = Session.GetValue("Pop3Password"), UseSSL = Session.GetValue("Pop3UseSSL")
+				};
+				settings.SmtpServer = new SmtpServerSettings
+				{
+					EmailAddress = Session.GetValue("EmailAddress"), Host = Session.GetValue("SmtpHost"), Port = number("SmtpPort"),
+					AuthMethod = Session.GetValue("SmtpAuthMethod"), Login = Session.GetValue("SmtpLogin"), Password = Session.GetValue("SmtpPassword")
+				};
+				settings.BounceAddress = Session.GetValue("BounceAddress");
+				settings.Sign = flag("Sign");
+				settings.Encrypt = flag("Encrypt");
+				settings.SendingAttemptsCount = number("SendingAttemptsCount");
+				settings.MaxAllAttachmentsLength = number("MaxAllAttachmentsLength");
+				settings.LivePeriod = number("LivePeriod");
+				settings.CleanPeriod = number("CleanPeriod");
+				settings.WaitDeliveredPeriod = number("WaitDeliveredPeriod");
+				settings.SendNotificationsWithNoAttachments = flag("SendNotificationsWithNoAttachments");
+				settings.UseConvertionService = flag("UseConvertionService");
+				settings.ConvertExternally = flag("ConvertExternally");
+				settings.ConversionServiceAddress = Session.GetValue("ConversionServiceAddress");
+				settings.SendLinkedDocuments = flag("SendLinkedDocuments");
+				settings.AcceptedLinkTypes = Session.GetValue("AcceptedLinkTypes").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList();
+				settings.ReplaceControlCharacters = flag("ReplaceControlCharacters");
+				settings.WriteSentProtocol = flag("WriteSentProtocol");
+				settings.WriteReceivedProtocol = flag("WriteReceivedProtocol");
+				settings.WriteTasksProtocol = flag("WriteTasksProtocol");
+				settings.WriteDenialProtocol = flag("WriteDenialProtocol");
+				settings.IniPath = Session.GetValue("DeloIniFile");
+				settings.DeloLogin = Session.GetValue("DeloNotificationLogin");
+				settings.DeloPassword = Session.GetValue("DeloNotificationPassword");
+				var initializing = Session.GetValue("InitializingChiefs");
+				settings.InitializingChiefs = initializing == "" ? new List<int>() : Serializer.Deserialize<List<int>>(initializing);
+				if (settings.InitializingChiefs.Count > 0)
+					settings.InitializingDate = DateTime.Now;
+				repository.SaveSettings(settings, session);
+
+				// Руководители ссылаются на подразделения, группы документов и рубрики: справочники сохраняются первыми
+				repository.SaveDepartments(DeloComHelper.SelectAllDepartments(), session);
+				repository.SaveDocGroups(DeloComHelper.SelectAllDocGroups(), session);
+				repository.SaveRubrics(DeloComHelper.SelectAllRubrics(), session);
+				foreach (var visaKind in DeloComHelper.SelectAllVisaKinds())
+					repository.SaveObject(visaKind, session);
+				var chiefs = Serializer.Deserialize<List<Chief>>(Session.GetValue("ChiefSettings"));
+				foreach (var chief in chiefs)
+				{
+					var saved = repository.GetChiefById(chief.Id, session);
+					if (saved != null)
+						chief.User_Id = saved.User_Id;
+				}
+				repository.AddChiefsRange(chiefs, session);
+				return settings;
+			}
+		}
+
+		/// <summary>
+		/// Конфигурации процессов библиотеки для сервиса: прежние конфигурации ее типов процессов удаляются,
+		/// новые строятся по настройкам (ConfigHelper). Конфигурация, которая запускает процесс по событиям
+		/// объектов, неизвестных системе Дело (BRIRARIA_OBJECTS), не загружается.
+		/// </summary>
+		private static Manage.WF_PROCESS_CONFIG[] GetConfigs(Manage.WFManageService manage, Manage.WF_SERVICE service, Manage.WF_LIBRARY library,
+			MobileChiefSettings settings, Dictionary<string, object> logDict)
+		{
+			var rc = settings.RequestCreateSettings;
+			var configs = new Dictionary<string, string[]>
+			{
+				{ "EmailProcessingWorkflow", new[] { settings.EmailProcessingSettings.GetConfig() } },
+				{ "InquiryProcessingOfChiefWorkflow", new[] { settings.InquiryProcessingOfChiefSettings.GetConfig() } },
+				{ "RequestCreateWorkflow", new[] { rc.GetConfigAddressee(), rc.GetConfigResolutions(), rc.GetConfigForwards(), rc.GetConfigVisa(), rc.GetConfigFolders() } },
+				{ "EntityExportWorkflow", new[] { rc.GetConfigDicRes(), rc.GetConfigDicStatReply(), rc.GetConfigVisaType(), rc.GetConfigDicStText(), rc.GetConfigDicDeps() } },
+				{ "DataFileNotificationSinkWorkflow", new[] { settings.EmailNotificationSinkSettings.GetConfig() } },
+				{ "SendingOfInitializingMessageWorkflow", new[] { settings.SendingOfInitializingMessageSettings.GetConfig() } },
+				{ "CleaningWorkflow", new[] { settings.CleaningSettings.GetConfig() } },
+			};
+			var objects = manage.GetBrirariaObjectList().Select(o => o.OBJECT_NAME).ToList();
+			var types = library.PROCESS_TYPES.Where(t => !t.DELETED).ToList();
+			var result = manage.GetConfigList(service.ISN_SERVICE).Where(c => types.Any(t => t.ISN_PROCESS_TYPE == c.ISN_PROCESS_TYPE)).ToList();
+			result.ForEach(c => c.EntityState = Manage.EntityStateEnum.Deleted);
+			foreach (var type in types)
+			{
+				string[] contents;
+				if (!configs.TryGetValue(type.PROCESS_TYPE_NAME.Substring(type.PROCESS_TYPE_NAME.LastIndexOf('.') + 1), out contents))
+					continue;
+				foreach (var content in contents)
+				{
+					var unknown = XDocument.Parse(content).Descendants("OnEvent").Select(e => (string)e.Attribute("kind_object")).Where(o => !objects.Contains(o)).ToList();
+					if (unknown.Count > 0)
+						WriteLog(SourceLevels.Warning, logDict, "Конфигурация процесса {0} не загружена: система Дело не знает объектов {1}", type.PROCESS_TYPE_NAME, string.Join(", ", unknown));
+					else
+						result.Add(new Manage.WF_PROCESS_CONFIG { ISN_SERVICE = service.ISN_SERVICE, ISN_PROCESS_TYPE = type.ISN_PROCESS_TYPE, CONTENTS = content, EntityState = Manage.EntityStateEnum.Added });
+				}
+			}
+			return result.ToArray();
 		}
 	}
 }
