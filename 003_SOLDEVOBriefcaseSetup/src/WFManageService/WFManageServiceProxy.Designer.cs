@@ -4,6 +4,7 @@ namespace SOLDEVO.Briefcase.Setup.WFManageService {
         using System.Web.Services.Protocols;
         using System;
         using System.Xml.Serialization;
+        using System.Linq;
 
     /// <remarks/>
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Xml", "4.0.30319.33440")]
@@ -84,42 +85,71 @@ namespace SOLDEVO.Briefcase.Setup.WFManageService {
     public delegate void ConfigUpdateCompletedEventHandler(object sender, ConfigUpdateCompletedEventArgs e);
 
     /// <summary>
-    /// Клиент веб-сервиса управления процессами (SOAP 1.1, document/literal); адрес задается в Url.
+    /// Клиент веб-сервиса управления процессами: SOAP 1.1 (document/literal, пространство имен
+    /// http://tempuri.org/) по HTTP на адрес Url.
     /// </summary>
-    [System.Web.Services.WebServiceBindingAttribute(Name="WFManageServiceSoap", Namespace="http://tempuri.org/")]
-    public partial class WFManageService : SoapHttpClientProtocol {
+    public partial class WFManageService {
 
-        private object[] Call(string method, params object[] args) { return this.Invoke(method, args); }
+        private const string Ns = "http://tempuri.org/";
 
-        [SoapDocumentMethod("http://tempuri.org/GetServiceList", RequestNamespace="http://tempuri.org/", ResponseNamespace="http://tempuri.org/")]
-        public WF_SERVICE[] GetServiceList() { return (WF_SERVICE[])Call("GetServiceList")[0]; }
+        private static readonly System.Xml.Linq.XNamespace Soap = "http://schemas.xmlsoap.org/soap/envelope/";
 
-        [SoapDocumentMethod("http://tempuri.org/ServiceRun", RequestNamespace="http://tempuri.org/", ResponseNamespace="http://tempuri.org/")]
-        public WF_SERVICE_STATE ServiceRun(int isnService) { return (WF_SERVICE_STATE)Call("ServiceRun", isnService)[0]; }
+        public string Url { get; set; }
 
-        [SoapDocumentMethod("http://tempuri.org/ServiceStop", RequestNamespace="http://tempuri.org/", ResponseNamespace="http://tempuri.org/")]
-        public WF_SERVICE_STATE ServiceStop(int isnService) { return (WF_SERVICE_STATE)Call("ServiceStop", isnService)[0]; }
+        /// <summary>
+        /// Вызывает операцию с параметрами (имя, значение, ...) и возвращает ее результат типа resultType (или null).
+        /// </summary>
+        private object Invoke(string method, System.Type resultType, params object[] parameters) {
+            var call = new System.Xml.Linq.XElement(System.Xml.Linq.XName.Get(method, Ns));
+            for (int i = 0; i < parameters.Length; i += 2) {
+                var text = new System.IO.StringWriter();
+                new XmlSerializer(parameters[i + 1].GetType(), new XmlRootAttribute((string)parameters[i]) { Namespace = Ns }).Serialize(text, parameters[i + 1]);
+                call.Add(System.Xml.Linq.XElement.Parse(text.ToString()));
+            }
+            var request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(this.Url);
+            request.Method = "POST";
+            request.ContentType = "text/xml; charset=utf-8";
+            request.Headers.Add("SOAPAction", "\"" + Ns + method + "\"");
+            System.Net.WebResponse response;
+            try {
+                using (var stream = request.GetRequestStream())
+                    new System.Xml.Linq.XDocument(new System.Xml.Linq.XElement(Soap + "Envelope", new System.Xml.Linq.XElement(Soap + "Body", call))).Save(stream);
+                response = request.GetResponse();
+            }
+            catch (System.Net.WebException e) {
+                if (e.Response == null)
+                    throw new System.Net.WebException(string.Format("Сервис управления процессами (WFManageService) по адресу '{0}' недоступен: {1}", this.Url, e.Message), e);
+                response = e.Response;
+            }
+            System.Xml.Linq.XElement answer;
+            using (response)
+                answer = System.Xml.Linq.XDocument.Load(response.GetResponseStream()).Root.Element(Soap + "Body").Elements().First();
+            if (answer.Name == Soap + "Fault")
+                throw new SoapException((string)answer.Element("faultstring"), SoapException.ServerFaultCode);
+            var result = answer.Element(System.Xml.Linq.XName.Get(method + "Result", Ns));
+            return resultType == null || result == null ? null
+                : new XmlSerializer(resultType, new XmlRootAttribute(method + "Result") { Namespace = Ns }).Deserialize(result.CreateReader());
+        }
 
-        [SoapDocumentMethod("http://tempuri.org/GetBrirariaObjectList", RequestNamespace="http://tempuri.org/", ResponseNamespace="http://tempuri.org/")]
-        public BRIRARIA_OBJECTS[] GetBrirariaObjectList() { return (BRIRARIA_OBJECTS[])Call("GetBrirariaObjectList")[0]; }
+        public WF_SERVICE[] GetServiceList() { return (WF_SERVICE[])Invoke("GetServiceList", typeof(WF_SERVICE[])); }
 
-        [SoapDocumentMethod("http://tempuri.org/GetLibraryList", RequestNamespace="http://tempuri.org/", ResponseNamespace="http://tempuri.org/")]
-        public WF_LIBRARY[] GetLibraryList() { return (WF_LIBRARY[])Call("GetLibraryList")[0]; }
+        public WF_SERVICE_STATE ServiceRun(int isnService) { return (WF_SERVICE_STATE)Invoke("ServiceRun", typeof(WF_SERVICE_STATE), "isnService", isnService); }
 
-        [SoapDocumentMethod("http://tempuri.org/LibraryLoad", RequestNamespace="http://tempuri.org/", ResponseNamespace="http://tempuri.org/")]
-        public void LibraryLoad([XmlElement(DataType="base64Binary")] byte[] library) { Call("LibraryLoad", library); }
+        public WF_SERVICE_STATE ServiceStop(int isnService) { return (WF_SERVICE_STATE)Invoke("ServiceStop", typeof(WF_SERVICE_STATE), "isnService", isnService); }
 
-        [SoapDocumentMethod("http://tempuri.org/LibraryDelete", RequestNamespace="http://tempuri.org/", ResponseNamespace="http://tempuri.org/")]
-        public void LibraryDelete(int isnLibrary) { Call("LibraryDelete", isnLibrary); }
+        public BRIRARIA_OBJECTS[] GetBrirariaObjectList() { return (BRIRARIA_OBJECTS[])Invoke("GetBrirariaObjectList", typeof(BRIRARIA_OBJECTS[])); }
 
-        [SoapDocumentMethod("http://tempuri.org/GetConfigList", RequestNamespace="http://tempuri.org/", ResponseNamespace="http://tempuri.org/")]
-        public WF_PROCESS_CONFIG[] GetConfigList(int isnService) { return (WF_PROCESS_CONFIG[])Call("GetConfigList", isnService)[0]; }
+        public WF_LIBRARY[] GetLibraryList() { return (WF_LIBRARY[])Invoke("GetLibraryList", typeof(WF_LIBRARY[])); }
 
-        [SoapDocumentMethod("http://tempuri.org/ConfigUpdate", RequestNamespace="http://tempuri.org/", ResponseNamespace="http://tempuri.org/")]
-        public WF_PROCESS_CONFIG[] ConfigUpdate(WF_PROCESS_CONFIG[] configs) { return (WF_PROCESS_CONFIG[])Call("ConfigUpdate", new object[] { configs })[0]; }
+        public void LibraryLoad(byte[] library) { Invoke("LibraryLoad", null, "library", library); }
 
-        [SoapDocumentMethod("http://tempuri.org/ExecuteUpgrade", RequestNamespace="http://tempuri.org/", ResponseNamespace="http://tempuri.org/")]
-        public void ExecuteUpgrade(string typeName, string methodName) { Call("ExecuteUpgrade", typeName, methodName); }
+        public void LibraryDelete(int isnLibrary) { Invoke("LibraryDelete", null, "isnLibrary", isnLibrary); }
+
+        public WF_PROCESS_CONFIG[] GetConfigList(int isnService) { return (WF_PROCESS_CONFIG[])Invoke("GetConfigList", typeof(WF_PROCESS_CONFIG[]), "isnService", isnService); }
+
+        public WF_PROCESS_CONFIG[] ConfigUpdate(WF_PROCESS_CONFIG[] configs) { return (WF_PROCESS_CONFIG[])Invoke("ConfigUpdate", typeof(WF_PROCESS_CONFIG[]), "configs", configs); }
+
+        public void ExecuteUpgrade(string typeName, string methodName) { Invoke("ExecuteUpgrade", null, "typeName", typeName, "methodName", methodName); }
     }
 
     /// <remarks/>
