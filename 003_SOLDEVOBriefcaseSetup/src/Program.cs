@@ -20,8 +20,8 @@ namespace SOLDEVO.Briefcase.Setup
 			Application.SetCompatibleTextRenderingDefault(false);
 
 			Session.SetValue("DialogCaption", "Портфель руководителя - установка и настройка");
-			Session.SetValue("Services", "DeloWF");
-			Session.SetValue("ServiceNotes", "Сервис процессов Дело (DeloWF)");
+			Session.SetValue("Services", "DeloWF.Local");
+			Session.SetValue("ServiceNotes", "Сервис процессов Дело (DeloWF.Local)");
 			Session.SetValue("Installed", "0");
 			Session.SetValue("DoNotUseMail", "0");
 			Session.SetValue("SILENT", "0");
