@@ -291,8 +291,7 @@ namespace SOLDEVO.Briefcase.Setup.Helpers
 
 		/// <summary>
 		/// Конфигурации процессов библиотеки для сервиса: прежние конфигурации ее типов процессов удаляются,
-		/// новые строятся по настройкам (ConfigHelper). Конфигурация, которая запускает процесс по событиям
-		/// объектов, неизвестных системе Дело (BRIRARIA_OBJECTS), не загружается.
+		/// новые строятся по настройкам (ConfigHelper).
 		/// </summary>
 		private static Manage.WF_PROCESS_CONFIG[] GetConfigs(Manage.WFManageService manage, Manage.WF_SERVICE service, Manage.WF_LIBRARY library,
 			MobileChiefSettings settings, Dictionary<string, object> logDict)
@@ -308,7 +307,6 @@ namespace SOLDEVO.Briefcase.Setup.Helpers
 				{ "SendingOfInitializingMessageWorkflow", new[] { settings.SendingOfInitializingMessageSettings.GetConfig() } },
 				{ "CleaningWorkflow", new[] { settings.CleaningSettings.GetConfig() } },
 			};
-			var objects = manage.GetBrirariaObjectList().Select(o => o.OBJECT_NAME).ToList();
 			var types = library.PROCESS_TYPES.Where(t => !t.DELETED).ToList();
 			var result = manage.GetConfigList(service.ISN_SERVICE).Where(c => types.Any(t => t.ISN_PROCESS_TYPE == c.ISN_PROCESS_TYPE)).ToList();
 			result.ForEach(c => c.EntityState = Manage.EntityStateEnum.Deleted);
@@ -318,13 +316,7 @@ namespace SOLDEVO.Briefcase.Setup.Helpers
 				if (!configs.TryGetValue(type.PROCESS_TYPE_NAME.Substring(type.PROCESS_TYPE_NAME.LastIndexOf('.') + 1), out contents))
 					continue;
 				foreach (var content in contents)
-				{
-					var unknown = XDocument.Parse(content).Descendants("OnEvent").Select(e => (string)e.Attribute("kind_object")).Where(o => !objects.Contains(o)).ToList();
-					if (unknown.Count > 0)
-						WriteLog(SourceLevels.Warning, logDict, "Конфигурация процесса {0} не загружена: система Дело не знает объектов {1}", type.PROCESS_TYPE_NAME, string.Join(", ", unknown));
-					else
-						result.Add(new Manage.WF_PROCESS_CONFIG { ISN_SERVICE = service.ISN_SERVICE, ISN_PROCESS_TYPE = type.ISN_PROCESS_TYPE, CONTENTS = content, EntityState = Manage.EntityStateEnum.Added });
-				}
+					result.Add(new Manage.WF_PROCESS_CONFIG { ISN_SERVICE = service.ISN_SERVICE, ISN_PROCESS_TYPE = type.ISN_PROCESS_TYPE, CONTENTS = content, EntityState = Manage.EntityStateEnum.Added });
 			}
 			return result.ToArray();
 		}
