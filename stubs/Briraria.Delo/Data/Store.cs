@@ -112,7 +112,8 @@ namespace Briraria.Delo.Common
                 catch (IOException)
                 {
                     // A lock left by a process that died is taken over after ten minutes.
-                    if (File.Exists(lockPath) && File.GetLastWriteTimeUtc(lockPath) < DateTime.UtcNow.AddMinutes(-10))
+                    var held = new FileInfo(lockPath);
+                    if (held.Exists && held.LastWriteTimeUtc < DateTime.UtcNow.AddMinutes(-10))
                         try { File.Delete(lockPath); } catch (IOException) { }
                     if (DateTime.UtcNow > deadline)
                         throw AppTrace.Err("Файл данных БД Дело занят другой транзакцией: {0}", lockPath);
