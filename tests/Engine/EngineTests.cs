@@ -143,7 +143,8 @@ namespace SOLDEVO.Briefcase.Tests.Engine
             _manager.StartRuntime("DeloWF");
             try
             {
-                WaitFor(() => Rows(Data(), "WF_SUBSCRIPTION").Length == 2 && State(8) == "4");
+                // A (instance 1) writes its subscription as it starts waiting, its state only when it then unloads.
+                WaitFor(() => Rows(Data(), "WF_SUBSCRIPTION").Length == 2 && State(8) == "4" && Rows(Data(), "WF_INSTANCE_STATE", "ISN_INSTANCE", 1).Length == 1);
                 _idle = Data();
                 _domain.DoCallBack(ChangeProject);
                 WaitFor(() => State(7) == "5" && State(9) == "5");
