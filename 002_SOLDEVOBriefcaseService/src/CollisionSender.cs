@@ -7,6 +7,7 @@ using System.Net.Mail;
 using System.Threading;
 using SOLDEVO.Briefcase.Common;
 using SOLDEVO.Briefcase.WF;
+using Impersonator = SOLDEVO.Briefcase.WF.Activities.SendEmailActivity.Impersonator;
 using Chilkat;
 using log4net;
 

@@ -15,6 +15,7 @@ namespace SOLDEVO.Briefcase.Service
 	using SOLDEVO.Briefcase.WF;
 	using SOLDEVO.Briefcase.WF.Parser;
 	using SOLDEVO.Briefcase.WF.Types;
+	using Utils = SOLDEVO.Briefcase.WF.Types.Utils;
 
 	using log4net;
 
@@ -1068,7 +1069,7 @@ namespace SOLDEVO.Briefcase.Service
 				{
 					string linkName = string.Empty;
 					name = gdId.Substring(gdId.LastIndexOf('@') + 1);
-					FileUtils.GetFile(idEv, name, user, login, session, settings, hostName, ref linkName);
+					FileUtils.GetFile(idEv, name, user, login, session, settings, hostName, out linkName);
 				}
 				else
 				{
@@ -1122,19 +1123,19 @@ namespace SOLDEVO.Briefcase.Service
 							break;
 
 						case "GetAttachment":
-							res = FileUtils.GetAttachment(col["key"], col["filename"], hostName, user, login, session, settings, ref link);
+							res = FileUtils.GetAttachment(col["key"], col["filename"], hostName, user, login, session, settings, out link);
 							name = col["filename"] ?? "attachment.dat";
 							break;
 
 						case "GetFile":
 							res = col["docId"] == null
-									  ? FileUtils.GetFile(col["key"], col["filename"], user, login, session, settings, hostName, ref link)
-								      : FileUtils.GetFileByDocId(col["docId"], col["filename"], login, user, session, settings, hostName, ref link);
+									  ? FileUtils.GetFile(col["key"], col["filename"], user, login, session, settings, hostName, out link)
+								      : FileUtils.GetFileByDocId(col["docId"], col["filename"], login, user, session, settings, hostName, out link);
 							name = col["filename"] ?? "file.dat";
 							break;
 
 						case "GetFileByDocId":
-							res = FileUtils.GetFileByDocId(col["docId"], col["filename"], login, user, session, settings, hostName, ref link);
+							res = FileUtils.GetFileByDocId(col["docId"], col["filename"], login, user, session, settings, hostName, out link);
 							name = col["filename"] ?? "docfile.dat";
 							break;
 
@@ -1199,7 +1200,7 @@ namespace SOLDEVO.Briefcase.Service
 										regDateFrom, 
 										regDateTo, 
 										session, 
-										urlPart == "GetNews" ? NewsTypes.UserNews : NewsTypes.InfoRecord)
+										urlPart == "GetNews" ? NewsTypes.News : NewsTypes.Notification)
 								  .ToList();
 
 							name = "news.xml";

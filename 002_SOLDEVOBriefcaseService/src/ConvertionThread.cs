@@ -4,6 +4,8 @@ using System.Linq;
 using System.IO;
 using SOLDEVO.Briefcase.WF;
 using SOLDEVO.Briefcase.Common;
+using SOLDEVO.Briefcase.Common.AdditionalTypes;
+using DocumentType = SOLDEVO.Briefcase.Common.DAL.DocumentType;
 using log4net;
 using SOLDEVO.Briefcase.WF.DeloExport;
 using NHibernate;

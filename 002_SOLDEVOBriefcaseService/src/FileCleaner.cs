@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using SOLDEVO.Briefcase.Common;
-using IServerProcess=SOLDEVO.Briefcase.Common.IServerProcess;
+using IServerProcess=SOLDEVO.Briefcase.Service.IServerProcess;
 using System.IO;
 using SOLDEVO.Briefcase.WF;
 using log4net;
@@ -92,7 +92,7 @@ namespace SOLDEVO.Briefcase.Service
                                             // An expired request is removed only when its parcel
                                             // no longer exists or has reached Delivered or a later
                                             // state; undelivered parcels keep their folders.
-                                            if (parcel == null || parcel.State >= Parcel.ParcelState.Delivered)
+                                            if (parcel == null || parcel.State >= ParcelState.Delivered)
                                             {
                                                 toDelete.Add(directory);
                                                 // The matching output folder mirrors the request

@@ -5,6 +5,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using SOLDEVO.Briefcase.Common;
 using SOLDEVO.Briefcase.WF;
+using SOLDEVO.Briefcase.WF.Parser;
 using Chilkat;
 using log4net;
 
