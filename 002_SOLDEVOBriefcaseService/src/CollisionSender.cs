@@ -184,11 +184,11 @@ namespace SOLDEVO.Briefcase.Service
 						{
 							if (Stopped)
 								break;
+							count++;
 							try
 							{
 								SendEml(emlName);
 								sended = true;
-								count++;
 							}
 							catch (Exception ex)
 							{
@@ -217,7 +217,6 @@ namespace SOLDEVO.Briefcase.Service
 				catch (Exception ex)
 				{
 					Logger.Error(ex.Message, ex);
-					throw;
 				}
 			}
 

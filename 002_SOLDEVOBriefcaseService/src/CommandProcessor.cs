@@ -1069,7 +1069,9 @@ namespace SOLDEVO.Briefcase.Service
 				{
 					string linkName = string.Empty;
 					name = gdId.Substring(gdId.LastIndexOf('@') + 1);
-					FileUtils.GetFile(idEv, name, user, login, session, settings, hostName, out linkName);
+					res = FileUtils.GetFile(idEv, name, user, login, session, settings, hostName, out linkName);
+					if (res == FileResult.Success && !string.IsNullOrEmpty(linkName))
+						File.Copy(linkName, Path.Combine(outPath, name), true);
 				}
 				else
 				{
@@ -2239,11 +2241,11 @@ namespace SOLDEVO.Briefcase.Service
 
 									if (message.Type == "SQL")
 									{
-										runner.RemoveMessage(command.Key, message, session);
+										runner.RemoveMessage(coreId, message, session);
 									}
 									else
 									{
-										runner.RemoveMessage(command.Key, message, session);
+										runner.RemoveMessage(coreId, message, session);
 									}
 								}
 							}
@@ -2389,8 +2391,8 @@ namespace SOLDEVO.Briefcase.Service
 
 						using (ISession session = NHibernateHelper.OpenSession())
 						{
-							SocketMessage message = new UserRepository().GetMessage(Guid.Parse(command.Key), session);
-							runner.RemoveMessage(command.Key, message, session);
+							SocketMessage message = new UserRepository().GetMessage(Guid.Parse(tid), session);
+							runner.RemoveMessage(tid, message, session);
 						}
 					}
 					finally

@@ -63,7 +63,7 @@ namespace SOLDEVO.Briefcase.Service
                         string requestDir = settings.RequestCreateSettings.GetHttpOutDir();
                         // Layout is requestDir/<chief>/<request>; only request folders holding
                         // HttpInfo.xml are considered here.
-                        string[] chiefDirs = Directory.GetDirectories(requestDir);
+                        string[] chiefDirs = Directory.Exists(requestDir) ? Directory.GetDirectories(requestDir) : new string[0];
                         var repository = new ParcelRepository();
                         var userRepository = new UserRepository();
                         var toDelete = new List<string>();
@@ -284,6 +284,7 @@ namespace SOLDEVO.Briefcase.Service
                 // Any unhandled error ends the loop for good, and through the static flag stops
                 // other instances too.
                 Stopped = true;
+                IsStopped = true;
             }
         }
 

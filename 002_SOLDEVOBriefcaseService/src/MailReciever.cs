@@ -166,6 +166,7 @@ namespace SOLDEVO.Briefcase.Service
                         string error = string.Format("Ошибка анализа сообщения. Не удалось извлечь идентификатор сервиса из письма (Тема: {0}).", email.Subject);
                         Logger.Warn(error);
                         MoveToSpam();
+                        return true;
                     }
                     WorkflowSettings workflowSettings = settings.WorkflowList.ToList().Find(w => (matchSubject ? w.ServiceSubject : w.ServiceId).ToUpper() == parserId.ToUpper());
                     if (workflowSettings == null)
@@ -173,6 +174,7 @@ namespace SOLDEVO.Briefcase.Service
                         string error = string.Format("Не удалось найти процесс для анализа сообщения (Тема: {0}).", email.Subject);
                         Logger.Warn(error);
                         MoveToSpam();
+                        return true;
                     }
 
                     ExtractEmailData(email);

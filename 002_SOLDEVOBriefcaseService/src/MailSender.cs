@@ -648,6 +648,7 @@ namespace SOLDEVO.Briefcase.Service
                                             Receiver = _id.Adressee,
                                             Type = "TITLE",
                                             Text = titleMessageText,
+                                            ParcelId = _id.Key,
                                             Priority = 1
                                         };
 
