@@ -39,7 +39,7 @@ namespace SOLDEVO.Briefcase.Service
 			using (var factory = CreateFactory(serviceAddress))
 			{
 				offservice client = factory.CreateChannel();
-				string id = client.send(new sendRequest { arg0 = Path.GetFileName(file) }).@return;
+				string id = string.Empty;
 				using (var stream = File.OpenRead(file))
 				{
 					var buffer = new byte[PartBytes];
@@ -48,33 +48,27 @@ namespace SOLDEVO.Briefcase.Service
 					{
 						var part = new byte[read];
 						Array.Copy(buffer, part, read);
-						client.sendPart(new sendPartRequest { arg0 = part, arg1 = id });
+						id = client.sendPart(new sendPartRequest { arg0 = part, arg1 = id }).@return;
 					}
 				}
-				client.finishSending(new finishSendingRequest { arg0 = id });
-				string resultId;
+				id = client.finishSending(new finishSendingRequest { arg0 = id, arg1 = Path.GetFileName(file) }).@return;
+				string dstName = Path.Combine(dir, Path.GetFileNameWithoutExtension(file) + ".pdf");
 				try
 				{
-					resultId = client.get(new getRequest { arg0 = id }).@return;
+					using (var output = File.Create(dstName))
+					{
+						byte[] part;
+						while ((part = client.getPart(new getPartRequest { arg0 = id, arg1 = output.Length, arg2 = PartBytes }).@return) != null && part.Length > 0)
+							output.Write(part, 0, part.Length);
+					}
 				}
 				catch (FaultException<ConversionException> ex)
 				{
 					Logger.Error("Conversion failed: " + file + ": " + ex.Detail.message);
-					client.delete(new deleteRequest { arg0 = id });
-					return null;
-				}
-				string dstName = Path.Combine(dir, Path.GetFileNameWithoutExtension(file) + ".pdf");
-				using (var output = File.Create(dstName))
-				{
-					for (int i = 0; ; i++)
-					{
-						byte[] part = client.getPart(new getPartRequest { arg0 = resultId, arg1 = i }).@return;
-						if (part == null || part.Length == 0) break;
-						output.Write(part, 0, part.Length);
-					}
+					File.Delete(dstName);
+					dstName = null;
 				}
 				client.delete(new deleteRequest { arg0 = id });
-				if (resultId != id) client.delete(new deleteRequest { arg0 = resultId });
 				return dstName;
 			}
 		}
