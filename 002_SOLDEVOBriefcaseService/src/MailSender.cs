@@ -625,16 +625,16 @@ namespace SOLDEVO.Briefcase.Service
                         {
                             // The parcel is reloaded by key and addressee in a new session rather
                             // than reused from the loop, because this runs on its own thread after
-                            // the main loop has moved on. It is set to Ready even when some
-                            // letters failed all retries; those failures are recorded only in the
-                            // .senderror file.
+                            // the main loop has moved on. It is set to Sent (which takes it off
+                            // the send queue) even when some letters failed all retries; those
+                            // failures are recorded only in the .senderror file.
                             var parcel = parcelRepository.GetParcel(_id.Key, _id.Adressee, session);
-                            parcel.State = ParcelState.Ready;
+                            parcel.State = ParcelState.Sent;
                             parcelRepository.SaveParcel(parcel, session);
-                            // parcel.State has just been set to Ready, so only the addressee
+                            // parcel.State has just been set to Sent, so only the addressee
                             // comparison decides this branch. That address never gets a TITLE
                             // socket message.
-                            if (parcel.State == ParcelState.Ready && _id.Adressee != "service@mail.example")
+                            if (parcel.State == ParcelState.Sent && _id.Adressee != "service@mail.example")
                             {
                                 try
                                 {
