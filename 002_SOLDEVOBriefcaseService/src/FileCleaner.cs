@@ -284,6 +284,9 @@ namespace SOLDEVO.Briefcase.Service
                 // Any unhandled error ends the loop for good, and through the static flag stops
                 // other instances too.
                 Stopped = true;
+            }
+            finally
+            {
                 IsStopped = true;
             }
         }
