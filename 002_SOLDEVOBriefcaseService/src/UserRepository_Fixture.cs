@@ -11,7 +11,7 @@ namespace SOLDEVO.Briefcase.Service
 		ISessionFactory _sessionFactory;
 		Configuration _configuration;
 
-		[TestFixtureSetUp]
+		[OneTimeSetUp]
 		public void TestFixtureSetUp()
 		{
 			_configuration = new Configuration();
