@@ -86,17 +86,17 @@ namespace SOLDEVO.Briefcase.Tests.Service
         {
             _host.Halt();
             _converter.Close();
+            _listeners.ForEach(l => l.Stop());
             Directory.Delete(_dir, true);
         }
 
-        /// <summary>A device (or managing server) on the service's WebSocket port; it confirms the text messages pushed to it.</summary>
+        /// <summary>A device (or managing server) on the WebSocket port; it confirms the text messages pushed to it.</summary>
         class Device : IDisposable
         {
-            readonly WebSocket _ws;
+            readonly WebSocket _ws = new WebSocket("ws://127.0.0.1:" + ConverterService.Settings.SocketPort + "/");
             readonly List<MessageEventArgs> _got = new List<MessageEventArgs>();
             public Device()
             {
-                _ws = new WebSocket("ws://127.0.0.1:" + ConverterService.Settings.SocketPort + "/");
                 _ws.OnMessage += (s, e) =>
                 {
                     var pushed = System.Text.RegularExpressions.Regex.Match(e.IsBinary ? "" : e.Data, @"^(MSG|CHANGE|TITLE)\[([^\]]+)\]");
@@ -106,6 +106,7 @@ namespace SOLDEVO.Briefcase.Tests.Service
                 _ws.Connect();
             }
             public string Ask(string command, string answerStart) { _ws.Send(command); return answerStart == null ? null : Text(answerStart); }
+            public string Text(string start) => Take(e => !e.IsBinary && e.Data.StartsWith(start))?.Data;
             public void Send(byte[] frame) => _ws.Send(frame);
             MessageEventArgs Take(Func<MessageEventArgs, bool> match)
             {
@@ -113,28 +114,23 @@ namespace SOLDEVO.Briefcase.Tests.Service
                     lock (_got) { var e = _got.FirstOrDefault(match); if (e != null) { _got.Remove(e); return e; } }
                 return null;
             }
-            static string Header(byte[] data) { string text = Encoding.UTF8.GetString(data); int end = text.IndexOf("###"); return end < 0 ? "" : text.Substring(0, end); }
-            public string Text(string start) => Take(e => !e.IsBinary && e.Data.StartsWith(start))?.Data;
+            static string Header(byte[] data) { string text = Encoding.UTF8.GetString(data); int end = text.IndexOf("###"); return end < 0 ? "" : text.Substring(0, end + 3); }
             /// <summary>The payload of a binary frame whose header contains the text.</summary>
             public byte[] Frame(string header)
             {
                 var e = Take(x => x.IsBinary && Header(x.RawData).Contains(header));
-                return e?.RawData.Skip(Encoding.UTF8.GetByteCount(Header(e.RawData) + "###")).ToArray();
+                return e?.RawData.Skip(Encoding.UTF8.GetByteCount(Header(e.RawData))).ToArray();
             }
             public void Dispose() => _ws.Close();
         }
 
         Device Connect() { var d = new Device(); Assert.AreEqual("OK[k]", d.Ask("CONNECT[k]:" + _chief + ":pw", "OK[k]")); return d; }
 
-        Parcel SaveParcel(string key, string adressee, ParcelState state, bool priority)
+        void SaveParcel(string key, string adressee, ParcelState state, bool priority)
         {
-            var parcel = new Parcel
-            {
-                ParcelIdentifier = new ParcelIdentifier { Key = key, Adressee = adressee }, State = state, Priority = priority,
-                NotifyItem = new NotifyItem { EventType = EventType.Visa, Event = new UserEvent { EventDate = DateTime.Today } }
-            };
-            using (var s = NHibernateHelper.OpenSession()) new ParcelRepository().SaveParcel(parcel, s);
-            return parcel;
+            using (var s = NHibernateHelper.OpenSession())
+                new ParcelRepository().SaveParcel(new Parcel { ParcelIdentifier = new ParcelIdentifier { Key = key, Adressee = adressee }, State = state, Priority = priority,
+                    NotifyItem = new NotifyItem { EventType = EventType.Visa, Event = new UserEvent { EventDate = DateTime.Today } } }, s);
         }
 
         ParcelState State(string key, string adressee) { using (var s = NHibernateHelper.OpenSession()) return new ParcelRepository().GetParcel(key, adressee, s).State; }
@@ -295,15 +291,19 @@ namespace SOLDEVO.Briefcase.Tests.Service
             }
         }
 
-        static int Serve(Action<StreamReader, StreamWriter> session)
+        readonly List<TcpListener> _listeners = new List<TcpListener>();
+
+        int Serve(Action<StreamReader, StreamWriter> session)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
+            _listeners.Add(listener);
             new Thread(() =>
             {
-                while (true)
+                while (listener.Server.IsBound)
                 {
-                    var client = listener.AcceptTcpClient();
+                    TcpClient client;
+                    try { client = listener.AcceptTcpClient(); } catch (SocketException) { return; }
                     new Thread(() => { using (client) session(new StreamReader(client.GetStream()), new StreamWriter(client.GetStream()) { NewLine = "\r\n", AutoFlush = true }); }) { IsBackground = true }.Start();
                 }
             }) { IsBackground = true }.Start();
