@@ -70,6 +70,8 @@ namespace SOLDEVO.Briefcase.Service
 			new Thread(() => { if (Console.ReadLine() != null) _stopped.Set(); }) { IsBackground = true }.Start();
 			_stopped.WaitOne();
 			OnStop();
+			// Процессы, ждущие в паузе (до минуты после ошибки), не держат консольный запуск
+			Environment.Exit(0);
 		}
 
 		protected override void OnStart(string[] args)
