@@ -7,6 +7,7 @@ using System.Net.Mail;
 using System.Threading;
 using SOLDEVO.Briefcase.Common;
 using SOLDEVO.Briefcase.WF;
+using Impersonator = SOLDEVO.Briefcase.WF.Activities.SendEmailActivity.Impersonator;
 using Chilkat;
 using log4net;
 
@@ -183,11 +184,11 @@ namespace SOLDEVO.Briefcase.Service
 						{
 							if (Stopped)
 								break;
+							count++;
 							try
 							{
 								SendEml(emlName);
 								sended = true;
-								count++;
 							}
 							catch (Exception ex)
 							{
@@ -216,7 +217,6 @@ namespace SOLDEVO.Briefcase.Service
 				catch (Exception ex)
 				{
 					Logger.Error(ex.Message, ex);
-					throw;
 				}
 			}
 

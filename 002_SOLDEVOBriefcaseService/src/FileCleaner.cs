@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using SOLDEVO.Briefcase.Common;
-using IServerProcess=SOLDEVO.Briefcase.Common.IServerProcess;
+using IServerProcess=SOLDEVO.Briefcase.Service.IServerProcess;
 using System.IO;
 using SOLDEVO.Briefcase.WF;
 using log4net;
@@ -63,7 +63,7 @@ namespace SOLDEVO.Briefcase.Service
                         string requestDir = settings.RequestCreateSettings.GetHttpOutDir();
                         // Layout is requestDir/<chief>/<request>; only request folders holding
                         // HttpInfo.xml are considered here.
-                        string[] chiefDirs = Directory.GetDirectories(requestDir);
+                        string[] chiefDirs = Directory.Exists(requestDir) ? Directory.GetDirectories(requestDir) : new string[0];
                         var repository = new ParcelRepository();
                         var userRepository = new UserRepository();
                         var toDelete = new List<string>();
@@ -92,7 +92,7 @@ namespace SOLDEVO.Briefcase.Service
                                             // An expired request is removed only when its parcel
                                             // no longer exists or has reached Delivered or a later
                                             // state; undelivered parcels keep their folders.
-                                            if (parcel == null || parcel.State >= Parcel.ParcelState.Delivered)
+                                            if (parcel == null || parcel.State >= ParcelState.Delivered)
                                             {
                                                 toDelete.Add(directory);
                                                 // The matching output folder mirrors the request
@@ -284,6 +284,10 @@ namespace SOLDEVO.Briefcase.Service
                 // Any unhandled error ends the loop for good, and through the static flag stops
                 // other instances too.
                 Stopped = true;
+            }
+            finally
+            {
+                IsStopped = true;
             }
         }
 
