@@ -35,7 +35,7 @@ namespace SOLDEVO.Briefcase.Tests.Engine
                 catch (Exception) { if (i > 20) throw; Thread.Sleep(100); }
         }
 
-        static XElement[] Rows(XDocument doc, string table, string column = null, object value = null)
+        internal static XElement[] Rows(XDocument doc, string table, string column = null, object value = null)
         {
             return doc.Root.Elements(table).Where(r => column == null || (string)r.Attribute(column) == value.ToString()).ToArray();
         }
@@ -51,13 +51,13 @@ namespace SOLDEVO.Briefcase.Tests.Engine
             return i == null ? null : (string)i.Attribute("STATE");
         }
 
-        static void WaitFor(Func<bool> condition)
+        internal static void WaitFor(Func<bool> condition)
         {
             for (int i = 0; i < 300 && !condition(); i++) Thread.Sleep(100);
             Assert.IsTrue(condition(), "timed out");
         }
 
-        static XElement Row(string table, params object[] columnValues)
+        internal static XElement Row(string table, params object[] columnValues)
         {
             XElement row = new XElement(table);
             for (int i = 0; i < columnValues.Length; i += 2) row.SetAttributeValue((string)columnValues[i], columnValues[i + 1]);
@@ -76,7 +76,7 @@ namespace SOLDEVO.Briefcase.Tests.Engine
         }
 
         /// <summary>Runs in the engine's domain: opens the data (made from the seed when missing).</summary>
-        static void OpenData()
+        internal static void OpenData()
         {
             Facade.Open("DELO");
             WorkContext.Current.Head.FetchScalar("wf_get_user_isn_by_user_id", "DELOWF");
@@ -112,14 +112,21 @@ namespace SOLDEVO.Briefcase.Tests.Engine
             _domain.DoCallBack(RequestAction);
         }
 
-        [OneTimeSetUp]
-        public void RunEngine()
+        /// <summary>The engine's settings (CustomAppSettings) for a data file name.xml, written to name.config.</summary>
+        internal static string WriteConfig(string name)
         {
-            string config = Path.Combine(Dir, "engine-test.config");
+            string config = Path.Combine(Dir, name + ".config");
             File.WriteAllText(config, "<configuration><configSections><section name=\"CustomAppSettings\" type=\"Briraria.Delo.Common.Config.CustomAppSettings, Briraria.Delo\" />"
                 + "</configSections><CustomAppSettings><add key=\"DeloWF.Alias\" value=\"DELO\" /><add key=\"DeloWF.ServiceName\" value=\"DeloWF.Local\" />"
                 + "<add key=\"DeloWF.TimerDelay\" value=\"00:00:01\" /><add key=\"DeloWF.TimerInterval\" value=\"00:00:01\" /><add key=\"DeloWF.UserId\" value=\"DELOWF\" />"
-                + "<add key=\"DeloWF.DataFile\" value=\"engine-test.xml\" /></CustomAppSettings></configuration>");
+                + "<add key=\"DeloWF.DataFile\" value=\"" + name + ".xml\" /></CustomAppSettings></configuration>");
+            return config;
+        }
+
+        [OneTimeSetUp]
+        public void RunEngine()
+        {
+            string config = WriteConfig("engine-test");
             File.Delete(DataFile);
             _domain = AppDomainHelper.CreateInitializedAppDomain("EngineTests", config);
             _domain.DoCallBack(OpenData);

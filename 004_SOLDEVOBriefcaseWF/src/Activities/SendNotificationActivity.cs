@@ -330,14 +330,11 @@ namespace SOLDEVO.Briefcase.WF.Activities
                 if (document.File.Any() == false &&
                     !Settings.SendNotificationsWithNoAttachments)
                 {
-                    // The entity type is decided by the event type. ResProject and
-                    // InitiativeResolutionDocument are cast to a registration card; every other
-                    // type is cast to a project card. The cast throws if RCEntity does not match.
+                    // The entity type is decided by the card itself: a registration card (resolutions,
+                    // forwards) or a project card.
                     SettingsHelper.WriteInfoLog(Settings, this, Logger, dic, "Ошибка при обработке {0} (Isn = {1}). Необходимо наличие хотя бы одного файла документа допустимого формата.",
-                                                NotifyItem.EventType == EventType.ResProject ||
-                                                NotifyItem.EventType == EventType.InitiativeResolutionDocument ? "РК" : "РКПД",
-                                                NotifyItem.EventType == EventType.ResProject ||
-                                                NotifyItem.EventType == EventType.InitiativeResolutionDocument ? ((DOC_RC_Entity)NotifyItem.Event.RCEntity).ISN_DOC : ((PRJ_RC_Entity)NotifyItem.Event.RCEntity).ISN_PRJ);
+                                                NotifyItem.Event.RCEntity is DOC_RC_Entity ? "РК" : "РКПД",
+                                                NotifyItem.Event.RCEntity is DOC_RC_Entity ? ((DOC_RC_Entity)NotifyItem.Event.RCEntity).ISN_DOC : ((PRJ_RC_Entity)NotifyItem.Event.RCEntity).ISN_PRJ);
                     GenerateCollision(messagePath, CollisionType.NoDocxFiles);
                     return false;
                 }

@@ -383,6 +383,12 @@ namespace Briraria.Delo.Common
                 Add((string)nameValuePairs[i], nameValuePairs[i + 1]);
         }
 
+        /// <summary>An object's properties (e.g. an anonymous object): a value per property name.</summary>
+        public CmdArguments(object values)
+        {
+            foreach (var p in values.GetType().GetProperties()) Add(p.Name, p.GetValue(values, null));
+        }
+
         internal static CmdArguments Positional(object[] args)
         {
             var result = new CmdArguments();
