@@ -1,7 +1,12 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Collections.Generic;
 using NHibernate;
+using SOLDEVO.Briefcase.Common.AdditionalTypes;
+using SOLDEVO.Briefcase.WF;
+using SOLDEVO.Briefcase.WF.Types;
+using SOLDEVO.Briefcase.WF.Types.Events;
 using System.Threading;
 using System.Xml.Linq;
 using Briraria.Delo96.WF.Services;
@@ -39,6 +44,11 @@ namespace SOLDEVO.Briefcase.Tests.Workflows
                 SendingAttemptsCount = 1, DoNotUseMail = true, SendNotificationsWithNoAttachments = true, WriteSentProtocol = true, WriteReceivedProtocol = true, AccumulateStatistics = true,
                 Pop3Server = new Pop3ServerSettings { Host = "127.0.0.1" }, SmtpServer = new SmtpServerSettings { Host = "127.0.0.1" }
             };
+            Settings.WorkflowList = new List<WorkflowSettings>
+            {
+                new WorkflowSettings { ServiceId = Guid.NewGuid().ToString(), ServiceSubject = "MOBREPLY", ProcessTypeName = "SOLDEVO.Briefcase.WF.EmailProcessingWorkflow" },
+                new WorkflowSettings { ServiceId = Guid.NewGuid().ToString(), ServiceSubject = "MOBINQRY", ProcessTypeName = "SOLDEVO.Briefcase.WF.InquiryProcessingOfChiefWorkflow" }
+            };
         }
 
         /// <summary>A chief of the seed's department (ISN_NODE 3, DUE 0.1.2.) with an address of this run.</summary>
@@ -64,6 +74,40 @@ namespace SOLDEVO.Briefcase.Tests.Workflows
             foreach (var parcel in parcels.GetParcels(session).Where(p => p.NotifyItem.Chief != null && p.NotifyItem.Chief.Id == 3).ToList()) parcels.DeleteParcel(parcel, session);
             var repo = new UserRepository();
             foreach (var old in repo.GetChiefs(null, null, null, null, false, session).Where(c => c.Id == 3).ToList()) repo.RemoveChief(old, session);
+        }
+
+        /// <summary>A message from the chief's device under HttpIn/&lt;address&gt;/&lt;name&gt;: Email.qry with the subject line, and an Operation.xml.</summary>
+        public string Incoming(string name, string subject, Operation operation = null)
+        {
+            string dir = Path.Combine(Settings.HttpStorageDir, "IN", "ivanov" + Tag + "@test.local", name);
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "Email.qry"), subject + "\r\n");
+            if (operation != null) Serializer.SerializeToXml(operation, Path.Combine(dir, "Operation.xml"));
+            return dir;
+        }
+
+        /// <summary>Starts DataFileNotificationSinkWorkflow as a job, which hands incoming messages to the parser workflows.</summary>
+        public static void SinkJob(XDocument doc)
+        {
+            Config(doc, 1, "<Configuration><Start><Job id=\"1\"/></Start></Configuration>");
+        }
+
+        /// <summary>A parcel sent to the chief (as RequestCreateWorkflow and the service leave it).</summary>
+        public Parcel Parcel(Chief chief, EventType type, int entityIsn, int subEntityIsn)
+        {
+            var parcel = new Parcel
+            {
+                ParcelIdentifier = new ParcelIdentifier { Key = Guid.NewGuid().ToString(), Adressee = chief.Email }, State = ParcelState.Sent,
+                NotifyItem = new NotifyItem { Chief = chief, ChiefUserId = chief.UserId, EventType = type,
+                    Event = new UserEvent { EntityIsn = entityIsn, SubEntityIsn = subEntityIsn, EntityNum = "N-" + Tag, EventDate = DateTime.Today } }
+            };
+            using (var session = NHibernateHelper.OpenSession()) new ParcelRepository().SaveParcel(parcel, session);
+            return parcel;
+        }
+
+        public Parcel Reload(Parcel parcel)
+        {
+            using (var session = NHibernateHelper.OpenSession()) return new ParcelRepository().GetParcel(parcel.ParcelIdentifier.Key, parcel.ParcelIdentifier.Adressee, session);
         }
 
         public XDocument Data()
