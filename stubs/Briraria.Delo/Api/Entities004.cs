@@ -235,6 +235,9 @@ namespace Briraria.Delo96.Api.Entities
     [Serializable, Keys("ISN_LCLASSIF")]
     public class STATUS_REPLY_CL_Entity : ClassifEntity { }
 
+    [Serializable]
+    public class STATUS_REPLY_CL_Ref : EntityBaseRef { public STATUS_REPLY_CL_Ref(int isn) : base(isn) { } }
+
     [Serializable, Keys("ISN_LCLASSIF")]
     public class RESOLUTION_CATEGORY_CL_Entity : ClassifEntity { }
 
