@@ -131,12 +131,19 @@ namespace SOLDEVO.Briefcase.WF
 
     /// <summary>
     /// Читает настройки процесса из базы сущностей. Процесс продолжается, только если сущность
-    /// события загружена и проверка лицензии пройдена.
+    /// события загружена и проверка лицензии пройдена. Событие по резолюции или пересылке
+    /// разбирается по её РК: сама резолюция (пересылка) становится подчинённой сущностью.
     /// </summary>
     private void LoadSettings()
     {
       Settings = new UserRepository().GetSettings().RequestCreateSettings;
       SettingsHelper.ConfigureLog4Net(Settings, Logger, this);
+      if (Entity is Briraria.Delo96.Api.Entities.RESOLUTION_Entity || Entity is Briraria.Delo96.Api.Entities.FORWARD_Entity)
+      {
+        Subentity = Entity;
+        Entity = _iDeloApi.Load(Entity is Briraria.Delo96.Api.Entities.FORWARD_Entity
+          ? ((Briraria.Delo96.Api.Entities.FORWARD_Entity)Entity).DOC_Ref : ((Briraria.Delo96.Api.Entities.RESOLUTION_Entity)Entity).DOC_Ref);
+      }
       _proceed = Entity != null && CheckLicense();
     }
 

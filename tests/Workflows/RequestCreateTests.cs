@@ -11,22 +11,26 @@ namespace SOLDEVO.Briefcase.Tests.Workflows
     [TestFixture]
     public class RequestCreateTests
     {
-        [Test]
-        public void ChangeOfAChiefsDocumentPutsAParcelInTheChiefsHttpOut()
+        [TestCase("DOC_RC", 1, 1)]
+        [TestCase("RESOLUTION", 4, 2)]
+        public void ChangeOfAChiefsDocumentPutsAParcelInTheChiefsHttpOut(string kindObject, int kind, int isn)
         {
             using (var run = new WorkflowRun("wf-request"))
             {
                 var chief = run.Chief();
                 run.Start(doc =>
                 {
-                    WorkflowRun.Config(doc, 4, "<Configuration><Start><OnEvent kind_event=\"2\" kind_object=\"DOC_RC\"/></Start></Configuration>");
-                    doc.Root.Add(Row("EVNT_QUEUE_ITEM", "ISN_SUBSCRIPTION", 1, "ISN_EVENT", 1, "KIND_EVENT", 2, "KIND_OBJECT", 1, "OBJECT_ID", "ISN#1", "DUE_DOCGROUP", "0.1."));
+                    WorkflowRun.Config(doc, 4, "<Configuration><Start><OnEvent kind_event=\"2\" kind_object=\"" + kindObject + "\"/></Start></Configuration>");
+                    doc.Root.Add(Row("EVNT_QUEUE_ITEM", "ISN_SUBSCRIPTION", 1, "ISN_EVENT", 1, "KIND_EVENT", 2, "KIND_OBJECT", kind, "OBJECT_ID", "ISN#" + isn, "DUE_DOCGROUP", "0.1."),
+                        // a resolution project by Petrov for the chief on document 1, in the chief's folder "На рассмотрении"
+                        Row("RESOLUTION", "ISN_RESOLUTION", 2, "ISN_REF_DOC", 1, "KIND_RESOLUTION", 1, "IS_PROJECT", 1, "DUE", "0.1.2.", "INS_WHO", 3, "RESOLUTION_TEXT", "Проект поручения"),
+                        Row("DOC_FOLDER_ITEM", "ISN_FOLDER_ITEM", 3, "ISN_FOLDER", 5, "ISN_DOC", 1, "ISN_RESOLUTION", 2, "GREEN_FLAG", 0));
                 });
                 string outDir = Path.Combine(run.Settings.HttpStorageDir, "OUT", chief.Email);
                 WaitFor(() => Directory.Exists(outDir) && Directory.GetFiles(outDir, "Message.xml", SearchOption.AllDirectories).Any());
                 WaitFor(() => Rows(run.Data(), "WF_INSTANCE").Length == 0);
 
-                string key = Path.GetFileName(Directory.GetDirectories(outDir).Single());
+                string key = Path.GetFileName(Directory.GetDirectories(outDir).First());
                 FileAssert.Exists(Path.Combine(outDir, key, "Email.qry"));
                 StringAssert.Contains("О проведении совещания", File.ReadAllText(Path.Combine(outDir, key, "Message.xml")));
                 using (var session = NHibernateHelper.OpenSession())

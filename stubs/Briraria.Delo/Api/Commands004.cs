@@ -74,10 +74,10 @@ namespace Briraria.Delo.Common
             });
             Write("ADD_RESOLUTION", (doc, a, h) =>
             {
-                // an_is_project 1 makes a project of a resolution (KIND_RESOLUTION 3).
+                // an_is_project 1 makes a project of a resolution (IS_PROJECT 1, beside its kind).
                 var isn = Rows.NextIsn(doc, "RESOLUTION", "ISN_RESOLUTION");
                 var row = Rows.Insert(doc, "RESOLUTION", "ISN_RESOLUTION", isn, "ISN_REF_DOC", a["an_isn_ref_doc"],
-                    "KIND_RESOLUTION", Convert.ToInt32(a["an_is_project"] ?? 0) == 1 ? 3 : a["an_kind_resolution"],
+                    "KIND_RESOLUTION", a["an_kind_resolution"], "IS_PROJECT", a["an_is_project"],
                     "ISN_PARENT_RESOLUTION", a["an_isn_parent_resolution"], "DUE", a["an_isn_author"], "ITEM_NUMBER", a["as_item_number"],
                     "RESOLUTION_TEXT", a["as_resolution_text"], "ISN_CATEGORY", a["an_isn_category"], "CONFIDENTIONAL", a["an_conf"],
                     "RESOLUTION_DATE", D(a["ad_resolution_date"]), "SEND_DATE", D(a["ad_send_date"]), "PLAN_DATE", D(a["ad_plan_date"]),

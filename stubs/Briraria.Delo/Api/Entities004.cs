@@ -135,6 +135,12 @@ namespace Briraria.Delo96.Api.Entities
         public int? GREEN_FLAG { get; set; }
     }
 
+    [Serializable]
+    public class DOC_FOLDER_ITEM_Ref : EntityBaseRef { public DOC_FOLDER_ITEM_Ref(int isn) : base(isn) { } }
+
+    [Serializable]
+    public class PRJ_FOLDER_ITEM_Ref : EntityBaseRef { public PRJ_FOLDER_ITEM_Ref(int isn) : base(isn) { } }
+
     [Serializable, Keys("ISN_PRJ_FOLDER_ITEM")]
     public class PRJ_FOLDER_ITEM_Entity : EntityBase
     {
@@ -614,10 +620,12 @@ namespace Briraria.Delo96.Api.Entities
         public string SUMMARY { get; set; }
         public string RESUME { get; set; }
         public int? WEIGHT { get; set; }
-        /// <summary>KIND_RESOLUTION: 1 resolution, 2 item of a document, 3 project of a resolution.</summary>
-        public bool IsResolution { get { return KIND_RESOLUTION == 1; } }
+        /// <summary>IS_PROJECT 1: a project of a resolution (the export sends KIND_RESOLUTION as the task's type and the project flag apart).</summary>
+        public int? IS_PROJECT { get; set; }
+        /// <summary>KIND_RESOLUTION: 1 resolution, 2 item of a document.</summary>
+        public bool IsResolution { get { return KIND_RESOLUTION == 1 && !IsResProject; } }
         public bool IsItem { get { return KIND_RESOLUTION == 2; } }
-        public bool IsResProject { get { return KIND_RESOLUTION == 3; } }
+        public bool IsResProject { get { return IS_PROJECT == 1; } }
         public DEPARTMENT_Ref AUTHOR_Ref { get { return DUE == null ? null : new DEPARTMENT_Ref(DUE); } }
         public DEPARTMENT_Ref CONTROLLER_Ref { get { return DUE_CONTROLLER == null ? null : new DEPARTMENT_Ref(DUE_CONTROLLER); } }
         public RESOLUTION_CATEGORY_CL_Ref CATEGORY_Ref { get { return ISN_CATEGORY == null ? null : new RESOLUTION_CATEGORY_CL_Ref(ISN_CATEGORY.Value); } }
