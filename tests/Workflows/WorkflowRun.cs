@@ -125,7 +125,7 @@ namespace SOLDEVO.Briefcase.Tests.Workflows
             {
                 Directory.CreateDirectory(Path.Combine(Settings.StorageDir, "LOG4NET"));
                 File.WriteAllText(Path.Combine(Settings.StorageDir, "LOG4NET", "log4net.xml"), "<log4net><appender name=\"f\" type=\"log4net.Appender.FileAppender\"><file value=\""
-                    + Environment.GetEnvironmentVariable("WFRUN_LOG") + "\"/><layout type=\"log4net.Layout.PatternLayout\"><conversionPattern value=\"%logger %message%newline%exception\"/></layout></appender><logger name=\"NHibernate\"><level value=\"WARN\"/></logger><root><level value=\"ALL\"/><appender-ref ref=\"f\"/></root></log4net>");
+                    + Environment.GetEnvironmentVariable("WFRUN_LOG") + Path.GetFileNameWithoutExtension(DataFile) + ".log\"/><layout type=\"log4net.Layout.PatternLayout\"><conversionPattern value=\"%logger %message%newline%exception\"/></layout></appender><logger name=\"NHibernate\"><level value=\"WARN\"/></logger><root><level value=\"ALL\"/><appender-ref ref=\"f\"/></root></log4net>");
             }
             XDocument doc = XDocument.Load(DataFile);
             edit(doc);
