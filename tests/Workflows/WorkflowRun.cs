@@ -145,7 +145,7 @@ namespace SOLDEVO.Briefcase.Tests.Workflows
             if (_manager != null) _manager.StopRuntime(false);
             AppDomain.Unload(Domain);
             using (var session = NHibernateHelper.OpenSession()) RemoveChiefs(session);
-            try { Directory.Delete(Storage, true); } catch (IOException) { }
+            if (Environment.GetEnvironmentVariable("WFRUN_LOG") == null) try { Directory.Delete(Storage, true); } catch (IOException) { }
         }
     }
 }

@@ -274,14 +274,6 @@ namespace SOLDEVO.Briefcase.WF.Activities
                 SettingsHelper.WriteInfoLog(Settings, this, Logger, dic, "Сохраняем запрос в {0}", requestPath);
                 Serializer.SerializeToXml(request, requestPath);
 
-                // Operation.xml is written only for finished events. It carries the action chosen
-                // in CreateRequest, such as a visa, signature or resolution project.
-                if (!DictionariesOnly && NotifyItem.Finished)
-                {
-                    var operationPath = System.IO.Path.Combine(messagePath, "Operation.xml");
-                    Serializer.SerializeToXml(operation, operationPath);
-                }
-
                 try
                 {
                     // The passport must be saved to tmpDir before SaveNotificationToWebDirectory
@@ -295,6 +287,15 @@ namespace SOLDEVO.Briefcase.WF.Activities
                 {
                     Logger.Error(emailException.Message, emailException);
                     throw;
+                }
+
+                // Operation.xml is written only for finished events, once the outbox folder has been
+                // made anew (SaveInfo empties it). It carries the action chosen in CreateRequest,
+                // such as a visa, signature or resolution project.
+                if (!DictionariesOnly && NotifyItem.Finished)
+                {
+                    var operationPath = System.IO.Path.Combine(messagePath, "Operation.xml");
+                    Serializer.SerializeToXml(operation, operationPath);
                 }
             }
             catch (Exception ex)
