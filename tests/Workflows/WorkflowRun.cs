@@ -121,9 +121,6 @@ namespace SOLDEVO.Briefcase.Tests.Workflows
         public void Start(Action<XDocument> edit)
         {
             using (var session = NHibernateHelper.OpenSession()) new UserRepository().SaveSettings(Settings, session);
-            // GetSettings keeps the newest settings in a cache file beside the tests for ten minutes, which the engine's
-            // domain reads too: writing it now keeps this run's settings even if another process saves newer ones meanwhile.
-            new UserRepository().GetSettings();
             if (Environment.GetEnvironmentVariable("WFRUN_LOG") != null)
             {
                 Directory.CreateDirectory(Path.Combine(Settings.StorageDir, "LOG4NET"));
