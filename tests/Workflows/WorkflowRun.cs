@@ -121,12 +121,6 @@ namespace SOLDEVO.Briefcase.Tests.Workflows
         public void Start(Action<XDocument> edit)
         {
             using (var session = NHibernateHelper.OpenSession()) new UserRepository().SaveSettings(Settings, session);
-            if (Environment.GetEnvironmentVariable("WFRUN_LOG") != null)
-            {
-                Directory.CreateDirectory(Path.Combine(Settings.StorageDir, "LOG4NET"));
-                File.WriteAllText(Path.Combine(Settings.StorageDir, "LOG4NET", "log4net.xml"), "<log4net><appender name=\"f\" type=\"log4net.Appender.FileAppender\"><file value=\""
-                    + Environment.GetEnvironmentVariable("WFRUN_LOG") + Path.GetFileNameWithoutExtension(DataFile) + ".log\"/><layout type=\"log4net.Layout.PatternLayout\"><conversionPattern value=\"%logger %message%newline%exception\"/></layout></appender><logger name=\"NHibernate\"><level value=\"WARN\"/></logger><root><level value=\"ALL\"/><appender-ref ref=\"f\"/></root></log4net>");
-            }
             XDocument doc = XDocument.Load(DataFile);
             edit(doc);
             doc.Save(DataFile);
@@ -145,7 +139,7 @@ namespace SOLDEVO.Briefcase.Tests.Workflows
             if (_manager != null) _manager.StopRuntime(false);
             AppDomain.Unload(Domain);
             using (var session = NHibernateHelper.OpenSession()) RemoveChiefs(session);
-            if (Environment.GetEnvironmentVariable("WFRUN_LOG") == null) try { Directory.Delete(Storage, true); } catch (IOException) { }
+            try { Directory.Delete(Storage, true); } catch (IOException) { }
         }
     }
 }
