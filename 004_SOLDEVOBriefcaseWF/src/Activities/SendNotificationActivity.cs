@@ -274,14 +274,6 @@ namespace SOLDEVO.Briefcase.WF.Activities
                 SettingsHelper.WriteInfoLog(Settings, this, Logger, dic, "Сохраняем запрос в {0}", requestPath);
                 Serializer.SerializeToXml(request, requestPath);
 
-                // Operation.xml is written only for finished events. It carries the action chosen
-                // in CreateRequest, such as a visa, signature or resolution project.
-                if (!DictionariesOnly && NotifyItem.Finished)
-                {
-                    var operationPath = System.IO.Path.Combine(messagePath, "Operation.xml");
-                    Serializer.SerializeToXml(operation, operationPath);
-                }
-
                 try
                 {
                     // The passport must be saved to tmpDir before SaveNotificationToWebDirectory
@@ -295,6 +287,15 @@ namespace SOLDEVO.Briefcase.WF.Activities
                 {
                     Logger.Error(emailException.Message, emailException);
                     throw;
+                }
+
+                // Operation.xml is written only for finished events, once the outbox folder has been
+                // made anew (SaveInfo empties it). It carries the action chosen in CreateRequest,
+                // such as a visa, signature or resolution project.
+                if (!DictionariesOnly && NotifyItem.Finished)
+                {
+                    var operationPath = System.IO.Path.Combine(messagePath, "Operation.xml");
+                    Serializer.SerializeToXml(operation, operationPath);
                 }
             }
             catch (Exception ex)
@@ -330,14 +331,11 @@ namespace SOLDEVO.Briefcase.WF.Activities
                 if (document.File.Any() == false &&
                     !Settings.SendNotificationsWithNoAttachments)
                 {
-                    // The entity type is decided by the event type. ResProject and
-                    // InitiativeResolutionDocument are cast to a registration card; every other
-                    // type is cast to a project card. The cast throws if RCEntity does not match.
+                    // The entity type is decided by the card itself: a registration card (resolutions,
+                    // forwards) or a project card.
                     SettingsHelper.WriteInfoLog(Settings, this, Logger, dic, "Ошибка при обработке {0} (Isn = {1}). Необходимо наличие хотя бы одного файла документа допустимого формата.",
-                                                NotifyItem.EventType == EventType.ResProject ||
-                                                NotifyItem.EventType == EventType.InitiativeResolutionDocument ? "РК" : "РКПД",
-                                                NotifyItem.EventType == EventType.ResProject ||
-                                                NotifyItem.EventType == EventType.InitiativeResolutionDocument ? ((DOC_RC_Entity)NotifyItem.Event.RCEntity).ISN_DOC : ((PRJ_RC_Entity)NotifyItem.Event.RCEntity).ISN_PRJ);
+                                                NotifyItem.Event.RCEntity is DOC_RC_Entity ? "РК" : "РКПД",
+                                                NotifyItem.Event.RCEntity is DOC_RC_Entity ? ((DOC_RC_Entity)NotifyItem.Event.RCEntity).ISN_DOC : ((PRJ_RC_Entity)NotifyItem.Event.RCEntity).ISN_PRJ);
                     GenerateCollision(messagePath, CollisionType.NoDocxFiles);
                     return false;
                 }

@@ -1,0 +1,42 @@
+using System.IO;
+using System.Linq;
+using NUnit.Framework;
+using SOLDEVO.Briefcase.Common;
+using SOLDEVO.Briefcase.WF;
+using static SOLDEVO.Briefcase.Tests.Engine.EngineTests;
+
+namespace SOLDEVO.Briefcase.Tests.Workflows
+{
+    /// <summary>RequestCreateWorkflow started by the engine on an event of the document system's queue.</summary>
+    [TestFixture]
+    public class RequestCreateTests
+    {
+        [TestCase("DOC_RC", 1, 1)]
+        [TestCase("RESOLUTION", 4, 2)]
+        public void ChangeOfAChiefsDocumentPutsAParcelInTheChiefsHttpOut(string kindObject, int kind, int isn)
+        {
+            using (var run = new WorkflowRun("wf-request"))
+            {
+                var chief = run.Chief();
+                run.Start(doc =>
+                {
+                    WorkflowRun.Config(doc, 4, "<Configuration><Start><OnEvent kind_event=\"2\" kind_object=\"" + kindObject + "\"/></Start></Configuration>");
+                    doc.Root.Add(Row("EVNT_QUEUE_ITEM", "ISN_SUBSCRIPTION", 1, "ISN_EVENT", 1, "KIND_EVENT", 2, "KIND_OBJECT", kind, "OBJECT_ID", "ISN#" + isn, "DUE_DOCGROUP", "0.1."),
+                        // a resolution project by Petrov for the chief on document 1, in the chief's folder "На рассмотрении"
+                        Row("RESOLUTION", "ISN_RESOLUTION", 2, "ISN_REF_DOC", 1, "KIND_RESOLUTION", 1, "IS_PROJECT", 1, "DUE", "0.1.2.", "INS_WHO", 3, "RESOLUTION_TEXT", "Проект поручения"),
+                        Row("DOC_FOLDER_ITEM", "ISN_FOLDER_ITEM", 3, "ISN_FOLDER", 5, "ISN_DOC", 1, "ISN_RESOLUTION", 2, "GREEN_FLAG", 0));
+                });
+                string outDir = Path.Combine(run.Settings.HttpStorageDir, "OUT", chief.Email);
+                WaitFor(() => Directory.Exists(outDir) && Directory.GetFiles(outDir, "Message.xml", SearchOption.AllDirectories).Any());
+                WaitFor(() => Rows(run.Data(), "WF_INSTANCE").Length == 0);
+
+                string key = Path.GetFileName(Directory.GetDirectories(outDir).First());
+                FileAssert.Exists(Path.Combine(outDir, key, "Email.qry"));
+                StringAssert.Contains("О проведении совещания", File.ReadAllText(Path.Combine(outDir, key, "Message.xml")));
+                using (var session = NHibernateHelper.OpenSession())
+                    Assert.AreEqual(1, new ParcelRepository().GetParcel(key, chief.Email, session).NotifyItem.Event.EntityIsn);
+                Assert.IsNotEmpty(Rows(run.Data(), "PROT", "REF_ISN", 1));
+            }
+        }
+    }
+}
