@@ -134,7 +134,7 @@ namespace System.Workflow.Runtime
         internal readonly Activity Root;
         internal readonly WorkflowState State;
         internal readonly ActivityExecutionContext Context;
-        internal bool Running, StopRequested, Unloaded, SuspendPending, PersistOnClose;
+        internal bool Running, StopRequested, Unloaded, SuspendPending, PersistOnClose, Saving;
         internal Thread RunnerThread;
 
         internal WorkflowExecutor(WorkflowRuntime runtime, Activity root)
@@ -376,19 +376,35 @@ namespace System.Workflow.Runtime
         /// <summary>Waits (under Runtime.Sync) until the runner thread is between work items.</summary>
         internal void WaitStopped()
         {
+            while (Saving) Monitor.Wait(Runtime.Sync);
             if (!Running || RunnerThread == Thread.CurrentThread) return;
             StopRequested = true;
-            while (Running) Monitor.Wait(Runtime.Sync);
+            while (Running || Saving) Monitor.Wait(Runtime.Sync);
             StopRequested = false;
         }
 
+        /// <summary>
+        /// Saves the instance (the caller holds Runtime.Sync). The store may wait for a host
+        /// transaction whose thread in turn waits for Runtime.Sync, so, as Monitor.Wait does, the
+        /// save lets go of that lock and takes it back after; meanwhile the instance is Saving and
+        /// no other thread touches it (FindLoaded and WaitStopped wait, TimerTick passes it by).
+        /// </summary>
         internal void Persist(bool unlock)
         {
             WorkflowPersistenceService ps = Runtime.Persistence;
             if (ps == null) return;
+            Saving = true;
+            int held = 0;
+            for (; Monitor.IsEntered(Runtime.Sync); held++) Monitor.Exit(Runtime.Sync);
             Guid prev = WorkflowEnvironment.Enter(InstanceId);
             try { ps.SaveWorkflowInstanceState(Root, unlock); }
-            finally { WorkflowEnvironment.Enter(prev); }
+            finally
+            {
+                WorkflowEnvironment.Enter(prev);
+                for (; held > 0; held--) Monitor.Enter(Runtime.Sync);
+                Saving = false;
+                Monitor.PulseAll(Runtime.Sync);
+            }
             Runtime.Fire("WorkflowPersisted", new WorkflowEventArgs(Handle));
         }
 
@@ -639,7 +655,7 @@ namespace System.Workflow.Runtime
             lock (Sync)
                 foreach (WorkflowExecutor ex in new List<WorkflowExecutor>(_loaded.Values))
                 {
-                    if (ex.Unloaded) continue;
+                    if (ex.Unloaded || ex.Saving) continue;
                     ex.FireExpiredTimers();
                     if (ex.State.Queue.Count > 0) ex.Schedule();
                 }
@@ -711,10 +727,12 @@ namespace System.Workflow.Runtime
             }
         }
 
+        /// <summary>The loaded instance, or null; one being saved is waited for (under Sync).</summary>
         internal WorkflowExecutor FindLoaded(Guid id)
         {
             WorkflowExecutor ex;
-            return _loaded.TryGetValue(id, out ex) ? ex : null;
+            while (_loaded.TryGetValue(id, out ex) && ex.Saving) Monitor.Wait(Sync);
+            return ex;
         }
 
         internal void RemoveLoaded(WorkflowExecutor ex)
@@ -749,16 +767,22 @@ namespace System.Workflow.Runtime
         /// <summary>An event raised by a host service, for the instance its arguments name.</summary>
         /// <remarks>
         /// The raiser may hold resources that a save in progress waits for (a host transaction),
-        /// so a delivery that can't get at the runtime within a few seconds fails and is retried by
-        /// the raiser instead of waiting for ever.
+        /// so a delivery that can't get at the instance within a few seconds (it is being saved)
+        /// fails and is retried by the raiser instead of waiting for ever.
         /// </remarks>
         internal void DeliverEvent(Guid instanceId, string queue, object correlation, object item)
         {
+            DateTime until = DateTime.UtcNow.AddSeconds(3);
             if (!Monitor.TryEnter(Sync, 3000))
-                throw new EventDeliveryFailedException("Event \"" + queue + "\" on instance " + instanceId + ": the runtime is busy saving; try again.");
+                throw new EventDeliveryFailedException("Event \"" + queue + "\" on instance " + instanceId + ": the runtime is busy; try again.");
             try
             {
-                WorkflowExecutor ex = GetExecutor(instanceId);
+                WorkflowExecutor ex;
+                TimeSpan left;
+                while (_loaded.TryGetValue(instanceId, out ex) && ex.Saving)
+                    if ((left = until - DateTime.UtcNow) <= TimeSpan.Zero || !Monitor.Wait(Sync, left))
+                        throw new EventDeliveryFailedException("Event \"" + queue + "\" on instance " + instanceId + ": the instance is busy saving; try again.");
+                ex = GetExecutor(instanceId);
                 string full = correlation == null ? null : queue + "|" + correlation;
                 bool ok = ex.Deliver(q => q == queue || q == full || (full == null && q.StartsWith(queue + "|")), item);
                 if (!ok) throw new EventDeliveryFailedException("Event \"" + queue + "\" on instance " + instanceId + " had no waiting activity.");
