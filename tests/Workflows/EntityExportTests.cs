@@ -19,16 +19,14 @@ namespace SOLDEVO.Briefcase.Tests.Workflows
             {
                 var chief = run.Chief();
                 string visa = "Согласен " + run.Tag, status = "Исполнено " + run.Tag;
+                // the seed's object kinds of the two classifiers: VISA_TYPE_CL 13, STATUS_REPLY_CL 12
                 run.Start(doc =>
                 {
                     WorkflowRun.Config(doc, 6, "<Configuration><Start><OnEvent kind_event=\"2\" kind_object=\"VISA_TYPE_CL\"/><OnEvent kind_event=\"2\" kind_object=\"STATUS_REPLY_CL\"/></Start></Configuration>");
-                    // the document system's object kinds of the two classifiers, as it registers them
-                    doc.Root.Add(Row("BRIRARIA_OBJECTS", "ISN_BRIRARIA_OBJECTS", 20, "OBJECT_NAME", "VISA_TYPE_CL", "KEY_NAME", "ISN_LCLASSIF"),
-                        Row("BRIRARIA_OBJECTS", "ISN_BRIRARIA_OBJECTS", 21, "OBJECT_NAME", "STATUS_REPLY_CL", "KEY_NAME", "ISN_LCLASSIF"));
                     Rows(doc, "VISA_TYPE_CL", "ISN_LCLASSIF", 1)[0].SetAttributeValue("CLASSIF_NAME", visa);
                     Rows(doc, "STATUS_REPLY_CL", "ISN_LCLASSIF", 1)[0].SetAttributeValue("CLASSIF_NAME", status);
-                    doc.Root.Add(Row("EVNT_QUEUE_ITEM", "ISN_SUBSCRIPTION", 1, "ISN_EVENT", 1, "KIND_EVENT", 2, "KIND_OBJECT", 20, "OBJECT_ID", "ISN#1"),
-                        Row("EVNT_QUEUE_ITEM", "ISN_SUBSCRIPTION", 1, "ISN_EVENT", 2, "KIND_EVENT", 2, "KIND_OBJECT", 21, "OBJECT_ID", "ISN#1"));
+                    doc.Root.Add(Row("EVNT_QUEUE_ITEM", "ISN_SUBSCRIPTION", 1, "ISN_EVENT", 1, "KIND_EVENT", 2, "KIND_OBJECT", 13, "OBJECT_ID", "ISN#1"),
+                        Row("EVNT_QUEUE_ITEM", "ISN_SUBSCRIPTION", 1, "ISN_EVENT", 2, "KIND_EVENT", 2, "KIND_OBJECT", 12, "OBJECT_ID", "ISN#1"));
                 });
                 var repo = new UserRepository();
                 using (var session = NHibernateHelper.OpenSession())
