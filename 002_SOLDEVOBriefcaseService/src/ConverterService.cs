@@ -38,6 +38,9 @@ namespace SOLDEVO.Briefcase.Service
 	{
 		private static readonly ILog Logger = LogManager.GetLogger(typeof(ConverterService));
 
+		/// <summary>Порт вебсокет-сервера, когда в настройках он не задан (0)</summary>
+		private const int DefaultSocketPort = 2012;
+
 		/// <summary>Настройки сервиса (из базы сущностей)</summary>
 		public static MobileChiefSettings Settings;
 		/// <summary>Процессы рассылки сообщений по идентификатору сессии</summary>
@@ -147,6 +150,8 @@ namespace SOLDEVO.Briefcase.Service
 				MobileChiefSettings settings = new UserRepository().GetSettings(session);
 				if (settings == null)
 					throw new InvalidOperationException("No MobileChiefSettings in the entity database");
+				if (settings.SocketPort == 0)
+					settings.SocketPort = DefaultSocketPort;
 				Settings = settings;
 			}
 		}

@@ -30,7 +30,7 @@ namespace SOLDEVO.Briefcase.Setup
 		private static readonly Type[] Order =
 		{
 			typeof(ConnectPage), typeof(ProcessTypePage), typeof(ChooseServicePage), typeof(EntityDatabaseConnectionPage),
-			typeof(StorageDirPage), typeof(Pop3Page), typeof(SendSettingsPage), typeof(ChiefsPage),
+			typeof(StorageDirPage), typeof(Pop3Page), typeof(SmtpPage), typeof(SendSettingsPage), typeof(ChiefsPage),
 			typeof(CleaningSettingsPage), typeof(ProtocolPage), typeof(EndPage), typeof(ProgressWizardPage)
 		};
 
@@ -149,6 +149,8 @@ namespace SOLDEVO.Briefcase.Setup
 				"Каталог обмена HTTP", "HttpStorageDir", "Каталог Web-приложения", "WebDirectory",
 				"Строка соединения с БД Дела", "DBConnectionString", "POP3-сервер", "Pop3Host", "POP3-порт", "Pop3Port",
 				"POP3-пользователь", "Pop3Login", "Период опроса почтовых ящиков, мин", "ReceivePeriod",
+				"Адрес электронной почты", "EmailAddress", "SMTP-сервер", "SmtpHost", "SMTP-порт", "SmtpPort",
+				"Авторизация SMTP", "SmtpAuthMethod", "SMTP-пользователь", "SmtpLogin",
 				"Максимальный суммарный размер вложений, кбайт", "MaxAllAttachmentsLength",
 				"Число попыток отправки", "SendingAttemptsCount", "Адрес возврата", "BounceAddress",
 				"Срок хранения файлов, дней", "LivePeriod", "Период ожидания подтверждения доставки, ч", "WaitDeliveredPeriod"

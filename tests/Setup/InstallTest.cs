@@ -57,7 +57,7 @@ namespace SOLDEVO.Briefcase.Tests.Setup
 			var storage = Path.Combine(Path.GetTempPath(), "install-test-" + Guid.NewGuid().ToString("N"));
 			Session.SetValue("StorageDir", storage);
 			Session.SetValue("CleanPeriod", "4");
-			Session.SetValue("ChiefSettings", Serializer.SerializeToXml(new List<Chief> { new Chief { Id = 4, Name = "Петров П.П.", Email = "petrov@localhost" } }));
+			Session.SetValue("ChiefSettings", Serializer.SerializeToXml(new List<Chief> { new Chief { Id = 4, Name = "Петров П.П.", Email = "petrov@localhost", Docgroup = "0.3." } }));
 			Run(OperationHelper.OperationId.Install, "DeloWF.Local");
 			Assert.IsInstanceOf<ExitWizardPage>(Session.CurrentPage, Session.GetValue("FatalWizardPageNote"));
 
@@ -69,7 +69,7 @@ namespace SOLDEVO.Briefcase.Tests.Setup
 			{
 				var repository = new UserRepository();
 				Assert.AreEqual(storage, repository.GetSettings(session).StorageDir);
-				Assert.AreEqual("petrov@localhost", repository.GetChiefById(4, session).Email);
+				Assert.AreEqual("0.3.", repository.GetChiefById(4, session).Docgroup);
 			}
 		}
 

@@ -85,6 +85,20 @@ namespace SOLDEVO.Briefcase.Tests.Setup
 		}
 
 		[Test]
+		public void SmtpRefusesEmptyHostAndSavesSettings()
+		{
+			var page = Show<SmtpPage>();
+			Find<TextBox>(page, "edtEmailAddress").Text = "briefcase@localhost";
+			Click(page, "btnNext");
+			Assert.AreEqual("Не задано поле 'SMTP-сервер'", Messages.Single());
+			Find<TextBox>(page, "edtSmtpHost").Text = "127.0.0.1";
+			Find<ComboBox>(page, "cbxSmtpAuthMethod").Text = "NONE";
+			Click(page, "btnNext");
+			Assert.AreEqual("127.0.0.1", Session.GetValue("SmtpHost"));
+			Assert.IsTrue(Find<TextBox>(Session.CurrentPage, "edtBounceAddress").Enabled);
+		}
+
+		[Test]
 		public void SendSettingsTakesLinkTypesFromThePicker()
 		{
 			var page = Show<SendSettingsPage>();

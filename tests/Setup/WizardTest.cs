@@ -31,7 +31,7 @@ namespace SOLDEVO.Briefcase.Tests.Setup
 			Messages = new List<string>();
 			Ini = Path.Combine(Path.GetTempPath(), "Office.ini");
 			File.WriteAllText(Ini, "[Database]\nServerName=srv01\nOLEDBPooling=false\nLogId=\nOwner=ARCH\n");
-			foreach (var key in new[] { "Installed", "DBConnectionString", "Pop3Host", "AcceptedLinkTypes", "InitializingChiefs" })
+			foreach (var key in new[] { "Installed", "DBConnectionString", "Pop3Host", "SmtpHost", "AcceptedLinkTypes", "InitializingChiefs" })
 				Session.SetValue(key, "");
 			Session.SetValue("DeloIniFile", Ini);
 			// The pickers' data: the document system stand-in's seed and an outgoing doc group

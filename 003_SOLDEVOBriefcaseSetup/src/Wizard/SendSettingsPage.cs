@@ -371,7 +371,6 @@ namespace SOLDEVO.Briefcase.Setup.Wizard
       this.Controls.Add(this.edtMaxAllAttachmentsLength);
       this.Controls.Add(this.lblMaxAllAttachmentsLength);
       this.Name = "SendSettingsPage";
-      this.Size = new System.Drawing.Size(526, 418);
       this.Controls.SetChildIndex(this.pbTopBanner, 0);
       this.Controls.SetChildIndex(this.btnPrev, 0);
       this.Controls.SetChildIndex(this.btnNext, 0);
