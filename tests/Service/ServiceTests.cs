@@ -210,6 +210,22 @@ namespace SOLDEVO.Briefcase.Tests.Service
         }
 
         [Test]
+        public void Confirmed_download_part_is_deleted_with_its_file()
+        {
+            Write("http/OUT/" + _chief + "/C/c.txt", "confirm me");
+            using (var d = Connect())
+            using (var s = NHibernateHelper.OpenSession())
+            {
+                var repo = new UserRepository();
+                d.Ask("GD[c" + _tag + "]:GetFile?key=C&filename=c.txt", "OK[c");
+                Assert.IsNotNull(d.Frame("tid=c" + _tag));
+                var part = repo.GetFilePartsBySourceId("c" + _tag, _chief, s).Single();
+                d.Ask("OK[" + repo.GetMessageByFilePartId(part.FilePartId.Id, s).Single().Id + "]", null);
+                Until(() => !File.Exists(part.Path) && !repo.GetFilePartsBySourceId("c" + _tag, _chief, s).Any(), "part and file removed");
+            }
+        }
+
+        [Test]
         public void Uploads_are_joined_and_mail_headers_saved()
         {
             byte[] zip = Encoding.ASCII.GetBytes("PK first part|second part");
