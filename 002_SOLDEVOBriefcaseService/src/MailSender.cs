@@ -315,8 +315,8 @@ namespace SOLDEVO.Briefcase.Service
                 {
                     foreach (var filePath in reservedFiles)
                     {
-                        var f = new FileInfo(Path.Combine(attachmentsPath, filePath));
-                        if (f.Exists)
+                        var f = new DirectoryInfo(attachmentsPath).GetFiles().FirstOrDefault(x => x.Name.ToUpper() == filePath);
+                        if (f != null)
                         {
                             if (settings.SmtpServer.UseZipPackingForEmail)
                                 AddAttachmentToZip(f, zip);
