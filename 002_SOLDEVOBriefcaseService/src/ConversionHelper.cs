@@ -55,17 +55,11 @@ namespace SOLDEVO.Briefcase.Service
 				string dstName = Path.Combine(dir, Path.GetFileNameWithoutExtension(file) + ".pdf");
 				try
 				{
-					using (var output = File.Create(dstName))
-					{
-						byte[] part;
-						while ((part = client.getPart(new getPartRequest { arg0 = id, arg1 = output.Length, arg2 = PartBytes }).@return) != null && part.Length > 0)
-							output.Write(part, 0, part.Length);
-					}
+					File.WriteAllBytes(dstName, client.get(new getRequest { arg0 = id }).@return);
 				}
 				catch (FaultException<ConversionException> ex)
 				{
 					Logger.Error("Conversion failed: " + file + ": " + ex.Detail.message);
-					File.Delete(dstName);
 					dstName = null;
 				}
 				client.delete(new deleteRequest { arg0 = id });
