@@ -23,7 +23,7 @@ namespace SOLDEVO.Briefcase.Tests.Service
     /// <summary>The service's jobs as ConverterService runs them: devices and a managing server on its WebSocket
     /// port, its processes on the entity database, a local POP3 box, SMTP sink and conversion server.</summary>
     [TestFixture, NonParallelizable]
-    public class ServiceJobTests
+    public partial class ServiceJobTests
     {
         class Host : ConverterService { public void Start() => OnStart(null); public void Halt() => OnStop(); }
 
@@ -355,7 +355,7 @@ namespace SOLDEVO.Briefcase.Tests.Service
             }
         }
 
-        /// <summary>A conversion server on the offservice contract: the "PDF" is "%PDF-" and the document.</summary>
+        /// <summary>A conversion server on the offservice contract: the "PDF" is "%PDF-" and the document; one ending in "broken" fails.</summary>
         [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
         class FakeConverter : offservice
         {
@@ -368,10 +368,11 @@ namespace SOLDEVO.Briefcase.Tests.Service
             }
             public finishSendingResponse finishSending(finishSendingRequest r) => new finishSendingResponse { @return = r.arg0 };
             public canConvertResponse canConvert(canConvertRequest r) => new canConvertResponse { @return = r.arg0.EndsWith(".txt") };
-            public getPartResponse getPart(getPartRequest r) => new getPartResponse { @return = _docs[r.arg0].Skip((int)r.arg1).Take(r.arg2).ToArray() };
+            public getPartResponse getPart(getPartRequest r) => throw new NotSupportedException();
             public deleteResponse delete(deleteRequest r) { _docs.TryRemove(r.arg0, out _); return new deleteResponse { @return = true }; }
             public sendResponse send(sendRequest r) => throw new NotSupportedException();
-            public getResponse get(getRequest r) => throw new NotSupportedException();
+            public getResponse get(getRequest r) => Encoding.ASCII.GetString(_docs[r.arg0]).EndsWith("broken")
+                ? throw new FaultException<ConversionException>(new ConversionException { message = "broken" }, "broken") : new getResponse { @return = _docs[r.arg0] };
         }
     }
 }
