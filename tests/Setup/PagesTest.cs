@@ -1,6 +1,9 @@
 using System;
 using System.Linq;
+using System.Net.Sockets;
+using System.Threading;
 using System.Windows.Forms;
+using Microsoft.Win32;
 using NUnit.Framework;
 using SOLDEVO.Briefcase.Setup;
 using SOLDEVO.Briefcase.Setup.Helpers;
@@ -10,6 +13,8 @@ namespace SOLDEVO.Briefcase.Tests.Setup
 {
 	public class PagesTest : WizardTest
 	{
+		private const string Key = @"SOFTWARE\Business IT\Briefcase";
+
 		[Test]
 		public void ConnectRefusesMissingIniThenChecksConnection()
 		{
@@ -56,13 +61,32 @@ namespace SOLDEVO.Briefcase.Tests.Setup
 		}
 
 		[Test]
-		public void EntityDatabaseConnectionRefusesUnreachableServer()
+		public void EntityDatabaseConnectionLogsInThroughSqlServerStandIn()
 		{
+			// The stand-in on SQL Server's default port: the page's default string (hibernate.cfg.xml's) has no port
+			new Thread(() => { try { SqlServer.Program.Main(new[] { "1433" }); } catch (SocketException) { } }) { IsBackground = true }.Start();
+			for (var end = DateTime.Now.AddSeconds(10); ; Thread.Sleep(50))
+				try { new TcpClient("127.0.0.1", 1433).Close(); break; }
+				catch (SocketException) { if (DateTime.Now > end) throw; }
 			var page = Show<EntityDatabaseConnectionPage>();
-			Find<TextBox>(page, "edtEntityConnectionString").Text = "Data Source=127.0.0.1,1;Initial Catalog=bc;User ID=sa;Password=x;Connect Timeout=3";
+			var box = Find<TextBox>(page, "edtEntityConnectionString");
+			var given = box.Text;
+			box.Text = given.Replace("Password=", "Password=x");
 			Click(page, "btnNext");
-			StringAssert.Contains("Подлкючение завершилось неудачей", Messages.Single());
+			StringAssert.Contains("Login failed for user", Messages.Single());
 			Assert.AreSame(page, Session.CurrentPage);
+			var had = Registry.LocalMachine.OpenSubKey(Key) != null;
+			try
+			{
+				box.Text = given;
+				Click(page, "btnNext");
+				Assert.IsInstanceOf<StorageDirPage>(Session.CurrentPage, string.Join(" ", Messages));
+			}
+			finally
+			{
+				if (!had)
+					Registry.LocalMachine.DeleteSubKeyTree(Key, false);
+			}
 		}
 
 		[Test]

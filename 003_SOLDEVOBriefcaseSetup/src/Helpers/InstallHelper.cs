@@ -113,10 +113,11 @@ namespace SOLDEVO.Briefcase.Setup.Helpers
 		}
 
 		/// <summary>
-		/// Записывает в реестр путь к файлу настроек NHibernate, по которому его находит NHibernateHelper.
+		/// Записывает строку соединения в файл настроек NHibernate и в реестр путь к нему, по которому его находит NHibernateHelper.
 		/// </summary>
 		public static void SaveConnectionStringToRegistry(string connectionString)
 		{
+			SaveConnectionStringToXml(connectionString);
 			using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Business IT\Briefcase"))
 			{
 				key.SetValue("HibernateCfg", GetHibernateConfigFile());
