@@ -23,7 +23,7 @@ namespace SOLDEVO.Briefcase.Tests.Service
     /// <summary>The service's jobs as ConverterService runs them: devices and a managing server on its WebSocket
     /// port, its processes on the entity database, a local POP3 box, SMTP sink and conversion server.</summary>
     [TestFixture, NonParallelizable]
-    public class ServiceJobTests
+    public partial class ServiceJobTests
     {
         class Host : ConverterService { public void Start() => OnStart(null); public void Halt() => OnStop(); }
 
@@ -210,6 +210,22 @@ namespace SOLDEVO.Briefcase.Tests.Service
         }
 
         [Test]
+        public void Confirmed_download_part_is_deleted_with_its_file()
+        {
+            Write("http/OUT/" + _chief + "/C/c.txt", "confirm me");
+            using (var d = Connect())
+            using (var s = NHibernateHelper.OpenSession())
+            {
+                var repo = new UserRepository();
+                d.Ask("GD[c" + _tag + "]:GetFile?key=C&filename=c.txt", "OK[c");
+                Assert.IsNotNull(d.Frame("tid=c" + _tag));
+                var part = repo.GetFilePartsBySourceId("c" + _tag, _chief, s).Single();
+                d.Ask("OK[" + repo.GetMessageByFilePartId(part.FilePartId.Id, s).Single().Id + "]", null);
+                Until(() => !File.Exists(part.Path) && !repo.GetFilePartsBySourceId("c" + _tag, _chief, s).Any(), "part and file removed");
+            }
+        }
+
+        [Test]
         public void Uploads_are_joined_and_mail_headers_saved()
         {
             byte[] zip = Encoding.ASCII.GetBytes("PK first part|second part");
@@ -355,7 +371,7 @@ namespace SOLDEVO.Briefcase.Tests.Service
             }
         }
 
-        /// <summary>A conversion server on the offservice contract: the "PDF" is "%PDF-" and the document.</summary>
+        /// <summary>A conversion server on the offservice contract: the "PDF" is "%PDF-" and the document; one ending in "broken" fails.</summary>
         [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
         class FakeConverter : offservice
         {
@@ -368,10 +384,11 @@ namespace SOLDEVO.Briefcase.Tests.Service
             }
             public finishSendingResponse finishSending(finishSendingRequest r) => new finishSendingResponse { @return = r.arg0 };
             public canConvertResponse canConvert(canConvertRequest r) => new canConvertResponse { @return = r.arg0.EndsWith(".txt") };
-            public getPartResponse getPart(getPartRequest r) => new getPartResponse { @return = _docs[r.arg0].Skip((int)r.arg1).Take(r.arg2).ToArray() };
+            public getPartResponse getPart(getPartRequest r) => throw new NotSupportedException();
             public deleteResponse delete(deleteRequest r) { _docs.TryRemove(r.arg0, out _); return new deleteResponse { @return = true }; }
             public sendResponse send(sendRequest r) => throw new NotSupportedException();
-            public getResponse get(getRequest r) => throw new NotSupportedException();
+            public getResponse get(getRequest r) => Encoding.ASCII.GetString(_docs[r.arg0]).EndsWith("broken")
+                ? throw new FaultException<ConversionException>(new ConversionException { message = "broken" }, "broken") : new getResponse { @return = _docs[r.arg0] };
         }
     }
 }
