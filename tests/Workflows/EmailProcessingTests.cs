@@ -38,11 +38,7 @@ namespace SOLDEVO.Briefcase.Tests.Workflows
                     Action = ActionType.PROCESS_VISA,
                     Visa = new Visa { Comment = "Согласен, " + run.Tag, SignDate = DateTime.Now, VisaType = new VisaType { Id = "1" } }
                 });
-                run.Start(doc =>
-                {
-                    WorkflowRun.SinkJob(doc);
-                    doc.Root.Add(Row("AR_PRJ_VALUE", "ISN_PRJ", 1)); // the project's row of additional field values
-                });
+                run.Start(WorkflowRun.SinkJob);
                 WaitFor(() => run.Reload(parcel).State == ParcelState.Finished);
 
                 var visa = Rows(run.Data(), "PRJ_VISA_SIGN", "ISN_PRJ_VISA_SIGN", 2).Single();

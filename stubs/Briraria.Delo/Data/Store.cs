@@ -241,13 +241,19 @@ namespace Briraria.Delo.Common
     /// <summary>
     /// What the document system's triggers do: a change to a row of an object listed in BRIRARIA_OBJECTS
     /// queues an event (EVNT_QUEUE_ITEM) for every event subscriber (EVNT_SUBSCRIPTION); a change to a row
-    /// of an object's list (a project's visa rows, say) is also a change of that object.
+    /// of an object's list (a project's visa rows, say) is also a change of that object. A new card (document or
+    /// project) gets its row of additional requisites' values (AR_RC_VALUE, AR_PRJ_VALUE), as every card has one.
     /// </summary>
     internal static class Triggers
     {
         public static void Changed(XDocument doc, XElement row, int kindEvent)
         {
             var table = row.Name.LocalName;
+            if (kindEvent == EVNT_QUEUE_KIND_Values.Create && (table == "DOC_RC" || table == "PRJ_RC"))
+            {
+                var key = table == "DOC_RC" ? "ISN_DOC" : "ISN_PRJ";
+                doc.Root.Add(new XElement(table == "DOC_RC" ? "AR_RC_VALUE" : "AR_PRJ_VALUE", new XAttribute(key, row.Get(key))));
+            }
             foreach (var obj in Rows.Of(doc, "BRIRARIA_OBJECTS").ToList())
             {
                 if (obj.Get("OBJECT_NAME") == table)
