@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using NUnit.Framework;
 using SOLDEVO.Briefcase.Common;
+using SOLDEVO.Briefcase.Common.AdditionalTypes;
 using SOLDEVO.Briefcase.WF;
 using static SOLDEVO.Briefcase.Tests.Engine.EngineTests;
 
@@ -36,6 +37,28 @@ namespace SOLDEVO.Briefcase.Tests.Workflows
                 using (var session = NHibernateHelper.OpenSession())
                     Assert.AreEqual(1, new ParcelRepository().GetParcel(key, chief.Email, session).NotifyItem.Event.EntityIsn);
                 Assert.IsNotEmpty(Rows(run.Data(), "PROT", "REF_ISN", 1));
+            }
+        }
+
+        [Test]
+        public void ChiefsVisaOnAProjectGoesOutAsAVisa()
+        {
+            using (var run = new WorkflowRun("wf-visa"))
+            {
+                var chief = run.Chief();
+                run.Start(doc =>
+                {
+                    WorkflowRun.Config(doc, 4, "<Configuration><Start><OnEvent kind_event=\"2\" kind_object=\"PRJ_RC\"/></Start></Configuration>");
+                    // project 1 sent to the chief for visa: KIND 2, as 001's ApprovalKind.Visa
+                    doc.Root.Add(Row("PRJ_VISA_SIGN", "ISN_PRJ_VISA_SIGN", 3, "ISN_PRJ", 1, "KIND", 2, "DUE_PERSON", "0.1.2.", "RECEIVE_DATE", "2026-12-04T09:00:00"),
+                        Row("EVNT_QUEUE_ITEM", "ISN_SUBSCRIPTION", 1, "ISN_EVENT", 1, "KIND_EVENT", 2, "KIND_OBJECT", 7, "OBJECT_ID", "ISN#1", "DUE_DOCGROUP", "0.2."));
+                });
+                string outDir = Path.Combine(run.Settings.HttpStorageDir, "OUT", chief.Email);
+                WaitFor(() => Directory.Exists(outDir) && Directory.GetFiles(outDir, "Message.xml", SearchOption.AllDirectories).Any());
+
+                string key = Path.GetFileName(Directory.GetDirectories(outDir).Single());
+                using (var session = NHibernateHelper.OpenSession())
+                    Assert.AreEqual(EventType.Visa, new ParcelRepository().GetParcel(key, chief.Email, session).NotifyItem.EventType);
             }
         }
     }

@@ -15,6 +15,7 @@ using System.Reflection;
 using NHibernate;
 using SOLDEVO.Briefcase.Common.AdditionalTypes;
 using VisaType = Briraria.Delo96.Api.Entities.VisaType;
+using VisaKind = SOLDEVO.Briefcase.Common.DAL.ApprovalKind;
 
 namespace SOLDEVO.Briefcase.WF.Helpers
 {
@@ -26,11 +27,6 @@ namespace SOLDEVO.Briefcase.WF.Helpers
     /// </summary>
     public class EventsHelper
     {
-        /// <summary>
-        /// Вид записи PRJ_VISA_SIGN (поле KIND)
-        /// </summary>
-        private enum VisaKind { Visa = 1, Sign = 2 }
-
         private static readonly log4net.ILog Logger = log4net.LogManager.GetLogger(typeof(EventsHelper));
 
         private readonly EntityBase _entity;
