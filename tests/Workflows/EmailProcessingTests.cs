@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using NUnit.Framework;
@@ -32,7 +33,7 @@ namespace SOLDEVO.Briefcase.Tests.Workflows
             using (var run = new WorkflowRun("wf-answer"))
             {
                 var chief = run.Chief();
-                var parcel = run.Parcel(chief, EventType.Visa, 1, 2);
+                var parcel = run.Parcel(chief, EventType.Visa, 1, 1);
                 run.Incoming("answer", "ServiceSubject:MOBREPLY Key:" + parcel.ParcelIdentifier.Key, new Operation
                 {
                     Action = ActionType.PROCESS_VISA,
@@ -41,11 +42,34 @@ namespace SOLDEVO.Briefcase.Tests.Workflows
                 run.Start(WorkflowRun.SinkJob);
                 WaitFor(() => run.Reload(parcel).State == ParcelState.Finished);
 
-                var visa = Rows(run.Data(), "PRJ_VISA_SIGN", "ISN_PRJ_VISA_SIGN", 2).Single();
+                var visa = Rows(run.Data(), "PRJ_VISA_SIGN", "ISN_PRJ_VISA_SIGN", 1).Single();
                 Assert.AreEqual("Согласен, " + run.Tag, (string)visa.Attribute("REP_TEXT"));
                 Assert.IsNotNull(visa.Attribute("REP_DATE"));
+                Assert.AreEqual("1", (string)visa.Attribute("ISN_VISA_TYPE"));
                 string outDir = Path.Combine(run.Settings.HttpStorageDir, "OUT", chief.Email);
                 WaitFor(() => Directory.Exists(outDir) && Directory.GetFiles(outDir, "Operation.xml", SearchOption.AllDirectories).Any());
+            }
+        }
+
+        [Test]
+        public void ResolutionAnswerToARequestWithoutResolutionAddsTheProject()
+        {
+            using (var run = new WorkflowRun("wf-resolution"))
+            {
+                var chief = run.Chief();
+                var parcel = run.Parcel(chief, EventType.ResProject, 2, 0);
+                string text = "Подготовить график " + run.Tag;
+                run.Incoming("answer", "ServiceSubject:MOBREPLY Key:" + parcel.ParcelIdentifier.Key, new Operation
+                {
+                    Action = ActionType.PROCESS_RES_PROJECT,
+                    ResProject = new ResProject { Text = text, SignDate = DateTime.Now, Executor = new List<Executor> { new Executor { Id = "4", Value = "Петров П.П.", Responsible = true } } }
+                });
+                run.Start(WorkflowRun.SinkJob);
+                WaitFor(() => run.Reload(parcel).State == ParcelState.Finished);
+
+                Assert.AreEqual("2", (string)Rows(run.Data(), "RESOLUTION", "RESOLUTION_TEXT", text).Single().Attribute("ISN_REF_DOC"));
+                string outDir = Path.Combine(run.Settings.HttpStorageDir, "OUT", chief.Email);
+                WaitFor(() => Directory.Exists(outDir) && Directory.GetFiles(outDir, "Message.xml", SearchOption.AllDirectories).Any());
             }
         }
     }

@@ -41,7 +41,7 @@ namespace SOLDEVO.Briefcase.Tests.Workflows
                 Version = "9." + DateTime.UtcNow.ToString("yyyyMMddHHmmssfff"), StorageDir = Path.Combine(Storage, "Storage"),
                 HttpStorageDir = Path.Combine(Storage, "Http"), InstallDate = DateTime.Today.AddYears(-1), UpdateDate = DateTime.Today,
                 InitializingDate = DateTime.Today, ReceivePeriod = 1, LivePeriod = 1, CleanPeriod = 1, WaitDeliveredPeriod = 1,
-                SendingAttemptsCount = 1, DoNotUseMail = true, SendNotificationsWithNoAttachments = true, WriteSentProtocol = true, WriteReceivedProtocol = true, AccumulateStatistics = true,
+                SendingAttemptsCount = 1, DoNotUseMail = true, BounceAddress = "technolog@test.local", SendNotificationsWithNoAttachments = true, WriteSentProtocol = true, WriteReceivedProtocol = true, AccumulateStatistics = true,
                 Pop3Server = new Pop3ServerSettings { Host = "127.0.0.1" }, SmtpServer = new SmtpServerSettings { Host = "127.0.0.1" }
             };
             Settings.WorkflowList = new List<WorkflowSettings>

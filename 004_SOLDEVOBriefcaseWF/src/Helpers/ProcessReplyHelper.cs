@@ -1160,7 +1160,7 @@ namespace SOLDEVO.Briefcase.WF.Helpers
 
 			Logger.Debug("Resolution parent ID: " + parentId);
             // The created project takes its executors, deadline, category and text from
-            // InitiativeResolution.ResProject, not from operation.ResProject.
+            // InitiativeResolution.ResProject (operation.ResProject in an answer without InitiativeResolution).
             return AddResolutionProject(isnRс, parentId, chiefDepartment.DUE, operation.InitiativeResolution.ResProject.Executor == null ? new List<DicItem>() : operation.InitiativeResolution.ResProject.Executor.Select(
                 executor => new DicItem {Id = executor.Id.ToString(CultureInfo.InvariantCulture), Value = "", Responsible = executor.Responsible}).ToList(), operation.InitiativeResolution.ResProject.Deadline == null ? operation.InitiativeResolution.ResProject.Deadline : operation.InitiativeResolution.ResProject.Deadline.Value.ToLocalTime(),
                 operation.InitiativeResolution.ResProject.Category == null || String.IsNullOrEmpty(operation.InitiativeResolution.ResProject.Category.Id) ? null : (int?)int.Parse(operation.InitiativeResolution.ResProject.Category.Id),

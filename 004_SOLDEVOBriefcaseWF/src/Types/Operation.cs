@@ -17,7 +17,22 @@ namespace SOLDEVO.Briefcase.WF.Types
         /// </summary>
         [XmlElement("File")]
         public List<FileOperation> File { get; set; }
-        public InitiativeResolution InitiativeResolution { get; set; }
+        private InitiativeResolution _initiativeResolution;
+
+        /// <summary>
+        /// Инициативная резолюция; в ответе на запрос (ResProject без InitiativeResolution) - проект резолюции ответа
+        /// </summary>
+        public InitiativeResolution InitiativeResolution
+        {
+            get { return _initiativeResolution ?? (ResProject == null ? null : new InitiativeResolution { ResProject = ResProject }); }
+            set { _initiativeResolution = value; }
+        }
+
+        public bool ShouldSerializeInitiativeResolution()
+        {
+            return _initiativeResolution != null;
+        }
+
         public ResProject ResProject { get; set; }
         public Visa Visa { get; set; }
         public Sign Sign { get; set; }
