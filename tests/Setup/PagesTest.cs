@@ -78,9 +78,15 @@ namespace SOLDEVO.Briefcase.Tests.Setup
 			var had = Registry.LocalMachine.OpenSubKey(Key) != null;
 			try
 			{
-				box.Text = given;
+				// "Создать" gives SqlClient's own form; the stored string must still open an NHibernate (Npgsql) session
+				box.Text = new System.Data.SqlClient.SqlConnectionStringBuilder(given).ConnectionString;
+				StringAssert.StartsWith("Data Source=", box.Text);
 				Click(page, "btnNext");
 				Assert.IsInstanceOf<StorageDirPage>(Session.CurrentPage, string.Join(" ", Messages));
+				var cfg = (string)Registry.LocalMachine.OpenSubKey(Key).GetValue("HibernateCfg");
+				using (var factory = new NHibernate.Cfg.Configuration().Configure(cfg).BuildSessionFactory())
+				using (var session = factory.OpenSession())
+					Assert.AreEqual(1, session.CreateSQLQuery("SELECT 1").UniqueResult<int>());
 			}
 			finally
 			{

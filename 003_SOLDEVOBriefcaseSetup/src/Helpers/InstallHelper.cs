@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -97,7 +98,8 @@ namespace SOLDEVO.Briefcase.Setup.Helpers
 		}
 
 		/// <summary>
-		/// Записывает строку соединения в файл настроек NHibernate (создает файл, если его нет).
+		/// Записывает строку соединения в файл настроек NHibernate (создает файл, если его нет)
+		/// в виде Server=..;Database=..;User ID=..;Password=.., который читают и SqlClient, и Npgsql.
 		/// </summary>
 		public static void SaveConnectionStringToXml(string connectionString)
 		{
@@ -108,7 +110,8 @@ namespace SOLDEVO.Briefcase.Setup.Helpers
 			var property = ConnectionStringProperty(cfg);
 			if (property == null)
 				cfg.Root.Element(CfgNs + "session-factory").Add(property = new XElement(CfgNs + "property", new XAttribute("name", "connection.connection_string")));
-			property.Value = connectionString;
+			var sql = new SqlConnectionStringBuilder(connectionString);
+			property.Value = string.Format("Server={0};Database={1};User ID={2};Password={3}", sql.DataSource, sql.InitialCatalog, sql.UserID, sql.Password);
 			cfg.Save(file);
 		}
 
