@@ -1,8 +1,10 @@
 using System.IO;
 using System.Linq;
+using NHibernate.Linq;
 using NUnit.Framework;
 using SOLDEVO.Briefcase.Common;
 using SOLDEVO.Briefcase.Common.AdditionalTypes;
+using SOLDEVO.Briefcase.Common.DAL;
 using SOLDEVO.Briefcase.WF;
 using static SOLDEVO.Briefcase.Tests.Engine.EngineTests;
 
@@ -46,6 +48,11 @@ namespace SOLDEVO.Briefcase.Tests.Workflows
             using (var run = new WorkflowRun("wf-visa"))
             {
                 var chief = run.Chief();
+                using (var session = NHibernateHelper.OpenSession())
+                {
+                    foreach (var approval in session.Query<Approval>().Where(a => a.Document.LID == "1").ToList()) session.Delete(approval);
+                    session.Flush();
+                }
                 run.Start(doc =>
                 {
                     WorkflowRun.Config(doc, 4, "<Configuration><Start><OnEvent kind_event=\"2\" kind_object=\"PRJ_RC\"/></Start></Configuration>");
@@ -58,7 +65,13 @@ namespace SOLDEVO.Briefcase.Tests.Workflows
 
                 string key = Path.GetFileName(Directory.GetDirectories(outDir).Single());
                 using (var session = NHibernateHelper.OpenSession())
+                {
                     Assert.AreEqual(EventType.Visa, new ParcelRepository().GetParcel(key, chief.Email, session).NotifyItem.EventType);
+                    // the parcel's export copy: the seed's visa (Petrov) and sign (the chief) rows, and the chief's visa, with their contacts
+                    var approvals = session.Query<Approval>().Where(a => a.Document.LID == "1").ToList();
+                    CollectionAssert.AreEquivalent(new[] { "1 Visa", "2 Sign", "3 Visa" }, approvals.Select(a => a.LID + " " + a.Kind));
+                    Assert.AreEqual(2, approvals.Select(a => a.Contact.LID).Distinct().Count());
+                }
             }
         }
     }

@@ -588,8 +588,8 @@ namespace SOLDEVO.Briefcase.WF.DeloExport
       if (approval.Contact != null)
       {
         DAL.Contact contact = contacts.FirstOrDefault(c => c.LID == approval.Contact.LID);
-        // On this path the contact is not saved or cached here; it is only persisted through
-        // whatever cascade the Approval mapping defines.
+        // On this path the contact is not saved or cached here; the Approval mapping's save-update
+        // cascade persists it with the approval.
         if (contact == null)
           contact = Convert(approval.Contact, null, contacts, organizations, departments, officialPersons, persons, regions, session);
         t.Contact = contact;
