@@ -72,7 +72,7 @@ namespace SOLDEVO.Briefcase.Service
 			Console.CancelKeyPress += (s, e) => { e.Cancel = true; _stopped.Set(); };
 			new Thread(() => { if (Console.ReadLine() != null) _stopped.Set(); }) { IsBackground = true }.Start();
 			_stopped.WaitOne();
-			OnStop();
+			StopProcesses();
 			// Процессы, ждущие в паузе (до минуты после ошибки), не держат консольный запуск
 			Environment.Exit(0);
 		}
@@ -106,14 +106,24 @@ namespace SOLDEVO.Briefcase.Service
 			}
 		}
 
+		/// <summary>Остановка службы: процессы замечают флаг остановки в пределах ~10 с, застрявший держит ее не дольше 30 с</summary>
 		protected override void OnStop()
+		{
+			List<IServerProcess> processes = StopProcesses();
+			for (DateTime end = DateTime.Now.AddSeconds(30); processes.Any(p => !p.IsStopped) && DateTime.Now < end; )
+				Thread.Sleep(100);
+			_stopped.Set();
+		}
+
+		private static List<IServerProcess> StopProcesses()
 		{
 			if (_server != null) _server.Stop();
 			lock (Lock)
 			{
-				foreach (var p in Processes.Values.Concat(Threads.Values.Cast<IServerProcess>())) p.Stop();
+				List<IServerProcess> processes = Processes.Values.Concat(Threads.Values.Cast<IServerProcess>()).ToList();
+				foreach (var p in processes) p.Stop();
+				return processes;
 			}
-			_stopped.Set();
 		}
 
 		private static string Sender(WebSocketSession session)
