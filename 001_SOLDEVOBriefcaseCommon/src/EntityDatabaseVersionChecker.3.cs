@@ -350,11 +350,10 @@ namespace SOLDEVO.Briefcase.Common
                             HttpStorageDir = reader.GetString(0);
                         }
                     }
-                    // Directory.GetDirectories throws if OutDir does not exist. That exception is
-                    // outside the per-file try, so it leaves this method before Commit, and the
-                    // using block rolls back the new ParentId column and prnt_idx with it.
+                    // An OutDir that does not exist is treated as having no parcel folders, so
+                    // the scan is skipped and the version step still completes.
                     string OutDir = Path.Combine(HttpStorageDir, "OUT");
-                    foreach (string addressdirpath in Directory.GetDirectories(OutDir))
+                    foreach (string addressdirpath in Directory.Exists(OutDir) ? Directory.GetDirectories(OutDir) : new string[0])
                     {
                         // Each child of an addressee folder is taken to be one parcel. Folders
                         // without an Email.qry are skipped.
