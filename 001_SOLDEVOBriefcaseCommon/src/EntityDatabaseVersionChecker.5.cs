@@ -167,7 +167,7 @@ namespace SOLDEVO.Briefcase.Common
                         "	MeetingId " + (sqlserver ? "UNIQUEIDENTIFIER" : "RAW(16) default SYS_GUID()") +" NOT NULL,\r\n" +
                         "	elt " + (sqlserver ? "UNIQUEIDENTIFIER" : "RAW(16) default SYS_GUID()") +" NOT NULL,\r\n" +
                         "	Position " + INT_TYPE_NAME +" NOT NULL,\r\n" +
-                        "" + (sqlserver ? "PRIMARY KEY CLUSTERED (MeetingId ASC, Position ASC)" : "CONSTRAINT MT_C_ID_pk PRIMARY KEY (MeetingId, Position)") + ")";
+                        "" + (sqlserver ? "PRIMARY KEY CLUSTERED (MeetingId ASC, Position ASC)" : "CONSTRAINT MT_I_ID_pk PRIMARY KEY (MeetingId, Position)") + ")";
                 	cmd.ExecuteNonQuery();
                 	cmd.CommandText = "ALTER TABLE MT_Invitees ADD CONSTRAINT FK_MT_INV_MTID FOREIGN KEY(MeetingId)\r\n" +
                         "REFERENCES Meeting (ID)";
@@ -179,7 +179,7 @@ namespace SOLDEVO.Briefcase.Common
                         "	MeetingId " + (sqlserver ? "UNIQUEIDENTIFIER" : "RAW(16) default SYS_GUID()") +" NOT NULL,\r\n" +
                         "	elt " + (sqlserver ? "UNIQUEIDENTIFIER" : "RAW(16) default SYS_GUID()") +" NOT NULL,\r\n" +
                         "	Position " + INT_TYPE_NAME +" NOT NULL,\r\n" +
-                        "" + (sqlserver ? "PRIMARY KEY CLUSTERED (MeetingId ASC, Position ASC)" : "CONSTRAINT MT_C_ID_pk PRIMARY KEY (MeetingId, Position)") + ")";
+                        "" + (sqlserver ? "PRIMARY KEY CLUSTERED (MeetingId ASC, Position ASC)" : "CONSTRAINT MT_S_ID_pk PRIMARY KEY (MeetingId, Position)") + ")";
                 	cmd.ExecuteNonQuery();
                 	cmd.CommandText = "ALTER TABLE MT_Secretary ADD CONSTRAINT FK_MT_SEC_MTID FOREIGN KEY(MeetingId)\r\n" +
                         "REFERENCES Meeting (ID)";
@@ -193,7 +193,7 @@ namespace SOLDEVO.Briefcase.Common
                         "	MeetingPointId " + (sqlserver ? "UNIQUEIDENTIFIER" : "RAW(16) default SYS_GUID()") +" NOT NULL,\r\n" +
                         "	elt " + (sqlserver ? "UNIQUEIDENTIFIER" : "RAW(16) default SYS_GUID()") +" NOT NULL,\r\n" +
                         "	Position " + INT_TYPE_NAME +" NOT NULL,\r\n" +
-                        "" + (sqlserver ? "PRIMARY KEY CLUSTERED (MeetingPointId ASC, Position ASC)" : "CONSTRAINT MT_C_ID_pk PRIMARY KEY (MeetingPointId, Position)") + ")";
+                        "" + (sqlserver ? "PRIMARY KEY CLUSTERED (MeetingPointId ASC, Position ASC)" : "CONSTRAINT MTP_R_ID_pk PRIMARY KEY (MeetingPointId, Position)") + ")";
                 	cmd.ExecuteNonQuery();
                 	cmd.CommandText = "ALTER TABLE MTP_Responsible ADD CONSTRAINT FK_MTPR_MP_MTPID FOREIGN KEY(MeetingPointId)\r\n" +
                         "REFERENCES MeetingPoint (ID)";
@@ -499,7 +499,7 @@ namespace SOLDEVO.Briefcase.Common
                 	cmd.Transaction = tran;
                 	// SQL Server widens Text to NVARCHAR(MAX) in place. The other branch targets
                 	// NCLOB, so the column holds text beyond 255 characters on both servers.
-                	cmd.CommandText = "ALTER TABLE BC_Contact_Address " + (sqlserver ? "ALTER COLUMN Text NVARCHAR(MAX)" : "MODIFY COLUMN TEXT NCLOB");
+                	cmd.CommandText = "ALTER TABLE BC_Contact_Address " + (sqlserver ? "ALTER COLUMN Text NVARCHAR(MAX)" : "MODIFY (TEXT NCLOB)");
                 	cmd.ExecuteNonQuery();
 
                     cmd.CommandText = "UPDATE " + VERSION_TABLENAMEPREFIX + " SET ID=74";
@@ -591,6 +591,7 @@ namespace SOLDEVO.Briefcase.Common
                         // Only DEPARTMENT_LIST entries are touched. Their ElementId is looked up
                         // as a department node in the records-management database.
                         cmd.CommandText = "SELECT Id, ElementId FROM USERDICTIONARY WHERE DictionaryType='DEPARTMENT_LIST'";
+                        List<KeyValuePair<string, object>> updates = new List<KeyValuePair<string, object>>();
                         using (OleDbDataReader rdr = cmd.ExecuteReader())
                         {
                             while (rdr != null && rdr.Read())
@@ -628,21 +629,25 @@ namespace SOLDEVO.Briefcase.Common
                                                 str = rdrCmddelo.GetString(1);
                                             }
 
-                                            using (OleDbCommand cmdupd = _connection.CreateCommand())
-                                            {
-                                                cmdupd.Transaction = tran;
-                                                cmdupd.CommandText = "UPDATE USERDICTIONARY SET Organization=? WHERE Id=?";
-                                                // A null name is written as an empty string, so
-                                                // updated entries never hold NULL here.
-                                                cmdupd.Parameters.AddWithValue("@organization", str ?? string.Empty);
-                                                // Parameters are added in placeholder order,
-                                                // organization first and then Id.
-                                                cmdupd.Parameters.AddWithValue("@id", rdr.GetValue(0));
-                                                cmdupd.ExecuteNonQuery();
-                                            }
+                                            // A null name is written as an empty string, so
+                                            // updated entries never hold NULL here.
+                                            updates.Add(new KeyValuePair<string, object>(str ?? string.Empty, rdr.GetValue(0)));
                                         }
                                     }
                                 }
+                            }
+                        }
+                        foreach (KeyValuePair<string, object> upd in updates)
+                        {
+                            using (OleDbCommand cmdupd = _connection.CreateCommand())
+                            {
+                                cmdupd.Transaction = tran;
+                                cmdupd.CommandText = "UPDATE USERDICTIONARY SET Organization=? WHERE Id=?";
+                                // Parameters are added in placeholder order,
+                                // organization first and then Id.
+                                cmdupd.Parameters.AddWithValue("@organization", upd.Key);
+                                cmdupd.Parameters.AddWithValue("@id", upd.Value);
+                                cmdupd.ExecuteNonQuery();
                             }
                         }
                         // The version is written only after every department entry has been
