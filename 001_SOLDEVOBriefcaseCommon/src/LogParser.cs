@@ -40,12 +40,11 @@ namespace SOLDEVO.Briefcase.Common
                     LogMessage message = null;
                     do
                     {
-                        // ReadLine returns null at the end of the file, and that case is handled
-                        // like an empty line. Parsing therefore stops at the first blank line,
-                        // even if more entries follow it.
+                        // ReadLine returns null at the end of the file, and parsing stops there.
+                        // Blank lines are kept as part of the current entry.
                         line = sr.ReadLine();
                         // save final message
-                        if (string.IsNullOrEmpty(line))
+                        if (line == null)
                         {
                             // The file is attached only when at least one message was parsed.
                             if (message != null && !string.IsNullOrEmpty(file))

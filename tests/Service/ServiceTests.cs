@@ -242,6 +242,23 @@ namespace SOLDEVO.Briefcase.Tests.Service
         }
 
         [Test]
+        public void Uploaded_log_is_stored_entry_by_entry()
+        {
+            // behind the zip's licence gate, as ProcessZip goes on for an upload that is no zip
+            string dir = P("st/TEMP_IN/" + _chief + "/log" + _tag);
+            Write("st/TEMP_IN/" + _chief + "/log" + _tag + "/.headers", "SUBJECT: Log");
+            Write("st/TEMP_IN/" + _chief + "/log" + _tag + "/device.log",
+                "<|1.0||E||2026/12/14 10:00:00:000||Sync||first|>\n\n<|1.0||W||2026/12/14 10:00:01:000||Sync||second\n\nline|>\n");
+            using (var s = NHibernateHelper.OpenSession())
+            {
+                var chief = new UserRepository().GetChiefByEmail(_chief, s);
+                UserHelper.ProcessZip(Path.Combine(dir, "device.log"), dir, chief, "log" + _tag, _chief, ConverterService.Settings, new object());
+                var logs = s.CreateCriteria<LogMessage>().Add(NHibernate.Criterion.Restrictions.Eq("Email", _chief)).List<LogMessage>();
+                CollectionAssert.AreEquivalent(new[] { "first", "second\n\nline" }, logs.Select(m => m.LogMsg));
+            }
+        }
+
+        [Test]
         public void Conversion_makes_pdfs_and_registers_the_parcel()
         {
             string dir = P("http/OUT/" + _chief + "/cv" + _tag);
