@@ -24,18 +24,18 @@ namespace SOLDEVO.Briefcase.Common
 		private static string GetHibernateConfigLocation()
 		{
 			var localMachine = Registry.LocalMachine;
-			// Opens with write access, so this call needs rights to write to HKLM and otherwise
-			// throws; the SessionFactory getter catches that.
-			var swSubKey = localMachine.OpenSubKey("SOFTWARE", true);
+			// Opens read-only, so no write rights to HKLM are needed; the SessionFactory getter
+			// catches any failure.
+			var swSubKey = localMachine.OpenSubKey("SOFTWARE", false);
 			string hibKey = null;
 
 			if (!(swSubKey is null))
 			{
-				var businessItSubKey = swSubKey.OpenSubKey("Business IT", true);
+				var businessItSubKey = swSubKey.OpenSubKey("Business IT", false);
 
 				if (!(businessItSubKey is null))
 				{
-					var deboSubKey = businessItSubKey.OpenSubKey("Briefcase", true);
+					var deboSubKey = businessItSubKey.OpenSubKey("Briefcase", false);
 
 					if (!(deboSubKey is null))
 					{
@@ -57,7 +57,7 @@ namespace SOLDEVO.Briefcase.Common
 		public static string GetSettingsPath()
 		{
 			var localMachine = Registry.LocalMachine;
-			// Opens read-only, unlike GetHibernateConfigLocation.
+			// Opens read-only, like GetHibernateConfigLocation.
 			var swSubKey = localMachine.OpenSubKey("SOFTWARE", false);
 			string exchangeRootPath = null;
 
