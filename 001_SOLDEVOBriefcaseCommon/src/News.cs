@@ -47,8 +47,8 @@ namespace SOLDEVO.Briefcase.Common
 		[XmlElement(ElementName = "Attachments")]
 		public virtual List<Attachment> _Attachments
 		{
-			// Materializes a copy for XmlSerializer; if Attachments is null this throws.
-			get { return Attachments.ToList(); }
+			// Returns the same list when possible so XmlSerializer fills Attachments itself; a copy otherwise.
+			get { return Attachments == null ? null : Attachments as List<Attachment> ?? Attachments.ToList(); }
 			// The deserialized list becomes Attachments directly.
 			set { Attachments = value; }
 		}
