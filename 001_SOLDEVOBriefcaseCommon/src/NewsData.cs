@@ -41,8 +41,8 @@ namespace SOLDEVO.Briefcase.Common
 		[XmlElement(ElementName = "Attachments")]
 		public virtual List<Attachment> _Attachments
 		{
-			// Copy for XmlSerializer; throws if Attachments is null.
-			get { return Attachments.ToList(); }
+			// Same list for XmlSerializer when possible, otherwise a copy; null when Attachments is null.
+			get { return Attachments == null ? null : (Attachments as List<Attachment> ?? Attachments.ToList()); }
 			set { Attachments = value; }
 		}
 		/// <summary>
