@@ -601,12 +601,15 @@ namespace SOLDEVO.Briefcase.Common
             {
                 // The named mutex "BCase#" plus the lid is assumed to be held by whoever is
                 // caching that file. The name must match the one used on the caching side.
-                Mutex fileIsBeingCached = Mutex.OpenExisting("BCase#" + lid);
-                if (fileIsBeingCached != null)
+                using (Mutex fileIsBeingCached = Mutex.OpenExisting("BCase#" + lid))
                 {
-                    // Blocks with no timeout until the holder releases it. The mutex is then owned
-                    // by this thread and is not released or disposed here.
-                    fileIsBeingCached.WaitOne();
+                    if (fileIsBeingCached != null)
+                    {
+                        // Blocks with no timeout until the holder releases it. The mutex is then owned
+                        // by this thread, so it is released at once and the handle is disposed.
+                        fileIsBeingCached.WaitOne();
+                        fileIsBeingCached.ReleaseMutex();
+                    }
                 }
             }
             catch (WaitHandleCannotBeOpenedException)
