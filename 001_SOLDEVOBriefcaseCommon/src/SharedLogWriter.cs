@@ -206,7 +206,7 @@ namespace SOLDEVO.Briefcase.Common
         protected void CreateDirectoryIfNotExist()
         {
             string directory = Path.GetDirectoryName(LogFileName);
-            if (directory != null && !Directory.Exists(directory))
+            if (!String.IsNullOrEmpty(directory) && !Directory.Exists(directory))
             {                    
                     Directory.CreateDirectory(directory);                    
             }
