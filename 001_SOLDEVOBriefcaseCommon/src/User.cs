@@ -240,7 +240,7 @@ namespace SOLDEVO.Briefcase.Common
         #region Override
 
         /// <summary>
-        /// Base identity is User_Id only; Chief and Worker widen it to also match on Id.
+        /// Base identity is User_Id, which is also the hash code; Chief and Worker also require the same Id.
         /// </summary>
         protected bool Equals(User other)
         {
@@ -264,6 +264,11 @@ namespace SOLDEVO.Briefcase.Common
                 return false;
             }
             return Equals((User)obj);
+        }
+
+        public override int GetHashCode()
+        {
+            return this.User_Id.GetHashCode();
         }
 
         public static bool operator ==(User left, User right)
