@@ -989,8 +989,8 @@ namespace SOLDEVO.Briefcase.Common
                     user.Department = GetDepartment(chief.Department.Id, session);
                 var userChief = GetChiefByUserId(chief.UserId, session);
 
-                // In this overload the delete and the save are separate transactions. If the save
-                // fails, the chief stays deleted.
+                // In this overload the delete and the save share one transaction. If the save
+                // fails, the chief is kept and null is returned.
                 using (var transaction = session.BeginTransaction(IsolationLevel.Serializable))
                 {
                     try
@@ -999,30 +999,14 @@ namespace SOLDEVO.Briefcase.Common
                             session.Delete(worker);
 
                         session.Delete(userChief);
-                        transaction.Commit();
-                    }
-                    catch (Exception e)
-                    {
-                        Logger.Error(e.Message, e);
-                        try
-                        {
-                            transaction.Rollback();
-                        }
-                        catch
-                        {
-                        }
-                    }
-                }
-                using (var transaction = session.BeginTransaction(IsolationLevel.Serializable))
-                {
-                    try
-                    {
+                        session.Flush();
                         session.SaveOrUpdate(user);
                         transaction.Commit();
                     }
                     catch (Exception e)
                     {
                         Logger.Error(e.Message, e);
+                        user = null;
                         try
                         {
                             transaction.Rollback();
