@@ -226,12 +226,11 @@ namespace SOLDEVO.Briefcase.Common
             }
         }
         /// <summary>
-        /// Equal when either User_Id or Id matches, so two unsaved chiefs sharing a default Guid or
-        /// Id 0 compare equal.
+        /// Equal when both User_Id and Id match.
         /// </summary>
         protected bool Equals(Chief other)
         {
-            return this.User_Id == other.User_Id || this.Id == other.Id;
+            return this.User_Id == other.User_Id && this.Id == other.Id;
         }
 
         public override bool Equals(object obj)
@@ -253,7 +252,7 @@ namespace SOLDEVO.Briefcase.Common
         }
 
         /// <summary>
-        /// GetHashCode is not overridden, so equal chiefs can still hash differently in hash-based
+        /// GetHashCode comes from User (User_Id), so equal chiefs hash alike in hash-based
         /// collections.
         /// </summary>
         public static bool operator ==(Chief left, Chief right)
@@ -296,7 +295,7 @@ namespace SOLDEVO.Briefcase.Common
         #region Override
 
         /// <summary>
-        /// SendParcels is not among the copied Worker fields.
+        /// Worker fields are copied only when the source is a Worker.
         /// </summary>
         public override void Copy(User user)
         {
@@ -305,15 +304,16 @@ namespace SOLDEVO.Briefcase.Common
             {
                 SendCollision = (user as Worker).SendCollision;
                 ExportLists = (user as Worker).ExportLists;
+                SendParcels = (user as Worker).SendParcels;
             }
         }
 
         /// <summary>
-        /// Same either-id rule as Chief; Worker also keeps the reference hash code.
+        /// Same both-id rule as Chief; the hash code also comes from User.
         /// </summary>
         protected bool Equals(Worker other)
         {
-            return this.User_Id == other.User_Id || this.Id == other.Id;
+            return this.User_Id == other.User_Id && this.Id == other.Id;
         }
 
         public override bool Equals(object obj)
