@@ -618,7 +618,7 @@ namespace SOLDEVO.Briefcase.Service
                     Id = request.IsnEntity.ToString(),
                     Key = request.Key,
                     EntityDate = DateTime.Now,
-                    EventType = passport.Event.EventType.ToString(),
+                    EventType = passport != null ? passport.Event.EventType.ToString() : null,
                     InfoType = InfoType.Simple,
                     UserAddress = dirInfo.Parent.Name,
                     Files = new List<HttpFile>(),
@@ -645,6 +645,7 @@ namespace SOLDEVO.Briefcase.Service
                     }
                 }
 
+                if (passport != null)
                 foreach (var document in passport.DocumentList.Document)
                 {
                     string docDir = Path.Combine(CacheDir, document.Type == DocumentType.Project ? "prj" : "doc");
