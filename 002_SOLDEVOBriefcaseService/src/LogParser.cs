@@ -26,9 +26,8 @@ namespace SOLDEVO.Briefcase.Service
                     {
                         line = file.ReadLine();
 
-                        // An empty line ends the import, so anything after a blank line is never
-                        // read.
-                        if (string.IsNullOrEmpty(line))
+                        // The end of the file ends the import.
+                        if (line == null)
                             break;
 
 	                    // A new start marker discards any unterminated text collected before it.
