@@ -441,7 +441,7 @@ namespace SOLDEVO.Briefcase.Service
 
         private static void AttachFile(ref long allAttachmentsLength, FileInfo fInfo, Chilkat.Email email)
         {
-            using (var fStream = new FileStream(fInfo.FullName, FileMode.Open))
+            using (var fStream = new FileStream(fInfo.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 using (var stream = Utils.CopyStream(fStream))
                 {

@@ -289,7 +289,7 @@ namespace SOLDEVO.Briefcase.WF.Helpers
         /// </summary>
         private static void AttachFile(ref long allAttachmentsLength, FileInfo fInfo, Email email)
         {
-            using (var fs = new FileStream(fInfo.FullName, FileMode.Open))
+            using (var fs = new FileStream(fInfo.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 using (var ms = Utils.CopyStream(fs))
                 {
