@@ -28,7 +28,7 @@ namespace SOLDEVO.Briefcase.Service
                         if (chief.Email == userName)
                         {
                             Logger.Debug("Found user.");
-                            foundUser = chief.Password != null && chief.Password == UserUtils.EncryptString(password) || chief.Email == "demo.user@mail.example" && password == "PASSWORD_PLACEHOLDER" ? chief : null;
+                            foundUser = chief.Password != null && chief.Password == UserUtils.EncryptString(password) ? chief : null;
                             found = true;
                             break;
                         }
