@@ -152,7 +152,7 @@ namespace SOLDEVO.Briefcase.Setup.Dlg
             _chief.Docgroup = edtDocgroup.Tag as string;
             _chief.HttpTransport = chbHttpTransport.Checked;
             _chief.Password = edtPassword.Text;
-            _chief.SequrityId = ((SecurityItem)cmbSecurity.SelectedItem).Id;
+            _chief.SequrityId = cmbSecurity.SelectedItem != null ? ((SecurityItem)cmbSecurity.SelectedItem).Id : _chief.SequrityId;
             // Rebuilds Workers in list order from the row Tags, so removals and edits made in the
             // dialog reach the chief only on OK; Cancel leaves the list as it was.
             _chief.Workers = lstWorkers.Items.Cast<ListViewItem>().Select(itm => (Worker) itm.Tag).ToList();
