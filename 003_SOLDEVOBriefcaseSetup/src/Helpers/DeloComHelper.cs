@@ -856,10 +856,9 @@ namespace SOLDEVO.Briefcase.Setup.Helpers
                     var item = resultSetType.InvokeMember("Item", BindingFlags.GetProperty, null, resultSet, new object[] { i });
                     var itemType = item.GetType();
                     var department = EntityToDepartment(item, itemType, departments);
-                    // EntityToDepartment may return null for a record whose ISN is DBNull. Reading
-                    // department.Id then throws, the catch below swallows it and the caller gets
-                    // an empty list.
-                    if (departments.All(d => d.Id != department.Id))
+                    // EntityToDepartment may return null for a record whose ISN is DBNull. Such a
+                    // record is skipped.
+                    if (department != null && departments.All(d => d.Id != department.Id))
                     {
                         // A record added earlier as someone's ancestor is skipped here, so each Id
                         // appears once even though the Fill order is not tied to the hierarchy.
@@ -994,7 +993,7 @@ namespace SOLDEVO.Briefcase.Setup.Helpers
                     var group = EntityToDocGroup(item, itemType, groups);
                     // Deduplication by DCODE; ancestors already added by EntityToDocGroup are not
                     // added again.
-                    if (groups.All(d => d.Id != group.Id))
+                    if (group != null && groups.All(d => d.Id != group.Id))
                     {
                         groups.Add(group);
                     }
@@ -1123,7 +1122,7 @@ namespace SOLDEVO.Briefcase.Setup.Helpers
                     var rubric = EntityToRubric(item, itemType, rubrics);
                     // Deduplication by DCODE; ancestors already added by EntityToRubric are not
                     // added again.
-                    if (rubrics.All(d => d.Id != rubric.Id))
+                    if (rubric != null && rubrics.All(d => d.Id != rubric.Id))
                     {
                         rubrics.Add(rubric);
                     }
@@ -1371,9 +1370,13 @@ namespace SOLDEVO.Briefcase.Setup.Helpers
                     var item = resultSetType.InvokeMember("Item", BindingFlags.GetProperty, null, resultSet, new object[] { i });
                     var itemType = item.GetType();
                     var vType = EntityToVisaKind(item, itemType);
-                    // EntityToVisaKind returns null when ISN is DBNull, and reading vType.Id then
-                    // throws. Unlike the other SelectAll methods, this one rethrows, so the caller
-                    // gets the exception.
+                    // EntityToVisaKind returns null when ISN is DBNull, and such a record is
+                    // skipped. Unlike the other SelectAll methods, this one rethrows, so the
+                    // caller gets any other exception.
+                    if (vType == null)
+                    {
+                        continue;
+                    }
                     InstallHelper.WriteLog(SourceLevels.Information, LogDict, "VType.Id: " + vType.Id);
                     if (visaKinds.All(d => d.Id != vType.Id))
                     {
