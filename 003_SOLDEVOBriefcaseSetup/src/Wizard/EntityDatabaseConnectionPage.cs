@@ -136,9 +136,17 @@ namespace SOLDEVO.Briefcase.Setup.Wizard
             dialog.UnspecifiedDataSource.Providers.Add(DataProvider.OdbcDataProvider);
             dialog.DataSources.Add(dialog.UnspecifiedDataSource);
 
-            // Parsing through SqlConnectionStringBuilder throws on malformed text, which leaves
-            // the dialog unopened.
-            SqlConnectionStringBuilder sqlBuilder = new SqlConnectionStringBuilder(edtEntityConnectionString.Text);
+            // Malformed text cannot be parsed through SqlConnectionStringBuilder, so the dialog
+            // then opens with an empty connection string.
+            SqlConnectionStringBuilder sqlBuilder;
+            try
+            {
+                sqlBuilder = new SqlConnectionStringBuilder(edtEntityConnectionString.Text);
+            }
+            catch (ArgumentException)
+            {
+                sqlBuilder = new SqlConnectionStringBuilder();
+            }
             var dataSources = new System.Collections.Generic.Dictionary<string, DataSource>();
             dataSources.Add(DataSource.SqlDataSource.Name, DataSource.SqlDataSource);
             dataSources.Add(DataSource.SqlFileDataSource.Name, DataSource.SqlFileDataSource);
