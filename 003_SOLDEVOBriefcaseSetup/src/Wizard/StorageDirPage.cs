@@ -207,9 +207,17 @@ namespace SOLDEVO.Briefcase.Setup.Wizard
             dcd.UnspecifiedDataSource.Providers.Add(DataProvider.OdbcDataProvider);
             dcd.DataSources.Add(dcd.UnspecifiedDataSource);
 
-            // The constructor throws on text it cannot parse as an SQL Server connection string,
-            // and this handler does not catch it.
-            SqlConnectionStringBuilder disp = new SqlConnectionStringBuilder(edtConnectionString.Text);
+            // The constructor throws on text it cannot parse as an SQL Server connection string;
+            // in that case the dialog starts with an empty connection string.
+            SqlConnectionStringBuilder disp;
+            try
+            {
+                disp = new SqlConnectionStringBuilder(edtConnectionString.Text);
+            }
+            catch (Exception)
+            {
+                disp = new SqlConnectionStringBuilder();
+            }
 
             dcd.SelectedDataSource = DataSource.SqlDataSource;
             dcd.SelectedDataProvider = DataProvider.SqlDataProvider;
