@@ -265,6 +265,10 @@ namespace SOLDEVO.Briefcase.WF.Activities
                                 authNTML.Length > 1 ? authNTML[0] : "", 
                                 authNTML.Length > 1 ? authNTML[1] : UserName, 
                                 Password);
+                            if (!impersonator.Impersonated)
+                            {
+                                throw new Exception("Не удалось выполнить вход пользователя: " + UserName);
+                            }
                             break;
                         case "":
                         case "NONE":
