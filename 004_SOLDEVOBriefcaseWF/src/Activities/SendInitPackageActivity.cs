@@ -77,6 +77,12 @@ namespace SOLDEVO.Briefcase.WF.Activities
         [NonSerialized]
         private CompilerResults _compilerResults;
 
+        /// <summary>
+        /// Set once LoadSettings has run in this process; false again after the workflow is reloaded.
+        /// </summary>
+        [NonSerialized]
+        private bool _settingsLoaded;
+
         public SendInitPackageActivity()
         {
             InitializeComponent();
@@ -121,6 +127,7 @@ namespace SOLDEVO.Briefcase.WF.Activities
             {
                 _compilerResults = EventsHelper.CompileAdditionalLibrary(dllDir, configureCode);
             }
+            _settingsLoaded = true;
         }
 
         /// <summary>
@@ -202,6 +209,10 @@ namespace SOLDEVO.Briefcase.WF.Activities
         /// </summary>
         private void NotifyAdded_ChildInitialized(object sender, ReplicatorChildEventArgs e)
         {
+            if (!_settingsLoaded)
+            {
+                LoadSettings();
+            }
             var item = (NotifyItem) e.InstanceData;
             ((SendNotificationActivity) e.Activity).NotifyItem = item;
             ((SendNotificationActivity) e.Activity).CompilerResults = _compilerResults;
