@@ -794,9 +794,9 @@ namespace SOLDEVO.Briefcase.WF.Activities
                 {
                     var linkcl = (LINK_CL_Entity) _iDeloApi.Load(refLinkEntity.CLLINK_Ref);
                     // A link is followed when no accepted link types are configured, or when its
-                    // classifier name is not in the list. Each such link costs one Load call to
+                    // classifier name is in the list. Each such link costs one Load call to
                     // the API.
-                    if (((EmailBaseSettings)Settings).AcceptedLinkTypes.Count <= 0 || ((EmailBaseSettings) Settings).AcceptedLinkTypes.All(acc => acc != linkcl.CLASSIF_NAME))
+                    if (((EmailBaseSettings)Settings).AcceptedLinkTypes.Count <= 0 || ((EmailBaseSettings) Settings).AcceptedLinkTypes.Any(acc => acc == linkcl.CLASSIF_NAME))
                     {
                         var isn = 0;
                         switch (refLinkEntity.KIND_LINKED_DOC)
