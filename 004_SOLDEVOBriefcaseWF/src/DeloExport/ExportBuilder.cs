@@ -1149,7 +1149,7 @@ namespace SOLDEVO.Briefcase.WF.DeloExport {
 			// Organization data is used unless only a citizen is given.
 			Contact contact = this.CreateContact(department: null, organization:organization, contact:contactDetails ,citizen: citizen ,useOrganization:organizationRef != null || contactRef != null || citizenRef == null);
 			// A free-text FIO replaces the official only for the main contact, ORDERNUM 0.
-			if (contactDetails.ORDERNUM == 0 && !string.IsNullOrEmpty(officialFio)) {
+			if (contactDetails != null && contactDetails.ORDERNUM == 0 && !string.IsNullOrEmpty(officialFio)) {
 				contact.OfficialPerson = new OfficialPerson { FIO = this._settings.ReplaceInacceptibleSymbols ? XmlHelper.RemoveControlCharacters( officialFio) : officialFio};
 			}
 
@@ -1414,43 +1414,48 @@ namespace SOLDEVO.Briefcase.WF.DeloExport {
 				{
 					// The mutex name carries the file's LID, so two processes replacing the cached
 					// copy of the same file do their delete-and-move one after the other.
-					using (Mutex mtx = new Mutex(true, "BCase#" + f.LID))
+					using (Mutex mtx = new Mutex(false, "BCase#" + f.LID))
 					{
-						try
-						{
-							// The old cache file is deleted before the move because File.Move does
-							// not overwrite an existing target. Errors here are swallowed, so a
-							// failed replace still goes on to clean up the sibling files.
-							if (File.Exists(cacheFilePath)) { File.Delete(cacheFilePath); }
-							File.Move(filePath, cacheFilePath);
-						}
-						catch { }
-						FileInfo fi = new FileInfo(cacheFilePath);
-						// Any .pdf with the same base name as the replaced file is removed, so a
-						// file derived from the old content is not kept next to the new one. A
-						// file that is itself a .pdf is left alone.
-						if (!cacheFilePath.ToLower().EndsWith(".pdf"))
-						{
-							var pdfFilePath = cacheFilePath.Substring(0, cacheFilePath.Length - fi.Extension.Length) + ".pdf";
-							if (File.Exists(pdfFilePath))
+						try { mtx.WaitOne(); } catch (AbandonedMutexException) { }
+						try {
+							try
 							{
-								try
+								// The old cache file is deleted before the move because File.Move does
+								// not overwrite an existing target. Errors here are swallowed, so a
+								// failed replace still goes on to clean up the sibling files.
+								if (File.Exists(cacheFilePath)) { File.Delete(cacheFilePath); }
+								File.Move(filePath, cacheFilePath);
+							}
+							catch { }
+							FileInfo fi = new FileInfo(cacheFilePath);
+							// Any .pdf with the same base name as the replaced file is removed, so a
+							// file derived from the old content is not kept next to the new one. A
+							// file that is itself a .pdf is left alone.
+							if (!cacheFilePath.ToLower().EndsWith(".pdf"))
+							{
+								var pdfFilePath = cacheFilePath.Substring(0, cacheFilePath.Length - fi.Extension.Length) + ".pdf";
+								if (File.Exists(pdfFilePath))
+								{
+									try
+									{
+										File.Delete(pdfFilePath);
+									}
+									catch { }
+								}
+							}
+							// The same rule applies to a .log with the same base name. This delete is
+							// not wrapped in its own try, so a failure here lands in the outer catch
+							// and is only logged.
+							if (!cacheFilePath.ToLower().EndsWith(".log"))
+							{
+								var pdfFilePath = cacheFilePath.Substring(0, cacheFilePath.Length - fi.Extension.Length) + ".log";
+								if (File.Exists(pdfFilePath))
 								{
 									File.Delete(pdfFilePath);
 								}
-								catch { }
 							}
-						}
-						// The same rule applies to a .log with the same base name. This delete is
-						// not wrapped in its own try, so a failure here lands in the outer catch
-						// and is only logged.
-						if (!cacheFilePath.ToLower().EndsWith(".log"))
-						{
-							var pdfFilePath = cacheFilePath.Substring(0, cacheFilePath.Length - fi.Extension.Length) + ".log";
-							if (File.Exists(pdfFilePath))
-							{
-								File.Delete(pdfFilePath);
-							}
+						} finally {
+							mtx.ReleaseMutex();
 						}
 					}
 				}
