@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using NHibernate.Linq;
@@ -72,6 +73,21 @@ namespace SOLDEVO.Briefcase.Tests.Workflows
                     CollectionAssert.AreEquivalent(new[] { "1 Visa", "2 Sign", "3 Visa" }, approvals.Select(a => a.LID + " " + a.Kind));
                     Assert.AreEqual(2, approvals.Select(a => a.Contact.LID).Distinct().Count());
                 }
+            }
+        }
+
+        [Test]
+        public void ExportCopyOfAContactKeepsItsAddresses()
+        {
+            var data = new WF.DeloExport.Contact
+            {
+                Organization = new WF.DeloExport.Organization { LID = "org-" + System.Guid.NewGuid(), ShortName = "ООО Ромашка" },
+                Address = new List<WF.DeloExport.Address> { new WF.DeloExport.Address { ZipCode = "101000", Text = "Москва" }, new WF.DeloExport.Address { ZipCode = "190000", Text = "Санкт-Петербург" } }
+            };
+            using (var session = NHibernateHelper.OpenSession())
+            {
+                var contact = WF.DeloExport.ExportConverter.Convert(data, null, new List<Contact>(), new List<Organization>(), new List<ContactDepartment>(), new List<OfficialPerson>(), new List<PrivatePerson>(), new List<Region>(), session);
+                CollectionAssert.AreEqual(new[] { "Москва", "Санкт-Петербург" }, contact.Address.Select(a => a.Text));
             }
         }
     }

@@ -115,8 +115,8 @@ namespace SOLDEVO.Briefcase.WF.DeloExport
         return null;
 
       // The document is loaded by LID so that re-importing the same document updates it.
-      // Collections such as Rubric, Writer, Addressee, AdditionalField and Folder are only
-      // appended to below, so a loaded document keeps its earlier entries alongside the new ones.
+      // Collections such as Rubric, Writer, Addressee, AdditionalField and Folder are cleared
+      // below when incoming data is present, so a loaded document's entries are replaced by the new ones.
       DAL.Document document = session.Get<DAL.Document>(docData.LID);
       if (document == null)
         document = new DAL.Document();
@@ -248,6 +248,8 @@ namespace SOLDEVO.Briefcase.WF.DeloExport
       }
 
       if (docData.Rubric != null)
+        document.Rubric.Clear();
+      if (docData.Rubric != null)
         foreach (Types.Rubric rubricData in docData.Rubric.Where(r => !string.IsNullOrEmpty(r.LID)))
         {
           var rubric = rubrics.FirstOrDefault(r => r.LID == rubricData.LID);
@@ -294,6 +296,8 @@ namespace SOLDEVO.Briefcase.WF.DeloExport
       }
 
       if (docData.Writer != null)
+        document.Writer.Clear();
+      if (docData.Writer != null)
         foreach (var writerData in docData.Writer)
         {
           if (writerData.Contact != null)
@@ -309,6 +313,8 @@ namespace SOLDEVO.Briefcase.WF.DeloExport
           }
         }
 
+      if (docData.Addressee != null)
+        document.Addressee.Clear();
       if (docData.Addressee != null)
         foreach (var addresseeData in docData.Addressee)
         {
@@ -326,6 +332,8 @@ namespace SOLDEVO.Briefcase.WF.DeloExport
         }
 
       if (docData.AdditionalField != null)
+        document.AdditionalField.Clear();
+      if (docData.AdditionalField != null)
         foreach (var additionalFieldData in docData.AdditionalField)
         {
           DAL.AdditionalField additionalField = new DAL.AdditionalField();
@@ -333,6 +341,8 @@ namespace SOLDEVO.Briefcase.WF.DeloExport
           document.AdditionalField.Add(additionalField);
         }
 
+      if (docData.folders != null)
+        document.Folder.Clear();
       if (docData.folders != null)
         foreach (var folderData in docData.folders)
         {
@@ -877,9 +887,8 @@ namespace SOLDEVO.Briefcase.WF.DeloExport
         Logger.Debug("Econtact");
         if (c.Address == null)
           c.Address = new List<DAL.Address>();
-        // This runs after the address loop above, so it applies to the addresses just filled from
-        // contactData.Address; the econtact loop below does not touch c.Address.
-        c.Address.Clear();
+        // The addresses just filled from contactData.Address are kept as they are; the econtact
+        // loop below does not touch c.Address.
         if (c.Econtact == null)
           c.Econtact = new List<DAL.Econtact>();
         if (contactData.Econtact != null)
@@ -1234,6 +1243,9 @@ namespace SOLDEVO.Briefcase.WF.DeloExport
             file = Convert(deloFile, doc, null, null, null, dalEdss);
             files.Add(file);
           }
+          // Task and approval files go to their own lists, not to the document's.
+          if (deloFile.Task == null && deloFile.Approval == null)
+            doc.File.Add(file);
         }
 
       if (dalvisas != null)
