@@ -238,6 +238,7 @@ namespace SOLDEVO.Briefcase.WF.DeloExport
                     {
                         Logger.Error(exception.Message, exception);
                         transaction.Rollback();
+                        throw;
                     }
                 }
             }
