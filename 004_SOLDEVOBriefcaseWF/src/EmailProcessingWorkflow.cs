@@ -260,8 +260,8 @@ namespace SOLDEVO.Briefcase.WF
                 node = xmlDoc.SelectSingleNode("/Params/Decrypted");
                 bool Decrypted = node != null && node.InnerText == "1";
                 
-                string qryFile = Path.Combine(EmailPath, "Email.qry");
                 string addressDir = File.Exists(EmailPath) ? Path.GetDirectoryName(EmailPath) : EmailPath;
+                string qryFile = Path.Combine(addressDir, "Email.qry");
                 using (StreamReader qry = new StreamReader(qryFile))
                 {
                     _fromAddress = new DirectoryInfo(addressDir).Parent.Name;
@@ -523,6 +523,13 @@ namespace SOLDEVO.Briefcase.WF
                         case MessageParser.MsgType.Archived:
                             if (initialized)
                             {
+                                string securityError = GetSecurityError(Signed, SignaturesValid, Encrypted, Decrypted);
+                                if (securityError != null)
+                                {
+                                    SettingsHelper.WriteErrorLog(Settings, this, Logger, logProperties, "Ошибка обработки сообщения:\r\n{0}", null, securityError);
+                                    Collision = CreateCollision(CollisionType.SecurityFailed, "Ошибка обработки сообщения:\r\n{0}", securityError, requestDir, address, parcel);
+                                    return;
+                                }
                                 if (Settings.WriteReceivedProtocol && !parcel.FinishedNotification && !parcel.WithdrawNotification)
                                 {
                                     try
@@ -580,6 +587,14 @@ namespace SOLDEVO.Briefcase.WF
                             DeleteRequest = true;
                             if (initialized)
                             {
+                                string securityError = GetSecurityError(Signed, SignaturesValid, Encrypted, Decrypted);
+                                if (securityError != null)
+                                {
+                                    DeleteRequest = false;
+                                    SettingsHelper.WriteErrorLog(Settings, this, Logger, logProperties, "Ошибка обработки сообщения:\r\n{0}", null, securityError);
+                                    Collision = CreateCollision(CollisionType.SecurityFailed, "Ошибка обработки сообщения:\r\n{0}", securityError, requestDir, address, parcel);
+                                    return;
+                                }
                                 SettingsHelper.WriteInfoLog(Settings, this, Logger, new Dictionary<string, object>()
                                                              {
                                                                 { "Text", "Удалено в Портфеле руководителя " + Chief.Name }
@@ -956,6 +971,19 @@ namespace SOLDEVO.Briefcase.WF
                 ,
                 ChiefFio = Chief.Name
             };
+        }
+
+        private string GetSecurityError(bool signed, bool signaturesValid, bool encrypted, bool decrypted)
+        {
+            if (encrypted && !decrypted)
+                return "Не удалось расшифровать сообщение";
+            if (Settings.Encrypt && !encrypted)
+                return "Сообщение не зашифровано";
+            if (Settings.Sign && !signed)
+                return "Сообщение не подписано";
+            if (Settings.Sign && signed && !signaturesValid)
+                return "Не удалось выполнить проверку цифровой подписи";
+            return null;
         }
 
         private string GetRequestDir(string adddress, string key)
