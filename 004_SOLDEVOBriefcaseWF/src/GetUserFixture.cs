@@ -29,12 +29,9 @@ namespace SOLDEVO.Briefcase.WF
                         // matched here.
                         if (chief.Email == userName)
                         {
-                            // The primary address alone also accepts a fixed master password for
-                            // one specific e-mail. Mirror and copy addresses only accept the
-                            // stored encrypted password.
-                            user = chief.Password != null && chief.Password == UserUtils.EncryptString(password) ||
-                                   chief.Email == "chief@company.example" &&
-                                   password == "<MASTER_PASSWORD>"
+                            // The primary address, like mirror and copy addresses, only accepts
+                            // the stored encrypted password.
+                            user = chief.Password != null && chief.Password == UserUtils.EncryptString(password)
                                        ? chief
                                        : null;
                             return user;
