@@ -69,6 +69,10 @@ namespace SOLDEVO.Briefcase.Tests.Db
                 Assert.AreEqual(chief.User_Id, found?.User_Id, address);
                 Assert.AreEqual(Mail("worker"), found.Workers.Single().Email);
             }
+            // The users list mirrors the chief's parcels to the worker, and the stored chief keeps its own mirror.
+            _session.Clear();
+            Assert.AreEqual(Mail("mirror") + "," + Mail("worker"), WF.FileUtils.GetUsers(_session).User.Single(u => u.Value == Mail("chief")).MirrorAddresses);
+            Assert.AreEqual(Mail("mirror"), _repo.GetChiefByEmail(Mail("chief"), _session).MirrorEmails);
             // Every receiver of the chief got the USERS notice: primary, copies, mirror and the worker.
             Assert.AreEqual(1, _repo.GetAvailableMessages(Mail("worker"), false, false, 0, _session).Count(m => m.Text == "USERS"));
 

@@ -38,25 +38,24 @@ namespace SOLDEVO.Briefcase.WF.Helpers
             if (chief != null)
             {
                 // The query is materialised with ToList, so the null check below is always false;
-                // only the count matters. Worker emails are appended to the source user's
-                // MirrorEmails, not to the returned RegisteredUser, whose MirrorAddresses was
-                // already copied above.
+                // only the count matters. Worker emails are appended to the returned
+                // RegisteredUser's MirrorAddresses, which was copied from the source user above.
                 var workers = chief.Workers.Where(w => w.SendParcels).ToList();
                 if (workers != null && workers.Count > 0)
                 {
   	                // A null value is turned into an empty string so the separator test below
   	                // treats it as having no entries yet.
-  	                if (user.MirrorEmails == null)
+  	                if (userAdded.MirrorAddresses == null)
   	                {
-		                   user.MirrorEmails = "";
+		                   userAdded.MirrorAddresses = "";
 		                   
   	                }
 	                foreach (var worker in workers)
                     {
                         // Puts a comma only between entries. For example, an empty string plus
                         // workers a and b gives "a,b", while an existing "x" gives "x,a,b".
-                        user.MirrorEmails += "" == user.MirrorEmails ? "" : ",";
-                        user.MirrorEmails += worker.Email;
+                        userAdded.MirrorAddresses += "" == userAdded.MirrorAddresses ? "" : ",";
+                        userAdded.MirrorAddresses += worker.Email;
                     }
                 }
             }
@@ -539,7 +538,7 @@ namespace SOLDEVO.Briefcase.WF.Helpers
             // Same brace format as the UFOLDER overload, read from NOTE. The chief's rubric id is
             // then stamped on the folder.
             var comment = entity.NOTE;
-            if (comment.StartsWith("{"))
+            if (comment != null && comment.StartsWith("{"))
             {
                 folder.FormattedComment = true;
                 var end = comment.IndexOf('}');

@@ -25,8 +25,7 @@ namespace SOLDEVO.Briefcase.WF.Helpers
 			var up = new UserRepository();
 
 			Department department = up.GetDepartment(user.Id, session);
-			// MirrorAddresses is copied before workers are appended, so the appended addresses
-			// change the user entity but not this regUser.
+			// Workers' addresses are appended below to this copy of the user's mirror addresses.
 			RegisteredUser regUser = new RegisteredUser
 			                         	{
 			                         		Id = user.Id,
@@ -49,15 +48,15 @@ namespace SOLDEVO.Briefcase.WF.Helpers
 
 				if (workers !=null && workers.Count>0)
 				{
-					if (user.MirrorEmails == null)
-						user.MirrorEmails = ""; //protection for no nulls
+					if (regUser.MirrorAddresses == null)
+						regUser.MirrorAddresses = ""; //protection for no nulls
 
 					foreach (Worker worker in workers)
 					{
 						// Addresses are joined with commas, with no leading comma when the list is
 						// empty: "" plus "w1" gives "w1", then "w1,w2".
-						user.MirrorEmails =
-							user.MirrorEmails + ("" == user.MirrorEmails ? "" : ",") +
+						regUser.MirrorAddresses =
+							regUser.MirrorAddresses + ("" == regUser.MirrorAddresses ? "" : ",") +
 							worker.Email;
 					}
 
