@@ -50,6 +50,9 @@ namespace SOLDEVO.Briefcase.WF.Helpers
         
         private bool _compilationPerformed;
 
+        private static readonly Dictionary<string, CompilerResults> CompiledScripts = new Dictionary<string, CompilerResults>();
+        private static readonly object CompiledScriptsLock = new object();
+
         protected EventsHelper()
         {
         }
@@ -201,7 +204,7 @@ namespace SOLDEVO.Briefcase.WF.Helpers
                                 Logger.Debug("Control resolution: " + resEntity.ISN_RESOLUTION);
                                 var cntrlerDpts = resEntity.CONTROLLER_Ref;
                                 var resProjParcels = parcelRepository.GetParcelsByEntityIds(doc.ISN_DOC, resEntity.ISN_RESOLUTION, session2);
-                                var cntrlParcels = resProjParcels == null ? null : resProjParcels.Where(p => p.NotifyItem.Event.ForController == true).ToList();
+                                var cntrlParcels = resProjParcels == null ? null : resProjParcels.Where(p => p.NotifyItem != null && p.NotifyItem.Event.ForController == true).ToList();
                                 if (cntrlParcels == null) cntrlParcels = new List<Parcel>();
                                 ExtractEventsForControllers(doc, cntrlerDpts, xSettings, cntrlParcels, resEntity, resEvents, repository, parcelRepository, session2);
                             }
@@ -209,7 +212,7 @@ namespace SOLDEVO.Briefcase.WF.Helpers
                             foreach (RESOLUTION_Entity resEntity in newResEntities)
                             {
                                 var respParcels = parcelRepository.GetParcelsByEntityIds(doc.ISN_DOC, resEntity.ISN_RESOLUTION, session2);
-                                var resParcels = respParcels == null ? null : respParcels.Where(p => p.NotifyItem.Event.ForResponsible == true).ToList();
+                                var resParcels = respParcels == null ? null : respParcels.Where(p => p.NotifyItem != null && p.NotifyItem.Event.ForResponsible == true).ToList();
                                 if (resParcels == null) resParcels = new List<Parcel>();
 
                                 ExtractEventsForResponsibles(doc, resEntity, xSettings, resParcels, resEvents,
@@ -580,11 +583,9 @@ namespace SOLDEVO.Briefcase.WF.Helpers
                     if (!isFolderDelo)
                     {
                         documentsAdded.Add(folder.Id.ToString(CultureInfo.InvariantCulture));
-                        // The folder ID is compared against the document ISN. documentAdded is
-                        // true only when the ISN is among this run's folder IDs and was absent
-                        // from the last saved list.
-                        bool documentAdded = documentsAdded.Contains(entityIsn.ToString(CultureInfo.InvariantCulture)) 
-                                                && !prevRubrics.Contains(entityIsn.ToString(CultureInfo.InvariantCulture));
+                        // documentAdded is true only when this folder ID was absent from the
+                        // last saved list.
+                        bool documentAdded = !prevRubrics.Contains(folder.Id.ToString(CultureInfo.InvariantCulture));
                         var dept = DeloApiHelper.GetDepartment(chief, _iDeloApi);
                         if (dept == null)
                             continue;
@@ -1448,9 +1449,9 @@ namespace SOLDEVO.Briefcase.WF.Helpers
                                                                     {
                                                                         if (forwards.All(f => f.DUE_ADRESAT != snd.DUE_DEP))
                                                                         {
-                                                                            // result stays empty while this filter runs, because
-                                                                            // AddRange receives the whole lazy sequence only
-                                                                            // once. The DUE check therefore removes nothing.
+                                                                            // AddRange inserts each event as the sequence yields
+                                                                            // it, so result grows while this filter runs and a
+                                                                            // DUE already added is not added again.
                                                                             return result.All(e => e.UserDepartment.DUE != snd.DUE_DEP);
                                                                         }
                                                                     }
@@ -1461,7 +1462,7 @@ namespace SOLDEVO.Briefcase.WF.Helpers
                                                                 }
                                                                 return false;
                                                             }).Select(snd => CreateUserEvent(EventType.Forward, snd, doc, null,
-                                                                                             false, false, false, null, ForwardType.Send, false)));
+                                                                                             false, false, false, null, ForwardType.Send, false)).Where(e => e != null));
             }
 
             return result;
@@ -1469,8 +1470,9 @@ namespace SOLDEVO.Briefcase.WF.Helpers
 
         protected bool ForwardedByWorker(UserEvent userEvent, Chief chief)
         {
-            // Assumes the event has an author. A forward with no author throws here when the chief
-            // accepts worker forwards only.
+            // A forward with no author is not counted as forwarded by a worker.
+            if (userEvent.Author == null)
+                return false;
             var usrISN = userEvent.Author.ISN_LCLASSIF;
             bool forwarded = false;
 
@@ -1530,7 +1532,17 @@ namespace SOLDEVO.Briefcase.WF.Helpers
                     }
                 }
                 if (!"".Equals(codeData))
-                    _compilerResults = CompileAdditionalLibrary(dllPath, codeData);
+                {
+                    lock (CompiledScriptsLock)
+                    {
+                        string scriptKey = dllPath + "\n" + codeData;
+                        if (!CompiledScripts.TryGetValue(scriptKey, out _compilerResults))
+                        {
+                            _compilerResults = CompileAdditionalLibrary(dllPath, codeData);
+                            CompiledScripts[scriptKey] = _compilerResults;
+                        }
+                    }
+                }
 
                 _compilationPerformed = true;
             }
@@ -1581,11 +1593,10 @@ namespace SOLDEVO.Briefcase.WF.Helpers
                 if (param.ParameterType == typeof(EventType))
                     paramList.Add(eventType);
 
-                // The string[] and folder-list arguments assume folders is not null.
-                // GetDocumentFolders returns null for a chief who does not use folders, so a
-                // script that asks for these parameters fails for such a chief.
+                // GetDocumentFolders returns null for a chief who does not use folders. The
+                // string[] argument is then empty and the folder-list argument is null.
                 if (param.ParameterType == typeof (string[]))
-                    paramList.Add(folders.Select(f => f.Name).ToArray());
+                    paramList.Add(folders == null ? new string[0] : folders.Select(f => f.Name).ToArray());
 
                 if (param.ParameterType == typeof (IList<DeloExport.UserFolder>))
                     paramList.Add(folders);
