@@ -32,9 +32,8 @@ namespace SOLDEVO.Briefcase.WF.Helpers
         public DateTime Date
         {
             get { return _date; }
-            // Every assigned value is marked Local without being converted, so a UTC value keeps
-            // its clock time but loses its UTC meaning.
-            set { _date = DateTime.SpecifyKind(value, DateTimeKind.Local); }
+            // A UTC value is converted to local time; any other value is marked Local as it is.
+            set { _date = value.Kind == DateTimeKind.Utc ? value.ToLocalTime() : DateTime.SpecifyKind(value, DateTimeKind.Local); }
         }
 
         [XmlAttribute("Date")]
