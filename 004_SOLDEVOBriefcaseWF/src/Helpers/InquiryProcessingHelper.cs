@@ -100,6 +100,7 @@ namespace SOLDEVO.Briefcase.WF.Helpers
                     if (attempt == 9)
                     {
                         Logger.Error(ex.Message, ex);
+                        throw;
                     }
                 }
             }
@@ -707,6 +708,7 @@ namespace SOLDEVO.Briefcase.WF.Helpers
             var val = operation.InitiativeResolution.ResProject.Executor == null ? 
                 new Dictionary<string, DEPARTMENT_Entity>() : 
                 operation.InitiativeResolution.ResProject.Executor.
+                    Where(executor => !string.IsNullOrEmpty(executor.Id)).
                     ToDictionary(executor => executor.Id,
                                  executor => DeloApiHelperScript.GetDepartmentById(int.Parse(executor.Id)));
 
@@ -768,7 +770,7 @@ namespace SOLDEVO.Briefcase.WF.Helpers
             int isnRc = isnRс;
             int parentId = resParentId;
             string dueAuthor = chiefDepartment.DUE;
-            var replyList = operation.InitiativeResolution.ResProject.Executor == null ? new List<DicItem>() : operation.InitiativeResolution.ResProject.Executor.Select(executor => new DicItem{Id = executor.Id.ToString(CultureInfo.InvariantCulture), Value = "", Responsible = executor.Responsible}).ToList();
+            var replyList = operation.InitiativeResolution.ResProject.Executor == null ? new List<DicItem>() : operation.InitiativeResolution.ResProject.Executor.Where(executor => !string.IsNullOrEmpty(executor.Id)).Select(executor => new DicItem{Id = executor.Id.ToString(CultureInfo.InvariantCulture), Value = "", Responsible = executor.Responsible}).ToList();
 
             DateTime? date = operation.InitiativeResolution.ResProject.Deadline.HasValue ? operation.InitiativeResolution.ResProject.Deadline.Value.ToLocalTime() : operation.InitiativeResolution.ResProject.Deadline;
             int? isnCategory = operation.InitiativeResolution.ResProject.Category != null && !string.IsNullOrEmpty(operation.InitiativeResolution.ResProject.Category.Id) ? int.Parse(operation.InitiativeResolution.ResProject.Category.Id) : default(int?);
