@@ -257,10 +257,10 @@ namespace SOLDEVO.Briefcase.WF.Helpers
                 fInfo = new FileInfo(zipFilePath);
             }
 
-            // When packing is on, the total already holds the original file's length, so the check
-            // compares the original plus the zip size. For example, a 100-byte file packed to 40
-            // bytes gives 140 against the limit.
-            if (maxAllAttachmentsLength > 0 && maxAllAttachmentsLength < allAttachmentsLength + fInfo.Length)
+            // The check compares only the length of the file that will be attached, which is the
+            // zip when packing is on. For example, a 100-byte file packed to 40 bytes gives 40
+            // against the limit.
+            if (maxAllAttachmentsLength > 0 && maxAllAttachmentsLength < fInfo.Length)
             {
                 lengthExceeded = true;
                 return email;
