@@ -342,7 +342,7 @@ namespace SOLDEVO.Briefcase.WF.Helpers
 
 		/// <summary>
 		/// Retries the impersonated call up to 10 times, on SqlException only. The error is logged
-		/// on the tenth failure and the method then returns normally. Any other exception goes
+		/// on the tenth failure and then rethrown to the caller. Any other exception goes
 		/// straight to the caller.
 		/// </summary>
 		private void ExecuteScript(Action script, int userId)
@@ -361,7 +361,10 @@ namespace SOLDEVO.Briefcase.WF.Helpers
 				{
 					attempt++;
 					if (attempt == 10)
+					{
 						Logger.Error(ex.Message, ex);
+						throw;
+					}
 					continue;
 				}
 				// Reached only after a call that did not throw, which ends the retry loop.
@@ -1366,6 +1369,7 @@ namespace SOLDEVO.Briefcase.WF.Helpers
             {
                 Collision.CollisionType = CollisionType.NotActual;
                 Collision.ErrorText = String.Format("Статус РКПД не позволяет выполнить операцию {0}.", operation.Action == ActionType.PROCESS_VISA ? "визирования" : "подписания");
+                throw new Exception(Collision.ErrorText);
             }
 
             List<UFOLDER_Entity> folders = _chief.UseFolders && _chief.FolderBase == FolderBase.Document ?
