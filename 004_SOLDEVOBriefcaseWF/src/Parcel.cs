@@ -198,7 +198,7 @@ namespace SOLDEVO.Briefcase.WF
 
 			var controlDateAttr = parcelDoc.CreateAttribute("cd");
 			if (isBlank)
-				controlDateAttr.Value = (NotifyItem.Event == null ? DateTime.Now : NotifyItem.Event.EventDate).ToString("O");
+				controlDateAttr.Value = (NotifyItem == null || NotifyItem.Event == null ? DateTime.Now : NotifyItem.Event.EventDate).ToString("O");
 			else
 				controlDateAttr.Value = (exportInfo.Header == null ? DateTime.Now : exportInfo.Header.Time).ToString("O");
 			envelope.Attributes.Append(controlDateAttr);
