@@ -100,6 +100,7 @@ namespace SOLDEVO.Briefcase.WF
                         if (attemts < 5)
                         {
                             SaveParcel(parcel, session, ref attemts, ref saveParcel, ref saveTask);
+                            return;
                         }
                         else
                         {
