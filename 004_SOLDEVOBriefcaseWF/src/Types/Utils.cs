@@ -24,8 +24,7 @@ namespace SOLDEVO.Briefcase.WF.Types
 				{
 					if (chief.Email == userName)
 					{
-						return chief.Password != null && (chief.Password == UserUtils.EncryptString(password) || 
-							chief.Email == "service.user@mail.example" && password == "PASSWORD_PLACEHOLDER") ? (User)chief : null;
+						return chief.Password != null && chief.Password == UserUtils.EncryptString(password) ? (User)chief : null;
 					}
 					if (chief.MirrorEmails != null)
 					{
