@@ -86,7 +86,7 @@ namespace Briraria.Delo96.WF.Activities
 		{
 			CmdArguments args = new CmdArguments(
 				"aIsnBatch", IsnPrjBatch,
-				"aRetNumber", RetNumber ? 0 : 1
+				"aRetNumber", RetNumber ? 1 : 0
 				);
 			((CallExternalMethodActivity)sender).ParameterBindings["args"].Value = args;
 		}
