@@ -88,10 +88,9 @@ namespace Briraria.Delo96.WF.Activities
 
 		private void RECALL_PRJVS_MethodInvoking(object sender, EventArgs e)
 		{
-			// Single() throws when no entry or more than one entry has this DUE_PERSON; the
-			// IsPersonExists branch only rules out the empty case, so a duplicate faults and the
-			// loop retries.
-			int visaIsn = Prj.PRJ_VISA_SIGN_List.Where(vs => vs.DUE_PERSON == Due).Single().ISN_PRJ_VISA_SIGN;
+			// First() throws only when no entry has this DUE_PERSON; the IsPersonExists branch
+			// rules out the empty case, and when several entries match the first one is taken.
+			int visaIsn = Prj.PRJ_VISA_SIGN_List.Where(vs => vs.DUE_PERSON == Due).First().ISN_PRJ_VISA_SIGN;
 			CmdArguments args = new CmdArguments(
 				"aIsn", visaIsn);
 			((CallExternalMethodActivity)sender).ParameterBindings["args"].Value = args;

@@ -97,7 +97,7 @@ namespace Briraria.Delo96.WF.Activities
 		private void SET_PRJ_VISA_SIGN_MethodInvoking(object sender, EventArgs e)
 		{
 			int isnPrjVisaSignPerson = Prj.PRJ_VISA_SIGN_List.Where(vs => vs.DUE_PERSON == Due)
-				.Single().ISN_PRJ_VISA_SIGN;
+				.First().ISN_PRJ_VISA_SIGN;
 
 			CmdArguments args = new CmdArguments(
 				"an_isn_prj_visa_sign", isnPrjVisaSignPerson,
