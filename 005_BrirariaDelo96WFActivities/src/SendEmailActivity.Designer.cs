@@ -168,6 +168,8 @@ namespace Briraria.Delo96.WF.Activities
 				
 								impersonator = new Impersonator(
 									domain, login, this.Password);
+								if (!impersonator.Impersonated) throw new Exception("Не удалось выполнить вход пользователя: " +
+									this.UserName);
 								break;
 							}
 						case "LOGIN":
@@ -271,20 +273,20 @@ namespace Briraria.Delo96.WF.Activities
 					
 			public bool ImpersonateValidUser(string userName, string domain, string password)
 			{
+				IntPtr tokenHandle = new IntPtr(0);
+				IntPtr dupeTokenHandle = new IntPtr(0);
 				try
 				{
 					if (this._Impersonated)
 						this.UndoImpersonation();
 
-					IntPtr tokenHandle = new IntPtr(0);
-					IntPtr dupeTokenHandle = new IntPtr(0);
 			
 					if (LogonUser(userName, domain, password, LOGON32_LOGON_INTERACTIVE, LOGON32_PROVIDER_DEFAULT, ref tokenHandle) != 0)
 					{
 						if (DuplicateToken(tokenHandle, 2, ref dupeTokenHandle) != 0)
 						{
-							System.Security.Principal.WindowsIdentity newId = new System.Security.Principal.WindowsIdentity(dupeTokenHandle);
-							ImpersonationContext = newId.Impersonate();
+							using (System.Security.Principal.WindowsIdentity newId = new System.Security.Principal.WindowsIdentity(dupeTokenHandle))
+								ImpersonationContext = newId.Impersonate();
 							_Impersonated = !(ImpersonationContext == null);
 						}
 						else
@@ -302,6 +304,13 @@ namespace Briraria.Delo96.WF.Activities
 				catch(Exception)
 				{
 					return false;
+				}
+				finally
+				{
+					if (dupeTokenHandle != IntPtr.Zero)
+						CloseHandle(dupeTokenHandle);
+					if (tokenHandle != IntPtr.Zero)
+						CloseHandle(tokenHandle);
 				}
 			}
 		
