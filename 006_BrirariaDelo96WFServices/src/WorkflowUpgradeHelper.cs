@@ -14,6 +14,7 @@ namespace Briraria.Delo96.WF.Services
     class WorkflowUpgradeHelper : IWorkflowUpgradeHelper
     {
         private Activity _lastLoadedActivity;
+        private readonly object _loadLock = new object();
         private PersistenceService _persistanceService;
         private WorkflowRuntime _workflowRuntime;
 
@@ -32,13 +33,22 @@ namespace Briraria.Delo96.WF.Services
 
         /// <summary>
         /// GetWorkflow loads the instance when it is not in memory, which raises the state-loaded
-        /// event. An instance already in memory does not raise it, so the result may be stale or
-        /// null.
+        /// event. An instance already in memory does not raise it, so it is unloaded and loaded
+        /// again to obtain its state.
         /// </summary>
         public Activity GetActivity(Guid instanceID)
         {
-            _workflowRuntime.GetWorkflow(instanceID);
-            return _lastLoadedActivity; 
+            lock (_loadLock)
+            {
+                _lastLoadedActivity = null;
+                WorkflowInstance instance = _workflowRuntime.GetWorkflow(instanceID);
+                if (_lastLoadedActivity == null)
+                {
+                    instance.Unload();
+                    _workflowRuntime.GetWorkflow(instanceID);
+                }
+                return _lastLoadedActivity;
+            }
 
         }
     }
