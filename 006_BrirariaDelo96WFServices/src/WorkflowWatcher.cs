@@ -363,11 +363,20 @@ namespace Briraria.Delo96.WF.Services
 		private WorkflowManager CreateAndStartWFManager()
 		{
 			_wfDomain = AppDomain.CreateDomain("WFDomain");
-			var wfMgr = AppDomainHelper.CreateInAppDomain<WorkflowManager>(_wfDomain, null);
+			try
+			{
+				var wfMgr = AppDomainHelper.CreateInAppDomain<WorkflowManager>(_wfDomain, null);
 
-			wfMgr.StartRuntime(_systemServiceName);
+				wfMgr.StartRuntime(_systemServiceName);
 
-			return wfMgr;
+				return wfMgr;
+			}
+			catch
+			{
+				AppDomain.Unload(_wfDomain);
+				_wfDomain = null;
+				throw;
+			}
 		}
 
 		private WF_SERVICE_Entity LoadService(out WF_SERVICE_STATE? originalState)
