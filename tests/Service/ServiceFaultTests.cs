@@ -10,7 +10,7 @@ using SOLDEVO.Briefcase.WF.Types.Events;
 
 namespace SOLDEVO.Briefcase.Tests.Service
 {
-    /// <summary>Issue 18: the reserved files of a mailed parcel, a document the conversion server can't convert.</summary>
+    /// <summary>The reserved files of a mailed parcel, a document the conversion server can't convert.</summary>
     public partial class ServiceJobTests
     {
         [Test]
