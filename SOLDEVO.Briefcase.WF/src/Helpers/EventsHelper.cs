@@ -851,7 +851,23 @@ namespace SOLDEVO.Briefcase.WF.Helpers
             return events;
         }
 
+        /// <summary>
+        /// A script is compiled once per process for its library folder: every later call with the
+        /// same folder and code gets the same results, so no further in-memory assembly is loaded.
+        /// </summary>
         public static CompilerResults CompileAdditionalLibrary(string dllPath, string codeData)
+        {
+            lock (CompiledScriptsLock)
+            {
+                string scriptKey = dllPath + "\n" + codeData;
+                CompilerResults results;
+                if (!CompiledScripts.TryGetValue(scriptKey, out results))
+                    CompiledScripts[scriptKey] = results = CompileLibrary(dllPath, codeData);
+                return results;
+            }
+        }
+
+        private static CompilerResults CompileLibrary(string dllPath, string codeData)
         {
             var provider = CodeDomProvider.CreateProvider("CSharp");
             var compParams = new CompilerParameters
@@ -1532,17 +1548,7 @@ namespace SOLDEVO.Briefcase.WF.Helpers
                     }
                 }
                 if (!"".Equals(codeData))
-                {
-                    lock (CompiledScriptsLock)
-                    {
-                        string scriptKey = dllPath + "\n" + codeData;
-                        if (!CompiledScripts.TryGetValue(scriptKey, out _compilerResults))
-                        {
-                            _compilerResults = CompileAdditionalLibrary(dllPath, codeData);
-                            CompiledScripts[scriptKey] = _compilerResults;
-                        }
-                    }
-                }
+                    _compilerResults = CompileAdditionalLibrary(dllPath, codeData);
 
                 _compilationPerformed = true;
             }
