@@ -1062,6 +1062,11 @@ namespace SOLDEVO.Briefcase.Service
 				// Обработка выгрузки словарей
 				if (!string.IsNullOrEmpty(dicName))
 				{
+					if (!IsInsideFolder(outPath, Path.Combine(outPath, dicName + ".XML")))
+					{
+						return new Command { Type = "ERROR", Key = key, Value = "WRONG REQUEST FORMAT" };
+					}
+
 					name = SaveDictionaryToFile(dicName, session, outPath, user);
 					priority = 1.2f;
 				}
@@ -1069,6 +1074,11 @@ namespace SOLDEVO.Briefcase.Service
 				{
 					string linkName = string.Empty;
 					name = gdId.Substring(gdId.LastIndexOf('@') + 1);
+					if (!IsInsideFolder(outPath, Path.Combine(outPath, name)))
+					{
+						return new Command { Type = "ERROR", Key = key, Value = "WRONG REQUEST FORMAT" };
+					}
+
 					res = FileUtils.GetFile(idEv, name, user, login, session, settings, hostName, out linkName);
 					if (res == FileResult.Success && !string.IsNullOrEmpty(linkName))
 						File.Copy(linkName, Path.Combine(outPath, name), true);
@@ -1121,6 +1131,11 @@ namespace SOLDEVO.Briefcase.Service
 					{
 						case "GetDictionary":
 							dicName = col["name"];
+							if (!IsInsideFolder(outPath, Path.Combine(outPath, dicName + ".XML")))
+							{
+								return new Command { Type = "ERROR", Key = key, Value = "WRONG REQUEST FORMAT" };
+							}
+
 							name = SaveDictionaryToFile(dicName, session, outPath, user);
 							break;
 
@@ -1243,6 +1258,11 @@ namespace SOLDEVO.Briefcase.Service
 
 					if (res == FileResult.Success && !string.IsNullOrEmpty(name) && !string.IsNullOrEmpty(link))
 					{
+						if (!IsInsideFolder(outPath, Path.Combine(outPath, name)))
+						{
+							return new Command { Type = "ERROR", Key = key, Value = "WRONG REQUEST FORMAT" };
+						}
+
 						using (FileStream stream = File.OpenRead(link))
 						{
 							using (FileStream fStream = File.OpenWrite(Path.Combine(outPath, name)))
