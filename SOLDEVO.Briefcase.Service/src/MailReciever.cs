@@ -303,7 +303,8 @@ namespace SOLDEVO.Briefcase.Service
                         finally
                         {
                             _lastErrorText = mailman.LastErrorText;
-                            mailman.DeleteByUidl(email.Uidl);
+                            if (newmsg != null)
+                                mailman.DeleteByUidl(email.Uidl);
                         }
 
                     }
