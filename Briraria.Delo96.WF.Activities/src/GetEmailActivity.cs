@@ -196,13 +196,9 @@ namespace Briraria.Delo96.WF.Activities
                     mailman.PopUsername = Login;
                     mailman.PopPassword = Password;
 
-                    // SSL is switched on for port 995 only when the library reports this one
-                    // version; with any other version PopSsl is left unset.
-                    if (mailman.Version == "7.9.7")
-                    {
-                        if (Port == 995)
-                            mailman.PopSsl = true;
-                    }
+                    // SSL is switched on for port 995.
+                    if (Port == 995)
+                        mailman.PopSsl = true;
 
                     // Copying the MIME to the local host does not alter 
                     // any mail on the server.
@@ -220,9 +216,10 @@ namespace Briraria.Delo96.WF.Activities
                         if (email == null)
                             throw new Exception(mailman.LastErrorText);
 
-                        // Any failure after this point still deletes the message from the server
-                        // in the finally block, so a message that cannot be saved, decrypted or
-                        // verified is not fetched again.
+                        // Once the message is saved, a later failure still deletes it from the
+                        // server in the finally block, so a message that cannot be decrypted or
+                        // verified is not fetched again; one that cannot be saved stays there.
+                        bool saved = false;
                         try
                         {
                             // Each message gets its own GUID-named folder, so file names never
@@ -242,6 +239,7 @@ namespace Briraria.Delo96.WF.Activities
                             // the file exists even when those checks then record an error.
                             if (!email.SaveEml(CurrentEmailFileSourcePath))
                                 throw new Exception(email.LastErrorText);
+                            saved = true;
 
                             if (ReceivedEncrypted && !Decrypted)
                                 throw new Exception("Не удалось расшифровать сообщение: " + mailman.LastErrorText);
@@ -254,7 +252,8 @@ namespace Briraria.Delo96.WF.Activities
                         {
                             // Delete the email from the server:
                             // This completes the "pop" operation.
-                            mailman.DeleteByUidl(email.Uidl);
+                            if (saved)
+                                mailman.DeleteByUidl(email.Uidl);
                         }
                     }
                 }
