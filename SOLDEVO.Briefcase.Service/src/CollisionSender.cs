@@ -210,7 +210,8 @@ namespace SOLDEVO.Briefcase.Service
 					using (var session = NHibernateHelper.OpenSession())
 					{
 						Collision item = parcelRepository.GetCollision(_id, session);
-						item.State = ParcelState.SendToServer;
+						// При остановке службы коллизия снова ставится в очередь отправки
+						item.State = Stopped ? ParcelState.Extracted : ParcelState.SendToServer;
 						parcelRepository.SaveObject(item, session);
 					}
 				}

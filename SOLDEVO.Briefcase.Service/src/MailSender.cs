@@ -627,11 +627,13 @@ namespace SOLDEVO.Briefcase.Service
                             // than reused from the loop, because this runs on its own thread after
                             // the main loop has moved on. It is set to Sent (which takes it off
                             // the send queue) even when some letters failed all retries; those
-                            // failures are recorded only in the .senderror file.
+                            // failures are recorded only in the .senderror file. A stop that
+                            // leaves letters unsent puts it back to Ready, to be sent on the next
+                            // start.
                             var parcel = parcelRepository.GetParcel(_id.Key, _id.Adressee, session);
-                            parcel.State = ParcelState.Sent;
+                            parcel.State = sender.Stopped && Directory.Exists(_path) ? ParcelState.Ready : ParcelState.Sent;
                             parcelRepository.SaveParcel(parcel, session);
-                            // parcel.State has just been set to Sent, so only the addressee
+                            // Unless a stop put the parcel back to Ready, only the addressee
                             // comparison decides this branch. That address never gets a TITLE
                             // socket message.
                             if (parcel.State == ParcelState.Sent && _id.Adressee != "service@mail.example")
