@@ -579,6 +579,8 @@ namespace SOLDEVO.Briefcase.WF.Helpers
 				}
 				catch (Exception ex)
 				{
+					// The unpacked directory of an HTTP reply is the collision's; it is kept.
+					deleteDirectory = isEmail;
 					Logger.Error(ex.Message, ex);
 					Collision.ParentEmailPath = isEmail ? inputFileName : unLoadAttachmentsPath;
 					Collision.ParentEmailFrom = _chief.Email;
@@ -610,8 +612,8 @@ namespace SOLDEVO.Briefcase.WF.Helpers
 			}
 			finally
 			{
-				// In the HTTP case this deletes the caller's input directory too, unless a
-				// rethrown error set deleteDirectory to false.
+				// In the HTTP case this deletes the caller's input directory too, unless an
+				// error set deleteDirectory to false.
 				if (deleteDirectory)
 					Common.Utils.DeleteDirectory(unLoadAttachmentsPath, true);
 			}
