@@ -196,8 +196,7 @@ namespace SOLDEVO.Briefcase.WF.Helpers
                 }
 
                 // The signature is attached only when there is a file ISN. That ISN comes either
-                // from the save above or from the original Id. A failed save returns null, so the
-                // signature is skipped silently instead of throwing.
+                // from the save above or from the original Id. A failed save throws.
                 if (file.EDS != null && !string.IsNullOrEmpty(fileId))
                 {
                     string fileName = CombineAttachmentPath(unLoadAttachmentsPath, file.EDS.AttachmentName);
@@ -572,16 +571,14 @@ namespace SOLDEVO.Briefcase.WF.Helpers
             {
                 WorkContext.Current.Head.Execute("SAVE_FILE_WF", arguments1);
                 // SAVE_FILE_WF writes the new file ISN back into the arguments. If the call fails,
-                // the error is logged and null is returned, and the caller then skips the
-                // signature.
+                // the error is logged and rethrown, so the reply fails as a whole.
                 return arguments1["aISN_REF_FILE"].ToString();
             }
             catch (Exception exc)
             {
                 Logger.Error(exc.Message, exc);
+                throw;
             }
-
-            return null;
         }
 
         private string LoadAttachment13(int action, string isnRefFile, int isnRc, int kindDoc, string description, string category, int? secur, int? lockFlag, string filename, string aFileAccessDues)
@@ -614,9 +611,8 @@ namespace SOLDEVO.Briefcase.WF.Helpers
             catch (Exception exc)
             {
                 Logger.Error(exc.Message, exc);
+                throw;
             }
-
-            return null;
         }
 
         private static void AddFileEds120(string isnFile, int signKind, string duePerson, int flag, byte[] edsBody, DateTime signingDate, string certificateOwner, string noteText)
@@ -679,9 +675,8 @@ namespace SOLDEVO.Briefcase.WF.Helpers
             catch (Exception exc)
             {
                 Logger.Error(exc.Message, exc);
+                throw;
             }
-
-            return null;
         }
 
         private static void AddFileEds811(string isnFile, int signKind, string duePerson, int flag, byte[] edsBody, DateTime signingDate, string certificateOwner)
@@ -740,9 +735,8 @@ namespace SOLDEVO.Briefcase.WF.Helpers
             catch (Exception exc)
             {
                 Logger.Error(exc.Message, exc);
+                throw;
             }
-
-            return null;
         }
 
         /// <summary>
