@@ -856,15 +856,22 @@ namespace SOLDEVO.Briefcase.Service
 							{
 								// склеиваем все в один файл
 								string curPath = Path.Combine(path, "Message.zip");
-								using (FileStream stream = File.OpenWrite(curPath))
+								try
 								{
-									for (int i = 0; i < filePart.FilePartId.Count; i++)
+									using (FileStream stream = File.OpenWrite(curPath))
 									{
-										using (FileStream partStream = File.OpenRead(curPath + "." + i))
+										for (int i = 0; i < filePart.FilePartId.Count; i++)
 										{
-											partStream.CopyTo(stream);
+											using (FileStream partStream = File.OpenRead(curPath + "." + i))
+											{
+												partStream.CopyTo(stream);
+											}
 										}
 									}
+								}
+								catch (Exception ex)
+								{
+									Logger.Error(ex.Message, ex);
 								}
 
 								User user;
@@ -873,7 +880,14 @@ namespace SOLDEVO.Briefcase.Service
 									user = UserHelper.GetUser(login, mysession);
 								}
 
-								UserHelper.ProcessZip(curPath, path, user, parts[0], login, ConverterService.Settings, locker);
+								try
+								{
+									UserHelper.ProcessZip(curPath, path, user, parts[0], login, ConverterService.Settings, locker);
+								}
+								catch (Exception ex)
+								{
+									Logger.Error(ex.Message, ex);
+								}
 
 								// Все готово - удаляем части
 								lock (locker)
