@@ -784,7 +784,7 @@ namespace SOLDEVO.Briefcase.Service
 				return new Command { Type = "ERROR", Key = command.Key, Value = "Unexpected message format" };
 			}
 
-			lock (id)
+			lock (string.Intern(id))
 			{
 				FilePart filePart = new FilePart
 				{
@@ -1825,7 +1825,7 @@ namespace SOLDEVO.Briefcase.Service
 				return new Command { Type = "ERROR", Key = command.Key, Value = "Unexpected message format" };
 			}
 
-			lock (id)
+			lock (string.Intern(id))
 			{
 				FilePart filePart = new FilePart
 				{
