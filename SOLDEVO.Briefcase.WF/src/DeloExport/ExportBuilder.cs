@@ -1381,7 +1381,7 @@ namespace SOLDEVO.Briefcase.WF.DeloExport {
 				// created. It is never added to a directory that already exists.
 				if (persistent)
 				{
-					using (File.Create(Path.Combine(containerDir, "peristent"))) { }
+					using (File.Create(Path.Combine(containerDir, "persistent"))) { }
 				}
 			}
 			var cacheFilePath = Path.Combine(containerDir, fileResource.UniqueName);
