@@ -40,6 +40,7 @@ namespace SOLDEVO.Briefcase.Common.Old
 		/// <summary>
 		/// Список видов ссылок (AcceptedLinkTypes), которые следует отправлять
 		/// </summary>
+		[System.Xml.Serialization.XmlIgnore]
 		public virtual System.Collections.Generic.IList<string> AcceptedLinkTypes
 		{
 			// Never null on read: an empty list is created and stored.
@@ -50,7 +51,6 @@ namespace SOLDEVO.Briefcase.Common.Old
 		/// <summary>
 		/// Суррогат автосвойства AcceptedLinkTypes для сериализации
 		/// </summary>
-		[System.Xml.Serialization.XmlIgnore]
 		public virtual System.Collections.Generic.List<string> AcceptedLinkTypesSurrogate { get; set; }
 
 		/// <summary>
