@@ -197,7 +197,7 @@ namespace SOLDEVO.Briefcase.Common
 	Priority FLOAT NULL";
                     cmd.ExecuteNonQuery();
 
-                    cmd.CommandText = @"ALTER TABLE SocketMessage ADD
+                    cmd.CommandText = @"ALTER TABLE SocketMessage ADD " + (usingSqlite ? "" : "(") + @"
 	Priority FLOAT NULL,
     Count " + intType + @" NULL,
 	ParcelId " + nvarchar + @" NULL,
@@ -205,7 +205,7 @@ namespace SOLDEVO.Briefcase.Common
 	FPId " + nvarchar + @" NULL,
 	FPIdx " + intType + @" NULL,
 	FPCnt " + intType + @" NULL,
-    FPAddressee " + nvarchar + @" NULL";
+    FPAddressee " + nvarchar + @" NULL" + (usingSqlite ? "" : ")");
                     cmd.ExecuteNonQuery();
 
                     // The foreign key columns must list the FilePart key columns in the same
@@ -389,7 +389,7 @@ REFERENCES FilePart (Id, Idx, Cnt, Addressee)";
                     // Unlike this statement, the text-column conversions below are not wrapped, so
                     // their errors abort the step.
                     cmd.CommandText = @"ALTER TABLE Chief
-	                    " + (usingSqlite ? " ALTER COLUMN SendResolutionForwards INT " : " MODIFY COLUMN  SendResolutionForwards NUMBER(10) ") + @" NULL";
+	                    " + (usingSqlite ? " ALTER COLUMN SendResolutionForwards INT " : " MODIFY SendResolutionForwards NUMBER(10) ") + @" NULL";
                     try
                     {
                         cmd.ExecuteNonQuery();
@@ -402,27 +402,27 @@ REFERENCES FilePart (Id, Idx, Cnt, Addressee)";
                     // These statements widen the long text fields of documents and tasks to
                     // unbounded types, NVARCHAR(MAX) in one dialect and NCLOB in the other.
                     cmd.CommandText = @"ALTER TABLE BC_Document " + (usingSqlite ?
-                        "ALTER COLUMN Annotation NVARCHAR(MAX)" : "MODIFY COLUMN Annotation NCLOB");
+                        "ALTER COLUMN Annotation NVARCHAR(MAX)" : "MODIFY Annotation NCLOB");
                     cmd.ExecuteNonQuery();
 
                     cmd.CommandText = @"ALTER TABLE BC_Document " + (usingSqlite ?
-                        "ALTER COLUMN Note NVARCHAR(MAX)" : "MODIFY COLUMN Note NCLOB");
+                        "ALTER COLUMN Note NVARCHAR(MAX)" : "MODIFY Note NCLOB");
                     cmd.ExecuteNonQuery();
 
                     cmd.CommandText = @"ALTER TABLE BC_Document " + (usingSqlite ?
-                        "ALTER COLUMN Summary NVARCHAR(MAX)" : "MODIFY COLUMN Summary NCLOB");
+                        "ALTER COLUMN Summary NVARCHAR(MAX)" : "MODIFY Summary NCLOB");
                     cmd.ExecuteNonQuery();
 
                     cmd.CommandText = @"ALTER TABLE BC_Document " + (usingSqlite ?
-                        "ALTER COLUMN Resume NVARCHAR(MAX)" : "MODIFY COLUMN Resume NCLOB");
+                        "ALTER COLUMN Resume NVARCHAR(MAX)" : "MODIFY Resume NCLOB");
                     cmd.ExecuteNonQuery();
 
                     cmd.CommandText = @"ALTER TABLE BC_Task " + (usingSqlite ?
-                        "ALTER COLUMN Summary NVARCHAR(MAX)" : "MODIFY COLUMN Summary NCLOB");
+                        "ALTER COLUMN Summary NVARCHAR(MAX)" : "MODIFY Summary NCLOB");
                     cmd.ExecuteNonQuery();
 
                     cmd.CommandText = @"ALTER TABLE BC_Task " + (usingSqlite ?
-                       "ALTER COLUMN Resume NVARCHAR(MAX)" : "MODIFY COLUMN Resume NCLOB");
+                       "ALTER COLUMN Resume NVARCHAR(MAX)" : "MODIFY Resume NCLOB");
                     cmd.ExecuteNonQuery();
 
                     cmd.CommandText = @"UPDATE " + tableName + " SET ID=93";
