@@ -1,5 +1,12 @@
+using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Workflow.Activities;
+using System.Workflow.Runtime;
+using Briraria.Delo96.WF.Activities;
 using NUnit.Framework;
 using SOLDEVO.Briefcase.Common;
 using SOLDEVO.Briefcase.Common.AdditionalTypes;
@@ -10,7 +17,8 @@ using SOLDEVO.Briefcase.WF.Types.Events;
 
 namespace SOLDEVO.Briefcase.Tests.Service
 {
-    /// <summary>The reserved files of a mailed parcel, a document the conversion server can't convert.</summary>
+    /// <summary>The reserved files of a mailed parcel, a document the conversion server can't convert, letters a stop leaves
+    /// unsent, and the activities' mail receipt (GetEmailActivity in a workflow of its own) on the same POP3 box.</summary>
     public partial class ServiceJobTests
     {
         [Test]
@@ -42,6 +50,84 @@ namespace SOLDEVO.Briefcase.Tests.Service
                 Assert.IsFalse(File.Exists(Path.Combine(dir, "bad.pdf")));
             }
             finally { ConverterService.StopConversionClient(); }
+        }
+
+        [Test]
+        public void Letters_left_unsent_by_a_stop_are_queued_again()
+        {
+            string key = "stop" + _tag, id = "cstop" + _tag;
+            Write("http/OUT/" + _mailChief + "/" + key + "/HttpInfo.xml", "<HttpInfo Key=\"" + key + "\"><UserAddress>" + _mailChief + "</UserAddress><Subject>Stopped " + key + "</Subject></HttpInfo>");
+            SaveParcel(key, _mailChief, ParcelState.Ready, false);
+            var parcels = new ParcelRepository();
+            using (var s = NHibernateHelper.OpenSession())
+                parcels.SaveObject(new Collision { Id = id, Adressee = _mailChief, Title = "Stopped " + id, Text = "<p>x</p>", State = ParcelState.Extracted, Changed = DateTime.Now }, s);
+            Func<ParcelState> collision = () => { using (var s = NHibernateHelper.OpenSession()) return parcels.GetCollision(id, s).State; };
+            ConverterService.Settings.Encrypt = true; // encrypted sending fails here, and a sender waits a minute before its next try
+            ConverterService.StartMailSender();
+            ConverterService.StartCollisionSender();
+            try
+            {
+                Until(() => State(key, _mailChief) == ParcelState.Extracted && collision() == ParcelState.OnSendToServer, "letters being sent");
+                Thread.Sleep(1000);
+            }
+            finally
+            {
+                ConverterService.StopMailSender();
+                ConverterService.StopCollisionSender();
+                ConverterService.Settings.Encrypt = false;
+            }
+            Until(() => State(key, _mailChief) != ParcelState.Extracted && collision() != ParcelState.OnSendToServer, "senders stopped", 900);
+            Assert.AreEqual(ParcelState.Ready, State(key, _mailChief));
+            Assert.AreEqual(ParcelState.Extracted, collision());
+        }
+
+        public class MailProbe : SequentialWorkflowActivity
+        {
+            public static Action<GetEmailActivity> Setup;
+            public static GetEmailActivity Get;
+            public MailProbe() { Activities.Add(Get = new GetEmailActivity { Name = "get" }); Setup(Get); }
+        }
+
+        static void RunMailProbe(Action<GetEmailActivity> setup)
+        {
+            MailProbe.Setup = setup;
+            using (var runtime = new WorkflowRuntime())
+            using (var done = new ManualResetEvent(false))
+            {
+                runtime.WorkflowCompleted += (s, e) => done.Set();
+                runtime.WorkflowTerminated += (s, e) => done.Set();
+                runtime.CreateWorkflow(typeof(MailProbe)).Start();
+                done.WaitOne(60000);
+                runtime.StopRuntime();
+            }
+        }
+
+        [Test]
+        public void Mail_activity_keeps_a_message_it_cannot_save_and_uses_ssl_on_port_995()
+        {
+            Write("blocked", "");
+            lock (_box) _box.Add(new[] { "a" + _tag, "From: " + _chief + "\r\nSubject: kept\r\n\r\nbody" });
+            RunMailProbe(a => { a.Host = "127.0.0.1"; a.Port = _popPort; a.Login = "u"; a.Password = "p"; a.EmailStorageDir = P("blocked/mail"); });
+            Assert.IsNotEmpty(MailProbe.Get.LastErrorText);
+            lock (_box) Assert.AreEqual(1, _box.RemoveAll(m => m[0] == "a" + _tag), "a message not saved stays in the box");
+
+            var ssl = new TcpListener(IPAddress.Loopback, 995);
+            ssl.Start();
+            var probe = new Thread(() => RunMailProbe(a => { a.Host = "127.0.0.1"; a.Port = 995; a.Login = "u"; a.Password = "p"; a.EmailStorageDir = P("mail"); }));
+            probe.Start();
+            try
+            {
+                using (var client = ssl.AcceptTcpClient())
+                {
+                    client.ReceiveTimeout = 5000;
+                    Assert.AreEqual(0x16, client.GetStream().ReadByte(), "the client opens with a TLS handshake");
+                }
+            }
+            finally
+            {
+                ssl.Stop();
+                probe.Join();
+            }
         }
     }
 }

@@ -36,7 +36,7 @@ namespace SOLDEVO.Briefcase.Tests.Service
         string P(string path) => Path.Combine(_dir, path);
         void Write(string path, string text) { Directory.CreateDirectory(Path.GetDirectoryName(P(path))); File.WriteAllText(P(path), text); }
         static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return port; }
-        static void Until(Func<bool> done, string what) { for (int i = 0; i < 300 && !done(); i++) Thread.Sleep(100); Assert.IsTrue(done(), what); }
+        static void Until(Func<bool> done, string what, int tenths = 300) { for (int i = 0; i < tenths && !done(); i++) Thread.Sleep(100); Assert.IsTrue(done(), what); }
 
         int _wsPort, _popPort, _smtpPort, _convPort;
 
@@ -282,10 +282,15 @@ namespace SOLDEVO.Briefcase.Tests.Service
         {
             string Letter(string subject) => "From: " + _chief + "\r\nSubject: " + subject + "\r\nContent-Type: multipart/mixed; boundary=B\r\n\r\n--B\r\nContent-Type: text/plain\r\n\r\nbody\r\n" +
                 "--B\r\nContent-Type: application/octet-stream\r\nContent-Disposition: attachment; filename=data.dat\r\n\r\n<Operation/>\r\n--B--";
+            Write("st/IN", ""); // where the incoming folder goes: no letter can be saved
             lock (_box) { _box.Add(new[] { "u1", Letter("ServiceSubject:BRIEFCASE") }); _box.Add(new[] { "u2", Letter("no service here") }); }
+            int sessions = _popSessions;
             ConverterService.StartMailReceiver();
             try
             {
+                Until(() => _popSessions >= sessions + 3, "box read again");
+                lock (_box) Assert.AreEqual(2, _box.Count, "letters not saved stay in the box");
+                File.Delete(P("st/IN"));
                 Until(() => { lock (_box) return _box.Count == 0; }, "letters taken from the box");
                 Until(() => Directory.Exists(P("st/Spam")) && Directory.GetDirectories(P("st/Spam")).Length == 1, "spam moved aside");
                 Until(() => Directory.Exists(P("http/IN")) && Directory.GetFiles(P("http/IN"), "Operation.xml", SearchOption.AllDirectories).Length == 1, "letter extracted");
@@ -343,6 +348,8 @@ namespace SOLDEVO.Briefcase.Tests.Service
             return ((IPEndPoint)listener.LocalEndpoint).Port;
         }
 
+        int _popSessions;
+
         /// <summary>A POP3 box holding _box's letters (uid, text); DELE takes effect at QUIT.</summary>
         void Pop3(StreamReader r, StreamWriter w)
         {
@@ -363,7 +370,7 @@ namespace SOLDEVO.Briefcase.Tests.Service
                     case "LIST": w.WriteLine("+OK\r\n" + string.Concat(box.Select((m, i) => (i + 1) + " " + m[1].Length + "\r\n")) + "."); break;
                     case "RETR": w.WriteLine("+OK\r\n" + letter[1] + "\r\n."); break;
                     case "DELE": deleted.Add(letter[0]); w.WriteLine("+OK"); break;
-                    case "QUIT": lock (_box) _box.RemoveAll(m => deleted.Contains(m[0])); w.WriteLine("+OK"); return;
+                    case "QUIT": lock (_box) _box.RemoveAll(m => deleted.Contains(m[0])); Interlocked.Increment(ref _popSessions); w.WriteLine("+OK"); return;
                     default: w.WriteLine("+OK"); break;
                 }
             }
