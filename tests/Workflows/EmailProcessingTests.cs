@@ -72,5 +72,21 @@ namespace SOLDEVO.Briefcase.Tests.Workflows
                 WaitFor(() => Directory.Exists(outDir) && Directory.GetFiles(outDir, "Message.xml", SearchOption.AllDirectories).Any());
             }
         }
+
+        [Test]
+        public void AnswerOfAnotherKindRaisesACollisionThatCarriesTheAnswer()
+        {
+            using (var run = new WorkflowRun("wf-mismatch"))
+            {
+                var parcel = run.Parcel(run.Chief(), EventType.Visa, 1, 1);
+                run.Incoming("answer", "ServiceSubject:MOBREPLY Key:" + parcel.ParcelIdentifier.Key, new Operation { Action = ActionType.PROCESS_SIGN });
+                run.Start(WorkflowRun.SinkJob);
+                // the collision goes to the technologist (BounceAddress) with the answer's files
+                string outDir = Path.Combine(run.Settings.HttpStorageDir, "OUT"), info = null;
+                WaitFor(() => Directory.Exists(outDir) && (info = Directory.GetFiles(outDir, "HttpInfo.xml", SearchOption.AllDirectories).FirstOrDefault()) != null);
+                StringAssert.Contains("Коллизия: Неверные входные данные", File.ReadAllText(info));
+                FileAssert.Exists(Path.Combine(Path.GetDirectoryName(info), "Operation.xml"));
+            }
+        }
     }
 }
