@@ -90,5 +90,25 @@ namespace SOLDEVO.Briefcase.Tests.Workflows
                 CollectionAssert.AreEqual(new[] { "Москва", "Санкт-Петербург" }, contact.Address.Select(a => a.Text));
             }
         }
+
+        [Test]
+        public void FilesOfTheDocumentSystemsOwnUserAreCachedAsPersistent()
+        {
+            using (var run = new WorkflowRun("wf-persistent"))
+            {
+                run.Chief(c => c.Email = "delo_user@company.example");
+                Directory.CreateDirectory(run.DataFile + ".files");
+                File.WriteAllText(Path.Combine(run.DataFile + ".files", "file-1"), "text");
+                run.Start(doc =>
+                {
+                    WorkflowRun.Config(doc, 4, "<Configuration><Start><OnEvent kind_event=\"2\" kind_object=\"DOC_RC\"/></Start></Configuration>");
+                    doc.Root.Add(Row("REF_FILE", "ISN_REF_FILE", 1, "ISN_REF_DOC", 1, "KIND_DOC", 1, "NAME", "note.txt", "DESCRIPTION", "note.txt", "FILESIZE", 4, "SECURLEVEL", 1),
+                        Row("EVNT_QUEUE_ITEM", "ISN_SUBSCRIPTION", 1, "ISN_EVENT", 1, "KIND_EVENT", 2, "KIND_OBJECT", 1, "OBJECT_ID", "ISN#1", "DUE_DOCGROUP", "0.1."));
+                });
+                string cached = Path.Combine(run.Settings.StorageDir, "Cache", "doc", "1");
+                WaitFor(() => Directory.Exists(cached) && Directory.GetFiles(cached).Any(f => f.EndsWith(".txt")));
+                FileAssert.Exists(Path.Combine(cached, "persistent"));
+            }
+        }
     }
 }
