@@ -52,6 +52,13 @@ namespace SOLDEVO.Briefcase.Tests.Db
         }
 
         [Test]
+        public void Old_mail_settings_keep_their_link_types_in_xml()
+        {
+            string xml = new Common.Old.CleaningSettings { AcceptedLinkTypes = new List<string> { "Ссылка", "Ответ" } }.Serialize();
+            CollectionAssert.AreEqual(new[] { "Ссылка", "Ответ" }, Serializer.Deserialize<Common.Old.CleaningSettings>(xml).AcceptedLinkTypes);
+        }
+
+        [Test]
         public void Chief_with_workers_is_found_by_every_address_and_removed()
         {
             var chief = new Chief
