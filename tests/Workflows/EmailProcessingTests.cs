@@ -83,8 +83,8 @@ namespace SOLDEVO.Briefcase.Tests.Workflows
                 run.Start(WorkflowRun.SinkJob);
                 // the collision goes to the technologist (BounceAddress) with the answer's files
                 string outDir = Path.Combine(run.Settings.HttpStorageDir, "OUT"), info = null;
-                WaitFor(() => Directory.Exists(outDir) && (info = Directory.GetFiles(outDir, "HttpInfo.xml", SearchOption.AllDirectories).FirstOrDefault()) != null);
-                StringAssert.Contains("Коллизия: Неверные входные данные", File.ReadAllText(info));
+                WaitFor(() => Directory.Exists(outDir) && (info = Directory.GetFiles(outDir, "HttpInfo.xml", SearchOption.AllDirectories)
+                    .FirstOrDefault(f => File.ReadAllText(f).Contains("Коллизия: Неверные входные данные"))) != null);
                 FileAssert.Exists(Path.Combine(Path.GetDirectoryName(info), "Operation.xml"));
             }
         }
