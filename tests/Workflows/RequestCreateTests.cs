@@ -63,6 +63,7 @@ namespace SOLDEVO.Briefcase.Tests.Workflows
                 });
                 string outDir = Path.Combine(run.Settings.HttpStorageDir, "OUT", chief.Email);
                 WaitFor(() => Directory.Exists(outDir) && Directory.GetFiles(outDir, "Message.xml", SearchOption.AllDirectories).Any());
+                WaitFor(() => Rows(run.Data(), "WF_INSTANCE").Length == 0); // the parcel is saved after its files
 
                 string key = Path.GetFileName(Directory.GetDirectories(outDir).Single());
                 using (var session = NHibernateHelper.OpenSession())
